@@ -1,0 +1,3 @@
+namespace OblaVo.Capture.Contracts;
+
+public sealed record PingCommand : CaptureCommand;

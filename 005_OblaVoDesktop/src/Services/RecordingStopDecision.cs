@@ -1,0 +1,8 @@
+namespace OblaVo.Desktop.Services;
+
+public enum RecordingStopDecision
+{
+    Cancel,
+    StopOnly,
+    FinishProcedure
+}
