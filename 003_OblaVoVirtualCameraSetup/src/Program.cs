@@ -83,7 +83,7 @@ internal static class Program
             // the search; the first non-empty match in folder order wins.
             if (TemConteudo(candidato)) { dll = candidato; break; }
         }
-        if (dll.Length == 0) throw new CameraException(CodigoComponenteAusente, $"Componente da camera ausente ({architecture}): {dllNome} nao esta em nenhuma das  ({string.Join(" | ", pastas)}). Rode este instalador novamente; se continuar, libere a pasta C:\\Program Files\\OblaVo e a pasta C:\\ProgramData\\OblaVo no antivirus.");
+        if (dll.Length == 0) throw new CameraException(CodigoComponenteAusente, $"Componente da camera ausente ({architecture}): {dllNome} nao esta em nenhuma das pastas ({string.Join(" | ", pastas)}). Rode este instalador novamente; se continuar, libere a pasta C:\\Program Files\\OblaVo e a pasta C:\\ProgramData\\OblaVo no antivirus.");
 
         var probe = string.Empty;
         foreach (var pasta in pastas)

@@ -226,6 +226,22 @@ public static partial class CaptureMediaMetadataFormatter
         return cleaned.Length <= 500 ? cleaned : cleaned[..500];
     }
 
+    public static bool HasAnyValue(CaptureMediaMetadata? metadata)
+        => metadata is not null &&
+           (metadata.ProcedureId > 0 ||
+            HasText(metadata.PatientName) ||
+            HasText(metadata.PatientCode) ||
+            HasText(metadata.AttendanceCode) ||
+            HasText(metadata.ProcedureName) ||
+            HasText(metadata.ProcedureType) ||
+            HasText(metadata.ProcedureDate) ||
+            HasText(metadata.Crm) ||
+            HasText(metadata.DoctorName) ||
+            HasText(metadata.HealthPlan) ||
+            HasText(metadata.Location) ||
+            HasText(metadata.ReportCode) ||
+            HasText(metadata.Origin));
+
     private static bool HasText(string? value)
         => !string.IsNullOrWhiteSpace(value);
 

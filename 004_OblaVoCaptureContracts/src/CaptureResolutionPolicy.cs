@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text;
 
 namespace OblaVo.Capture.Contracts;
 
@@ -228,6 +229,21 @@ public static partial class RecordingQualityPolicy
         }
 
         return RecordingResolutionTier.StandardDefinition;
+    }
+
+    private static string RemoveDiacritics(string value)
+    {
+        var decomposed = value.Normalize(NormalizationForm.FormD);
+        var builder = new StringBuilder(decomposed.Length);
+        foreach (var c in decomposed)
+        {
+            if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
+            {
+                builder.Append(c);
+            }
+        }
+
+        return builder.ToString().Normalize(NormalizationForm.FormC);
     }
 }
 
