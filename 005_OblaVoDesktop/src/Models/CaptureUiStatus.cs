@@ -13,5 +13,12 @@ public enum CaptureUiStatus
     Finalizing,
     Faulted,
     StartingRecording,
-    StalledRecording
+    StalledRecording,
+    Preparing,
+    Stopping,
+    Paused,
+    Opening,
+    RecordingLiveStream,
+    PreviewingLiveStream,
+    Stopped
 }

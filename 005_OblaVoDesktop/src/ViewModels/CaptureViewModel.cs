@@ -2231,7 +2231,7 @@ public sealed class CaptureViewModel : PageViewModel, IDisposable
         // Unknown storage only produces a warning while a recording operation exists.
         StorageWarningText = state.RecordingStorageState switch
         {
-            RecordingStorageState.Low => "POUCO ESPAÇO: interrompa com segurança e libere armazenamento antes de continuar.",
+            RecordingStorageState.Warning => "POUCO ESPAÇO: interrompa com segurança e libere armazenamento antes de continuar.",
             RecordingStorageState.Critical => "ESPAÇO INSUFICIENTE: gravação bloqueada ou interrompida para proteger os arquivos existentes.",
             RecordingStorageState.Unavailable => "Não foi possível consultar o espaço da pasta de gravação. Verifique o disco e as permissões.",
             RecordingStorageState.Unknown when RecordingOperationActive => "Espaço disponível ainda não confirmado pelo gravador.",
