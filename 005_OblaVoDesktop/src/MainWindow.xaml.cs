@@ -30,46 +30,15 @@ public partial class MainWindow
 
     private async void OnLoaded(object sender, RoutedEventArgs eventArgs)
     {
-        DeviceCameraPanel.AttachToMainWindowErrorFeedback = false;
-        AudioCapturePanel.AttachToMainWindowErrorFeedback = false;
         _viewModel.PropertyChanged += OnViewModelPropertyChanged;
         AplicarAjudaNaTelaAtual();
+        await _viewModel.InitializeAsync().ConfigureAwait(true);
 
-        // Discovery runs first because the interrupted-recording stop and the launch settings
-        // below depend on the discovered camera.
-        if (_viewModel.DiscoverCamerasCommand.CanExecute(null))
+        // Unattended runs never start the automatic update check.
+        if (!UnattendedRun.IsActive)
         {
-            await _viewModel.DiscoverCamerasCommand.ExecuteAsync(null).ConfigureAwait(true);
+            _ = _viewModel.CheckForAutomaticUpdateAsync();
         }
-
-        if (RecordingRecoveryRun.IsEnabled &&
-            _viewModel.CameraViewModel.CanFinishInterruptedRecordingSession)
-        {
-            // A failure to finish the interrupted recording is swallowed so startup goes on.
-            try
-            {
-                await _viewModel.CameraViewModel.StopRecordingCommand
-                    .ExecuteAsync(null)
-                    .ConfigureAwait(true);
-            }
-            catch
-            {
-            }
-        }
-
-        if (_viewModel.CameraViewModel.IsConnected &&
-            _viewModel.CameraViewModel.ApplyCameraLaunchSettingsCommand.CanExecute(null))
-        {
-            await _viewModel.CameraViewModel.ApplyCameraLaunchSettingsCommand.ExecuteAsync(null).ConfigureAwait(true);
-        }
-
-        // Recovery and unattended runs never initialize the upload UI.
-        if (RecordingRecoveryRun.IsEnabled || UnattendedRun.IsActive)
-        {
-            return;
-        }
-
-        await _viewModel.UploadUi.InitializeAsync().ConfigureAwait(true);
     }
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs eventArgs)
@@ -183,7 +152,7 @@ public partial class MainWindow
         }
         catch (Exception exception)
         {
-            App.LogFailure("Shutdown", exception, showMessage: false);
+            App.LogFailure("Shutdown", exception);
         }
         finally
         {

@@ -43,7 +43,7 @@ internal sealed class EnvioDeLogsService
     /// do OblaVo.
     /// Se o arquivo não existir ou estiver incompleto, envia vazio.
     /// </summary>
-    public Task<string> EnviarComIdentificacaoDoComputadorAsync(IProgress<string>? progress, CancellationToken cancellationToken)
+    public Task<string> EnviarComIdentificacaoDoComputadorAsync(IProgress<string>? progress = null, CancellationToken cancellationToken = default)
     {
         var (email, codigo) = LerIdentificacaoLocal();
         return EnviarAsync(email, codigo, progress, cancellationToken);

@@ -8,14 +8,14 @@ namespace OblaVo.Desktop.Services;
 /// </summary>
 public interface IApplicationUpdateUiService
 {
-    Task<ApplicationUpdateUiModel> CheckAsync(CancellationToken cancellationToken);
+    Task<ApplicationUpdateUiModel> CheckAsync(CancellationToken cancellationToken = default);
 
     Task<ApplicationUpdateUiModel> DownloadAsync(
         ApplicationUpdateUiModel update,
         IProgress<ApplicationUpdateProgressUiModel> progress,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 
-    Task StartInstallerAfterApplicationExitAsync(string installerPath, bool silentInstall, CancellationToken cancellationToken);
+    Task StartInstallerAfterApplicationExitAsync(string installerPath, bool silentInstall, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Looks up an installer already downloaded for the given version.

@@ -4,10 +4,10 @@ namespace OblaVo.Desktop.Services;
 
 public interface ISettingsUiService
 {
-    Task<DesktopSettingsUiModel> LoadAsync(CancellationToken cancellationToken);
+    Task<DesktopSettingsUiModel> LoadAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Persists the settings model loaded by LoadAsync.
     /// </summary>
-    Task SaveAsync(DesktopSettingsUiModel settings, CancellationToken cancellationToken);
+    Task SaveAsync(DesktopSettingsUiModel settings, CancellationToken cancellationToken = default);
 }

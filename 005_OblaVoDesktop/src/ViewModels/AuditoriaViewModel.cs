@@ -27,7 +27,7 @@ public sealed class AuditoriaViewModel : ObservableObject
         _auditoria = auditoria ?? throw new ArgumentNullException(nameof(auditoria));
         _dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
         _pastaDestino = pastaDestino ?? string.Empty;
-        AtualizarCommand = new AsyncRelayCommand(() => CarregarAsync(), onError: MostrarErro);
+        AtualizarCommand = new AsyncRelayCommand(() => CarregarAsync(), onException: MostrarErro);
         ExportarCommand = new AsyncRelayCommand(ExportarAsync, () => !_ocupado, MostrarErro);
     }
 

@@ -2133,7 +2133,7 @@ public sealed class CaptureViewModel : PageViewModel, IDisposable
         // Without the stop dialog service, stopping keeps the procedure open.
         var decision = _dialogService is IRecordingStopDialogService stopDialogService
             ? stopDialogService.AskRecordingStopDecision(CurrentPatientName, CurrentProcedureName)
-            : RecordingStopDecision.StopRecordingKeepProcedure;
+            : RecordingStopDecision.StopOnly;
 
         switch (decision)
         {

@@ -14,7 +14,7 @@ namespace OblaVo.Desktop.ViewModels;
 /// </remarks>
 public sealed partial class LatestUploadStatusViewModel : ObservableObject, IDisposable
 {
-    private readonly ILatestUploadStatusService _service;
+    private readonly ILatestUploadStatusService? _service;
     private readonly CancellationTokenSource _lifetime = new();
     private Task<LatestUploadStatusSnapshot>? _pendingRead;
     private int _refreshing;
@@ -26,7 +26,7 @@ public sealed partial class LatestUploadStatusViewModel : ObservableObject, IDis
     private Brush _statusBrush = Brushes.SlateGray;
     private bool _hasPendingCloudUpload;
 
-    public LatestUploadStatusViewModel(ILatestUploadStatusService service)
+    public LatestUploadStatusViewModel(ILatestUploadStatusService? service)
     {
         _service = service;
     }

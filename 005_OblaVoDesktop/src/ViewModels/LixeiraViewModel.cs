@@ -24,19 +24,19 @@ public sealed class LixeiraViewModel : ObservableObject
         _dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
         // Refresh has no can-execute check, so it stays available even while another operation is
         // running.
-        AtualizarCommand = new AsyncRelayCommand(() => CarregarAsync(), errorHandler: MostrarErro);
+        AtualizarCommand = new AsyncRelayCommand(() => CarregarAsync(), onException: MostrarErro);
         RestaurarCommand = new AsyncRelayCommand(
             RestaurarAsync,
             () => _selecionado is not null && !_ocupado,
-            errorHandler: MostrarErro);
+            onException: MostrarErro);
         ExcluirCommand = new AsyncRelayCommand(
             ExcluirAsync,
             () => _selecionado is not null && !_ocupado,
-            errorHandler: MostrarErro);
+            onException: MostrarErro);
         LimparExpiradosCommand = new AsyncRelayCommand(
             LimparExpiradosAsync,
             () => !_ocupado,
-            errorHandler: MostrarErro);
+            onException: MostrarErro);
     }
 
     public ObservableCollection<ProcedimentoLixeiraUiModel> Exames { get; } = [];

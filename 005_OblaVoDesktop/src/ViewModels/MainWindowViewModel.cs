@@ -70,7 +70,7 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
         _cloudLicenseService = cloudLicenseService ?? DisabledCloudLicenseUiService.Instance;
         _dispatcher = UiDispatchers.CurrentActive();
         LatestUploadStatus = new LatestUploadStatusViewModel(latestUploadStatusService);
-        OpenCloudManagementCommand = new AsyncRelayCommand(OpenCloudManagementAsync, onError: ShowCloudOpenError);
+        OpenCloudManagementCommand = new AsyncRelayCommand(OpenCloudManagementAsync, onException: ShowCloudOpenError);
         CloudUploadStatus.Changed += OnCloudUploadStatusChanged;
 
         CapturePage = new CaptureViewModel(
@@ -78,7 +78,7 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
             settingsService,
             dialogService,
             FinishCaptureAsync,
-            usePortableAdjustment: false,
+            isAdjustmentPage: false,
             procedureService,
             procedureId => AbrirLaudoDaCaptura(procedureId));
         // The adjustment page has no procedure and nothing to finish, so its finish callback is a
@@ -88,8 +88,8 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
             settingsService,
             dialogService,
             _ => Task.CompletedTask,
-            usePortableAdjustment: true);
-        LiveStreamingPage = new LiveStreamingViewModel(captureService, virtualCameraService ?? DisabledOblaVoVirtualCameraService.Instance, dialogService, openCloudAccess: null, settingsService);
+            isAdjustmentPage: true);
+        LiveStreamingPage = new LiveStreamingViewModel(captureService, virtualCameraService ?? DisabledOblaVoVirtualCameraService.Instance, dialogService, browserDiagnostics: null, settingsService);
         DashboardPage = new DashboardViewModel(procedureService, NavigateTo, null, OpenHistoryProcedureAsync, settingsService, _cloudLicenseService, demoProcedureService, OpenDemoEditorAsync, contadoresService);
         NewProcedurePage = new NewProcedureViewModel(procedureService, captureService, settingsService, dialogService, OpenCaptureForProcedure);
         // When no LaudoService is given, a default one is built on the default data path;
@@ -112,17 +112,17 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
             OpenCaptureForProcedure,
             null,
             null,
-            installationIdProvider: laudoService == null ? null : () => laudoService.LerInstallationId());
+            installationId: laudoService == null ? null : () => laudoService.LerInstallationId());
         HistoryPage = new HistoryViewModel(
             procedureService,
             dialogService,
             OpenCaptureForProcedure,
             mediaPresentationService,
             captureService: captureService,
-            openEditorAsync: OpenEditorForProcedureAsync,
+            openVideoEditor: OpenEditorForProcedureAsync,
             whatsAppService: whatsAppService,
             filePickerService: filePickerService,
-            abrirLaudoEditavelAsync: procedureId => OpenReportForProcedureAsync(procedureId),
+            openReport: procedureId => OpenReportForProcedureAsync(procedureId),
             reportPage: ReportPage,
             lixeiraService: lixeiraService,
             auditoriaService: auditoriaService,
@@ -131,10 +131,10 @@ public sealed class MainWindowViewModel : ObservableObject, IDisposable
             filePickerService,
             new FfmpegVideoEditorExportService(),
             dialogService,
-            videoEditorProjectRepository: procedureService as IVideoEditorCatalogService,
+            catalogService: procedureService as IVideoEditorCatalogService,
             mediaPresentationService: mediaPresentationService,
-            descriptionPromptStore: settingsService,
-            videoFrameStripService: videoFrameStripService ?? new VideoFrameStripService());
+            settingsService: settingsService,
+            frameStripService: videoFrameStripService ?? new VideoFrameStripService());
         VideoEditorPage.BackToHistoryRequested += OnVideoEditorBackToHistoryRequested;
         SettingsPage = new SettingsViewModel(settingsService, captureService, filePickerService, dialogService, _cloudLicenseService, applicationUpdateService,
             certificadosService, equipamentosService, emailService);

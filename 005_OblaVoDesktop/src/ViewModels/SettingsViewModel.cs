@@ -206,24 +206,24 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
         _captureService.StateChanged += OnCaptureStateChanged;
         CloudUploadStatus.Changed += OnCloudStatusChanged;
 
-        SaveCommand = new AsyncRelayCommand(SaveAsync, exceptionHandler: ShowError);
+        SaveCommand = new AsyncRelayCommand(SaveAsync, onException: ShowError);
         RefreshReportPreviewCommand = new RelayCommand(RefreshDocumentPreview);
-        OpenReportPreviewPdfCommand = new AsyncRelayCommand(AbrirPreviaEmPdfAsync, exceptionHandler: ShowError);
+        OpenReportPreviewPdfCommand = new AsyncRelayCommand(AbrirPreviaEmPdfAsync, onException: ShowError);
         TestDeviceCommand = new AsyncRelayCommand(TestDeviceAsync, () => SelectedCaptureDevice is not null && CanConfigureCapture, ShowError);
-        VerifyCloudLicenseCommand = new AsyncRelayCommand(VerifyCloudLicenseAsync, exceptionHandler: ShowError);
-        StartFreeTrialCommand = new AsyncRelayCommand(ShowFreeTrialPanelAsync, exceptionHandler: ShowError);
-        BuyNowCommand = new AsyncRelayCommand(ShowBuyPanelAsync, exceptionHandler: ShowError);
-        OpenCloudPlansCommand = new AsyncRelayCommand(ShowPlansPanelAsync, exceptionHandler: ShowError);
-        OpenCloudManagementCommand = new AsyncRelayCommand(ShowCloudManagementPanelAsync, exceptionHandler: ShowError);
+        VerifyCloudLicenseCommand = new AsyncRelayCommand(VerifyCloudLicenseAsync, onException: ShowError);
+        StartFreeTrialCommand = new AsyncRelayCommand(ShowFreeTrialPanelAsync, onException: ShowError);
+        BuyNowCommand = new AsyncRelayCommand(ShowBuyPanelAsync, onException: ShowError);
+        OpenCloudPlansCommand = new AsyncRelayCommand(ShowPlansPanelAsync, onException: ShowError);
+        OpenCloudManagementCommand = new AsyncRelayCommand(ShowCloudManagementPanelAsync, onException: ShowError);
         AlreadyHaveActivationCodeCommand = new RelayCommand(ShowActivationPanel);
-        ActivateFreeTrialCommand = new AsyncRelayCommand(ActivateFreeTrialAsync, exceptionHandler: ShowError);
-        RequestActivationCodeEmailCommand = new AsyncRelayCommand(RequestActivationCodeEmailAsync, exceptionHandler: ShowError);
-        ResetCloudAccessCommand = new AsyncRelayCommand(ResetCloudAccessAsync, exceptionHandler: ShowError);
-        SendCloudAccessByEmailCommand = new AsyncRelayCommand(SendCloudAccessByEmailAsync, exceptionHandler: ShowError);
+        ActivateFreeTrialCommand = new AsyncRelayCommand(ActivateFreeTrialAsync, onException: ShowError);
+        RequestActivationCodeEmailCommand = new AsyncRelayCommand(RequestActivationCodeEmailAsync, onException: ShowError);
+        ResetCloudAccessCommand = new AsyncRelayCommand(ResetCloudAccessAsync, onException: ShowError);
+        SendCloudAccessByEmailCommand = new AsyncRelayCommand(SendCloudAccessByEmailAsync, onException: ShowError);
         OpenCloudPortalCommand = new RelayCommand(OpenCloudPortal);
         CopyCloudAccessCommand = new RelayCommand(CopyCloudAccess);
-        RefreshCloudFilesCommand = new AsyncRelayCommand(RefreshCloudFilesAsync, exceptionHandler: ShowError);
-        RemoveSelectedCloudFilesCommand = new AsyncRelayCommand(RemoveSelectedCloudFilesAsync, exceptionHandler: ShowError);
+        RefreshCloudFilesCommand = new AsyncRelayCommand(RefreshCloudFilesAsync, onException: ShowError);
+        RemoveSelectedCloudFilesCommand = new AsyncRelayCommand(RemoveSelectedCloudFilesAsync, onException: ShowError);
         SelectProceduresFolderCommand = new RelayCommand(SelectProceduresFolder);
         SelectHeaderImageCommand = new RelayCommand(SelectHeaderImage);
         SelectFooterImageCommand = new RelayCommand(SelectFooterImage);
@@ -249,11 +249,11 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
         CancelDictationCommand = new RelayCommand(CancelarDitado, () => IsDictating);
         EnviarLogsCommand = new AsyncRelayCommand(EnviarLogsAsync, () => !_isEnviandoLogs, ShowError);
         OpenLogsFolderCommand = new RelayCommand(AbrirPastaDeLogs);
-        AtualizarCertificadosCommand = new AsyncRelayCommand(() => CarregarCertificadosAsync(), exceptionHandler: ShowError);
+        AtualizarCertificadosCommand = new AsyncRelayCommand(() => CarregarCertificadosAsync(), onException: ShowError);
         ImportarCertificadoCommand = new AsyncRelayCommand(ImportarCertificadoAsync, () => _certificadosService is not null, ShowError);
         UsarCertificadoDoWindowsCommand = new AsyncRelayCommand(UsarCertificadoDoWindowsAsync, () => _certificadosService is not null && CertificadoDoWindowsSelecionado is not null, ShowError);
         RemoverCertificadoCommand = new AsyncRelayCommand(RemoverCertificadoAsync, () => _certificadosService is not null && CertificadoSelecionado is not null, ShowError);
-        AtualizarEquipamentosCommand = new AsyncRelayCommand(() => CarregarEquipamentosAsync(), exceptionHandler: ShowError);
+        AtualizarEquipamentosCommand = new AsyncRelayCommand(() => CarregarEquipamentosAsync(), onException: ShowError);
         SalvarEquipamentoCommand = new AsyncRelayCommand(SalvarEquipamentoAsync, () => _equipamentosService is not null && !string.IsNullOrWhiteSpace(NovoEquipamentoNome), ShowError);
         NovoEquipamentoCommand = new RelayCommand(LimparEquipamento);
         DesativarEquipamentoCommand = new AsyncRelayCommand(DesativarEquipamentoAsync, () => _equipamentosService is not null && EquipamentoSelecionado is not null, ShowError);
@@ -261,7 +261,7 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
         RemoverLimpezaEquipamentoCommand = new AsyncRelayCommand(RemoverLimpezaDoEquipamentoAsync, () => _equipamentosService is not null && _limpezaDoEquipamentoSelecionada is not null, ShowError);
         SalvarEmailCommand = new AsyncRelayCommand(SalvarEmailAsync, () => _emailService is not null && !_emailOcupado, ShowError);
         TestarEmailCommand = new AsyncRelayCommand(TestarEmailAsync, () => _emailService is not null && !_emailOcupado && EmailRemetenteEmail.Length > 0, ShowError);
-        AtualizarEmailCommand = new AsyncRelayCommand(() => CarregarEmailAsync(), exceptionHandler: ShowError);
+        AtualizarEmailCommand = new AsyncRelayCommand(() => CarregarEmailAsync(), onException: ShowError);
     }
 
     public CertificadoProfissionalUiModel? CertificadoSelecionado
@@ -1714,7 +1714,7 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
         }
         catch (Exception exception)
         {
-            App.LogFailure("SaveUpdatePreferences", exception, showToCustomer: false);
+            App.LogFailure("SaveUpdatePreferences", exception);
             UpdateStatusMessage = $"Não foi possível gravar a preferência de atualização: {exception.Message}";
         }
     }
@@ -1941,7 +1941,7 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
             }
             catch (Exception exception)
             {
-                App.LogFailure("AutomaticUpdate", exception, showToCustomer: false);
+                App.LogFailure("AutomaticUpdate", exception);
                 UpdateStatusMessage = "Não foi possível atualizar automaticamente agora. Você pode tentar de novo em Configurações → Atualização do OblaVo.";
             }
         }
@@ -3235,7 +3235,7 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
         }
         catch (Exception exception)
         {
-            App.LogFailure("SettingsDictation", exception, showToCustomer: false);
+            App.LogFailure("SettingsDictation", exception);
             DictationStatusText = exception.Message;
         }
         finally
@@ -3307,7 +3307,7 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
         {
             EnvioDeLogsStatus = exception.Message;
             StatusMessage = exception.Message;
-            App.LogFailure("EnvioDeLogs", exception, showToCustomer: false);
+            App.LogFailure("EnvioDeLogs", exception);
         }
         finally
         {
