@@ -161,12 +161,12 @@ public sealed class LixeiraViewModel : ObservableObject
         {
             var resultado = await _lixeira.ExcluirDefinitivamenteAsync(escolhido.IdProcedimento).ConfigureAwait(true);
             await CarregarAsync().ConfigureAwait(true);
-            Status = resultado.Mensagem;
+            Status = resultado.texto;
             // A failed removal is reported in a dialog as well, not just in the status line,
             // because the bar is easy to miss.
-            if (!resultado.Concluido)
+            if (!resultado.ok)
             {
-                _dialogService.ShowInformation(resultado.Mensagem, "OblaVo");
+                _dialogService.ShowInformation(resultado.texto, "OblaVo");
             }
         }
         finally

@@ -34,7 +34,7 @@ public partial class RelatorioWindow : Window
         DataAte.SelectedDate = hoje;
         // The load starts on Loaded. ConfigureAwait(true) keeps the continuation on the UI thread,
         // which the control updates require.
-        Loaded += async (_, _) => await CarregarAsync().ConfigureAwait(true);
+        Loaded += async (_, _) => { await _repositorio.InitializeAsync().ConfigureAwait(true); await CarregarAsync().ConfigureAwait(true); };
     }
 
     /// <summary>Abre a janela de relatórios como diálogo modal.</summary>
