@@ -170,6 +170,8 @@ internal sealed class CaptureEngine : IAsyncDisposable
 
         _configuration = command;
         _sourceFramesPerSecond = source.FramesPerSecond;
+        // Running is published before the command result, so a client sees the state first.
+        SetState(CaptureState.Running, command, first.Width, first.Height, source.FramesPerSecond, source.BackendName);
         _loopCancellation = new CancellationTokenSource();
         var token = _loopCancellation.Token;
         _loopTask = Task.Factory.StartNew(() => RunLoop(command, source, first, token), token,
@@ -211,7 +213,6 @@ internal sealed class CaptureEngine : IAsyncDisposable
         int consecutiveFailures = 0;
         using var raw = new Mat();
         Mat? frame = first;
-        SetState(CaptureState.Running, command, first.Width, first.Height, source.FramesPerSecond, source.BackendName);
         try
         {
             while (!token.IsCancellationRequested)
@@ -251,18 +252,21 @@ internal sealed class CaptureEngine : IAsyncDisposable
 
                 Interlocked.Increment(ref _framesCaptured);
                 Interlocked.Exchange(ref _lastFrameTicks, DateTimeOffset.UtcNow.UtcTicks);
-                Volatile.Read(ref _recording)?.Write(frame);
-                if (clock.Elapsed.TotalSeconds >= nextPreview)
-                {
-                    nextPreview = clock.Elapsed.TotalSeconds + previewInterval;
-                    PublishPreview(frame, command);
-                }
+                // Kept first, so a photo asked for after any preview finds this frame; only this
+                // loop replaces or disposes it.
                 lock (_frameGate)
                 {
                     _latestFrame?.Dispose();
                     _latestFrame = frame;
                 }
+                var current = frame;
                 frame = null;
+                Volatile.Read(ref _recording)?.Write(current);
+                if (clock.Elapsed.TotalSeconds >= nextPreview)
+                {
+                    nextPreview = clock.Elapsed.TotalSeconds + previewInterval;
+                    PublishPreview(current, command);
+                }
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)

@@ -1,0 +1,141 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Text;
+using OblaVo.Capture.Contracts;
+using OblaVo.CaptureHost;
+using OpenCvSharp;
+
+namespace OblaVo.Tests;
+
+public sealed class CaptureHostTests
+{
+    [Fact]
+    public async Task HostPreviewsPhotographsAndRecordsTheTestCamera()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "oblavo-host-" + Guid.NewGuid().ToString("N"));
+        string pipeName = "oblavo.test." + Guid.NewGuid().ToString("N");
+        using var host = StartHost("--pipe", pipeName);
+        try
+        {
+            await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+            await pipe.ConnectAsync(20_000);
+            using var reader = new StreamReader(pipe, leaveOpen: true);
+            await using var writer = new StreamWriter(pipe, leaveOpen: true) { NewLine = "\n", AutoFlush = true };
+            Assert.IsType<HostReadyEvent>(CaptureProtocol.DeserializeEvent((await reader.ReadLineAsync())!));
+
+            async Task<T> Next<T>(Func<T, bool>? match = null) where T : CaptureEvent
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+                while (true)
+                {
+                    if (CaptureProtocol.DeserializeEvent((await reader.ReadLineAsync(timeout.Token))!) is T found && (match?.Invoke(found) ?? true))
+                        return found;
+                }
+            }
+            async Task<CommandResultEvent> Send(CaptureCommand command)
+            {
+                await writer.WriteLineAsync(CaptureProtocol.SerializeCommand(command));
+                return await Next<CommandResultEvent>(result => result.CommandId == command.CommandId);
+            }
+
+            await writer.WriteLineAsync("{not json");
+            Assert.Equal("invalid_command_json", (await Next<CaptureFailureEvent>()).ErrorCode);
+            Assert.True((await Send(new PingCommand())).Success);
+
+            var refused = await Send(new StartCaptureCommand { DeviceName = CaptureTestCamera.DeviceName, PreferredWidth = 7680, PreferredHeight = 4320 });
+            Assert.Equal("requested_resolution_unavailable", refused.ErrorCode);
+
+            await writer.WriteLineAsync(CaptureProtocol.SerializeCommand(new StartCaptureCommand { DeviceName = CaptureTestCamera.DeviceName }));
+            await Next<CaptureStateChangedEvent>(state => state.State == CaptureState.Running);
+            Assert.NotEmpty(Convert.FromBase64String((await Next<PreviewFrameEvent>()).JpegBase64));
+
+            string photoPath = Path.Combine(folder, "foto.jpg");
+            var metadata = new CaptureMediaMetadata { PatientName = "Paciente Teste" };
+            Assert.True((await Send(new TakePhotoCommand { OutputPath = photoPath, Metadata = metadata })).Success);
+            byte[] jpeg = File.ReadAllBytes(photoPath);
+            Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF, 0xFE }, jpeg[..4]);
+            Assert.Contains("Paciente Teste", Encoding.UTF8.GetString(jpeg));
+
+            Assert.True((await Send(new StartRecordingCommand { OutputDirectory = folder, Metadata = metadata })).Success);
+            await Task.Delay(1500);
+            // The closed segment is reported before the command result.
+            await writer.WriteLineAsync(CaptureProtocol.SerializeCommand(new StopRecordingCommand()));
+            var segment = await Next<RecordingSegmentEvent>(item => item.State != RecordingSegmentState.Started);
+            Assert.Equal(RecordingSegmentState.Completed, segment.State);
+            Assert.True(segment.TimingVerified);
+            Assert.InRange(segment.MediaDurationSeconds!.Value, 0.5, 10);
+            using (var video = new VideoCapture(segment.FilePath))
+            using (var frame = new Mat())
+                Assert.True(video.Read(frame) && frame.Width == segment.Width);
+
+            await Send(new ShutdownCommand());
+            await Next<HostStoppingEvent>();
+            Assert.True(host.WaitForExit(20_000));
+            Assert.Equal(0, host.ExitCode);
+        }
+        finally
+        {
+            if (!host.HasExited) host.Kill();
+            if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void WorkerModeRefusesABadRequest()
+    {
+        using var worker = StartHost("--thumbnail");
+        worker.StandardInput.WriteLine("not base64!");
+        worker.StandardInput.Close();
+        Assert.True(worker.WaitForExit(20_000));
+        Assert.Equal(2, worker.ExitCode);
+    }
+
+    [Fact]
+    public void TimelineRoundsFramePositionsAndRefusesDisorder()
+    {
+        // Three frames 1/30 s apart on a 1000 Hz clock: 33 ms gaps still give 3000 ticks on average.
+        var timeline = RecordingTimelineBuilder.Build([0, 33, 67], 100, 1000);
+        Assert.Equal(new uint[] { 2970, 3060, 2970 }, timeline.SampleDurations);
+        Assert.Equal(9000UL, timeline.DurationTicks);
+        Assert.Throws<ArgumentException>(() => RecordingTimelineBuilder.Build([10, 10], 20, 1000));
+        Assert.Throws<ArgumentException>(() => RecordingTimelineBuilder.Build([10], 10, 1000));
+        Assert.Throws<ArgumentException>(() => RecordingTimelineBuilder.Build([], 10, 1000));
+    }
+
+    [Fact]
+    public void CompressionFallsBackToMp4vWithoutTheH264Library()
+    {
+        var automatic = RecordingCompressionPolicy.Select("auto", 1920, 1080, "Alto");
+        Assert.Equal(("mp4v", true), (automatic.FourCc, automatic.IsFallback));
+        Assert.False(RecordingCompressionPolicy.Select("mp4v", 1920, 1080, "Alto").IsFallback);
+        var h264 = automatic with { FourCc = RecordingCompressionPolicy.H264FourCc, IsFallback = false };
+        var fallback = RecordingCompressionPolicy.LegacyFallback(h264);
+        Assert.Equal((h264.Tier, h264.BitrateKbps, "mp4v", true), (fallback.Tier, fallback.BitrateKbps, fallback.FourCc, fallback.IsFallback));
+    }
+
+    private static Process StartHost(params string[] arguments)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true };
+        start.ArgumentList.Add(FindHost());
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        var process = Process.Start(start)!;
+        process.ErrorDataReceived += (_, _) => { };
+        process.OutputDataReceived += (_, _) => { };
+        process.BeginErrorReadLine();
+        process.BeginOutputReadLine();
+        return process;
+    }
+
+    /// <summary>The host's own build output (with its deps and runtimes), else the copy beside the tests.</summary>
+    private static string FindHost()
+    {
+        for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
+        {
+            var bin = new DirectoryInfo(Path.Combine(folder.FullName, "001_OblaVoCaptureHost", "bin"));
+            if (bin.Exists && bin.GetFiles("OblaVo.CaptureHost.dll", SearchOption.AllDirectories)
+                    .OrderByDescending(file => file.LastWriteTimeUtc).FirstOrDefault() is { } built)
+                return built.FullName;
+        }
+        return Path.Combine(AppContext.BaseDirectory, "OblaVo.CaptureHost.dll");
+    }
+}
