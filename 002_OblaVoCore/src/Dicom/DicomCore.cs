@@ -1,14 +1,6 @@
 using System.Buffers.Binary;
 
 namespace OblaVo.Core.Dicom;
-/// <summary>
-/// Unknown is first so a default value means no recognised value representation.
-/// </summary>
-public enum DicomVr
-{
-    Unknown, AE, AS, AT, CS, DA, DS, DT, FL, FD, IS, LO, LT, OB, OD, OF,
-    OL, OV, OW, PN, SH, SL, SQ, SS, ST, SV, TM, UC, UI, UL, UN, UR, US, UT, UV
-}
 public interface IEncapsulatedFrameDecoder
 {
     /// <summary>

@@ -143,7 +143,7 @@ namespace OblaVo.Core.Dicom
                         var g = lut[v];
                         // The padding value is clamped into byte range before comparison, so a
                         // padding value above 255 matches pixels equal to 255.
-                        if (paddingmark is { } pad && v == (byte)Math.Clamp(pad, 0, 255)) g = inverter ? (byte)0 : (byte)8;
+                        if (paddingmark is { } pad && v == (byte)Math.Clamp((int)pad, 0, 255)) g = inverter ? (byte)0 : (byte)8;
                         destino[posD++] = g; destino[posD++] = g; destino[posD++] = g; destino[posD++] = 255;
                     }
                 }

@@ -501,7 +501,7 @@ public sealed partial class OblaVoRepository
                     $"WHERE \"{mediaIdColumn}\"=@mediaId " +
                     "AND \"IdProcedimento\"=@procedureId;";
                 mark.Parameters.AddWithValue("@mediaId", item.MediaRecordId.Value);
-                mark.Parameters.AddWithValue("@procedureId", item.ProcedureId);
+                SqliteValue.Add(mark, "@procedureId", item.ProcedureId);
                 // The affected row count is not checked here, so a missing media row does not
                 // abort the deletion.
                 await mark.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);

@@ -426,7 +426,7 @@ WHERE "Id" = @id AND "State" = @preparing;
             // deletion was never requested before, so an existing deletion state is not reset.
             if (request.DeleteAfterConfirmation &&
                 item.State == UploadQueueState.Succeeded &&
-                item.DeletionState == UploadQueueDeletionState.NotRequested)
+                item.DeletionState == UploadDeletionState.NotRequested)
             {
                 await SetDeletionPendingAsync(
                     connection,
