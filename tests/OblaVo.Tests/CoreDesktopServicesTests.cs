@@ -1,0 +1,73 @@
+using OblaVo.Core.Storage;
+using OblaVo.Desktop.Services;
+
+namespace OblaVo.Tests;
+
+public sealed class CoreDesktopServicesTests
+{
+    [Fact]
+    public async Task TrashMovesRestoresAndPurgesExpiredProcedures()
+    {
+        using var root = new CoreTestRoot();
+        var kept = await root.ProcedureAsync("Restaurado");
+        var expired = await root.ProcedureAsync("Expirado");
+        var auditoria = new AuditoriaService(root.Repository);
+        var lixeira = new LixeiraService(root.Repository, auditoria);
+
+        await lixeira.MoverParaLixeiraAsync(kept, "teste");
+        await lixeira.MoverParaLixeiraAsync(expired, "teste");
+        Assert.Equal(2, await lixeira.ContarAsync());
+        Assert.True(await lixeira.RestaurarAsync(kept, "teste"));
+        await using (var connection = await root.Repository.Database.OpenConnectionAsync(default))
+        await using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "UPDATE \"Procedimento\" SET \"ExpiracaoLixeiraUtc\" = '2000-01-01T00:00:00.0000000+00:00' WHERE \"IdProcedimento\" = @id;";
+            command.Parameters.AddWithValue("@id", expired);
+            await command.ExecuteNonQueryAsync();
+        }
+
+        Assert.Equal(1, await lixeira.LimparExpiradosAsync("teste"));
+        Assert.Null(await root.Repository.GetProcedureAsync(expired, includeDeleted: true));
+        Assert.NotNull(await root.Repository.GetProcedureAsync(kept));
+        Assert.Contains(await auditoria.ListarAsync(50), e => e.Acao == "exame-restaurado");
+    }
+
+    [Fact]
+    public async Task AuditEntryIsExportedAsCsv()
+    {
+        using var root = new CoreTestRoot();
+        var auditoria = new AuditoriaService(root.Repository);
+        await auditoria.RegistrarAsync(AuditoriaService.CategoriaLaudo, "laudo-finalizado", "Laudo; versão 2", 7, "Ana");
+
+        var csv = await File.ReadAllTextAsync(await auditoria.ExportarRelatorioAsync(root.Paths.ReportDirectory));
+
+        Assert.Contains("laudo;laudo-finalizado;Ana;7;", csv);
+        Assert.Contains("\"Laudo; versão 2\"", csv);
+    }
+
+    [Fact]
+    public async Task DashboardCountsPatientsExamsAndTrash()
+    {
+        using var root = new CoreTestRoot();
+        await root.ProcedureAsync("Ana");
+        await root.ProcedureAsync("ana ");
+        await new LixeiraService(root.Repository).MoverParaLixeiraAsync(await root.ProcedureAsync("Bia"));
+
+        var painel = await new PainelContadoresService(root.Repository).CarregarAsync();
+
+        Assert.Equal((1, 2, 1), (painel.Pacientes, painel.Exames, painel.Lixeira));
+    }
+
+    [Fact]
+    public async Task CatalogMonitorNoticesAWrite()
+    {
+        using var root = new CoreTestRoot();
+        await root.ProcedureAsync();
+        using var monitor = new SqliteProcedureCatalogChangeMonitor(root.Repository.Database.ConnectionString, Task.CompletedTask);
+
+        var before = await monitor.GetVersionAsync(default);
+        Assert.Equal(before, await monitor.GetVersionAsync(default));
+        await root.ProcedureAsync("Outro");
+        Assert.NotEqual(before, await monitor.GetVersionAsync(default));
+    }
+}
