@@ -1,0 +1,142 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using OblaVo.Core.Storage;
+using OblaVo.Desktop.Models;
+using OblaVo.Desktop.Services;
+
+namespace OblaVo.Tests;
+
+/// <summary>The cloud clients against the stand-in cloud server, started on a free loopback port.</summary>
+[Collection("cloud")]
+public sealed class CloudTests : IDisposable
+{
+    private const string Email = "clinica@example.test";
+    private const string Codigo = "ATIV-1";
+    private readonly string _store = Directory.CreateTempSubdirectory("oblavo-cloud-").FullName;
+    private Process? _server;
+
+    public void Dispose()
+    {
+        StopServer();
+        Environment.SetEnvironmentVariable("OBLAVO_CLOUD_API", null);
+    }
+
+    [Fact]
+    public async Task AgendaIsListedAndAnAppointmentMarked()
+    {
+        File.WriteAllText(Path.Combine(_store, "agenda.json"),
+            """[{"idAgenda":7,"dataHora":"2026-12-14T09:00:00","paciente":"Ana","telefoneWhatsApp":"5511999990000","tipoExame":"Endoscopia","status":"agendado","statusRotulo":"agendado"}]""");
+        await StartServerAsync();
+        var agenda = new CloudAgendaClient();
+
+        var lista = await agenda.ListarAsync(Email, Codigo, "inst-1", new DateTime(2026, 12, 14), new DateTime(2026, 12, 15), string.Empty, CancellationToken.None);
+        var marcado = await agenda.MarcarStatusAsync(Email, Codigo, "inst-1", 7, "confirmado", "recepcao", CancellationToken.None);
+        var depois = await agenda.ListarAsync(Email, Codigo, "inst-1", new DateTime(2026, 12, 14), new DateTime(2026, 12, 15), "confirmado", CancellationToken.None);
+        var negado = await agenda.ListarAsync(Email, string.Empty, "inst-1", DateTime.MinValue, DateTime.MaxValue, string.Empty, CancellationToken.None);
+
+        Assert.Equal("Ana", Assert.Single(lista.Itens).Paciente);
+        Assert.True(marcado.Ok);
+        Assert.Equal(7, Assert.Single(depois.Itens).IdAgenda);
+        Assert.False(negado.Ok);
+    }
+
+    [Fact]
+    public async Task ReportIsSentAndTheLibraryDownloaded()
+    {
+        File.WriteAllText(Path.Combine(_store, "biblioteca.json"),
+            """{"versao":"3","modelos":[{"nome":"EDA normal","secao":"achados","achados":"Sem alteracoes."}],"frases":[{"nome":"hp","conteudo":"Pesquisa de H. pylori."}],"correcoesVoz":[{"de":"gastrite","para":"gastrite"}]}""");
+        await StartServerAsync();
+
+        var envio = await LaudoCloudClient.EnviarLaudoAsync(Email, Codigo, "inst-1", 42, "final", "EDA", "", "", "Sem alteracoes.", "Normal", "", "", "Dra. A", "123", [], CancellationToken.None);
+        var biblioteca = await LaudoCloudClient.BaixarBibliotecaAsync(Email, Codigo, "inst-1", CancellationToken.None);
+
+        Assert.True(envio.Ok, envio.Mensagem);
+        Assert.Contains("Normal", File.ReadAllText(Path.Combine(_store, "laudos", "inst-1-42.json")));
+        Assert.NotNull(biblioteca);
+        Assert.Equal(["M", "F"], biblioteca.Modelos.Select(modelo => modelo.Tipo));
+        Assert.Single(biblioteca.Correcoes);
+    }
+
+    [Fact]
+    public async Task PendingSuggestionLeavesTheOutboxOnlyWhenTheServerTakesIt()
+    {
+        var repository = new OblaVoRepository(new OblaVoDatabase(OblaVoPaths.FromRoot(Directory.CreateTempSubdirectory("oblavo-data-").FullName)));
+        await repository.InitializeAsync();
+        var settings = new MemorySettingsUiService();
+        var model = await settings.LoadAsync(CancellationToken.None);
+        model.CloudEmail = Email;
+        model.CloudActivationCode = Codigo;
+        await settings.SaveAsync(model, CancellationToken.None);
+        using var suggestions = new SuggestionService(repository, settings);
+        Environment.SetEnvironmentVariable("OBLAVO_CLOUD_API", $"http://127.0.0.1:{FreePort()}/");
+
+        await suggestions.RegistrarAsync("Captura", "melhoria", "Atalho para foto", "teste");
+        Assert.Equal(1, await suggestions.ContarPendentesAsync());
+
+        await StartServerAsync();
+        await suggestions.TentarEnviarPendentesAsync();
+        Assert.Equal(0, await suggestions.ContarPendentesAsync());
+        Assert.Contains("Atalho para foto", File.ReadAllText(Path.Combine(_store, "sugestoes.jsonl")));
+    }
+
+    [Fact]
+    public async Task CloudAccessIsReset()
+    {
+        await StartServerAsync();
+
+        var reset = await CloudAccessClient.ResetAsync(Email, Codigo);
+        var again = await CloudAccessClient.ResetAsync(Email, Codigo);
+
+        Assert.True(reset.Ok, reset.Message);
+        Assert.False(string.IsNullOrEmpty(reset.Password));
+        Assert.NotEqual(reset.Password, again.Password);
+    }
+
+    private async Task StartServerAsync()
+    {
+        var port = FreePort();
+        var standIn = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/OblaVo.CloudStandIn/bin/Debug/net10.0/OblaVo.CloudStandIn.dll"));
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { standIn, "--urls", $"http://127.0.0.1:{port}", "--store", _store })
+        {
+            start.ArgumentList.Add(argument);
+        }
+
+        _server = Process.Start(start)!;
+        _server.OutputDataReceived += (_, _) => { };
+        _server.BeginOutputReadLine();
+        Environment.SetEnvironmentVariable("OBLAVO_CLOUD_API", $"http://127.0.0.1:{port}/");
+        for (var attempt = 0; attempt < 100; attempt++)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                return;
+            }
+            catch (SocketException)
+            {
+                await Task.Delay(100);
+            }
+        }
+
+        throw new TimeoutException("The stand-in cloud server did not start.");
+    }
+
+    private void StopServer()
+    {
+        if (_server is { HasExited: false })
+        {
+            _server.Kill(entireProcessTree: true);
+            _server.WaitForExit();
+        }
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+}
