@@ -1,4 +1,5 @@
 using System.Windows.Media;
+using OblaVo.Desktop.Services;
 
 namespace OblaVo.Desktop.ViewModels;
 
