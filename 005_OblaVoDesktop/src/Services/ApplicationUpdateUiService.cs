@@ -206,8 +206,7 @@ internal sealed class ApplicationUpdateUiService : IApplicationUpdateUiService, 
             installerPath,
             silentInstall,
             Environment.ProcessPath ?? string.Empty,
-            Path.GetDirectoryName(installerPath) ?? _paths.RootDirectory,
-            reiniciarAposInstalar: true);
+            Path.GetDirectoryName(installerPath) ?? _paths.RootDirectory);
 
         return Task.CompletedTask;
     }

@@ -64,7 +64,7 @@ public static class MediaTransferPresentation
         // States not listed fall back to local only.
         return item.State switch
         {
-            UploadQueueState.Pending => new("Preparando envio", "Verificando tamanho e integridade do arquivo local.", false, true),
+            UploadQueueState.Preparing => new("Preparando envio", "Verificando tamanho e integridade do arquivo local.", false, true),
             UploadQueueState.Queued => CloudUploadStatus.IsConfigured == false
                 ? new("Na fila para envio", CloudUploadStatus.Message, false, true)
                 : new("Na fila para envio", DescreverEspera(item), false, true),
