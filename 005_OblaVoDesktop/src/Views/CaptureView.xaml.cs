@@ -25,6 +25,19 @@ public partial class CaptureView : UserControl
         InitializeComponent();
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
+        DataContextChanged += OnDataContextChanged;
+    }
+
+    /// <summary>
+    /// Capture and CaptureAdjustment share this view, so WPF keeps it when switching between them
+    /// and Loaded does not run again for the second view model; the handle is handed over here.
+    /// </summary>
+    private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs eventArgs)
+    {
+        if (_ownerWindow is not null && eventArgs.NewValue is CaptureViewModel captureViewModel)
+        {
+            captureViewModel.DriverSettingsOwnerWindowHandle = new WindowInteropHelper(_ownerWindow).Handle.ToInt64();
+        }
     }
 
     /// <summary>
