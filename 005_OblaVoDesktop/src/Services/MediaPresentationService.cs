@@ -4,8 +4,16 @@ using OblaVo.Desktop.Models;
 
 namespace OblaVo.Desktop.Services;
 
-/// <summary>Image is null when nothing could be decoded; FileAvailable tells a missing file apart.</summary>
-public sealed record MediaPreviewResult(BitmapSource? Image, bool FileAvailable, string Status);
+/// <summary>
+/// Image is null when nothing could be decoded; FileAvailable tells a missing file apart. Built with
+/// initializers, so a result without an image never loads the WPF imaging types.
+/// </summary>
+public sealed record MediaPreviewResult
+{
+    public BitmapSource? Image { get; init; }
+    public bool FileAvailable { get; init; }
+    public string Status { get; init; } = string.Empty;
+}
 
 /// <summary>
 /// Miniaturas e imagens das mídias do procedimento: imagens decodificadas direto do arquivo,
@@ -35,12 +43,16 @@ public sealed class MediaPresentationService : IMediaPresentationService
     public Task<MediaPreviewResult> LoadImageAsync(MediaAssetUiModel asset, CancellationToken cancellationToken)
         => LoadAsync(asset, 0, cancellationToken);
 
-    private static async Task<MediaPreviewResult> LoadAsync(MediaAssetUiModel asset, int width, CancellationToken cancellationToken)
+    private static Task<MediaPreviewResult> LoadAsync(MediaAssetUiModel asset, int width, CancellationToken cancellationToken)
     {
         var path = ValidateLocalMediaPath(asset);
-        if (!File.Exists(path))
-            return new MediaPreviewResult(null, false, MissingFile);
+        return File.Exists(path)
+            ? DecodeFileAsync(asset, path, width, cancellationToken)
+            : Task.FromResult(new MediaPreviewResult { FileAvailable = false, Status = MissingFile });
+    }
 
+    private static async Task<MediaPreviewResult> DecodeFileAsync(MediaAssetUiModel asset, string path, int width, CancellationToken cancellationToken)
+    {
         byte[] bytes;
         if (asset.IsVideo)
         {
@@ -52,14 +64,14 @@ public sealed class MediaPresentationService : IMediaPresentationService
             await MediaRepairService.RunFfmpegAsync(arguments, cancellationToken, frame).ConfigureAwait(false);
             bytes = frame.ToArray();
             if (bytes.Length == 0)
-                return new MediaPreviewResult(null, true, "Miniatura do vídeo indisponível. O arquivo original não foi alterado.");
+                return new MediaPreviewResult { FileAvailable = true, Status = "Miniatura do vídeo indisponível. O arquivo original não foi alterado." };
         }
         else
         {
             bytes = await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
         }
 
-        return new MediaPreviewResult(Decode(bytes, width), true, asset.IsVideo ? "Vídeo disponível" : "Imagem disponível");
+        return new MediaPreviewResult { Image = Decode(bytes, width), FileAvailable = true, Status = asset.IsVideo ? "Vídeo disponível" : "Imagem disponível" };
     }
 
     /// <summary>Kept apart so only this method loads the WPF imaging types.</summary>

@@ -1,0 +1,102 @@
+using System.Text.Json;
+using OblaVo.Core;
+using OblaVo.Core.Models;
+using OblaVo.Core.Storage;
+using OblaVo.Desktop.Models;
+using OblaVo.Desktop.Services;
+
+namespace OblaVo.Tests;
+
+public sealed class ShellTests
+{
+    private static async Task<(OblaVoPaths Paths, OblaVoRepository Repository)> CreateStoreAsync()
+    {
+        var paths = OblaVoPaths.FromRoot(Directory.CreateTempSubdirectory("oblavo-shell-").FullName);
+        paths.EnsureCreated();
+        var repository = new OblaVoRepository(new OblaVoDatabase(paths));
+        await repository.InitializeAsync();
+        return (paths, repository);
+    }
+
+    [Fact]
+    public async Task SettingsAreSavedToTheSettingsFileAndReadBack()
+    {
+        var (paths, repository) = await CreateStoreAsync();
+        var service = new PersistentSettingsUiService(paths, repository, Task.CompletedTask);
+        Assert.Null(await service.ReadAutomaticDeletionEnabledAsync(CancellationToken.None));
+
+        var settings = await service.LoadAsync();
+        settings.CloudEmail = "clinica@example.com";
+        settings.AutomaticUpload = settings.AutomaticDelete = true;
+        settings.FieldSuggestions["procedimento-local"] = ["Sala 2"];
+        await service.SaveAsync(settings);
+
+        var reloaded = await new PersistentSettingsUiService(paths, repository, Task.CompletedTask).LoadAsync();
+        Assert.Equal("clinica@example.com", reloaded.CloudEmail);
+        Assert.True(reloaded.AutomaticDelete);
+        Assert.Equal(["Sala 2"], reloaded.FieldSuggestions["procedimento-local"]);
+        Assert.True(await service.ReadAutomaticDeletionEnabledAsync(CancellationToken.None));
+        // The log sender reads the cloud e-mail at the root of the same file.
+        using var file = JsonDocument.Parse(await File.ReadAllTextAsync(paths.SettingsPath));
+        Assert.Equal("clinica@example.com", file.RootElement.GetProperty("CloudEmail").GetString());
+    }
+
+    [Fact]
+    public async Task LatestUploadStatusShowsTheNewestQueuedMedia()
+    {
+        var (paths, repository) = await CreateStoreAsync();
+        var settings = new PersistentSettingsUiService(paths, repository, Task.CompletedTask);
+        var latest = new LatestUploadStatusService(repository, settings, Task.CompletedTask);
+        Assert.False((await latest.GetLatestAsync(CancellationToken.None)).HasItem);
+
+        var procedureId = await repository.CreateProcedureAsync(new Procedimento { Nome = "Paciente" });
+        var image = Path.Combine(paths.MediaDirectory, "foto.jpg");
+        await File.WriteAllBytesAsync(image, [1, 2, 3]);
+        var imageId = await repository.CreateImageAsync(new ProcedimentoImagem { IdProcedimento = procedureId, Nome = image });
+        Assert.True(await new UploadQueueEnqueueService(repository).TryEnqueueImageAsync(procedureId, imageId, image, 3, CancellationToken.None));
+
+        var snapshot = await latest.GetLatestAsync(CancellationToken.None);
+        Assert.True(snapshot.HasItem);
+        Assert.True(snapshot.HasPendingCloudUpload);
+        Assert.NotNull(snapshot.QueuedUtc);
+        Assert.Null(snapshot.ConfirmedUtc);
+    }
+
+    [Fact]
+    public async Task DisabledLicenceRefusesTheApplicationTrialAndRecording()
+    {
+        var (paths, repository) = await CreateStoreAsync();
+        var settingsService = new PersistentSettingsUiService(paths, repository, Task.CompletedTask);
+        var settings = new DesktopSettingsUiModel { CloudEmail = "clinica@example.com", CloudActivationCode = "QUALQUER" };
+        var licence = DisabledCloudLicenseUiService.Instance;
+
+        Assert.False(await licence.IsApplicationAllowedAsync(settings));
+        Assert.False((await licence.RefreshAsync(settings)).AppAllowed);
+        Assert.False((await licence.StartFreeTrialAsync(settings, new CloudTrialActivationRequest { Email = settings.CloudEmail })).Success);
+        Assert.NotNull(await new TrialRecordingGuard(licence, settingsService, repository).GetBlockReasonAsync(paths.MediaDirectory, CancellationToken.None));
+    }
+
+    [Fact]
+    public void FieldSuggestionsRememberTheLatestValueFirstWithoutRepeats()
+    {
+        var history = FieldSuggestions.Remember(["Sala 1", "Sala 2"], " sala 2 ");
+        Assert.Equal(["sala 2", "Sala 1"], history);
+        Assert.Equal(history, FieldSuggestions.Remember(history, "  "));
+
+        var stored = new Dictionary<string, List<string>> { ["procedimento-local"] = history };
+        Assert.Equal(["sala 2", "Sala 1", "Sala 3"], FieldSuggestions.Merge(stored, "procedimento-local", ["SALA 1", "Sala 3"]));
+        Assert.Empty(FieldSuggestions.Merge(stored, "procedimento-convenio", null));
+    }
+
+    [Fact]
+    public async Task PreviewOfAMissingFileReportsItUnavailable()
+    {
+        var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mp4");
+        var asset = new MediaAssetUiModel(1, "video.mp4", "Vídeo", null, missing, false, false, null, string.Empty);
+
+        var preview = await new MediaPresentationService().LoadThumbnailAsync(asset, CancellationToken.None);
+
+        Assert.False(preview.FileAvailable);
+        Assert.Throws<ArgumentException>(() => MediaPresentationService.ValidateLocalMediaPath(asset with { FilePath = "relativo.mp4" }));
+    }
+}
