@@ -45,7 +45,7 @@ internal static class DesktopComposition
         var capture = new CaptureHostUiService(settings, procedures, recordingGuard);
         // TODO(issue 10): new WhatsAppUiService(...)
         _whatsAppService = null;
-        // TODO(issue 9): the IDemoProcedureUiService implementation
+        // TODO(issue 9): new DemoProcedureUiService(procedures)
         IDemoProcedureUiService? demoProcedures = null;
         var auditoria = new AuditoriaService(repository);
         var equipamentos = new EquipamentosUiService(repository);
