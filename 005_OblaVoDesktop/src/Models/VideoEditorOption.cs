@@ -1,4 +1,3 @@
-using OblaVo.Capture.VideoEditing;
 
 namespace OblaVo.Desktop.Models;
 

@@ -441,17 +441,7 @@ public sealed class FfmpegVideoEditorLiveReactionService : IVideoEditorLiveReact
         return value;
     }
 
-    private static string ResolveFfmpegPath()
-    {
-        var candidates = new[]
-        {
-            Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe"),
-            Path.Combine(AppContext.BaseDirectory, "Native", "ffmpeg.exe"),
-            Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "src", "OblaVo.CaptureHost", "Native", "ffmpeg.exe"))
-        };
-        foreach (var candidate in candidates) if (File.Exists(candidate)) return candidate;
-        throw new FileNotFoundException("ffmpeg.exe não foi encontrado no pacote do OblaVo.");
-    }
+    private static string ResolveFfmpegPath() => FfmpegVideoEditorExportService.ResolveFfmpegPath();
 
     private static string LastDiagnostic(string diagnostics)
     {

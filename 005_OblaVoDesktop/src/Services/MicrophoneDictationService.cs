@@ -44,10 +44,10 @@ internal sealed class MicrophoneDictationService
             // 16 kHz mono 16-bit: the format Whisper works with natively.
             await RunAsync(ffmpeg,
                 ["-hide_banner", "-y", "-loglevel", "error",
-                 "-f", "dshow", "-i", "audio=\"" + dispositivo + "\"",
+                 "-f", "dshow", "-i", "audio=" + dispositivo.Trim().Trim('"'),
                  "-t", duracao.ToString(System.Globalization.CultureInfo.InvariantCulture),
                  "-ac", "1", "-ar", "16000", "-f", "wav", wav],
-                Path.GetDirectoryName(ffmpeg)!, cancellationToken).ConfigureAwait(false);
+                Path.GetDirectoryName(ffmpeg) is { Length: > 0 } pasta ? pasta : Environment.CurrentDirectory, cancellationToken).ConfigureAwait(false);
 
             // Anything under 1024 bytes is treated as no audio, since a WAV header alone is far
             // smaller.
@@ -77,19 +77,7 @@ internal sealed class MicrophoneDictationService
     public Task<bool> PrepararMotorAsync(IProgress<string>? progress, IProgress<double>? percent, CancellationToken cancellationToken) =>
         _transcricao.EnsureEngineAsync(progress, percent, cancellationToken);
 
-    private static string? ResolveFfmpeg()
-    {
-        // The environment variable overrides the bundled ffmpeg.exe, but only when it points to an
-        // existing file.
-        var env = Environment.GetEnvironmentVariable("OBLAVO_FFMPEG_PATH");
-        if (!string.IsNullOrWhiteSpace(env) && File.Exists(env))
-        {
-            return Path.GetFullPath(env);
-        }
-
-        var bundled = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
-        return File.Exists(bundled) ? bundled : null;
-    }
+    private static string? ResolveFfmpeg() => FfmpegVideoEditorExportService.ResolveFfmpegPath();
 
     private static async Task RunAsync(string executavel, IReadOnlyList<string> argumentos, string diretorioDeTrabalho, CancellationToken cancellationToken)
     {

@@ -2,7 +2,6 @@ using System;
 using System.Buffers.Binary;
 using OblaVo.Core;
 using OblaVo.Desktop.Models;
-using OblaVo.Desktop.Presentation;
 
 namespace OblaVo.Desktop.Services;
 

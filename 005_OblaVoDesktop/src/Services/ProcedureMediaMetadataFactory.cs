@@ -1,6 +1,7 @@
 using System.Globalization;
 using OblaVo.Capture.Contracts;
 using OblaVo.Core.Models;
+using OblaVo.Desktop.Models;
 
 namespace OblaVo.Desktop.Services;
 

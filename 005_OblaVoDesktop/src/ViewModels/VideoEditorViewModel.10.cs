@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using OblaVo.Application;
 using OblaVo.Desktop.Infrastructure;
 using OblaVo.Desktop.Models;
 

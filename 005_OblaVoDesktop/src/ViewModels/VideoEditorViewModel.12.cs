@@ -506,7 +506,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            App.LogFailure("EditorDictation", ex, notifyUser: false);
+            App.LogFailure("EditorDictation", ex);
             DictationStatusText = ex.Message;
         }
         finally
@@ -589,7 +589,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            App.LogFailure("DadosNomeProfissional", ex, notifyUser: false);
+            App.LogFailure("DadosNomeProfissional", ex);
         }
     }
 
@@ -610,7 +610,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            App.LogFailure("DadosNomeProfissionalSave", ex, notifyUser: false);
+            App.LogFailure("DadosNomeProfissionalSave", ex);
         }
     }
 

@@ -1,6 +1,5 @@
 namespace OblaVo.Desktop.ViewModels;
 
-using OblaVo.Core.Services;
 using OblaVo.Core.Models;
 using OblaVo.Desktop.Infrastructure;
 using OblaVo.Desktop.Models;

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using OblaVo.Capture.Contracts;
 using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
-using OblaVo.Desktop.ViewModels.Core;
 
 namespace OblaVo.Desktop.ViewModels;
 

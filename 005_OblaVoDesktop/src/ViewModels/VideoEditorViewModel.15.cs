@@ -36,12 +36,12 @@ public sealed partial class VideoEditorViewModel : PageViewModel
     /// </summary>
     private sealed record VideoEditorClipboardItem(
         TimelineClipboardKind Kind,
-        ClipSnapshot? Clip,
-        AudioSnapshot? Audio,
-        TextSnapshot? Text,
-        AnnotationSnapshot? Annotation,
-        ReactionSnapshot? Reaction,
-        WatermarkSnapshot? Watermark);
+        ClipSnapshot? Clip = null,
+        AudioSnapshot? Audio = null,
+        TextSnapshot? Text = null,
+        AnnotationSnapshot? Annotation = null,
+        ReactionSnapshot? Reaction = null,
+        WatermarkSnapshot? Watermark = null);
 
     public sealed partial record VideoEditorSnapshot(
         IReadOnlyList<ClipSnapshot> Clips,

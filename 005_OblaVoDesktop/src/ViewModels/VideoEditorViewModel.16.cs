@@ -10,9 +10,6 @@ using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
-using OblaVo.Core.Capture;
-using OblaVo.Core.Editing;
-using OblaVo.Core.Indexing;
 using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
 using Microsoft.Win32;
@@ -66,7 +63,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
     /// Caption state. Unlike the clips, timing here is a non-nullable start and duration with no
     /// trim or source path.
     /// </summary>
-    public sealed record TextSnapshot(
+    public sealed partial record TextSnapshot(
         string Name,
         string Text,
         double StartSeconds,
@@ -81,4 +78,38 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         double RotationDegrees,
         string BoxColor,
         double BoxPadding);
+
+    public sealed record ClipSnapshot(
+        string SourcePath,
+        DateTimeOffset? CreatedAt,
+        string Name,
+        double TrimStartSeconds,
+        double? TrimDurationSeconds,
+        double? SourceDurationSeconds,
+        VideoEditorTransitionKind TransitionAfter,
+        double TransitionDurationSeconds,
+        double TimelineStartSeconds,
+        int VideoTrackIndex,
+        double FrameScale,
+        int FrameX,
+        int FrameY,
+        bool IncludeOriginalAudio,
+        bool IsTimelinePositionPinned,
+        double OriginalAudioVolume);
+
+    /// <summary>
+    /// Pen stroke with its points normalized to the preview frame (0..1), so it survives a change of
+    /// preview size.
+    /// </summary>
+    public sealed record PenStrokeSnapshot(
+        string Name,
+        string Color,
+        double Thickness,
+        double StartSeconds,
+        double DurationSeconds,
+        int TrackIndex,
+        bool FollowMotion,
+        IReadOnlyList<PenPointSnapshot> Points);
+
+    public sealed record PenPointSnapshot(double X, double Y);
 }

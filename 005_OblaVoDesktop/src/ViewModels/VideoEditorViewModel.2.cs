@@ -190,7 +190,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         InserirCabecalhoDadosCommand = new RelayCommand(InserirCabecalhoDados, () => HasVideo && !IsExporting);
         // Dictation failures are only logged and not shown, and the command stays disabled while
         // dictation runs so only one capture is active at a time.
-        DitarNoTextoCommand = new AsyncRelayCommand(DitarNoTextoAsync, () => !IsDictating, excecao => App.LogFailure("EditorDictation", excecao, show: false));
+        DitarNoTextoCommand = new AsyncRelayCommand(DitarNoTextoAsync, () => !IsDictating, excecao => App.LogFailure("EditorDictation", excecao));
         SelectPenStrokeCommand = new RelayCommand(SelectPenStrokeFromTimeline);
         CancelarDitadoCommand = new RelayCommand(CancelarDitado, () => IsDictating);
         // The position is passed as the command parameter and applies only to the currently

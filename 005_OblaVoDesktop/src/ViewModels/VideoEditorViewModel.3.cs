@@ -3,16 +3,13 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.Input;
-using OblaVo.Capture.Contracts.Video;
 using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
-using OblaVo.Desktop.Services.Video;
 
 namespace OblaVo.Desktop.ViewModels;
 
 public sealed partial class VideoEditorViewModel : PageViewModel
 {
-    private string _reactionRecordingStatus = "Escolha a câmera ou entrada de vídeo, confira a imagem e grave o comentário.";
 
     public string ReactionRecordingStatus
     {
@@ -250,7 +247,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         // as finished.
         UpdatePlaybackFromView(
             TimeSpan.FromSeconds(clip.TrimStartSeconds + clip.VisualDurationSeconds),
-            playbackPosition: null);
+            duration: null);
     }
 
     public Uri? SourceVideoUri

@@ -604,7 +604,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         // Split at the end boundary first: the original clip keeps its start, so startInClip is
         // still measured from the same origin for the second split. Splitting at the start first
         // would shift the offset the end split needs.
-        if (SplitClipAt(clip, endInClip, save: false) is null)
+        if (SplitClipAt(clip, endInClip, saveUndo: false) is null)
         {
             return false;
         }
@@ -612,7 +612,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         // The second split returns the middle piece, which is exactly the idle stretch; if it
         // fails, the undo snapshot already taken still holds the state from before the first
         // split.
-        var removed = SplitClipAt(clip, startInClip, save: false);
+        var removed = SplitClipAt(clip, startInClip, saveUndo: false);
         if (removed is null)
         {
             return false;
@@ -623,7 +623,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         var removedVisible = removed.VisualDurationSeconds;
         var removedTimelineEnd = removed.TimelineStartSeconds + removedVisible;
         SelectedClip = removed;
-        RemoveSelectedClip(save: false);
+        RemoveSelectedClip(saveUndo: false);
         FecharVaoDoCorte(removedTimelineEnd, removedVisible);
         RefreshTimelineLayout();
         OnPropertyChanged(nameof(HasVideo));

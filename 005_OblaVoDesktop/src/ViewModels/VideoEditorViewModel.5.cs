@@ -413,10 +413,9 @@ public sealed partial class VideoEditorViewModel : PageViewModel
 
             var duration = GetProjectDurationSeconds();
             var title = MedicalNarrationTextService.BuildTitle(_procedureName, DateTimeOffset.Now);
-            var summaryResult = await ai.ImproveCaptionLinesAsync(settings.CloudEmail, settings.CloudActivationCode, _procedureName, captions.Select(item => item.Text).ToArray(), CancellationToken.None).ConfigureAwait(true);
-            // When the service fails or returns empty text, the summary is built locally from the
-            // current caption text.
-            var fallbackSummary = summaryResult.Ok ? summaryResult.Text : string.Empty;
+            // The service answers the corrected lines and the summary (Text) in one reply. When
+            // that text is empty, the summary is built locally from the current caption text.
+            var fallbackSummary = correction.Text;
             if (string.IsNullOrWhiteSpace(fallbackSummary))
             {
                 fallbackSummary = MedicalNarrationTextService.BuildSummary(captions.Select(item => item.Text), null);

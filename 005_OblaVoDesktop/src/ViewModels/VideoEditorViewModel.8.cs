@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Threading;
 using OblaVo.Core;
 using OblaVo.Desktop.Infrastructure;
-using OblaVo.Desktop.Media;
 using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
 using Microsoft.Win32;
@@ -274,7 +273,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             if (!VideoClips.Contains(clip))
                 return;
 
-            clip.AtualizarFramesDaTimeline(prontos, status);
+            clip.ApplyTimelineFrames(prontos, status);
         }
 
         // After the awaits this usually runs on the UI thread; the dispatcher branch covers

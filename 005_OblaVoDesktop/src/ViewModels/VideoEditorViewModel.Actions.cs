@@ -251,7 +251,7 @@ public sealed partial class VideoEditorViewModel
                 break;
             }
 
-            SplitClipAt(clipParaCortar, splitAt, refreshTimeline: false);
+            SplitClipAt(clipParaCortar, splitAt);
         }
 
         foreach (var definicao in DemoEditorProject.TextLayers)

@@ -55,7 +55,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
     /// Shared with other code in the assembly, which looks for this prefix to tell export progress
     /// messages apart from other output; the text must match on both sides.
     /// </summary>
-    internal const string ExportProgressPrefix = "HPX_EXPORT_PROGRESS|";
+    internal const string ExportProgressPrefix = Services.FfmpegVideoEditorExportService.ProgressPrefix;
 
     private VideoEditorClipboardItem? _clipboardItem;
     private Uri? _sourceVideoUri;
