@@ -1,0 +1,105 @@
+using OblaVo.Desktop.Models;
+using OblaVo.Desktop.Services;
+
+namespace OblaVo.Tests;
+
+public sealed class EditorTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("oblavo-editor-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private async Task<string> GenerateAsync(string name, params string[] args)
+    {
+        var path = Path.Combine(_dir, name);
+        var (code, _, stderr) = await FfmpegVideoEditorExportService.RunAsync(FfmpegVideoEditorExportService.ResolveFfmpegPath(),
+            ["-hide_banner", "-y", "-loglevel", "error", .. args, path], null, CancellationToken.None);
+        Assert.True(code == 0, stderr);
+        return path;
+    }
+
+    private Task<string> ClipAsync(string name, string color) => GenerateAsync(name,
+        "-f", "lavfi", "-i", $"color=c={color}:s=320x240:r=25:d=2", "-f", "lavfi", "-i", "sine=f=440:d=2", "-shortest", "-pix_fmt", "yuv420p");
+
+    [Fact]
+    public async Task TwoClipTimelineWithTransitionAndTextIsExported()
+    {
+        var first = await ClipAsync("a.mp4", "red");
+        var second = await ClipAsync("b.mp4", "blue");
+        var output = Path.Combine(_dir, "editado.mp4");
+        var progress = new List<string>();
+        var request = new VideoEditorExportRequest(first, output, VideoEditorEncoderMode.CpuH264,
+            [new VideoTextOverlay("Título", 0, 2, 10, 10, 24, "Branco", true)])
+        {
+            MediaClips = [new(first, "a", 0, null, VideoEditorTransitionKind.Dissolve, TransitionDurationSeconds: 0.5), new(second, "b", 0, null, VideoEditorTransitionKind.None, 2)],
+            // Odd sizes must become even for yuv420p.
+            FrameWidth = 321,
+            FrameHeight = 241
+        };
+
+        var result = await new FfmpegVideoEditorExportService().ExportAsync(request, new SyncProgress(progress), CancellationToken.None);
+
+        Assert.Equal(output, result.OutputPath);
+        Assert.Equal("libx264", result.EncoderName);
+        var (duration, hasAudio) = await FfmpegVideoEditorExportService.ProbeAsync(output);
+        Assert.InRange(duration!.Value, 3.3, 3.7);
+        Assert.True(hasAudio);
+        var (_, _, info) = await FfmpegVideoEditorExportService.RunAsync(FfmpegVideoEditorExportService.ResolveFfmpegPath(), ["-hide_banner", "-i", output], null, CancellationToken.None);
+        Assert.Contains("320x240", info);
+        Assert.Contains(progress, line => line.StartsWith(FfmpegVideoEditorExportService.ProgressPrefix + "100|", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task CancelledExportLeavesNoOutput()
+    {
+        var first = await GenerateAsync("long.mp4", "-f", "lavfi", "-i", "testsrc=s=640x480:r=25:d=60", "-pix_fmt", "yuv420p", "-preset", "ultrafast");
+        var output = Path.Combine(_dir, "cancelado.mp4");
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new FfmpegVideoEditorExportService().ExportAsync(
+            new VideoEditorExportRequest(first, output, VideoEditorEncoderMode.CpuH264, []) { FrameWidth = 640, FrameHeight = 480 },
+            new SyncProgress([]), cancellation.Token));
+        Assert.False(File.Exists(output));
+        Assert.Empty(Directory.GetFiles(_dir, ".*.mp4"));
+    }
+
+    [Fact]
+    public async Task WaveformShowsToneThenSilence()
+    {
+        var wav = await GenerateAsync("tom.wav", "-f", "lavfi", "-i", "aevalsrc='if(lt(t,1),0.8*sin(2*PI*440*t),0)':d=2:s=8000");
+
+        var waveform = await VideoEditorWaveformService.LoadWaveformAsync(wav, 20);
+
+        Assert.InRange(waveform.SourceDurationSeconds, 1.9, 2.1);
+        Assert.All(waveform.Peaks.Take(9), peak => Assert.InRange(peak, 0.5f, 1f));
+        Assert.All(waveform.Peaks.Skip(11), peak => Assert.InRange(peak, 0f, 0.01f));
+    }
+
+    [Fact]
+    public async Task FrozenAndSilentStretchesAreSuggestedAsDeadTime()
+    {
+        // Picture frozen from 2 s to 5 s (frame 20 repeated), sound silent from 6.5 s to the end.
+        var video = await GenerateAsync("parado.mp4",
+            "-f", "lavfi", "-i", "testsrc=s=160x120:r=10:d=10,loop=loop=30:size=1:start=20,setpts=N/10/TB",
+            "-f", "lavfi", "-i", "aevalsrc='if(lt(t,6.5),0.5*sin(2*PI*440*t),0)':d=10:s=16000",
+            "-t", "10", "-pix_fmt", "yuv420p");
+
+        var suggestions = await new WhisperNarrationTranscriptionService().DetectDeadTimeAsync(video, null, CancellationToken.None);
+
+        Assert.Equal(2, suggestions.Count);
+        Assert.Equal("Parado", suggestions[0].Reason);
+        Assert.InRange(suggestions[0].StartSeconds, 1.8, 2.1);
+        Assert.InRange(suggestions[0].EndSeconds, 4.8, 5.2);
+        Assert.Equal("Silêncio", suggestions[1].Reason);
+        Assert.InRange(suggestions[1].StartSeconds, 6.3, 6.7);
+        Assert.InRange(suggestions[1].EndSeconds, 9.8, 10.1);
+    }
+
+    private sealed class SyncProgress(List<string> lines) : IProgress<string>
+    {
+        public void Report(string value)
+        {
+            lock (lines) lines.Add(value);
+        }
+    }
+}
