@@ -42,8 +42,7 @@ internal static class DesktopComposition
         var laudo = new LaudoService(repository, paths);
         var procedures = new SqliteProcedureUiService(repository, paths, settings, new UploadQueueEnqueueService(repository), laudo, startup);
         var recordingGuard = new TrialRecordingGuard(cloudLicense, settings, repository);
-        // TODO(issue 6): new CaptureHostUiService(settings, procedures, recordingGuard)
-        ICaptureUiService capture = null!;
+        var capture = new CaptureHostUiService(settings, procedures, recordingGuard);
         // TODO(issue 10): new WhatsAppUiService(...)
         _whatsAppService = null;
         // TODO(issue 9): the IDemoProcedureUiService implementation
