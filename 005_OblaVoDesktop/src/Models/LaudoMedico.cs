@@ -214,6 +214,8 @@ public sealed class LaudoRegistro
 
     public string StatusRotulo => LaudoStatus.Rotulo(Status);
 
+    public bool Assinado => AssinadoUtc.HasValue;
+
     /// <summary>
     /// Empty while the report is unsigned. The issuer in brackets is left out when it is blank, and
     /// the time is converted to the local zone. Example: "Assinado digitalmente por X (Y) em

@@ -33,12 +33,12 @@ internal static class BasicReportExporter
         Directory.CreateDirectory(paths.ReportDirectory);
 
         var safeName = SafeFileName(procedure.PatientName);
-        var extension = format == ReportExportFormat.Docx ? ".docx" : ".pdf";
+        var extension = format == ReportExportFormat.Word ? ".docx" : ".pdf";
         // D6 pads the id to six digits, e.g. id 42 gives "OblaVo-000042-Name.pdf"; the same
         // patient and procedure always map to the same path.
         var outputPath = Path.Combine(paths.ReportDirectory, $"OblaVo-{procedure.Id:D6}-{safeName}{extension}");
 
-        if (format == ReportExportFormat.Docx)
+        if (format == ReportExportFormat.Word)
         {
             await WriteDocxAsync(outputPath, procedure, settings, cancellationToken, laudo, rastreios, prescricoes, equipamento, limpezas).ConfigureAwait(false);
         }

@@ -146,7 +146,7 @@ public sealed class EquipamentosUiService
     /// </summary>
     public async Task<long> RegistrarLimpezaAsync(
         long idEquipamento, long? idProcedimento, string tipo, string produto, string lote, string operador,
-        string observacao, CancellationToken cancellationToken = default)
+        string observacao = "", CancellationToken cancellationToken = default)
     {
         // Registering a cleaning without equipment is an error, unlike the silent return in the
         // other methods.

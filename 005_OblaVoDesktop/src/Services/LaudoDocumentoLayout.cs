@@ -107,7 +107,7 @@ internal static class LaudoDocumentoLayout
 		// No layout was accepted, for example 13 or more photos, so all photos go in one row.
 		if (melhor.celulaLargura <= 0)
 		{
-			var larguraPorFoto = largura - (espaco * (quantidade - 1));
+			var larguraPorFoto = (largura - (espaco * (quantidade - 1))) / quantidade;
 			var alturaPorFoto = Math.Min(altura, (larguraPorFoto * aspecto) + alturaLegenda + 10);
 			melhor = (quantidade, 1, larguraPorFoto, alturaPorFoto, larguraPorFoto);
 		}

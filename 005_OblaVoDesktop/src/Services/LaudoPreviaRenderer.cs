@@ -116,7 +116,7 @@ internal static class LaudoPreviaRenderer
             foreach (var linha in linhas)
             {
                 var x = 50d;
-                if (linha.Tipo != LaudoLinhaTipo.Parágrafo)
+                if (linha.Tipo != LaudoLinhaTipo.Normal)
                 {
                     var marcador = linha.Tipo == LaudoLinhaTipo.Marcador ? "•"
                         : linha.Numero > 0 ? linha.Numero.ToString(System.Globalization.CultureInfo.InvariantCulture) + "." : "1.";
@@ -153,7 +153,7 @@ internal static class LaudoPreviaRenderer
 
             var inicio = LaudoDocumentoLayout.YPrimeiraLinha(estilo);
             var (colunas, _, larguraCelula, maximoAltura) = LaudoDocumentoLayout.GradePara(
-                figuras, area: 515, topoPt: inicio - 78, espacoX: 12, espacoY: 16);
+                figuras, largura: 515, altura: inicio - 78, espaco: 12, alturaLegenda: 16, aspecto: LaudoDocumentoLayout.AspectoPadrao);
             var corAcento = Cor(estilo.CorAcento);
             var corTexto = Cor(estilo.CorTexto);
             for (var i = 0; i < figuras; i++)

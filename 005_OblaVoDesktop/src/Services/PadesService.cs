@@ -52,7 +52,8 @@ public sealed class PadesService
 
         var destino = CaminhoAssinado(caminhoPdf);
         var pdf = await File.ReadAllBytesAsync(caminhoPdf, cancellationToken).ConfigureAwait(false);
-        var assinado = AssinarBytes(pdf, certificado, DateTimeOffset.Now);
+        var momento = DateTimeOffset.Now;
+        var assinado = AssinarBytes(pdf, certificado, momento);
         await File.WriteAllBytesAsync(destino, assinado, cancellationToken).ConfigureAwait(false);
 
         var titular = certificado.GetNameInfo(X509NameType.SimpleName, false);
@@ -63,7 +64,7 @@ public sealed class PadesService
             Titular = titular,
             Emissor = certificado.Issuer ?? string.Empty,
             Thumbprint = certificado.Thumbprint ?? string.Empty,
-            AssinadoEm = DateTimeOffset.Now,
+            AssinadoEm = momento,
             Mensagem = "Laudo assinado digitalmente (" + titular + ").",
         };
     }
@@ -92,7 +93,7 @@ public sealed class PadesService
         var tamanhoConteudo = pdf.Length - segundoInicio;
         var byteRange =
             "0 " +
-            campo.InicioHex.ToString("D10", System.Globalization.CultureInfo.InvariantCulture) + " " +
+            (campo.InicioHex - 1).ToString("D10", System.Globalization.CultureInfo.InvariantCulture) + " " +
             segundoInicio.ToString("D10", System.Globalization.CultureInfo.InvariantCulture) + " " +
             tamanhoConteudo.ToString("D10", System.Globalization.CultureInfo.InvariantCulture) + "]";
 
@@ -262,11 +263,11 @@ public sealed class PadesService
         return null;
     }
 
-    /// <summary>Os bytes do PDF que entram no hash: os dois trechos em volta do conteudo hexadecimal do /Contents.</summary>
+    /// <summary>Os bytes do PDF que entram no hash: os dois trechos em volta do "&lt;...&gt;" do /Contents (os delimitadores ficam de fora).</summary>
     private static byte[] MontarConteudo(byte[] pdf, int inicioHex, int segundoInicio)
     {
         using var buffer = new MemoryStream(pdf.Length);
-        buffer.Write(pdf, 0, inicioHex);
+        buffer.Write(pdf, 0, inicioHex - 1);
         buffer.Write(pdf, segundoInicio, pdf.Length - segundoInicio);
         return buffer.ToArray();
     }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using OblaVo.Core.Storage;
+using OblaVo.Desktop.Models;
 using Microsoft.Data.Sqlite;
 
 namespace OblaVo.Desktop.Services;
@@ -338,7 +339,7 @@ WHERE COALESCE(p.""Deletado"", 0) = 0
             comando.CommandText = @"SELECT COALESCE(p.""Data"", ''), COALESCE(p.""Nome"", ''), COALESCE(p.""Tipo"", ''),
        COALESCE(p.""CRM"", ''), COALESCE(p.""Convenio"", ''),
        CASE
-           WHEN l.""IdLaudo"" IS NULL THEN 'Sem laudo'
+           WHEN l.""Id"" IS NULL THEN 'Sem laudo'
            WHEN LOWER(COALESCE(l.""Status"", '')) IN ('finalizado', 'entregue', 'visualizado') THEN 'Finalizado'
            ELSE 'Rascunho'
        END

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using OblaVo.Capture.Contracts;
-using OblaVo.Capture.Licensing;
-using OblaVo.Core.Nas;
-using OblaVo.Reports.Laudos;
+using OblaVo.Desktop.Models;
 namespace OblaVo.Desktop.Services;
 public sealed class RelatorioClinicoUiModel
 {

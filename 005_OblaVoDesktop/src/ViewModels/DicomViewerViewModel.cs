@@ -693,9 +693,9 @@ public sealed class DicomViewerViewModel : ObservableObject
     }
 
     /// <summary>Registra uma medida nova e calcula o texto do resultado a partir da escala da imagem.</summary>
-    public DicomMeasurement? AdicionarMedida(DicomMeasurementKind tipo, IReadOnlyList<DicomPoint> pontos)
+    public DicomMeasurement? AdicionarMedida(DicomMeasurementKind tipo, params DicomPoint[] pontos)
     {
-        if (pontos.Count == 0)
+        if (pontos.Length == 0)
         {
             return null;
         }

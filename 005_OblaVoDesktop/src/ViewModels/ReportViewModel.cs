@@ -1536,8 +1536,8 @@ public sealed class ReportViewModel : PageViewModel
         {
             var resultado = await _laudoService.ImportarBibliotecaDeArquivoAsync(caminho).ConfigureAwait(true);
             await AtualizarBibliotecaAsync().ConfigureAwait(true);
-            StatusMensagem = "Modelos importados: " + resultado.Modelos + " item(ns)" + (resultado.Aprendizados > 0 ? " e " + resultado.Aprendizados + " correcao(oes) de ditado." : ".");
-            _dialogService.ShowInformation("Importacao concluida. Modelos atualizados: " + resultado.Modelos + (resultado.Aprendizados > 0 ? "\nCorrecoes de ditado: " + resultado.Aprendizados : string.Empty) + "\n\nModelos criados por voce com o mesmo nome sao preservados.", "OblaVo");
+            StatusMensagem = "Modelos importados: " + resultado.Modelos + " item(ns)" + (resultado.Correcoes > 0 ? " e " + resultado.Correcoes + " correcao(oes) de ditado." : ".");
+            _dialogService.ShowInformation("Importacao concluida. Modelos atualizados: " + resultado.Modelos + (resultado.Correcoes > 0 ? "\nCorrecoes de ditado: " + resultado.Correcoes : string.Empty) + "\n\nModelos criados por voce com o mesmo nome sao preservados.", "OblaVo");
         }
         finally
         {

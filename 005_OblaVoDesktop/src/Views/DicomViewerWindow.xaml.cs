@@ -63,7 +63,7 @@ public partial class DicomViewerWindow : Window
     /// <summary>
     /// Abre o visualizador e, se vierem caminhos, ja os carrega.
     /// </summary>
-    public static void AbrirCom(Window dono, IFilePickerService picker, IReadOnlyList<string> caminhos)
+    public static void AbrirCom(Window dono, IFilePickerService picker, IReadOnlyList<string>? caminhos = null)
     {
         ArgumentNullException.ThrowIfNull(picker);
         var janela = new DicomViewerWindow(new DicomViewerViewModel(), picker, caminhos) { Owner = dono };
@@ -472,9 +472,8 @@ public partial class DicomViewerWindow : Window
             return;
         }
         var posicao = eventArgs.GetPosition(AreaImagem);
-        // This is the screen position of the cursor's image point under the old zoom. It must be
-        // read before Escala changes.
-        var sobreArea = ContainerImagem.TranslatePoint(ParaContainer(posicao), AreaImagem);
+        // The image point under the cursor, read under the old zoom, before Escala changes.
+        var pontoImagem = ParaContainer(posicao);
         // Steps in and out are reciprocal, so one notch in followed by one notch out returns to
         // the same zoom.
         var fator = eventArgs.Delta > 0 ? 1.15 : 1 / 1.15;
@@ -482,9 +481,9 @@ public partial class DicomViewerWindow : Window
         Escala.ScaleX = _zoom;
         Escala.ScaleY = _zoom;
         // Mantem o ponto sob o cursor parado.
-        var agora = ContainerImagem.TranslatePoint(ParaContainer(posicao), AreaImagem);
-        Translacao.X += agora.X - sobreArea.X;
-        Translacao.Y += agora.Y - sobreArea.Y;
+        var agora = ContainerImagem.TranslatePoint(pontoImagem, AreaImagem);
+        Translacao.X += posicao.X - agora.X;
+        Translacao.Y += posicao.Y - agora.Y;
         _viewModel.Zoom = _zoom;
         eventArgs.Handled = true;
         RedesenharMedidas();

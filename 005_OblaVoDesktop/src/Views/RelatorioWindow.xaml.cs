@@ -2,6 +2,7 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using OblaVo.Core.Storage;
+using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
 using Microsoft.Win32;
 
