@@ -1047,6 +1047,21 @@ internal static class BasicReportExporter
         {
             try
             {
+                return MedirComWpf(texto, negrito, italico, tamanhoDaFonte);
+            }
+            catch
+            {
+                // If the font cannot be measured (or WPF is not there at all), each char is
+                // assumed to be half the font size wide.
+                return texto.Length * tamanhoDaFonte * 0.5;
+            }
+        }
+
+        // Kept apart so that a machine without the WPF assemblies fails at the call above, inside
+        // its try, rather than when MedirTexto itself is compiled.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static double MedirComWpf(string texto, bool negrito, bool italico, double tamanhoDaFonte)
+        {
                 var typeface = new Typeface(
                     new FontFamily("Arial"),
                     italico ? FontStyles.Italic : FontStyles.Normal,
@@ -1063,13 +1078,6 @@ internal static class BasicReportExporter
                 // The font size is converted from points to WPF device-independent units (96 per
                 // inch) and back, so the result is in PDF points.
                 return formatted.WidthIncludingTrailingWhitespace * 72.0 / 96.0;
-            }
-            catch
-            {
-                // If the font cannot be measured, each char is assumed to be half the font size
-                // wide.
-                return texto.Length * tamanhoDaFonte * 0.5;
-            }
         }
 
         public void AddImageGridPage(IReadOnlyList<(JpegImage Image, string Caption)> imagens, int numeroDaPrimeiraFigura)

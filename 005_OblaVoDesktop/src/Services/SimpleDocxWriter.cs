@@ -21,7 +21,7 @@ internal sealed class SimpleDocxWriter
     private readonly List<byte[]> _imagens = new();
 
     public void AdicionarTitulo(string texto)
-        => _corpo.Append("<w:p><w:pPr><w:jc w:val=\"center\"/><w:spacing w:after=\"240\"/></w:pPr>")
+        => _corpo.Append("<w:p><w:pPr><w:spacing w:after=\"240\"/><w:jc w:val=\"center\"/></w:pPr>")
             .Append(Run(texto, negrito: true, tamanhoMeioPonto: 32))
             .Append("</w:p>");
 
@@ -126,6 +126,7 @@ internal sealed class SimpleDocxWriter
     // one paragraph.
     private static string Run(string? texto, bool negrito = false, bool italico = false, bool sublinhado = false, string? corHex = null, int tamanhoMeioPonto = 0)
     {
+        // Children of w:rPr follow the schema order (b, i, color, sz, u), which Word enforces.
         var saida = new StringBuilder("<w:r>");
         var cor = (corHex ?? string.Empty).Trim().TrimStart('#');
         if (negrito || italico || sublinhado || cor.Length == 6 || tamanhoMeioPonto > 0)
@@ -133,9 +134,9 @@ internal sealed class SimpleDocxWriter
             saida.Append("<w:rPr>")
                 .Append(negrito ? "<w:b/>" : string.Empty)
                 .Append(italico ? "<w:i/>" : string.Empty)
-                .Append(sublinhado ? "<w:u w:val=\"single\"/>" : string.Empty)
                 .Append(cor.Length == 6 ? "<w:color w:val=\"" + SecurityElement.Escape(cor) + "\"/>" : string.Empty)
                 .Append(tamanhoMeioPonto > 0 ? "<w:sz w:val=\"" + tamanhoMeioPonto.ToString(CultureInfo.InvariantCulture) + "\"/>" : string.Empty)
+                .Append(sublinhado ? "<w:u w:val=\"single\"/>" : string.Empty)
                 .Append("</w:rPr>");
         }
 

@@ -1,0 +1,190 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using OblaVo.Core.Dicom;
+using OblaVo.Core.Models;
+using OblaVo.Desktop.Models;
+using OblaVo.Desktop.Services;
+
+namespace OblaVo.Tests;
+
+public sealed class ReportTests
+{
+    private static async Task<(LaudoService Service, LaudoRegistro Laudo)> LaudoAsync(CoreTestRoot root, string status = LaudoStatus.Rascunho)
+    {
+        var service = new LaudoService(root.Repository, root.Paths);
+        var laudo = new LaudoRegistro { IdProcedimento = await root.ProcedureAsync(), Status = status, Achados = "Mucosa gástrica normal.", ProfissionalNome = "Ana" };
+        await service.SalvarLaudoAsync(laudo);
+        return (service, laudo);
+    }
+
+    private static ProcedureDetailsUiModel Procedure(long id) => new() { Id = id, PatientName = "Maria Silva", Age = "40 anos", ProcedureDate = new DateTimeOffset(2024, 3, 5, 10, 0, 0, TimeSpan.Zero) };
+
+    [Fact]
+    public async Task ReportIsSavedFinalizedAndReopened()
+    {
+        using var root = new CoreTestRoot();
+        var (service, laudo) = await LaudoAsync(root);
+
+        laudo.Status = LaudoStatus.Finalizado;
+        await service.SalvarLaudoAsync(laudo);
+        var finalizado = await service.ObterLaudoAsync(laudo.IdProcedimento);
+        laudo.Status = LaudoStatus.Rascunho;
+        await service.SalvarLaudoAsync(new LaudoRegistro { IdProcedimento = laudo.IdProcedimento, Status = LaudoStatus.Rascunho, Achados = laudo.Achados });
+        var reaberto = await service.ObterLaudoAsync(laudo.IdProcedimento);
+
+        Assert.Equal((LaudoStatus.Finalizado, 2), (finalizado!.Status, finalizado.Versao));
+        Assert.Equal((laudo.Id, LaudoStatus.Rascunho, 3, "Mucosa gástrica normal."), (reaberto!.Id, reaberto.Status, reaberto.Versao, reaberto.Achados));
+        Assert.Equal(finalizado.FinalizadoUtc, reaberto.FinalizadoUtc);
+    }
+
+    [Fact]
+    public async Task SeedLibraryAnswersAliasesAndTypedText()
+    {
+        using var root = new CoreTestRoot();
+        var service = new LaudoService(root.Repository, root.Paths);
+        await service.GarantirBibliotecaAsync();
+        var biblioteca = await service.ListarBibliotecaCompletaAsync();
+
+        var forrest = Assert.Single(LaudoAssistente.PorAtalho("Úlcera antral /forrest", "achados", biblioteca));
+        var hp = LaudoAssistente.PorAtalho("/hp", "recomendacoes", biblioteca);
+        var sugestoes = LaudoAssistente.Sugerir("esofagite erosiva distal", "achados", biblioteca, 8);
+        var voz = LaudoAssistente.LerComandoVoz("inserir forrest", string.Empty, "achados", biblioteca);
+
+        Assert.True(forrest.Id > 0);
+        Assert.Contains("Forrest III", forrest.Texto);
+        Assert.Equal("Úlcera antral", LaudoAssistente.RemoverAtalho("Úlcera antral /forrest"));
+        Assert.Equal(string.Empty, LaudoAssistente.LerAtalho("exame em 12/05"));
+        Assert.Contains(hp, s => s.Nome.StartsWith("H. pylori", StringComparison.Ordinal));
+        Assert.Equal("Esofagite Los Angeles A", sugestoes[0].Nome);
+        Assert.True(voz.EhComando);
+        Assert.Equal(forrest.Texto, voz.Sugestao!.Texto);
+        Assert.False(LaudoAssistente.LerComandoVoz("mucosa normal", string.Empty, "achados", biblioteca).EhComando);
+        Assert.Contains(LaudoAssistente.DadosProntos(Procedure(1), "Ana", "CRM 1"), d => d is ("Paciente", "paciente", "Maria Silva"));
+    }
+
+    [Fact]
+    public async Task ReportExportsAsWordAndPdf()
+    {
+        using var root = new CoreTestRoot();
+        var (_, laudo) = await LaudoAsync(root);
+        var settings = new DesktopSettingsUiModel();
+
+        var docx = await BasicReportExporter.ExportAsync(Procedure(laudo.IdProcedimento), settings, root.Paths, ReportExportFormat.Word, default, laudo);
+        var pdf = await BasicReportExporter.ExportAsync(Procedure(laudo.IdProcedimento), settings, root.Paths, ReportExportFormat.Pdf, default, laudo);
+
+        using (var zip = ZipFile.OpenRead(docx))
+        {
+            Assert.NotNull(zip.GetEntry("[Content_Types].xml"));
+            using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
+            var texto = System.Xml.Linq.XDocument.Parse(reader.ReadToEnd()).Root!.Value;
+            Assert.Contains("Mucosa gástrica normal.", texto);
+            Assert.Contains("Maria Silva", texto);
+        }
+
+        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
+    }
+
+    [Fact]
+    public async Task SignedPdfValidatesAndItsRangeLeavesOutTheHexString()
+    {
+        using var root = new CoreTestRoot();
+        var (_, laudo) = await LaudoAsync(root);
+        var pdf = await BasicReportExporter.ExportAsync(Procedure(laudo.IdProcedimento), new DesktopSettingsUiModel(), root.Paths, ReportExportFormat.Pdf, default, laudo, reservarAssinatura: true);
+        using var rsa = RSA.Create(2048);
+        using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+
+        var assinado = await new PadesService().AssinarAsync(pdf, certificado);
+        var bytes = File.ReadAllBytes(assinado.CaminhoAssinado);
+        var faixa = Regex.Match(Encoding.Latin1.GetString(bytes), @"/ByteRange \[0 (\d+) (\d+) (\d+)\]");
+        var (fim1, inicio2, tamanho2) = (int.Parse(faixa.Groups[1].Value), int.Parse(faixa.Groups[2].Value), int.Parse(faixa.Groups[3].Value));
+
+        Assert.True(PadesService.Validar(assinado.CaminhoAssinado).Ok);
+        Assert.Equal((byte)'<', bytes[fim1]);
+        Assert.Equal((byte)'>', bytes[inicio2 - 1]);
+        Assert.Matches("^[0-9A-F]+$", Encoding.ASCII.GetString(bytes, fim1 + 1, inicio2 - fim1 - 2));
+        Assert.Equal(bytes.Length, inicio2 + tamanho2);
+
+        bytes[^5] ^= 1;
+        File.WriteAllBytes(assinado.CaminhoAssinado, bytes);
+        Assert.False(PadesService.Validar(assinado.CaminhoAssinado).Ok);
+    }
+
+    [Fact]
+    public async Task ClinicalStatisticsCountTwoProceduresAndExportCsv()
+    {
+        using var root = new CoreTestRoot();
+        await LaudoAsync(root, LaudoStatus.Finalizado);
+        await root.ProcedureAsync("Joana");
+
+        var relatorio = await new RelatorioClinicoService(root.Repository).CarregarAsync(new DateTime(2024, 3, 1), new DateTime(2024, 3, 31));
+        var csv = await File.ReadAllTextAsync(await RelatorioClinicoService.ExportarCsvAsync(relatorio, Path.Combine(root.Paths.RootDirectory, "relatorio.csv")));
+
+        Assert.Equal((2, 2, 1, 1), (relatorio.Exames, relatorio.Pacientes, relatorio.LaudosFinalizados, relatorio.SemLaudo));
+        Assert.Equal(["Finalizado", "Sem laudo"], relatorio.ExamesDoPeriodo.Select(e => e.Situacao).Order());
+        Assert.Contains("Exames;2", csv);
+        Assert.Contains("\"Joana\";", csv);
+    }
+
+    [Fact]
+    public async Task PrescriptionAndEquipmentCleaningAreSavedAndListed()
+    {
+        using var root = new CoreTestRoot();
+        var (_, laudo) = await LaudoAsync(root);
+        var prescricoes = new PrescricaoUiService(root.Repository);
+        var equipamentos = new EquipamentosUiService(root.Repository);
+
+        await prescricoes.SalvarAsync(new PrescricaoUiModel { IdLaudo = laudo.Id, Medicamento = "Omeprazol", Dose = "20 mg" });
+        var aparelho = await equipamentos.SalvarAsync(new EquipamentoUiModel { Nome = "Gastroscópio", NumeroSerie = "G-1" });
+        await equipamentos.DefinirEquipamentoDoProcedimentoAsync(laudo.IdProcedimento, aparelho);
+        await equipamentos.RegistrarLimpezaAsync(aparelho, laudo.IdProcedimento, EquipamentoLimpezaTipo.Desinfeccao, "Ácido peracético", "L7", "Ana");
+
+        Assert.Equal("Omeprazol — 20 mg", Assert.Single(await prescricoes.ListarAsync(laudo.Id)).Resumo);
+        Assert.Equal("L7", Assert.Single(await equipamentos.ListarLimpezasAsync(idProcedimento: laudo.IdProcedimento)).Lote);
+        Assert.NotNull((await equipamentos.ObterEquipamentoDoProcedimentoAsync(laudo.IdProcedimento))!.UltimaLimpezaUtc);
+    }
+
+    [Fact]
+    public void DicomSeriesLoadsAndRendersThroughTheViewerDecoder()
+    {
+        static byte[] Element(ushort group, ushort element, string vr, byte[] value)
+        {
+            byte[] head = [.. BitConverter.GetBytes(group), .. BitConverter.GetBytes(element), .. Encoding.ASCII.GetBytes(vr)];
+            return vr == "OB"
+                ? [.. head, 0, 0, .. BitConverter.GetBytes(value.Length), .. value]
+                : [.. head, .. BitConverter.GetBytes((ushort)value.Length), .. value];
+        }
+
+        var pasta = Directory.CreateTempSubdirectory("oblavo-dicom-").FullName;
+        File.WriteAllBytes(Path.Combine(pasta, "img.dcm"), [.. new byte[128], .. "DICM"u8,
+            .. Element(0x0002, 0x0003, "UI", "1.2.3.4\0"u8.ToArray()),
+            .. Element(0x0002, 0x0010, "UI", "1.2.840.10008.1.2.1\0"u8.ToArray()),
+            .. Element(0x0020, 0x000E, "UI", "1.2.3.5\0"u8.ToArray()),
+            .. Element(0x0028, 0x0002, "US", BitConverter.GetBytes((ushort)1)),
+            .. Element(0x0028, 0x0004, "CS", "MONOCHROME2 "u8.ToArray()),
+            .. Element(0x0028, 0x0010, "US", BitConverter.GetBytes((ushort)2)),
+            .. Element(0x0028, 0x0011, "US", BitConverter.GetBytes((ushort)2)),
+            .. Element(0x0028, 0x0100, "US", BitConverter.GetBytes((ushort)8)),
+            .. Element(0x0028, 0x0101, "US", BitConverter.GetBytes((ushort)8)),
+            .. Element(0x0028, 0x0102, "US", BitConverter.GetBytes((ushort)7)),
+            .. Element(0x0028, 0x0103, "US", BitConverter.GetBytes((ushort)0)),
+            .. Element(0x7FE0, 0x0010, "OB", [0, 255, 255, 0])]);
+        try
+        {
+            var fatia = Assert.Single(Assert.Single(Assert.Single(DicomSeriesBuilder.Load([pasta]).Studies).Series).Slices);
+            var quadro = DicomPixelData.ReadFrame(fatia.File, fatia.FrameIndex, new DicomFrameDecoder(), out var motivo);
+            var pixels = DicomRenderer.RenderBgra32(quadro!, new DicomRenderOptions { Window = new DicomWindowLevel(128, 256) });
+
+            Assert.Null(motivo);
+            Assert.Equal((2, 2), (quadro!.Width, quadro.Height));
+            Assert.True(pixels[0] < 10 && pixels[4] > 245);
+        }
+        finally
+        {
+            Directory.Delete(pasta, true);
+        }
+    }
+}
