@@ -45,8 +45,7 @@ internal static class DesktopComposition
         var capture = new CaptureHostUiService(settings, procedures, recordingGuard);
         // TODO(issue 10): new WhatsAppUiService(...)
         _whatsAppService = null;
-        // TODO(issue 9): new DemoProcedureUiService(procedures)
-        IDemoProcedureUiService? demoProcedures = null;
+        var demoProcedures = new DemoProcedureUiService(procedures);
         var auditoria = new AuditoriaService(repository);
         var equipamentos = new EquipamentosUiService(repository);
         var filePicker = new WindowsFilePickerService();
