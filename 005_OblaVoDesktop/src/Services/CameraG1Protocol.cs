@@ -71,6 +71,38 @@ public static class CameraG1Protocol
         return quadro;
     }
 
+    /// <summary>
+    /// Lê <c>55 LL cmd erro tipo [dados...] crc</c>; devolve <c>false</c> e o motivo quando recusa o quadro.
+    /// </summary>
+    public static bool TentarLerResposta(byte[] quadro, out RespostaG1? resposta, out string motivo)
+    {
+        resposta = null;
+        if (quadro is null || quadro.Length < 6)
+        {
+            motivo = "quadro curto";
+            return false;
+        }
+        if (quadro[0] != CabecalhoResposta)
+        {
+            motivo = $"cabecalho 0x{quadro[0]:X2} (esperado 0x{CabecalhoResposta:X2})";
+            return false;
+        }
+        if (quadro[1] != quadro.Length)
+        {
+            motivo = $"tamanho {quadro[1]} no quadro de {quadro.Length} bytes";
+            return false;
+        }
+        byte crc = CalcularCrc(quadro.AsSpan(0, quadro.Length - 1));
+        if (crc != quadro[^1])
+        {
+            motivo = $"CRC 0x{quadro[^1]:X2} (calculado 0x{crc:X2})";
+            return false;
+        }
+        resposta = new RespostaG1(quadro[2], quadro[3], quadro[4], quadro[5..^1]);
+        motivo = string.Empty;
+        return true;
+    }
+
     // Quadros de consulta.
     public static byte[] VersaoFirmware() => Montar(0x00, 0x01);
     public static byte[] VersaoProtocolo() => Montar(0x00, 0x02);

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
-using OblaVo.NativeSdk;
 
 namespace OblaVo.Desktop.Services
 {

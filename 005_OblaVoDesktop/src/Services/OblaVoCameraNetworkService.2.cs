@@ -20,25 +20,33 @@ public sealed class OblaVoCameraNetworkService
     private static readonly string[] CaminhosRtsp = ["/", "/11", "/live", "/stream", "/hello.mov", "/av0", "/ch0", "/h264", "/main"];
 
     /// <summary>
+    /// OBLAVO_CAMERA_IP (ex.: 127.0.0.1) aponta os endereços fixos das câmeras para esta máquina,
+    /// onde roda a câmera substituta de stubs/OblaVo.CameraStandIn.
+    /// </summary>
+    private static readonly string? IpDeTeste = Environment.GetEnvironmentVariable("OBLAVO_CAMERA_IP")?.Trim() is { Length: > 0 } ip ? ip : null;
+
+    private static string[] Ips(params string[] fixos) => IpDeTeste is { } ip ? [ip] : fixos;
+
+    /// <summary>
     /// The last entry, with the "*" pattern, is the catch-all and has the widest IP list.
     /// </summary>
     public static IReadOnlyList<OblaVoCameraModel> Modelos { get; } =
     [
-        new("POV", "OblaVo POV", "OD-Cam", string.Empty, ["*POV*", "HPX*", "OblaVo*"], 554, ["192.168.1.1"], "/11"),
-        new("DENTALPRO", "OblaVo dentalPRO", "iSmart DV2", "HPXDENTALPRO", ["HPX*", "OblaVo*", "*DENTAL*"], 554, ["192.168.1.1", "192.168.1.64", "192.168.1.254"], "/"),
-        new("OUTRA", "Outra câmera", "-", string.Empty, ["*"], 554, ["192.168.1.1", "192.168.1.254", "192.168.169.1", "192.168.43.22"], "/")
+        new("POV", "OblaVo POV", "OD-Cam", string.Empty, ["*POV*", "HPX*", "OblaVo*"], 554, Ips("192.168.1.1"), "/11"),
+        new("DENTALPRO", "OblaVo dentalPRO", "iSmart DV2", "HPXDENTALPRO", ["HPX*", "OblaVo*", "*DENTAL*"], 554, Ips("192.168.1.1", "192.168.1.64", "192.168.1.254"), "/"),
+        new("OUTRA", "Outra câmera", "-", string.Empty, ["*"], 554, Ips("192.168.1.1", "192.168.1.254", "192.168.169.1", "192.168.43.22"), "/")
     ];
 
     /// <summary>
     /// The default passphrase used by the camera Wi-Fi networks.
     /// </summary>
     public const string SenhaPadrao = "12345678";
-    public const string IpPadraoIcatch = "192.168.1.254";
+    public static readonly string IpPadraoIcatch = IpDeTeste ?? "192.168.1.254";
 
     public async Task<IReadOnlyList<OblaVoWifiNetwork>> ListarRedesAsync(CancellationToken cancellationToken)
         => await ListarRedesAsync(null, cancellationToken).ConfigureAwait(false);
 
-    public async Task<IReadOnlyList<OblaVoWifiAdapter>> ListarAdaptadoresAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<OblaVoWifiAdapter>> ListarAdaptadoresAsync(CancellationToken cancellationToken = default)
     {
         var saida = await ExecutarAsync("netsh", "wlan show interfaces", cancellationToken).ConfigureAwait(false);
         var adaptadores = new List<OblaVoWifiAdapter>();
@@ -93,7 +101,7 @@ public sealed class OblaVoCameraNetworkService
             || nome.StartsWith("POV", StringComparison.OrdinalIgnoreCase);
     }
 
-    public async Task<IReadOnlyList<OblaVoWifiNetwork>> ListarRedesAsync(string? adaptador, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<OblaVoWifiNetwork>> ListarRedesAsync(string? adaptador, CancellationToken cancellationToken = default)
     {
         var saida = RecortarSecaoDaInterface(
             await ExecutarAsync("netsh", "wlan show networks mode=bssid" + FiltroAdaptador(adaptador), cancellationToken).ConfigureAwait(false),
@@ -138,7 +146,7 @@ public sealed class OblaVoCameraNetworkService
     public async Task<OblaVoWifiState> EstadoWifiAsync(CancellationToken cancellationToken)
         => await EstadoWifiAsync(null, cancellationToken).ConfigureAwait(false);
 
-    public async Task<OblaVoWifiState> EstadoWifiAsync(string? adaptador, CancellationToken cancellationToken)
+    public async Task<OblaVoWifiState> EstadoWifiAsync(string? adaptador, CancellationToken cancellationToken = default)
     {
         var bruto = await ExecutarAsync("netsh", "wlan show interfaces" + FiltroAdaptador(adaptador), cancellationToken).ConfigureAwait(false);
         var saida = SelecionarBlocoDeInterface(bruto, adaptador);
@@ -218,7 +226,7 @@ public sealed class OblaVoCameraNetworkService
     public async Task<string> ConectarAsync(string ssid, string senha, CancellationToken cancellationToken)
         => await ConectarAsync(ssid, senha, null, cancellationToken).ConfigureAwait(false);
 
-    public Task<string> ConectarAsync(string ssid, string senha, string? adaptador, CancellationToken cancellationToken)
+    public Task<string> ConectarAsync(string ssid, string senha, string? adaptador, CancellationToken cancellationToken = default)
         => ConectarComAutenticacaoAsync(ssid, senha, adaptador, null, cancellationToken);
 
     public async Task<string> ConectarComAutenticacaoAsync(string ssid, string senha, string? adaptador, string? tipoAutenticacao, CancellationToken cancellationToken)
@@ -263,7 +271,7 @@ public sealed class OblaVoCameraNetworkService
             : "Conectado em " + atual.Ssid + ".";
     }
 
-    public async Task<string> LerIpDoAdaptadorAsync(string? adaptador, CancellationToken cancellationToken)
+    public async Task<string> LerIpDoAdaptadorAsync(string? adaptador, CancellationToken cancellationToken = default)
     {
         // With no adapter named there is nothing to bind to, so the result is empty.
         if (string.IsNullOrWhiteSpace(adaptador)) return string.Empty;
@@ -298,7 +306,7 @@ public sealed class OblaVoCameraNetworkService
     /// </summary>
     private static string SemAspas(string valor) => valor.Replace("\"", string.Empty, StringComparison.Ordinal).Replace("\r", string.Empty, StringComparison.Ordinal).Replace("\n", string.Empty, StringComparison.Ordinal);
 
-    public async Task<string> RestaurarAsync(string? ssidOriginal, string? ssidCamera, CancellationToken cancellationToken)
+    public async Task<string> RestaurarAsync(string? ssidOriginal, string? ssidCamera, CancellationToken cancellationToken = default)
     {
         var avisos = new List<string>();
         // The camera profile is removed before reconnecting, so Windows does not keep a saved
@@ -312,7 +320,7 @@ public sealed class OblaVoCameraNetworkService
     public async Task<OblaVoCameraValidation> ValidarAsync(OblaVoCameraModel modelo, string? ipInformado, CancellationToken cancellationToken)
         => await ValidarAsync(modelo, ipInformado, null, cancellationToken).ConfigureAwait(false);
 
-    public async Task<OblaVoCameraValidation> ValidarAsync(OblaVoCameraModel modelo, string? ipInformado, string? adaptador, CancellationToken cancellationToken)
+    public async Task<OblaVoCameraValidation> ValidarAsync(OblaVoCameraModel modelo, string? ipInformado, string? adaptador, CancellationToken cancellationToken = default)
     {
         var candidatos = await ListarCandidatosAsync(modelo, ipInformado, adaptador, cancellationToken).ConfigureAwait(false);
         var testados = new List<string>();
@@ -345,7 +353,7 @@ public sealed class OblaVoCameraNetworkService
         return new OblaVoCameraValidation(false, testados.Count > 0 ? testados[0] : string.Empty, modelo.PortaRtsp, string.Empty, string.Empty, "Nenhuma câmera respondeu (testei " + testados.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + " endereços na rede). Confirme se o computador está na rede da câmera e se ela está ligada.");
     }
 
-    public async Task<IReadOnlyList<string>> ListarCandidatosAsync(OblaVoCameraModel modelo, string? ipInformado, string? adaptador, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<string>> ListarCandidatosAsync(OblaVoCameraModel modelo, string? ipInformado = null, string? adaptador = null, CancellationToken cancellationToken = default)
     {
         var candidatos = new List<string>();
         // Keeps the first-seen order without duplicates. The probe order is: the typed IP, the
@@ -430,7 +438,7 @@ public sealed class OblaVoCameraNetworkService
         catch (Exception ex) when (ex is SocketException or OperationCanceledException or IOException) { return null; }
     }
 
-    public async Task<string> GerarDiagnosticoAsync(string? adaptador, CancellationToken cancellationToken)
+    public async Task<string> GerarDiagnosticoAsync(string? adaptador, CancellationToken cancellationToken = default)
     {
         var texto = new StringBuilder();
         // Uses the invariant culture so the timestamp format is the same on any system locale.
