@@ -1,0 +1,67 @@
+using System.Buffers.Binary;
+using System.Net;
+using OblaVo.CameraStandIn;
+using OblaVo.Desktop.Services;
+
+namespace OblaVo.Tests;
+
+public sealed class CameraTests
+{
+    // Each test gets its own loopback address, so the fixed ports (8888, 15740) never clash.
+    private static CameraSubstituta NovaCamera()
+        => new(new IPAddress([127, 50, (byte)Random.Shared.Next(1, 255), (byte)Random.Shared.Next(1, 255)]), portaHttp: 0);
+
+    [Fact]
+    public async Task PtpIpOpensSessionSetsExposureAndTakesPhoto()
+    {
+        using var camera = NovaCamera();
+        await using var ptp = new OblaVoCameraControlService();
+        await ptp.ConectarAsync(camera.Ip.ToString(), 15740);
+        Assert.True(ptp.Conectado);
+
+        Assert.Equal(500, await ptp.AjustarExposicaoAsync(+1));
+        await ptp.EscreverPropriedadeAsync(OblaVoCameraControlService.PropriedadeExposicao, BitConverter.GetBytes((short)-1000));
+        Assert.Equal(-1000, BinaryPrimitives.ReadInt16LittleEndian(await ptp.LerPropriedadeAsync(OblaVoCameraControlService.PropriedadeExposicao)));
+        Assert.Equal(-1000, camera.ValorPtp(OblaVoCameraControlService.PropriedadeExposicao));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ptp.EscreverPropriedadeAsync(OblaVoCameraControlService.PropriedadeExposicao, BitConverter.GetBytes((short)5000)));
+
+        await ptp.FotoAsync();
+        Assert.Equal(1, camera.Fotos);
+    }
+
+    [Fact]
+    public void PtpStepFollowsTheCameraList()
+    {
+        var lista = new DescricaoPropriedadePtp(0x5010, 3, true, 0, 250, 2, null, null, null, [1000, -1000, 0, 500]);
+        Assert.Equal(500, OblaVoCameraControlService.ProximoValor(lista, +3));
+        Assert.Equal(0, OblaVoCameraControlService.ProximoValor(lista, -1));
+        Assert.Equal(1000, OblaVoCameraControlService.ProximoValor(lista with { ValorAtual = 1000 }, +1));
+    }
+
+    [Fact]
+    public async Task HttpBackendTakesSnapshot()
+    {
+        using var camera = NovaCamera();
+        using var http = new OblaVoCameraHttpControlService();
+        Assert.Equal(BackendCameraOblaVo.YizhiHttp, await http.DetectarAsync($"{camera.Ip}:{camera.PortaHttp}"));
+        await http.FotoAsync();
+        Assert.Equal(1, camera.Fotos);
+    }
+
+    [Fact]
+    public void G1ReplyIsReadAndBadCrcRefused()
+    {
+        // Reply to Estado() (Montar(0x00, 0x03)): command 0x00, no error, type 0x03, state "recording".
+        byte[] quadro = [CameraG1Protocol.CabecalhoResposta, 7, 0x00, CameraG1Protocol.ErroOk, 0x03, CameraG1Protocol.EstadoGravando, 0];
+        quadro[^1] = CameraG1Protocol.CalcularCrc(quadro.AsSpan(0, 6));
+        Assert.True(CameraG1Protocol.TentarLerResposta(quadro, out var resposta, out _));
+        Assert.Equal(new CameraG1Protocol.RespostaG1(0x00, 0x00, 0x03, [0x11]).Hex, resposta!.Hex);
+        Assert.Equal((byte)0x03, resposta.Tipo);
+        Assert.True(CameraG1Protocol.LerGravando(resposta));
+
+        quadro[^1] ^= 0x01;
+        Assert.False(CameraG1Protocol.TentarLerResposta(quadro, out resposta, out var motivo));
+        Assert.Null(resposta);
+        Assert.Contains("CRC", motivo);
+    }
+}
