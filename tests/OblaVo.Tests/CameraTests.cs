@@ -12,6 +12,21 @@ public sealed class CameraTests
         => new(new IPAddress([127, 50, (byte)Random.Shared.Next(1, 255), (byte)Random.Shared.Next(1, 255)]), portaHttp: 0);
 
     [Fact]
+    public async Task G1BackendTogglesRecordingAndReadsItBack()
+    {
+        using var camera = NovaCamera();
+        await using var g1 = new OblaVoCameraG1ControlService();
+        await g1.ConectarAsync(camera.Ip.ToString());
+        Assert.Equal("SUBST-1.0", g1.VersaoFirmware);
+        Assert.False(g1.Gravando);
+
+        await g1.AlternarGravacaoAsync();
+        await g1.AtualizarEstadoAsync();
+        Assert.True(g1.Gravando);
+        Assert.True(camera.Gravando);
+    }
+
+    [Fact]
     public async Task PtpIpOpensSessionSetsExposureAndTakesPhoto()
     {
         using var camera = NovaCamera();
