@@ -42,11 +42,10 @@ internal static class DesktopComposition
         var laudo = new LaudoService(repository, paths);
         var procedures = new SqliteProcedureUiService(repository, paths, settings, new UploadQueueEnqueueService(repository), laudo, startup);
         var recordingGuard = new TrialRecordingGuard(cloudLicense, settings, repository);
-        // TODO(issue 6): new CaptureHostUiService(settings, procedures, recordingGuard)
-        ICaptureUiService capture = null!;
+        var capture = new CaptureHostUiService(settings, procedures, recordingGuard);
         // TODO(issue 10): new WhatsAppUiService(...)
         _whatsAppService = null;
-        // TODO(issue 9): the IDemoProcedureUiService implementation
+        // TODO(issue 9): new DemoProcedureUiService(procedures)
         IDemoProcedureUiService? demoProcedures = null;
         var auditoria = new AuditoriaService(repository);
         var equipamentos = new EquipamentosUiService(repository);
