@@ -44,8 +44,7 @@ internal static class DesktopComposition
         var recordingGuard = new TrialRecordingGuard(cloudLicense, settings, repository);
         // TODO(issue 6): new CaptureHostUiService(settings, procedures, recordingGuard)
         ICaptureUiService capture = null!;
-        // TODO(issue 10): new WhatsAppUiService(...)
-        _whatsAppService = null;
+        _whatsAppService = new WhatsAppUiService(paths, cloudLicense, settings);
         // TODO(issue 9): the IDemoProcedureUiService implementation
         IDemoProcedureUiService? demoProcedures = null;
         var auditoria = new AuditoriaService(repository);

@@ -1518,9 +1518,9 @@ public sealed class HistoryViewModel : PageViewModel, IDisposable
         return new WhatsAppMessageContext(
             Paciente: details.PatientName?.Trim() ?? string.Empty,
             Profissional: profissional,
-            RegistroProfissional: registro,
-            TipoExame: tipo,
-            CentroMedico: details.Location?.Trim() ?? string.Empty,
+            Registro: registro,
+            Exame: tipo,
+            Local: details.Location?.Trim() ?? string.Empty,
             Data: details.ProcedureDate?.LocalDateTime.ToString("dd/MM/yyyy") ?? string.Empty,
             Atendimento: details.AttendanceCode?.Trim() ?? string.Empty);
     }

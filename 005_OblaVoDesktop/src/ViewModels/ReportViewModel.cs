@@ -1735,10 +1735,10 @@ public sealed class ReportViewModel : PageViewModel
                 _dialogService,
                 _filePickerService,
                 arquivos,
-                textoInicial: null,
-                telefone: _procedimento.Phone,
-                nomePaciente: _procedimento.PatientName,
-                contexto: contexto);
+                caption: null,
+                suggestedPhone: _procedimento.Phone,
+                suggestedName: _procedimento.PatientName,
+                context: contexto);
             StatusMensagem = "Janela de envio pelo WhatsApp aberta" + (arquivos.Count > 0 ? " com o PDF do laudo." : " (sem o PDF; verifique o laudo).");
             Auditar("entrega", "whatsapp-aberto", arquivos.Count > 0 ? "PDF do laudo anexado" : "sem o PDF");
         }
@@ -1767,11 +1767,11 @@ public sealed class ReportViewModel : PageViewModel
             medico = procedimento?.Crm?.Trim() ?? string.Empty;
         }
 
-        var clinicaNome = string.Empty;
+        var profissional = string.Empty;
         try
         {
             var settings = await _settingsService.LoadAsync().ConfigureAwait(true);
-            clinicaNome = settings.ProfessionalName?.Trim() ?? string.Empty;
+            profissional = settings.ProfessionalName?.Trim() ?? string.Empty;
             // Quando o CRM veio de tras (laudo ou tabela da clinica), o
             // conselho certo tem que viajar junto na assinatura da mensagem.
             medico = AjustarRegistro(medico, settings.ProfessionalRegistryType);
@@ -1782,14 +1782,13 @@ public sealed class ReportViewModel : PageViewModel
         }
 
         return new WhatsAppMessageContext(
-            nomePaciente: procedimento?.PatientName?.Trim() ?? string.Empty,
-            clinica: clinicaNome,
-            registroMedico: medico,
-            atendimento: atendimento,
-            unidadeEndereco: procedimento?.Location?.Trim() ?? string.Empty,
-            dataAtendimento: procedimento?.ProcedureDate?.ToLocalTime().ToString("dd/MM/yyyy", CultureInfo.GetCultureInfo("pt-BR")) ?? string.Empty,
-            codigoAtendimento: procedimento?.AttendanceCode?.Trim() ?? string.Empty,
-            whatsAppFixo: string.Empty);
+            Paciente: procedimento?.PatientName?.Trim() ?? string.Empty,
+            Profissional: profissional,
+            Registro: medico,
+            Exame: atendimento,
+            Local: procedimento?.Location?.Trim() ?? string.Empty,
+            Data: procedimento?.ProcedureDate?.ToLocalTime().ToString("dd/MM/yyyy", CultureInfo.GetCultureInfo("pt-BR")) ?? string.Empty,
+            Atendimento: procedimento?.AttendanceCode?.Trim() ?? string.Empty);
     }
 
     private static string MensagemPadraoDoResultado(WhatsAppMessageContext contexto)

@@ -9,15 +9,15 @@ public interface IWhatsAppUiService : IDisposable
 {
     string EngineDiagnosticsFolder { get; }
 
-    Task<WhatsAppServiceAccessUiModel> GetAccessAsync(CancellationToken cancellationToken);
+    Task<WhatsAppServiceAccessUiModel> GetAccessAsync(CancellationToken cancellationToken = default);
 
-    Task<WhatsAppStatusUiModel> GetStatusAsync(CancellationToken cancellationToken);
+    Task<WhatsAppStatusUiModel> GetStatusAsync(CancellationToken cancellationToken = default);
 
-    Task<WhatsAppStatusUiModel> ConnectAsync(CancellationToken cancellationToken);
+    Task<WhatsAppStatusUiModel> ConnectAsync(CancellationToken cancellationToken = default);
 
-    Task<WhatsAppStatusUiModel> DisconnectAsync(CancellationToken cancellationToken);
+    Task<WhatsAppStatusUiModel> DisconnectAsync(CancellationToken cancellationToken = default);
 
-    Task<WhatsAppStatusUiModel> LogoutAsync(CancellationToken cancellationToken);
+    Task<WhatsAppStatusUiModel> LogoutAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Observable so bound lists refresh when recipients are saved or removed.

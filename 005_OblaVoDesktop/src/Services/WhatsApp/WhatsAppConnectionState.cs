@@ -13,5 +13,7 @@ public enum WhatsAppConnectionState
     Connected,
     Reconnecting,
     LoggedOut,
-    Error
+    Error,
+    Disconnected,
+    NotPaired
 }

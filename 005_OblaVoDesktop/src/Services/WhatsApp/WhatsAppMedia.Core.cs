@@ -200,8 +200,10 @@ internal sealed class WhatsAppRecipientStore
     {
         if (recipient is null) return;
         // The collection may be bound to the UI, so the change is marshalled to the dispatcher
-        // thread when called from elsewhere.
-        ExecutarNaThreadDaInterface(() => MarcarComoUsado(recipient));
+        // thread when called from elsewhere. WPF exists only on Windows: elsewhere there is no
+        // interface thread to marshal to.
+        if (!OperatingSystem.IsWindows()) MarcarComoUsado(recipient);
+        else ExecutarNaThreadDaInterface(() => MarcarComoUsado(recipient));
     }
 
     private void MarcarComoUsado(WhatsAppRecipientUiModel recipient)

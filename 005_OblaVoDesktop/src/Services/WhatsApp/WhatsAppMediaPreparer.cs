@@ -543,6 +543,9 @@ internal sealed class WhatsAppMediaPreparer
     /// </summary>
     internal static string? ResolveTool(string fileName)
     {
+        // Fora do Windows as ferramentas não têm a extensão .exe (ex.: o ffmpeg do Debian).
+        if (!OperatingSystem.IsWindows()) fileName = System.IO.Path.GetFileNameWithoutExtension(fileName);
+
         // Build: a ferramenta é copiada ao lado do .exe. Desenvolvimento: a pasta tools/ de um
         // ancestral.
         var direct = new List<string>();

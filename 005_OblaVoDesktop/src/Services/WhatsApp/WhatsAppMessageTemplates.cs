@@ -28,7 +28,7 @@ public static class WhatsAppMessageTemplates
         "Você pode editar o texto antes de enviar.";
 
     /// <summary>
-    /// These built-in templates have IsCustom false and are never written to the JSON file. Only
+    /// These built-in templates have DaClinica false and are never written to the JSON file. Only
     /// the store's custom templates are persisted.
     /// </summary>
     public static IReadOnlyList<WhatsAppMessageTemplate> Padrao { get; } =
@@ -40,7 +40,7 @@ public static class WhatsAppMessageTemplates
                 "Olá, {primeiro_nome}! Aqui é {profissional} ({registro}).\n" +
                 "O seu exame de {exame}, realizado em {local} em {data}, já está pronto e estou enviando o laudo em PDF por aqui.\n" +
                 "Se precisar de alguma orientação, é só responder esta mensagem. Um abraço!",
-            IsCustom: false),
+            DaClinica: false),
         new(
             Id: "resultado-video",
             Nome: "Resultado + vídeo do exame",
@@ -49,7 +49,7 @@ public static class WhatsAppMessageTemplates
                 "O seu exame de {exame}, realizado em {local} em {data}, já está pronto.\n" +
                 "Estou enviando o laudo em PDF e também o vídeo do exame. Se preferir só o laudo, me avise.\n" +
                 "Qualquer dúvida sobre o resultado, estou à disposição. Um abraço!",
-            IsCustom: false),
+            DaClinica: false),
         new(
             Id: "resultado-fotos",
             Nome: "Resultado + fotos do exame",
@@ -57,21 +57,21 @@ public static class WhatsAppMessageTemplates
                 "Olá, {primeiro_nome}! Aqui é {profissional} ({registro}).\n" +
                 "O seu exame de {exame}, realizado em {local} em {data}, já está pronto: estou enviando o laudo em PDF e as fotos do exame.\n" +
                 "Qualquer dúvida, estou à disposição. Um abraço!",
-            IsCustom: false),
+            DaClinica: false),
         new(
             Id: "laudo-curto",
             Nome: "Só o laudo (curto)",
             Texto:
                 "Olá, {primeiro_nome}! Segue o laudo do exame de {exame} ({data}), feito em {local}.\n" +
                 "Qualquer dúvida, fale comigo. {profissional} - {registro}.",
-            IsCustom: false),
+            DaClinica: false),
         new(
             Id: "video-exame",
             Nome: "Só o vídeo do exame",
             Texto:
                 "Olá, {primeiro_nome}! Conforme combinado, estou enviando o vídeo do seu exame de {exame}, realizado em {local} em {data}.\n" +
                 "O laudo vai na sequência. Um abraço, {profissional}.",
-            IsCustom: false),
+            DaClinica: false),
     ];
 
     public static string Aplicar(string texto, WhatsAppMessageContext contexto)
@@ -194,7 +194,7 @@ public sealed class WhatsAppMessageTemplateStore
                         string.IsNullOrWhiteSpace(item.Id) ? Guid.NewGuid().ToString("N") : item.Id,
                         string.IsNullOrWhiteSpace(item.Nome) ? WhatsAppMessageTemplates.NomeSugerido(item.Texto!) : item.Nome.Trim(),
                         item.Texto!.Trim(),
-                        IsCustom: true));
+                        DaClinica: true));
                 }
             }
             catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
@@ -218,7 +218,7 @@ public sealed class WhatsAppMessageTemplateStore
                 Guid.NewGuid().ToString("N"),
                 string.IsNullOrWhiteSpace(nome) ? WhatsAppMessageTemplates.NomeSugerido(conteudo) : nome.Trim(),
                 conteudo,
-                IsCustom: true);
+                DaClinica: true);
             // New templates go first, so the newest one is shown at the top.
             Templates.Insert(0, criado);
             Persist();
