@@ -21,7 +21,9 @@ public sealed class WhatsAppTests
     {
         var pairing = await service.ConnectAsync();
         Assert.Equal(WhatsAppConnectionState.Pairing, pairing.State);
+        // The QR view draws rows of '0'/'1' modules, starting with the top-left finder pattern.
         Assert.Equal(pairing.Qr!.Size * pairing.Qr.Size, pairing.Qr.Modules.Length);
+        Assert.StartsWith("11111110", pairing.Qr.Modules);
         // The clinic's phone reads the QR code.
         File.WriteAllText(Path.Combine(root, "whatsapp", "outbox", "aparelho.json"),
             JsonSerializer.Serialize(new { code = pairing.Qr.Code, phone = "5511900001111", name = "Clínica" }));
