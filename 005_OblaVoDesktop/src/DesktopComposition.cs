@@ -42,10 +42,9 @@ internal static class DesktopComposition
         var laudo = new LaudoService(repository, paths);
         var procedures = new SqliteProcedureUiService(repository, paths, settings, new UploadQueueEnqueueService(repository), laudo, startup);
         var recordingGuard = new TrialRecordingGuard(cloudLicense, settings, repository);
-        // TODO(issue 6): new CaptureHostUiService(settings, procedures, recordingGuard)
-        ICaptureUiService capture = null!;
+        var capture = new CaptureHostUiService(settings, procedures, recordingGuard);
         _whatsAppService = new WhatsAppUiService(paths, cloudLicense, settings);
-        // TODO(issue 9): the IDemoProcedureUiService implementation
+        // TODO(issue 9): new DemoProcedureUiService(procedures)
         IDemoProcedureUiService? demoProcedures = null;
         var auditoria = new AuditoriaService(repository);
         var equipamentos = new EquipamentosUiService(repository);

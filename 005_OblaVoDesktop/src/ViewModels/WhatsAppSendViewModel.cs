@@ -17,12 +17,11 @@ public sealed class WhatsAppSendViewModel : ObservableObject, IDisposable
     private readonly WhatsAppMessageContext _context;
     private CancellationTokenSource? _sending;
     private WhatsAppMessageTemplate? _selectedTemplate;
-    private WhatsAppRecipientUiModel? _selectedRecipient;
+    private WhatsAppSendFileItem? _selectedFile;
     private string _caption;
     private string _phone;
-    private string _name;
-    private string _progressText = string.Empty;
-    private double _progressPercent;
+    private string _recipientName;
+    private string _message = string.Empty;
     private bool _isDisposed;
 
     public WhatsAppSendViewModel(
@@ -42,8 +41,10 @@ public sealed class WhatsAppSendViewModel : ObservableObject, IDisposable
         _filePicker = filePicker ?? throw new ArgumentNullException(nameof(filePicker));
         _context = context ?? new WhatsAppMessageContext();
         _phone = phone ?? string.Empty;
-        _name = name ?? string.Empty;
+        _recipientName = name ?? string.Empty;
         Status = new WhatsAppStatusViewModel(service, dialogService);
+        // The window picks saved contacts through the status panel's selection.
+        Status.PropertyChanged += OnStatusPropertyChanged;
         Attachments = attachments ?? [];
         foreach (var option in Attachments) option.Incluir = option.Marcado && option.Disponivel;
         var store = templateStore ?? WhatsAppMessageTemplateStore.CreateDefault();
@@ -54,7 +55,7 @@ public sealed class WhatsAppSendViewModel : ObservableObject, IDisposable
         _caption = caption ?? (context is null ? string.Empty : WhatsAppMessageTemplates.Aplicar(Templates[0].Texto, _context));
 
         AddFilesCommand = new AsyncRelayCommand(AddFilesAsync, () => !IsSending);
-        RemoveFileCommand = new RelayCommand(item => { if (item is WhatsAppSendFileItem file) Files.Remove(file); }, _ => !IsSending);
+        RemoveFileCommand = new RelayCommand(() => Files.Remove(SelectedFile!), () => !IsSending && SelectedFile is not null);
         SendCommand = new AsyncRelayCommand(SendAsync, () => !IsSending && !_isDisposed);
         CancelCommand = new RelayCommand(() => _sending?.Cancel(), () => IsSending);
     }
@@ -66,8 +67,6 @@ public sealed class WhatsAppSendViewModel : ObservableObject, IDisposable
     public IReadOnlyList<WhatsAppSendAttachmentOption> Attachments { get; }
 
     public IReadOnlyList<WhatsAppMessageTemplate> Templates { get; }
-
-    public ObservableCollection<WhatsAppRecipientUiModel> Recipients => _service.Recipients;
 
     public string AjudaDosCampos => WhatsAppMessageTemplates.AjudaDosCampos;
 
@@ -87,14 +86,12 @@ public sealed class WhatsAppSendViewModel : ObservableObject, IDisposable
         set => SetProperty(ref _caption, value);
     }
 
-    public WhatsAppRecipientUiModel? SelectedRecipient
+    public WhatsAppSendFileItem? SelectedFile
     {
-        get => _selectedRecipient;
+        get => _selectedFile;
         set
         {
-            if (!SetProperty(ref _selectedRecipient, value) || value is null) return;
-            Phone = value.Phone;
-            Name = value.Name;
+            if (SetProperty(ref _selectedFile, value)) RemoveFileCommand.NotifyCanExecuteChanged();
         }
     }
 
@@ -104,24 +101,19 @@ public sealed class WhatsAppSendViewModel : ObservableObject, IDisposable
         set => SetProperty(ref _phone, value);
     }
 
-    public string Name
+    public string RecipientName
     {
-        get => _name;
-        set => SetProperty(ref _name, value);
+        get => _recipientName;
+        set => SetProperty(ref _recipientName, value);
     }
 
     public bool IsSending => _sending is not null;
 
-    public double ProgressPercent
+    /// <summary>Progress of the send, then its outcome.</summary>
+    public string Message
     {
-        get => _progressPercent;
-        private set => SetProperty(ref _progressPercent, value);
-    }
-
-    public string ProgressText
-    {
-        get => _progressText;
-        private set => SetProperty(ref _progressText, value);
+        get => _message;
+        private set => SetProperty(ref _message, value);
     }
 
     public AsyncRelayCommand AddFilesCommand { get; }
@@ -187,29 +179,26 @@ public sealed class WhatsAppSendViewModel : ObservableObject, IDisposable
             }
 
             // The typed number wins over the picked entry, and is kept in the recipient book.
-            var recipient = SelectedRecipient is { } picked && WhatsAppMediaPolicy.NormalizePhone(Phone) == picked.Phone
+            var recipient = Status.SelectedRecipient is { } picked && WhatsAppMediaPolicy.NormalizePhone(Phone) == picked.Phone
                 ? picked
-                : _service.SaveRecipient(Name, Phone, string.Empty);
+                : _service.SaveRecipient(RecipientName, Phone, string.Empty);
             var request = new WhatsAppSendRequest { Recipient = recipient, FilePaths = paths, Caption = Caption, VideoLimitBytes = _service.VideoLimitBytes };
             var progress = new Progress<WhatsAppSendProgress>(step =>
-            {
-                ProgressPercent = step.Percent;
-                ProgressText = string.IsNullOrEmpty(step.FileName) ? step.Phase : $"{step.Phase} {step.FileName} ({step.FileIndex}/{step.FileCount})";
-            });
+                Message = string.IsNullOrEmpty(step.FileName) ? step.Phase : $"{step.Phase} {step.FileName} ({step.FileIndex}/{step.FileCount}) {step.Percent:0}%");
             var result = await _service.SendAsync(request, progress, _sending.Token).ConfigureAwait(true);
             var failures = string.Join(Environment.NewLine, result.Files.Where(file => !file.Success).Select(file => $"{file.FileName}: {file.Message}"));
             if (result.Success) _dialogService.ShowInformation(result.Summary, "WhatsApp");
             else _dialogService.ShowError(result.Summary + Environment.NewLine + failures, "WhatsApp");
-            ProgressText = result.Summary;
+            Message = result.Summary;
         }
         catch (WhatsAppEngineException exception)
         {
-            ProgressText = exception.Message;
+            Message = exception.Message;
             _dialogService.ShowError(exception.Message, "WhatsApp");
         }
         catch (OperationCanceledException)
         {
-            ProgressText = "Envio cancelado.";
+            Message = "Envio cancelado.";
         }
         finally
         {
@@ -228,11 +217,19 @@ public sealed class WhatsAppSendViewModel : ObservableObject, IDisposable
         CancelCommand.NotifyCanExecuteChanged();
     }
 
+    private void OnStatusPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(WhatsAppStatusViewModel.SelectedRecipient) || Status.SelectedRecipient is not { } picked) return;
+        Phone = picked.Phone;
+        RecipientName = picked.Name;
+    }
+
     public void Dispose()
     {
         if (_isDisposed) return;
         _isDisposed = true;
         _sending?.Cancel();
+        Status.PropertyChanged -= OnStatusPropertyChanged;
         Status.Dispose();
     }
 }
