@@ -108,6 +108,7 @@ public sealed class WhatsAppUiService : IWhatsAppUiService
 
         var phone = WhatsAppMediaPolicy.NormalizePhone(request.Recipient.Phone);
         var results = new List<WhatsAppSendFileResult>();
+        var captionSent = false;
         for (var index = 0; index < plans.Count; index++)
         {
             var plan = plans[index];
@@ -119,7 +120,7 @@ public sealed class WhatsAppUiService : IWhatsAppUiService
                 prepared = await _preparer.PrepareAsync(plan, new Progress<double>(fraction =>
                     progress?.Report(new WhatsAppSendProgress("Comprimindo", 100.0 * (position + fraction * 0.8) / plans.Count, plan.FileName, position + 1, plans.Count))), cancellationToken).ConfigureAwait(false);
                 progress?.Report(new WhatsAppSendProgress("Enviando", 100.0 * (index + 0.8) / plans.Count, plan.FileName, index + 1, plans.Count, true));
-                // The message goes as the caption of the first file.
+                // The message goes as the caption of the first file delivered.
                 var answer = await CallAsync(new JsonObject
                 {
                     ["command"] = "send",
@@ -127,8 +128,9 @@ public sealed class WhatsAppUiService : IWhatsAppUiService
                     ["file"] = prepared.FilePath,
                     ["fileName"] = prepared.FileName,
                     ["kind"] = WhatsAppMediaPolicy.EngineKind(prepared.Kind),
-                    ["caption"] = index == 0 ? request.Caption : null,
+                    ["caption"] = captionSent ? null : request.Caption,
                 }, cancellationToken).ConfigureAwait(false);
+                captionSent = true;
                 results.Add(new WhatsAppSendFileResult(plan.FilePath, prepared.FileName, true,
                     prepared.Compressed ? $"Enviado (comprimido para {WhatsAppMediaPolicy.FormatBytes(prepared.SizeBytes)})." : "Enviado.",
                     (string?)answer["messageId"]));
