@@ -44,8 +44,7 @@ internal static class DesktopComposition
         var recordingGuard = new TrialRecordingGuard(cloudLicense, settings, repository);
         var capture = new CaptureHostUiService(settings, procedures, recordingGuard);
         _whatsAppService = new WhatsAppUiService(paths, cloudLicense, settings);
-        // TODO(issue 9): new DemoProcedureUiService(procedures)
-        IDemoProcedureUiService? demoProcedures = null;
+        var demoProcedures = new DemoProcedureUiService(procedures);
         var auditoria = new AuditoriaService(repository);
         var equipamentos = new EquipamentosUiService(repository);
         var filePicker = new WindowsFilePickerService();
