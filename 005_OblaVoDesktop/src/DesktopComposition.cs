@@ -43,8 +43,7 @@ internal static class DesktopComposition
         var procedures = new SqliteProcedureUiService(repository, paths, settings, new UploadQueueEnqueueService(repository), laudo, startup);
         var recordingGuard = new TrialRecordingGuard(cloudLicense, settings, repository);
         var capture = new CaptureHostUiService(settings, procedures, recordingGuard);
-        // TODO(issue 10): new WhatsAppUiService(...)
-        _whatsAppService = null;
+        _whatsAppService = new WhatsAppUiService(paths, cloudLicense, settings);
         var demoProcedures = new DemoProcedureUiService(procedures);
         var auditoria = new AuditoriaService(repository);
         var equipamentos = new EquipamentosUiService(repository);
