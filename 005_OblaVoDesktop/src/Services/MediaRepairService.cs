@@ -31,19 +31,9 @@ public sealed class MediaRepairService : IMediaRepairService
         return new MediaRepairResult(false, string.Empty, "Não foi possível reparar o vídeo. " + error.Trim());
     }
 
-    /// <summary>Variável OBLAVO_FFMPEG_PATH, depois o ffmpeg do pacote, depois o do PATH.</summary>
-    internal static string ResolveFfmpeg()
-    {
-        var env = Environment.GetEnvironmentVariable("OBLAVO_FFMPEG_PATH");
-        if (!string.IsNullOrWhiteSpace(env) && File.Exists(env))
-            return Path.GetFullPath(env);
-        var bundled = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
-        return File.Exists(bundled) ? bundled : "ffmpeg";
-    }
-
     internal static async Task<(int ExitCode, string Error)> RunFfmpegAsync(IReadOnlyList<string> arguments, CancellationToken cancellationToken, Stream? output = null)
     {
-        var info = new ProcessStartInfo(ResolveFfmpeg())
+        var info = new ProcessStartInfo(FfmpegVideoEditorExportService.ResolveFfmpegPath())
         {
             RedirectStandardOutput = output is not null,
             RedirectStandardError = true,

@@ -36,7 +36,7 @@ internal static class VideoFrameExtractionService
     public static async Task<string> ExtractFrameAsync(string videoPath, string outputFolder, TimeSpan position, CancellationToken cancellationToken)
     {
         var output = Path.Combine(outputFolder, "quadro-" + DateTime.Now.ToString("yyyyMMdd-HHmmssfff", CultureInfo.InvariantCulture) + ".jpg");
-        var info = new ProcessStartInfo(ResolveFfmpeg())
+        var info = new ProcessStartInfo(FfmpegVideoEditorExportService.ResolveFfmpegPath())
         {
             UseShellExecute = false,
             CreateNoWindow = true,
@@ -54,12 +54,5 @@ internal static class VideoFrameExtractionService
         }
 
         return output;
-    }
-
-    private static string ResolveFfmpeg()
-    {
-        foreach (var candidate in new[] { Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe"), Path.Combine(AppContext.BaseDirectory, "Native", "ffmpeg.exe") })
-            if (File.Exists(candidate)) return candidate;
-        return "ffmpeg";
     }
 }
