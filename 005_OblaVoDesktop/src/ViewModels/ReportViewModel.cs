@@ -712,7 +712,7 @@ public sealed class ReportViewModel : PageViewModel
         try
         {
             var progresso = new Progress<string>(mensagem => DitarStatus = mensagem);
-            var texto = await _ditado.DitarAsync(settings.DictationMicrophoneId, settings.DictationSeconds, progresso).ConfigureAwait(true);
+            var texto = await _ditado.DitarAsync(settings.DictationMicrophoneId, settings.DictationSeconds, progresso, CancellationToken.None).ConfigureAwait(true);
             if (string.IsNullOrWhiteSpace(texto))
             {
                 DitarStatus = "Nada foi entendido no ditado. Tente novamente mais perto do microfone.";
