@@ -20,7 +20,18 @@ public sealed class ReportTests
         return (service, laudo);
     }
 
-    private static ProcedureDetailsUiModel Procedure(long id) => new() { Id = id, PatientName = "Maria Silva", Age = "40 anos", ProcedureDate = new DateTimeOffset(2024, 3, 5, 10, 0, 0, TimeSpan.Zero) };
+    // The export path the program takes: the procedure service reads the report, prescriptions and
+    // equipment back from the database and hands them to the exporter.
+    private static IProcedureUiService Procedures(CoreTestRoot root, LaudoService laudos)
+        => new SqliteProcedureUiService(root.Repository, root.Paths, new MemorySettingsUiService(), null, laudos);
+
+    private static string DocumentoWord(string docx)
+    {
+        using var zip = ZipFile.OpenRead(docx);
+        Assert.NotNull(zip.GetEntry("[Content_Types].xml"));
+        using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
+        return System.Xml.Linq.XDocument.Parse(reader.ReadToEnd()).Root!.Value;
+    }
 
     [Fact]
     public async Task ReportIsSavedFinalizedAndReopened()
@@ -62,28 +73,21 @@ public sealed class ReportTests
         Assert.True(voz.EhComando);
         Assert.Equal(forrest.Texto, voz.Sugestao!.Texto);
         Assert.False(LaudoAssistente.LerComandoVoz("mucosa normal", string.Empty, "achados", biblioteca).EhComando);
-        Assert.Contains(LaudoAssistente.DadosProntos(Procedure(1), "Ana", "CRM 1"), d => d is ("Paciente", "paciente", "Maria Silva"));
+        Assert.Contains(LaudoAssistente.DadosProntos(new ProcedureDetailsUiModel { PatientName = "Maria Silva" }, "Ana", "CRM 1"), d => d is ("Paciente", "paciente", "Maria Silva"));
     }
 
     [Fact]
     public async Task ReportExportsAsWordAndPdf()
     {
         using var root = new CoreTestRoot();
-        var (_, laudo) = await LaudoAsync(root);
-        var settings = new DesktopSettingsUiModel();
+        var (service, laudo) = await LaudoAsync(root);
+        var procedimentos = Procedures(root, service);
 
-        var docx = await BasicReportExporter.ExportAsync(Procedure(laudo.IdProcedimento), settings, root.Paths, ReportExportFormat.Word, default, laudo);
-        var pdf = await BasicReportExporter.ExportAsync(Procedure(laudo.IdProcedimento), settings, root.Paths, ReportExportFormat.Pdf, default, laudo);
+        var texto = DocumentoWord(await procedimentos.ExportReportAsync(laudo.IdProcedimento, ReportExportFormat.Word));
+        var pdf = await procedimentos.ExportReportAsync(laudo.IdProcedimento, ReportExportFormat.Pdf);
 
-        using (var zip = ZipFile.OpenRead(docx))
-        {
-            Assert.NotNull(zip.GetEntry("[Content_Types].xml"));
-            using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
-            var texto = System.Xml.Linq.XDocument.Parse(reader.ReadToEnd()).Root!.Value;
-            Assert.Contains("Mucosa gástrica normal.", texto);
-            Assert.Contains("Maria Silva", texto);
-        }
-
+        Assert.Contains("Mucosa gástrica normal.", texto);
+        Assert.Contains("Maria", texto);
         Assert.StartsWith("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
     }
 
@@ -91,8 +95,8 @@ public sealed class ReportTests
     public async Task SignedPdfValidatesAndItsRangeLeavesOutTheHexString()
     {
         using var root = new CoreTestRoot();
-        var (_, laudo) = await LaudoAsync(root);
-        var pdf = await BasicReportExporter.ExportAsync(Procedure(laudo.IdProcedimento), new DesktopSettingsUiModel(), root.Paths, ReportExportFormat.Pdf, default, laudo, reservarAssinatura: true);
+        var (service, laudo) = await LaudoAsync(root);
+        var pdf = await Procedures(root, service).ExportReportForSignatureAsync(laudo.IdProcedimento);
         using var rsa = RSA.Create(2048);
         using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
@@ -133,7 +137,7 @@ public sealed class ReportTests
     public async Task PrescriptionAndEquipmentCleaningAreSavedAndListed()
     {
         using var root = new CoreTestRoot();
-        var (_, laudo) = await LaudoAsync(root);
+        var (service, laudo) = await LaudoAsync(root);
         var prescricoes = new PrescricaoUiService(root.Repository);
         var equipamentos = new EquipamentosUiService(root.Repository);
 
@@ -145,6 +149,9 @@ public sealed class ReportTests
         Assert.Equal("Omeprazol — 20 mg", Assert.Single(await prescricoes.ListarAsync(laudo.Id)).Resumo);
         Assert.Equal("L7", Assert.Single(await equipamentos.ListarLimpezasAsync(idProcedimento: laudo.IdProcedimento)).Lote);
         Assert.NotNull((await equipamentos.ObterEquipamentoDoProcedimentoAsync(laudo.IdProcedimento))!.UltimaLimpezaUtc);
+        var texto = DocumentoWord(await Procedures(root, service).ExportReportAsync(laudo.IdProcedimento, ReportExportFormat.Word));
+        Assert.Contains("Omeprazol", texto);
+        Assert.Contains("Gastroscópio", texto);
     }
 
     [Fact]
