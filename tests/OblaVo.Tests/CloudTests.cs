@@ -42,20 +42,25 @@ public sealed class CloudTests : IDisposable
     }
 
     [Fact]
-    public async Task ReportIsSentAndTheLibraryDownloaded()
+    public async Task SavedReportIsSyncedAndTheLibraryImported()
     {
         File.WriteAllText(Path.Combine(_store, "biblioteca.json"),
             """{"versao":"3","modelos":[{"nome":"EDA normal","secao":"achados","achados":"Sem alteracoes."}],"frases":[{"nome":"hp","conteudo":"Pesquisa de H. pylori."}],"correcoesVoz":[{"de":"gastrite","para":"gastrite"}]}""");
         await StartServerAsync();
+        using var root = new CoreTestRoot();
+        var instalacao = Guid.NewGuid().ToString("D");
+        Directory.CreateDirectory(Path.Combine(root.Paths.RootDirectory, "cloud-license"));
+        File.WriteAllText(Path.Combine(root.Paths.RootDirectory, "cloud-license", "installation-id.txt"), instalacao);
+        var laudos = new LaudoService(root.Repository, root.Paths);
+        var laudo = new LaudoRegistro { IdProcedimento = await root.ProcedureAsync(), Conclusao = "Normal" };
+        await laudos.SalvarLaudoAsync(laudo);
 
-        var envio = await LaudoCloudClient.EnviarLaudoAsync(Email, Codigo, "inst-1", 42, "final", "EDA", "", "", "Sem alteracoes.", "Normal", "", "", "Dra. A", "123", [], CancellationToken.None);
-        var biblioteca = await LaudoCloudClient.BaixarBibliotecaAsync(Email, Codigo, "inst-1", CancellationToken.None);
+        var resultado = await laudos.SincronizarComNuvemAsync(Email, Codigo, laudo.IdProcedimento, laudo, []);
 
-        Assert.True(envio.Ok, envio.Mensagem);
-        Assert.Contains("Normal", File.ReadAllText(Path.Combine(_store, "laudos", "inst-1-42.json")));
-        Assert.NotNull(biblioteca);
-        Assert.Equal(["M", "F"], biblioteca.Modelos.Select(modelo => modelo.Tipo));
-        Assert.Single(biblioteca.Correcoes);
+        Assert.True(resultado.Ok, resultado.Mensagem);
+        Assert.Equal((2, 1), (resultado.Modelos, resultado.Correcoes));
+        Assert.Contains("Normal", File.ReadAllText(Path.Combine(_store, "laudos", $"{instalacao}-{laudo.IdProcedimento}.json")));
+        Assert.Equal([("EDA normal", "M"), ("hp", "F")], (await laudos.ListarBibliotecaCompletaAsync()).Select(modelo => (modelo.Nome, modelo.Tipo)).Order());
     }
 
     [Fact]

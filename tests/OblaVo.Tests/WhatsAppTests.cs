@@ -100,6 +100,25 @@ public sealed class WhatsAppTests
         Assert.Equal("destinatario_invalido", refused.Code);
     }
 
+    [Fact]
+    public async Task OversizeVideoThatCannotBeMadeSmallEnoughIsRefused()
+    {
+        var (service, root) = Create();
+        using var _ = service;
+        // 12 minutes of noise at 1 frame/s (about 21 MB raw): even at the lowest bitrate it stays over 16 MB.
+        var video = Path.Combine(root, "longo.avi");
+        using (var ffmpeg = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "color=gray:s=160x120:r=1,noise=alls=100:allf=t", "-t", "720", "-c:v", "rawvideo", "-pix_fmt", "yuv420p", video]))
+            await ffmpeg.WaitForExitAsync();
+        service.VideoLimitBytes = WhatsAppMediaPolicy.VideoCompatibilityLimitBytes;
+        var plan = service.PlanFile(video);
+        Assert.True(plan.NeedsCompression);
+
+        var temp = Path.Combine(root, "preparo");
+        var refused = await Assert.ThrowsAsync<WhatsAppEngineException>(() => new WhatsAppMediaPreparer(temp).PrepareAsync(plan, null, CancellationToken.None));
+        Assert.Equal("compressao_insuficiente", refused.Code);
+        Assert.Empty(Directory.GetFiles(temp));
+    }
+
     private sealed class ActivePlan : ICloudLicenseUiService
     {
         public Task<CloudLicenseUiModel> GetCachedAsync(DesktopSettingsUiModel settings, CancellationToken cancellationToken = default)
