@@ -15,14 +15,15 @@ public sealed class CameraTests
     public async Task G1BackendTogglesRecordingAndReadsItBack()
     {
         using var camera = NovaCamera();
-        await using var g1 = new OblaVoCameraG1ControlService();
-        await g1.ConectarAsync(camera.Ip.ToString());
-        Assert.Equal("SUBST-1.0", g1.VersaoFirmware);
-        Assert.False(g1.Gravando);
+        await using var router = new OblaVoCameraControlRouter();
+        Assert.True(await router.ConectarAsync("DENTALPRO", camera.Ip.ToString()));
+        Assert.Equal(BackendCameraOblaVo.G1, router.Backend);
+        Assert.Equal("SUBST-1.0", router.Identificacao);
+        Assert.False(router.Gravando);
 
-        await g1.AlternarGravacaoAsync();
-        await g1.AtualizarEstadoAsync();
-        Assert.True(g1.Gravando);
+        await router.AlternarGravacaoAsync();
+        await router.AtualizarEstadoAsync();
+        Assert.True(router.Gravando);
         Assert.True(camera.Gravando);
     }
 
