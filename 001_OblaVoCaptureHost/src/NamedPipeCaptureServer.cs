@@ -149,6 +149,11 @@ internal sealed class NamedPipeCaptureServer
                 await ObserveAsync(writerTask).ConfigureAwait(false);
             }
         }
+        catch (IOException ex) when (!pipe.IsConnected)
+        {
+            // The client closed its end: the writer's dispose can no longer flush the pipe.
+            Console.Error.WriteLine($"{DateTimeOffset.UtcNow:O} Named pipe closed by the client: {ex.Message}");
+        }
         finally
         {
             // This runs again when setup above throws before the inner finally is reached; the

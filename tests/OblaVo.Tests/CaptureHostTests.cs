@@ -81,6 +81,20 @@ public sealed class CaptureHostTests
     }
 
     [Fact]
+    public async Task HostEndsCleanlyWhenTheClientGoesAway()
+    {
+        string pipeName = "oblavo.test." + Guid.NewGuid().ToString("N");
+        using var host = StartHost("--pipe", pipeName, "--parent-pid", Environment.ProcessId.ToString());
+        await using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
+        {
+            await pipe.ConnectAsync(20_000);
+            Assert.Contains("hostReady", await new StreamReader(pipe).ReadLineAsync());
+        }
+        Assert.True(host.WaitForExit(20_000));
+        Assert.Equal(0, host.ExitCode);
+    }
+
+    [Fact]
     public void WorkerModeRefusesABadRequest()
     {
         using var worker = StartHost("--thumbnail");
