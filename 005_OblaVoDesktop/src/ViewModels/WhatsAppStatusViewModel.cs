@@ -45,9 +45,9 @@ public sealed class WhatsAppStatusViewModel : ObservableObject, IDisposable
         ConnectCommand = new AsyncRelayCommand(ConnectAsync, () => !_isDisposed && !IsBusy);
         // Disconnect is allowed in every state listed here, which leaves out NotPaired, Stopped
         // and any other state not named.
-        DisconnectCommand = new AsyncRelayCommand(DisconnectAsync, () => !_isDisposed && !IsBusy && Status.State is WhatsAppConnectionState.Connected or WhatsAppConnectionState.Pairing or WhatsAppConnectionState.PairingExpired or WhatsAppConnectionState.Starting or WhatsAppConnectionState.Error or WhatsAppConnectionState.Reconnecting);
+        DisconnectCommand = new AsyncRelayCommand(DisconnectAsync, () => !_isDisposed && !IsBusy && Status.State is WhatsAppConnectionState.Connected or WhatsAppConnectionState.Pairing or WhatsAppConnectionState.PairingExpired or WhatsAppConnectionState.Starting or WhatsAppConnectionState.Error or WhatsAppConnectionState.Disconnected);
         // Logout needs a saved session, so it is blocked while NotPaired or Stopped.
-        LogoutCommand = new AsyncRelayCommand(LogoutAsync, () => !_isDisposed && !IsBusy && Status.State is not WhatsAppConnectionState.LoggedOut and not WhatsAppConnectionState.Stopped);
+        LogoutCommand = new AsyncRelayCommand(LogoutAsync, () => !_isDisposed && !IsBusy && Status.State is not WhatsAppConnectionState.NotPaired and not WhatsAppConnectionState.Stopped);
         AddRecipientCommand = new AsyncRelayCommand(AddRecipientAsync, () => !_isDisposed);
         RemoveRecipientCommand = new AsyncRelayCommand(RemoveRecipientAsync, () => !_isDisposed && SelectedRecipient is not null);
         OpenDiagnosticsFolderCommand = new AsyncRelayCommand(OpenDiagnosticsFolderAsync, () => !_isDisposed);
