@@ -47,7 +47,8 @@ public sealed record WhatsAppStatusUiModel(
         WhatsAppConnectionState.Reconnecting => "Reconectando automaticamente...",
         WhatsAppConnectionState.LoggedOut => "Sessão encerrada",
         WhatsAppConnectionState.Error => "Falha na conexão",
-        WhatsAppConnectionState.Stopped => SessionSaved ? "Desconectado (sessão salva)" : "Desconectado",
+        WhatsAppConnectionState.Stopped or WhatsAppConnectionState.Disconnected => SessionSaved ? "Desconectado (sessão salva)" : "Desconectado",
+        WhatsAppConnectionState.NotPaired => "WhatsApp não pareado",
         _ => "Verificando o motor do WhatsApp..."
     };
 
