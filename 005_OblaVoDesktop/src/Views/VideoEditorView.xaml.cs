@@ -190,6 +190,7 @@ public partial class VideoEditorView : UserControl
     private async void PrepareReady_Click(object sender, RoutedEventArgs e) { if (_viewModel is not null) await _viewModel.PrepareReadyToUseAsync(); }
     private async void CloudAi_Click(object sender, RoutedEventArgs e) { if (_viewModel is not null) await _viewModel.ImproveCaptionWithCloudAiAsync(); }
     private void MedicalTerms_Click(object sender, RoutedEventArgs e) => _viewModel?.ImproveCaptionWithMedicalTerms();
+    private void AudioVolume_EditingStarted(object sender, RoutedEventArgs e) => _viewModel?.BeginAudioVolumeEdit();
     private void TogglePen_Click(object sender, RoutedEventArgs e) => _viewModel?.TogglePenMode();
     private void RemovePenStroke_Click(object sender, RoutedEventArgs e) => _viewModel?.RemoveSelectedPenStroke();
     private void ClearPen_Click(object sender, RoutedEventArgs e) => _viewModel?.ClearPenStrokes();
