@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 
 namespace OblaVo.Desktop.Services;
@@ -36,18 +35,12 @@ internal static class VideoFrameExtractionService
     public static async Task<string> ExtractFrameAsync(string videoPath, string outputFolder, TimeSpan position, CancellationToken cancellationToken)
     {
         var output = Path.Combine(outputFolder, "quadro-" + DateTime.Now.ToString("yyyyMMdd-HHmmssfff", CultureInfo.InvariantCulture) + ".jpg");
-        var info = new ProcessStartInfo(FfmpegVideoEditorExportService.ResolveFfmpegPath())
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardError = true
-        };
-        foreach (var argument in new[] { "-hide_banner", "-loglevel", "error", "-ss", position.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture), "-i", videoPath, "-frames:v", "1", "-q:v", "2", "-n", output })
-            info.ArgumentList.Add(argument);
-        using var process = Process.Start(info) ?? throw new InvalidOperationException("O ffmpeg não iniciou.");
-        var errors = await process.StandardError.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
-        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-        if (process.ExitCode != 0 || !File.Exists(output) || new FileInfo(output).Length == 0)
+        var (exitCode, _, errors) = await FfmpegVideoEditorExportService.RunAsync(
+            FfmpegVideoEditorExportService.ResolveFfmpegPath(),
+            ["-hide_banner", "-loglevel", "error", "-ss", position.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture), "-i", videoPath, "-frames:v", "1", "-q:v", "2", "-n", output],
+            null,
+            cancellationToken).ConfigureAwait(false);
+        if (exitCode != 0 || !File.Exists(output) || new FileInfo(output).Length == 0)
         {
             File.Delete(output);
             throw new InvalidDataException(string.IsNullOrWhiteSpace(errors) ? "O vídeo não tem quadro nesse segundo." : errors.Trim());
