@@ -231,7 +231,7 @@ public static partial class RecordingQualityPolicy
         return RecordingResolutionTier.StandardDefinition;
     }
 
-    private static string RemoveDiacritics(string value)
+    public static string RemoveDiacritics(string value)
     {
         var decomposed = value.Normalize(NormalizationForm.FormD);
         var builder = new StringBuilder(decomposed.Length);

@@ -40,7 +40,7 @@ internal static class DesktopComposition
         // O servidor de licenças não faz parte deste código: o serviço desligado sempre recusa.
         ICloudLicenseUiService cloudLicense = DisabledCloudLicenseUiService.Instance;
         var laudo = new LaudoService(repository, paths);
-        var procedures = new SqliteProcedureUiService(repository, paths, settings, new UploadQueueEnqueueService(repository), laudo, startup);
+        var procedures = CreateProcedureService(repository, paths, settings, startup, laudo);
         var recordingGuard = new TrialRecordingGuard(cloudLicense, settings, repository);
         var capture = new CaptureHostUiService(settings, procedures, recordingGuard);
         _whatsAppService = new WhatsAppUiService(paths, cloudLicense, settings);
@@ -49,7 +49,7 @@ internal static class DesktopComposition
         var equipamentos = new EquipamentosUiService(repository);
         var filePicker = new WindowsFilePickerService();
         _updateService = new ApplicationUpdateUiService(paths);
-        // Não há transporte de envio para a nuvem nesta versão: a fila guarda as mídias.
+        // Não há transporte de envio para a nuvem nesta versão: nada entra na fila de envio.
         CloudUploadStatus.Set("Envio para a nuvem indisponível nesta versão; as mídias ficam guardadas neste computador.");
 
         SettingsUiServiceAtual = settings;
@@ -88,6 +88,13 @@ internal static class DesktopComposition
         _ = EnvioDeLogsService.TentarEnviarPendentesAsync(CancellationToken.None);
         return viewModel;
     }
+
+    /// <summary>
+    /// O serviço de exames como o programa o monta (também na janela de envio em massa): com o laudo
+    /// e sem fila de envio, porque esta versão não tem transporte para a nuvem.
+    /// </summary>
+    internal static SqliteProcedureUiService CreateProcedureService(OblaVoRepository repository, OblaVoPaths paths, ISettingsUiService settings, Task startup, LaudoService? laudo = null)
+        => new(repository, paths, settings, null, laudo ?? new LaudoService(repository, paths), startup);
 
     public static async Task ShutdownAsync()
     {

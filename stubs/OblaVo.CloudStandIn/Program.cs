@@ -64,7 +64,7 @@ app.MapPost("/agenda/avisar", (JsonObject body) => Autorizado(body) ?? Results.J
 
     var meio = (string?)body["meio"] ?? string.Empty;
     var texto = $"Ola, {(string?)item["paciente"]}! Lembramos o seu exame ({(string?)item["tipoExame"]}) em {(string?)item["dataTexto"]} as {(string?)item["horaTexto"]}.";
-    var telefone = new string(((string?)item["telefoneWhatsApp"] ?? (string?)item["telefone"] ?? string.Empty).Where(char.IsDigit).ToArray());
+    var telefone = new string((new[] { (string?)item["telefoneWhatsApp"], (string?)item["telefone"] }.FirstOrDefault(t => !string.IsNullOrWhiteSpace(t)) ?? string.Empty).Where(char.IsDigit).ToArray());
     var url = meio == "whatsapp" && telefone.Length > 0 ? $"https://wa.me/{telefone}?text={Uri.EscapeDataString(texto)}" : string.Empty;
     item["avisos"] = ((int?)item["avisos"] ?? 0) + 1;
     item["avisoMeio"] = meio;

@@ -65,6 +65,18 @@ public sealed class CameraTests
     }
 
     [Fact]
+    public async Task HttpExposureStepsAndIsConfirmedOnTheCamera()
+    {
+        using var camera = NovaCamera();
+        using var http = new OblaVoCameraHttpControlService();
+        await http.DetectarAsync($"{camera.Ip}:{camera.PortaHttp}");
+
+        Assert.Equal(3, await http.AjustarExposicaoAsync(+1));
+        Assert.Equal(4, await http.AjustarExposicaoAsync(+1));
+        Assert.Equal(4, camera.IndiceEv);
+    }
+
+    [Fact]
     public void G1ReplyIsReadAndBadCrcRefused()
     {
         // Reply to Estado() (Montar(0x00, 0x03)): command 0x00, no error, type 0x03, state "recording".

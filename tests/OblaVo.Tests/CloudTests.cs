@@ -42,6 +42,18 @@ public sealed class CloudTests : IDisposable
     }
 
     [Fact]
+    public async Task AgendaNoticeFallsBackToThePhoneForTheWhatsAppLink()
+    {
+        File.WriteAllText(Path.Combine(_store, "agenda.json"),
+            """[{"idAgenda":8,"dataHora":"2026-12-14T10:00:00","paciente":"Bia","telefone":"(11) 98888-7777","telefoneWhatsApp":"","tipoExame":"Colonoscopia"}]""");
+        await StartServerAsync();
+
+        var aviso = await new CloudAgendaClient().AvisarAsync(Email, Codigo, "inst-1", 8, "whatsapp", string.Empty, "recepcao", CancellationToken.None);
+
+        Assert.StartsWith("https://wa.me/11988887777?", aviso.Url);
+    }
+
+    [Fact]
     public async Task SavedReportIsSyncedAndTheLibraryImported()
     {
         File.WriteAllText(Path.Combine(_store, "biblioteca.json"),

@@ -33,6 +33,37 @@ public sealed class CoreDesktopServicesTests
     }
 
     [Fact]
+    public async Task ExamWithCapturedPhotosIsPurgedFromTheTrash()
+    {
+        using var root = new CoreTestRoot();
+        var procedures = await root.DesktopProceduresAsync();
+        var id = await root.ProcedureAsync();
+        await CoreTestRoot.PhotoAsync(procedures, id, "a.jpg");
+        await CoreTestRoot.PhotoAsync(procedures, id, "b.jpg");
+        var lixeira = new LixeiraService(root.Repository);
+
+        await lixeira.MoverParaLixeiraAsync(id);
+        var (ok, texto) = await lixeira.ExcluirDefinitivamenteAsync(id);
+
+        Assert.True(ok, texto);
+    }
+
+    [Fact]
+    public async Task CapturedPhotoIsDeletedLocallyFromTheProcedureFolder()
+    {
+        using var root = new CoreTestRoot();
+        var procedures = await root.DesktopProceduresAsync();
+        var id = await root.ProcedureAsync();
+        await CoreTestRoot.PhotoAsync(procedures, id, "a.jpg");
+        var foto = Assert.Single((await procedures.GetByIdAsync(id, default))!.Images);
+
+        await procedures.DeleteLocalMediaAsync(id, foto, default);
+
+        Assert.False(File.Exists(foto.FilePath));
+        Assert.Empty((await procedures.GetByIdAsync(id, default))!.Images);
+    }
+
+    [Fact]
     public async Task AuditEntryIsExportedAsCsv()
     {
         using var root = new CoreTestRoot();

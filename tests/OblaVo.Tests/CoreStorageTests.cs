@@ -8,6 +8,8 @@ using OblaVo.Core.Media;
 using OblaVo.Core.Models;
 using OblaVo.Core.Settings;
 using OblaVo.Core.Storage;
+using OblaVo.Desktop;
+using OblaVo.Desktop.Services;
 
 namespace OblaVo.Tests;
 
@@ -36,6 +38,25 @@ internal sealed class CoreTestRoot : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, "conteudo " + name);
         return path;
+    }
+
+    /// <summary>The procedure service as DesktopComposition joins it, the procedures folder set in Settings.</summary>
+    public async Task<SqliteProcedureUiService> DesktopProceduresAsync()
+    {
+        var startup = Repository.InitializeAsync();
+        var settings = new PersistentSettingsUiService(Paths, Repository, startup);
+        var model = await settings.LoadAsync();
+        model.ProceduresFolder = Path.Combine(Paths.RootDirectory, "procedimentos");
+        await settings.SaveAsync(model);
+        return DesktopComposition.CreateProcedureService(Repository, Paths, settings, startup);
+    }
+
+    /// <summary>A photo written to the procedure's media folder and added as the gallery adds it.</summary>
+    public static async Task PhotoAsync(SqliteProcedureUiService procedures, long procedureId, string name)
+    {
+        var path = Path.Combine((await procedures.GetMediaFolderAsync(procedureId, default))!, name);
+        await File.WriteAllBytesAsync(path, [0xFF, 0xD8, 0xFF, 0xD9]);
+        await procedures.AddMediaAsync(procedureId, path, "Imagem", null, default);
     }
 
     public void Dispose()

@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using OblaVo.Core.Dicom;
 using OblaVo.Core.Models;
+using OblaVo.Desktop;
 using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
 
@@ -92,6 +93,18 @@ public sealed class ReportTests
     }
 
     [Fact]
+    public async Task MassDeliveryPdfCarriesTheReport()
+    {
+        using var root = new CoreTestRoot();
+        var (_, laudo) = await LaudoAsync(root);
+        var procedimentos = DesktopComposition.CreateProcedureService(root.Repository, root.Paths, new MemorySettingsUiService(), Task.CompletedTask);
+
+        var item = Assert.Single((await new EnvioEmMassaService(procedimentos).PrepararAsync([laudo.IdProcedimento])).Itens);
+
+        Assert.Contains("Mucosa", Encoding.Latin1.GetString(File.ReadAllBytes(item.PdfCaminho)));
+    }
+
+    [Fact]
     public async Task SignedPdfValidatesAndItsRangeLeavesOutTheHexString()
     {
         using var root = new CoreTestRoot();
@@ -131,6 +144,21 @@ public sealed class ReportTests
         Assert.Equal(["Finalizado", "Sem laudo"], relatorio.ExamesDoPeriodo.Select(e => e.Situacao).Order());
         Assert.Contains("Exames;2", csv);
         Assert.Contains("\"Joana\";", csv);
+    }
+
+    [Fact]
+    public async Task ClinicalStatisticsAverageTheTimeFromExamToReport()
+    {
+        using var root = new CoreTestRoot();
+        var laudos = new LaudoService(root.Repository, root.Paths);
+        var procedimentos = DesktopComposition.CreateProcedureService(root.Repository, root.Paths, new MemorySettingsUiService(), root.Repository.InitializeAsync(), laudos);
+        var id = await procedimentos.CreateAsync(new ProcedureDraftUiModel(DateTimeOffset.Now.AddHours(-2), "Ana", null, null, null, null, null, null, null, null, null, null,
+            null, null, "Endoscopia", null, null, null, null, null, string.Empty), default);
+        await laudos.SalvarLaudoAsync(new LaudoRegistro { IdProcedimento = id, Status = LaudoStatus.Finalizado, Achados = "Normal." });
+
+        var relatorio = await new RelatorioClinicoService(root.Repository).CarregarAsync(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
+
+        Assert.Equal("2 hora(s)", relatorio.TempoMedioAteLaudo);
     }
 
     [Fact]

@@ -89,6 +89,15 @@ public sealed class ShellTests
     }
 
     [Fact]
+    public void HelpIsFoundForTheAccentedPageTitles()
+    {
+        var textos = new[] { "Início", "Histórico", "Configurações", "Transmissão ao vivo", "Relatórios" }.Select(AjudaContextual.ParaTela).ToArray();
+
+        Assert.Equal(5, textos.Distinct().Count());
+        Assert.DoesNotContain(AjudaContextual.Geral(), textos);
+    }
+
+    [Fact]
     public async Task PreviewOfAMissingFileReportsItUnavailable()
     {
         var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mp4");

@@ -3,7 +3,8 @@ using OblaVo.Core.Models;
 namespace OblaVo.Core.Storage;
 
 /// <summary>
-/// Removal of local copies. Only files proven inside the app's media folder are deleted; cloud
+/// Removal of local copies. Only files proven inside the procedure's media folder (mediaFolder, or
+/// else the app's media folder) are deleted; cloud
 /// data, reports and complementary files are never touched. A file still in the active upload
 /// queue is refused unless the cloud is not configured (then that queue can never be sent).
 /// </summary>
@@ -16,7 +17,7 @@ public sealed partial class OblaVoRepository
         "Há arquivo(s) na fila ativa ou em envio. Aguarde a confirmação do envio antes de excluir a cópia local.";
 
     public async Task<ManualMediaRemovalPreview> InspectLocalMediaDeletionAsync(
-        ManualMediaRemovalRequest request, bool cloudUnconfigured, CancellationToken cancellationToken = default)
+        ManualMediaRemovalRequest request, bool cloudUnconfigured, string? mediaFolder = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         var visible = request.Kind == UploadMediaKind.Image
@@ -28,7 +29,7 @@ public sealed partial class OblaVoRepository
             return new ManualMediaRemovalPreview(false, "A mídia não está mais neste procedimento.", false);
         }
 
-        var (fileExists, outside) = CheckLocalFile(request.FilePath);
+        var (fileExists, outside) = CheckLocalFile(request.FilePath, mediaFolder);
         if (outside)
         {
             return new ManualMediaRemovalPreview(false, "O arquivo não está na pasta de mídia do OblaVo e não será apagado por aqui.", fileExists);
@@ -46,9 +47,9 @@ public sealed partial class OblaVoRepository
 
     /// <summary>Checks again, deletes the file when present, hides the record and drops its unsent queue items.</summary>
     public async Task<LocalMediaDeletionResult> DeleteMediaLocallyAsync(
-        ManualMediaRemovalRequest request, bool cloudUnconfigured, CancellationToken cancellationToken = default)
+        ManualMediaRemovalRequest request, bool cloudUnconfigured, string? mediaFolder = null, CancellationToken cancellationToken = default)
     {
-        var preview = await InspectLocalMediaDeletionAsync(request, cloudUnconfigured, cancellationToken).ConfigureAwait(false);
+        var preview = await InspectLocalMediaDeletionAsync(request, cloudUnconfigured, mediaFolder, cancellationToken).ConfigureAwait(false);
         if (!preview.Allowed)
         {
             throw new InvalidOperationException(preview.Reason);
@@ -56,7 +57,7 @@ public sealed partial class OblaVoRepository
 
         if (preview.FileExists)
         {
-            File.Delete(OblaVoPaths.EnsureWithin(_database.Paths.MediaDirectory, request.FilePath));
+            File.Delete(OblaVoPaths.EnsureWithin(mediaFolder ?? _database.Paths.MediaDirectory, request.FilePath));
         }
 
         var (table, column) = request.Kind == UploadMediaKind.Image
@@ -73,7 +74,7 @@ public sealed partial class OblaVoRepository
     }
 
     public async Task<LocalProcedureDeletionPreview> InspectProcedureLocalDeletionAsync(
-        long procedureId, IReadOnlyList<ManualMediaRemovalRequest> media, bool cloudUnconfigured, CancellationToken cancellationToken = default)
+        long procedureId, IReadOnlyList<ManualMediaRemovalRequest> media, bool cloudUnconfigured, string? mediaFolder = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(media);
         if (await GetProcedureAsync(procedureId, cancellationToken: cancellationToken).ConfigureAwait(false) is null)
@@ -86,7 +87,7 @@ public sealed partial class OblaVoRepository
         int missing = 0, unconfirmed = 0;
         foreach (var request in media)
         {
-            var (exists, outside) = CheckLocalFile(request.FilePath);
+            var (exists, outside) = CheckLocalFile(request.FilePath, mediaFolder);
             if (outside)
             {
                 return new LocalProcedureDeletionPreview
@@ -120,7 +121,7 @@ public sealed partial class OblaVoRepository
 
     /// <summary>Deletes the plan's files (each checked again) and then the procedure, its media and its queue rows.</summary>
     public async Task<LocalProcedureDeletionResult> DeleteProcedureLocallyAsync(
-        LocalProcedureDeletionPreview plan, CancellationToken cancellationToken = default)
+        LocalProcedureDeletionPreview plan, string? mediaFolder = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(plan);
         if (!plan.Allowed)
@@ -132,7 +133,7 @@ public sealed partial class OblaVoRepository
         foreach (var file in plan.Files)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var path = OblaVoPaths.EnsureWithin(_database.Paths.MediaDirectory, file);
+            var path = OblaVoPaths.EnsureWithin(mediaFolder ?? _database.Paths.MediaDirectory, file);
             if (File.Exists(path))
             {
                 File.Delete(path);
@@ -161,12 +162,12 @@ public sealed partial class OblaVoRepository
         state is UploadQueueState.Preparing or UploadQueueState.Queued or UploadQueueState.Uploading or UploadQueueState.Retry;
 
     /// <summary>Whether the file exists, and whether it exists outside the media folder (so it may not be deleted here).</summary>
-    private (bool Exists, bool Outside) CheckLocalFile(string? path)
+    private (bool Exists, bool Outside) CheckLocalFile(string? path, string? mediaFolder)
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return (false, false);
         try
         {
-            OblaVoPaths.EnsureWithin(_database.Paths.MediaDirectory, path);
+            OblaVoPaths.EnsureWithin(mediaFolder ?? _database.Paths.MediaDirectory, path);
             return (true, false);
         }
         catch (ArgumentException)

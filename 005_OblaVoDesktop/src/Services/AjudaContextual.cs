@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using OblaVo.Capture.Contracts;
 
 namespace OblaVo.Desktop.Services;
 
@@ -10,9 +11,8 @@ namespace OblaVo.Desktop.Services;
 internal static class AjudaContextual
 {
     /// <summary>
-    /// Screen help keyed by window title, compared ignoring case but not accents. A title written
-    /// "Configurações" only reaches this table through the prefix fallback in ParaTela, and only if
-    /// some key is a prefix of it.
+    /// Screen help keyed by window title, compared ignoring case and accents (ParaTela strips the
+    /// title's accents, so "Configurações" finds "Configuracoes").
     /// </summary>
     private static readonly Dictionary<string, string> PorTela = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -60,7 +60,7 @@ internal static class AjudaContextual
         // A missing title still yields useful help rather than an empty panel.
         if (string.IsNullOrWhiteSpace(titulo)) return Geral();
         // Trimming lets titles padded with spaces hit the exact key.
-        var chave = titulo.Trim();
+        var chave = RecordingQualityPolicy.RemoveDiacritics(titulo.Trim());
         // An exact match is tried first, so a longer key such as "Lixeira do editor" is found
         // before the prefix rule could map it to "Lixeira".
         if (PorTela.TryGetValue(chave, out var texto)) return texto;

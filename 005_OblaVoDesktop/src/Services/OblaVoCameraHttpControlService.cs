@@ -350,7 +350,8 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
         // The value sent is the option's code, not its position in the list.
         await EnviarAsync("/app/setparamvalue?param=ev&value=" + escolhida.Indice.ToString(CultureInfo.InvariantCulture), "luz", cancellationToken).ConfigureAwait(false);
 
-        // confirma na própria câmera o que mudou, em vez de só acreditar no "enviado"
+        // confirma na própria câmera o que mudou, em vez de só acreditar no "enviado": busca o mapa de novo
+        _mapaDeParametros = string.Empty;
         var depois = await LerExposicaoAsync(cancellationToken).ConfigureAwait(false);
         // A null reread does not undo the send. The state then falls back to the option that was
         // just requested.

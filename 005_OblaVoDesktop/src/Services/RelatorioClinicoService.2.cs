@@ -293,7 +293,7 @@ WHERE COALESCE(p.""Deletado"", 0) = 0
             {
                 if (!DateTime.TryParseExact(
                         leitor.GetString(0).Trim(),
-                        new[] { "dd/MM/yyyy HH:mm", "dd/MM/yyyy H:mm", "dd/MM/yyyy" },
+                        new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy HH:mm", "dd/MM/yyyy H:mm", "dd/MM/yyyy" },
                         CultureInfo.GetCultureInfo("pt-BR"),
                         DateTimeStyles.None,
                         out var exame)

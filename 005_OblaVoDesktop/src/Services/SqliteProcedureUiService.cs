@@ -53,7 +53,7 @@ internal sealed class SqliteProcedureUiService : IProcedureUiService, IMediaTran
         await EnsureInitializedAsync(token).ConfigureAwait(false);
         var cloudUnconfigured = await IsCloudUnconfiguredForLocalDeletionAsync(procedureId, token).ConfigureAwait(false);
         var request = LocalMediaRemovalRequest.Create(procedureId, media);
-        return await _repository.InspectLocalMediaDeletionAsync(request, cloudUnconfigured, token).ConfigureAwait(false);
+        return await _repository.InspectLocalMediaDeletionAsync(request, cloudUnconfigured, await GetMediaFolderAsync(procedureId, token).ConfigureAwait(false), token).ConfigureAwait(false);
     }
 
     public async Task<LocalMediaDeletionResult> DeleteLocalMediaAsync(long procedureId, MediaAssetUiModel media, CancellationToken token)
@@ -61,7 +61,7 @@ internal sealed class SqliteProcedureUiService : IProcedureUiService, IMediaTran
         await EnsureInitializedAsync(token).ConfigureAwait(false);
         var cloudUnconfigured = await IsCloudUnconfiguredForLocalDeletionAsync(procedureId, token).ConfigureAwait(false);
         var request = LocalMediaRemovalRequest.Create(procedureId, media);
-        return await _repository.DeleteMediaLocallyAsync(request, cloudUnconfigured, token).ConfigureAwait(false);
+        return await _repository.DeleteMediaLocallyAsync(request, cloudUnconfigured, await GetMediaFolderAsync(procedureId, token).ConfigureAwait(false), token).ConfigureAwait(false);
     }
 
     public async Task<long> CreateAsync(
@@ -396,13 +396,13 @@ internal sealed class SqliteProcedureUiService : IProcedureUiService, IMediaTran
             .ToArray();
         var procedure = await _repository.GetProcedureAsync(procedureId, cancellationToken: cancellationToken).ConfigureAwait(false);
         var cloudUnconfigured = IsCloudUnconfiguredForLocalDeletion(settings, procedure);
-        return await _repository.InspectProcedureLocalDeletionAsync(procedureId, media, cloudUnconfigured, cancellationToken).ConfigureAwait(false);
+        return await _repository.InspectProcedureLocalDeletionAsync(procedureId, media, cloudUnconfigured, await GetMediaFolderAsync(procedureId, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<LocalProcedureDeletionResult> DeleteLocalAsync(LocalProcedureDeletionPreview plan, CancellationToken cancellationToken)
     {
         await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
-        return await _repository.DeleteProcedureLocallyAsync(plan, cancellationToken).ConfigureAwait(false);
+        return await _repository.DeleteProcedureLocallyAsync(plan, await GetMediaFolderAsync(plan.ProcedureId, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<bool> IsCloudUnconfiguredForLocalDeletionAsync(long procedureId, CancellationToken cancellationToken)

@@ -99,7 +99,7 @@ public partial class EnvioMassaWindow : Window
         // it, so the constructor does not block on database initialization.
         var startup = repository.InitializeAsync();
         var settings = new PersistentSettingsUiService(paths, repository, startup);
-        _procedimentos = new SqliteProcedureUiService(repository, paths, settings, startup);
+        _procedimentos = DesktopComposition.CreateProcedureService(repository, paths, settings, startup);
         _envio = new EnvioEmMassaService(_procedimentos);
 
         var hoje = DateTime.Today;
