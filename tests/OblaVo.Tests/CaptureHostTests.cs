@@ -81,6 +81,98 @@ public sealed class CaptureHostTests
     }
 
     [Fact]
+    public async Task HostRollsSegmentsOverStopsCaptureAndFinishesTheOpenSegmentWhenTheClientLeaves()
+    {
+        string folder = Directory.CreateTempSubdirectory("oblavo-host-").FullName;
+        string pipeName = "oblavo.test." + Guid.NewGuid().ToString("N");
+        using var host = StartHost("--pipe", pipeName);
+        try
+        {
+            var events = new List<CaptureEvent>();
+            var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await pipe.ConnectAsync(20_000);
+            var reader = new StreamReader(pipe);
+            var writer = new StreamWriter(pipe) { NewLine = "\n", AutoFlush = true };
+            async Task<T> Next<T>(Func<T, bool> match) where T : CaptureEvent
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                while (true)
+                {
+                    events.Add(CaptureProtocol.DeserializeEvent((await reader.ReadLineAsync(timeout.Token))!));
+                    if (events[^1] is T found && match(found)) return found;
+                }
+            }
+            async Task<CommandResultEvent> Send(CaptureCommand command)
+            {
+                await writer.WriteLineAsync(CaptureProtocol.SerializeCommand(command));
+                return await Next<CommandResultEvent>(result => result.CommandId == command.CommandId);
+            }
+            Assert.Equal("no_frame_available", (await Send(new TakePhotoCommand { OutputPath = Path.Combine(folder, "foto.jpg") })).ErrorCode);
+
+            Assert.True((await Send(new StartCaptureCommand { DeviceName = CaptureTestCamera.DeviceName })).Success);
+            var metadata = new CaptureMediaMetadata { PatientName = "Paciente Teste" };
+            Assert.True((await Send(new StartRecordingCommand { OutputDirectory = folder, SegmentDurationSeconds = 1, Metadata = metadata })).Success);
+            await Next<RecordingSegmentEvent>(segment => segment.SegmentNumber == 2 && segment.State == RecordingSegmentState.Completed);
+            Assert.True((await Send(new StopCaptureCommand())).Success);
+            Assert.Contains(events, item => item is CaptureStateChangedEvent { State: CaptureState.Idle });
+            var segments = events.OfType<RecordingSegmentEvent>().Where(item => item.State == RecordingSegmentState.Completed).ToList();
+            Assert.True(segments.Count >= 3 && segments.All(segment => segment.MetadataWritten && Playable(segment.FilePath)));
+            var probe = Process.Start(new ProcessStartInfo("ffprobe", ["-v", "error", "-show_entries", "format_tags=oblavo_patient", "-of", "csv=p=0", segments[0].FilePath]) { RedirectStandardOutput = true })!;
+            Assert.Equal("Paciente Teste", (await probe.StandardOutput.ReadToEndAsync()).Trim());
+
+            // The client goes away mid-recording: the open segment is still finished under its final name.
+            Assert.True((await Send(new StartCaptureCommand { DeviceName = CaptureTestCamera.DeviceName })).Success);
+            Assert.True((await Send(new StartRecordingCommand { OutputDirectory = folder })).Success);
+            var open = events.OfType<RecordingSegmentEvent>().Last();
+            await Next<HeartbeatEvent>(beat => beat.RecordingFramesWritten > 5);
+            pipe.Dispose();
+            Assert.True(host.WaitForExit(30_000));
+            Assert.Equal(0, host.ExitCode);
+            Assert.True(Playable(open.FilePath.Replace(".partial.mp4", ".mp4")));
+            Assert.Empty(Directory.GetFiles(folder, "*.partial.mp4"));
+        }
+        finally
+        {
+            if (!host.HasExited) host.Kill();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    private static bool Playable(string path)
+    {
+        using var video = new VideoCapture(path);
+        using var frame = new Mat();
+        return video.Read(frame) && !frame.Empty();
+    }
+
+    [Fact]
+    public void WorkersAnswerWithAThumbnailAndFrames()
+    {
+        // The workers take drive-letter paths only: a folder named "C:" in the working folder gives one here.
+        string folder = Directory.CreateTempSubdirectory("oblavo-worker-").FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "C:"));
+        File.Copy(Path.Combine(Path.GetDirectoryName(FindHost())!, "Assets", "Demo", "VIDEO-EXEMPLO-35SEGUNDOS.mp4"), Path.Combine(folder, "C:", "video.mp4"));
+        string[] Run(string mode, string request)
+        {
+            var start = new ProcessStartInfo("dotnet", [FindHost(), mode]) { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using var worker = Process.Start(start)!;
+            worker.StandardInput.WriteLine(Convert.ToBase64String(Encoding.UTF8.GetBytes(request)));
+            worker.StandardInput.Close();
+            var lines = worker.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            Assert.True(worker.WaitForExit(30_000) && worker.ExitCode == 0);
+            return lines;
+        }
+        try
+        {
+            var thumbnail = Assert.Single(Run("--thumbnail", "C:/video.mp4"));
+            Assert.StartsWith("OBLAVO_THUMBNAIL_V1:iVBORw0KGgo", thumbnail);
+            var frames = Run("--frames", "C:/video.mp4\t0,2.5");
+            Assert.Equal(["OBLAVO_FRAMES_V1:0:iVBORw0KGgo", "OBLAVO_FRAMES_V1:1:iVBORw0KGgo"], frames.Select(line => line[..30]));
+        }
+        finally { Directory.Delete(folder, recursive: true); }
+    }
+
+    [Fact]
     public async Task HostEndsCleanlyWhenTheClientGoesAway()
     {
         string pipeName = "oblavo.test." + Guid.NewGuid().ToString("N");
