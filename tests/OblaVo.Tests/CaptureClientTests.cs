@@ -78,6 +78,42 @@ public sealed class CaptureClientTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task LivePreviewSendsRawFramesAndAPhotoNeedsTheProceduresFolder()
+    {
+        await using var capture = Create(new PaidLicence());
+        PreviewFrameEventArgs? raw = null;
+        capture.PreviewFrameReceived += (_, frame) => { if (frame.PixelFormat == "bgr24") raw = frame; };
+        await capture.StartLivePreviewAsync(CaptureDeviceSelectionPolicy.TestCameraDeviceId);
+        await WaitForAsync(() => raw is not null);
+        Assert.True(raw!.Stride >= raw.Width * 3 && raw.PixelBytes.Length == raw.Stride * raw.Height);
+
+        _settings.Value.ProceduresFolder = string.Empty;
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => capture.CaptureImageAsync(_procedureId));
+        Assert.Equal("A pasta operacional de procedimentos não foi configurada.", refused.Message);
+        Assert.Empty((await _procedures.GetByIdAsync(_procedureId, default))!.Images);
+    }
+
+    [Fact]
+    public async Task VideoIsRepairedIntoACopyAndAFramePastTheEndIsRefused()
+    {
+        var video = Path.Combine(_root, "video.mp4");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Assets", "Demo", "VIDEO-EXEMPLO-35SEGUNDOS.mp4"), video);
+        MediaAssetUiModel Asset(string path) => new(1, "video", "Vídeo", null, path, true, false, null, string.Empty);
+        var repair = new MediaRepairService();
+
+        var repaired = await repair.RepairVideoAsync(Asset(video), default);
+        Assert.True(repaired.Success);
+        Assert.NotEqual(video, repaired.OutputPath);
+        Assert.True(new FileInfo(repaired.OutputPath).Length > 0);
+        var missing = await repair.RepairVideoAsync(Asset(Path.Combine(_root, "ausente.mp4")), default);
+        Assert.Equal((false, "Arquivo não encontrado neste computador."), (missing.Success, missing.Message));
+
+        var pastTheEnd = await Assert.ThrowsAsync<InvalidDataException>(() => VideoFrameExtractionService.ExtractFrameAsync(video, _root, TimeSpan.FromSeconds(60), default));
+        Assert.Equal("O vídeo não tem quadro nesse segundo.", pastTheEnd.Message);
+        Assert.Empty(Directory.GetFiles(_root, "quadro-*"));
+    }
+
+    [Fact]
     public async Task RecordingIsRefusedWhenTheLicenceIsRefused()
     {
         var licences = DisabledCloudLicenseUiService.Instance;
