@@ -12,7 +12,7 @@ public sealed class CameraTests
         => new(new IPAddress([127, 50, (byte)Random.Shared.Next(1, 255), (byte)Random.Shared.Next(1, 255)]), portaHttp: 0);
 
     [Fact]
-    public async Task G1BackendTogglesRecordingAndReadsItBack()
+    public async Task G1BackendTogglesRecordingPhotographsAndZooms()
     {
         using var camera = NovaCamera();
         await using var router = new OblaVoCameraControlRouter();
@@ -25,6 +25,36 @@ public sealed class CameraTests
         await router.AtualizarEstadoAsync();
         Assert.True(router.Gravando);
         Assert.True(camera.Gravando);
+
+        await router.FotoAsync();
+        Assert.Equal(1, camera.Fotos);
+        await router.AjustarZoomAsync(+1);
+        Assert.Equal(1.25, router.FatorZoom);
+    }
+
+    [Fact]
+    public async Task PtpIpRouterStartsAndStopsRecordingAndHearsTheCameraEvent()
+    {
+        using var camera = NovaCamera();
+        await using var router = new OblaVoCameraControlRouter();
+        Assert.True(await router.ConectarAsync("POV", camera.Ip.ToString()));
+        Assert.Equal(BackendCameraOblaVo.IcatchPtpIp, router.Backend);
+
+        await router.AlternarGravacaoAsync();
+        Assert.True(router.Gravando);
+        await router.AlternarGravacaoAsync();
+        Assert.False(router.Gravando);
+        for (var tentativa = 0; tentativa < 50 && !router.Log.ToArray().Any(linha => linha.StartsWith("evento da camera 0x400D")); tentativa++) await Task.Delay(100);
+        Assert.Contains(router.Log.ToArray(), linha => linha.StartsWith("evento da camera 0x400D"));
+    }
+
+    [Fact]
+    public async Task AbsentCameraIsNotConnectedAndCommandsPointToSupport()
+    {
+        await using var router = new OblaVoCameraControlRouter();
+        Assert.False(await router.ConectarAsync("DENTALPRO", "127.49.0.1"));
+        var erro = await Assert.ThrowsAsync<InvalidOperationException>(() => router.FotoAsync());
+        Assert.Contains("envie o diagnostico da camera para o suporte", erro.Message);
     }
 
     [Fact]
