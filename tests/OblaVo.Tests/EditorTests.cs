@@ -50,6 +50,46 @@ public sealed class EditorTests : IDisposable
     }
 
     [Fact]
+    public async Task HigherVideoTrackGoesOverTheLowestAtItsStart()
+    {
+        var red = await GenerateAsync("red.mp4", "-f", "lavfi", "-i", "color=c=red:s=320x240:r=25:d=6", "-f", "lavfi", "-i", "sine=d=6", "-shortest", "-pix_fmt", "yuv420p");
+        var blue = await GenerateAsync("blue.mp4", "-f", "lavfi", "-i", "color=c=blue:s=320x240:r=25:d=4", "-pix_fmt", "yuv420p");
+        var output = Path.Combine(_dir, "trilhas.mp4");
+        // Ordered as VideoEditorViewModel sends them: by timeline start, the higher track first.
+        await new FfmpegVideoEditorExportService().ExportAsync(new VideoEditorExportRequest(red, output, VideoEditorEncoderMode.CpuH264, [])
+        {
+            MediaClips = [new(red, "red", 0, null, VideoEditorTransitionKind.None), new(blue, "blue", 0, null, VideoEditorTransitionKind.None, 1, VideoTrackIndex: 2)],
+            FrameWidth = 320,
+            FrameHeight = 240
+        }, new SyncProgress([]), CancellationToken.None);
+
+        Assert.InRange((await FfmpegVideoEditorExportService.ProbeAsync(output)).DurationSeconds!.Value, 5.9, 6.2);
+        foreach (var (second, blueOnTop) in new[] { (0.5, false), (3, true), (5.5, false) })
+        {
+            var pixel = await PixelAsync(output, second, 160, 120);
+            Assert.True(blueOnTop ? pixel[2] > 200 && pixel[0] < 60 : pixel[0] > 200 && pixel[2] < 60, $"{second}s: {string.Join(",", pixel)}");
+        }
+    }
+
+    [Fact]
+    public async Task RotatedTextIsExportedRotated()
+    {
+        var red = await ClipAsync("a.mp4", "red");
+        var output = Path.Combine(_dir, "rodado.mp4");
+        // A white box from (160, 20) to the right, turned 90° clockwise about that corner: it then runs downwards.
+        await new FfmpegVideoEditorExportService().ExportAsync(new VideoEditorExportRequest(red, output, VideoEditorEncoderMode.CpuH264,
+            [new VideoTextOverlay("MMMMMM", 0, 2, 160, 20, 30, "Branco", true, 90, "#FFFFFFFF", 10)]) { FrameWidth = 320, FrameHeight = 240 },
+            new SyncProgress([]), CancellationToken.None);
+
+        Assert.True((await PixelAsync(output, 1, 150, 120))[1] > 200);
+        Assert.True((await PixelAsync(output, 1, 250, 35))[1] < 60);
+    }
+
+    // The (R, G, B) bytes of one pixel of the frame at the given second.
+    private async Task<byte[]> PixelAsync(string video, double second, int x, int y) => await File.ReadAllBytesAsync(await GenerateAsync($"px{second}-{x}-{y}.rgb",
+        "-ss", second.ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", video, "-frames:v", "1", "-vf", $"format=rgb24,crop=1:1:{x}:{y}", "-f", "rawvideo", "-pix_fmt", "rgb24"));
+
+    [Fact]
     public async Task CancelledExportLeavesNoOutput()
     {
         var first = await GenerateAsync("long.mp4", "-f", "lavfi", "-i", "testsrc=s=640x480:r=25:d=60", "-pix_fmt", "yuv420p", "-preset", "ultrafast");
