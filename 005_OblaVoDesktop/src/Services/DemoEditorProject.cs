@@ -46,17 +46,18 @@ public static class DemoEditorProject
 
     public static IEnumerable<double> VideoSplitSeconds { get; } = [8d, 14d];
 
+    // Positions, font sizes and paddings are in the editor's preview units (a 640×360 frame at start).
     public static IReadOnlyList<DemoTextLayerDefinition> TextLayers { get; } =
     [
-        new("Título (exemplo)", "Exemplo: vídeo editado no OblaVo", 1, 0, 4, false, 44, "Branco", true, "#99000000", 14, 60, 60, 1d),
-        new("Legenda (exemplo)", "Mude este texto, arraste-o na prévia ou apague-o", 2, 4, 6, false, 32, "Amarelo", true, "#66000000", 10, 60, 900, 1d),
-        new("Assinatura (exemplo)", "Dr(a). Exemplo · CRM 00000", 1, 10, 0, true, 28, "Branco", false, "#59000000", 8, 60, 980, 1d)
+        new("Título (exemplo)", "Exemplo: vídeo editado no OblaVo", 1, 0, 4, false, 15, "Branco", true, "#99000000", 5, 20, 20, 1d),
+        new("Legenda (exemplo)", "Mude este texto, arraste-o na prévia ou apague-o", 2, 4, 6, false, 11, "Amarelo", true, "#66000000", 3, 20, 300, 1d),
+        new("Assinatura (exemplo)", "Dr(a). Exemplo · CRM 00000", 1, 10, 0, true, 9, "Branco", false, "#59000000", 3, 20, 327, 1d)
     ];
 
     public static IReadOnlyList<DemoAnnotationDefinition> Annotations { get; } =
     [
-        new("Seta (exemplo)", "➜", "Região de interesse", 5, 5, 820, 420, 36, 1d),
-        new("Marcador (exemplo)", "●", "Detalhe", 15, 5, 1100, 560, 32, 1d)
+        new("Seta (exemplo)", "➜", "Região de interesse", 5, 5, 273, 140, 12, 1d),
+        new("Marcador (exemplo)", "●", "Detalhe", 15, 5, 367, 187, 11, 1d)
     ];
 
     /// <summary>The example logo shipped beside the sample video, or null when it is not installed.</summary>
