@@ -1,6 +1,8 @@
 using System.ComponentModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using OblaVo.Desktop.Models;
@@ -105,7 +107,6 @@ public partial class VideoEditorView : UserControl
         if (_viewModel is null || sender is not FrameworkElement { DataContext: { } item } element) return;
         switch (item)
         {
-            case VideoEditorClipUiModel: _viewModel.SelectClipCommand.Execute(item); break;
             case VideoEditorAudioClipUiModel: _viewModel.SelectAudioClipCommand.Execute(item); break;
             case VideoEditorLayerUiModel: _viewModel.SelectTextLayerCommand.Execute(item); break;
             case VideoEditorAnnotationUiModel: _viewModel.SelectAnnotationCommand.Execute(item); break;
@@ -114,6 +115,7 @@ public partial class VideoEditorView : UserControl
             case VideoEditorPenStrokeUiModel: _viewModel.SelectPenStrokeCommand.Execute(item); break;
         }
 
+        _viewModel.SelectTimelineClipForDrag(item);
         _viewModel.BeginTimelineClipDrag(item);
         _dragged = item;
         _dragOffset = e.GetPosition(element);
@@ -153,6 +155,45 @@ public partial class VideoEditorView : UserControl
     }
 
     private void Overlay_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => TimelineItem_MouseLeftButtonUp(sender, e);
+
+    // The wheel scales the overlay under the pointer; with Shift held it rotates it. The live preview image's DataContext is the view model.
+    private void Overlay_MouseWheel(object sender, MouseWheelEventArgs e)
+    {
+        if (_viewModel is null || sender is not FrameworkElement { DataContext: { } item }) return;
+        _viewModel.AdjustOverlayWithMouseWheel(item is VideoEditorViewModel ? _viewModel.LiveReactionPreview : item, e.Delta, Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));
+        e.Handled = true;
+    }
+
+    private void OverlayGrip_DragStarted(object sender, DragStartedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: { } item }) _viewModel?.BeginOverlayEdit(item);
+    }
+
+    // Texts and annotations scale with the grip's horizontal drag; logos and webcam clips take the new size.
+    private void OverlayResize_DragDelta(object sender, DragDeltaEventArgs e)
+    {
+        if (_viewModel is null || sender is not Thumb { DataContext: { } item, Parent: FrameworkElement box } thumb) return;
+        if (item is VideoEditorLayerUiModel or VideoEditorAnnotationUiModel)
+            _viewModel.ScaleOverlay(item, (thumb.Tag as double? ?? 1) * (box.ActualWidth + e.HorizontalChange) / Math.Max(1, box.ActualWidth));
+        else _viewModel.ResizeOverlay(item, box.ActualWidth + e.HorizontalChange, box.ActualHeight + e.VerticalChange);
+    }
+
+    // One degree per pixel dragged sideways.
+    private void OverlayRotate_DragDelta(object sender, DragDeltaEventArgs e)
+    {
+        if (sender is Thumb { DataContext: { } item } thumb) _viewModel?.RotateOverlay(item, (thumb.Tag as double? ?? 0) + e.HorizontalChange);
+    }
+
+    private void PenDuration_DragDelta(object sender, DragDeltaEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: { } stroke }) _viewModel?.AdjustPenStrokeDurationFromView(stroke, e.HorizontalChange);
+    }
+
+    private void PenDuration_Click(object sender, RoutedEventArgs e)
+    {
+        if (_viewModel?.SelectedPenStroke is { } stroke && sender is FrameworkElement { Tag: string step })
+            _viewModel.SetPenStrokeDurationFromView(stroke, stroke.DurationSeconds + double.Parse(step, CultureInfo.InvariantCulture));
+    }
 
     private void OverlayCanvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
