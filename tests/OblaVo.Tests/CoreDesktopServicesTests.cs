@@ -1,5 +1,8 @@
+using OblaVo.Core.Models;
 using OblaVo.Core.Storage;
+using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
+using OblaVo.Desktop.ViewModels;
 
 namespace OblaVo.Tests;
 
@@ -70,4 +73,52 @@ public sealed class CoreDesktopServicesTests
         await root.ProcedureAsync("Outro");
         Assert.NotEqual(before, await monitor.GetVersionAsync(default));
     }
+
+    [Fact]
+    public async Task NewProcedureRefusesABadEmailOrTimeAndSavesNothing()
+    {
+        using var root = new CoreTestRoot();
+        await root.Repository.InitializeAsync();
+        var settings = new PersistentSettingsUiService(root.Paths, root.Repository, Task.CompletedTask);
+        var procedures = new SqliteProcedureUiService(root.Repository, root.Paths, settings);
+        await using var capture = new CaptureHostUiService(settings, procedures, new TrialRecordingGuard(DisabledCloudLicenseUiService.Instance, settings, root.Repository));
+        var page = new NewProcedureViewModel(procedures, capture, settings, new RecordingDialogs(), (_, _, _) => { }) { PatientName = "Ana", Email = "ana.exemplo.com" };
+
+        page.SaveCommand.Execute(null);
+        Assert.Equal("Informe um e-mail válido ou deixe o campo vazio.", page.StatusMessage);
+        page.Email = "ana@exemplo.com";
+        page.ProcedureTime = "25:00";
+        page.SaveCommand.Execute(null);
+        Assert.Equal("Informe a hora no formato HH:mm.", page.StatusMessage);
+        Assert.True(page.StatusIsError);
+        Assert.Empty(await procedures.SearchAsync("Ana", default));
+    }
+
+    [Fact]
+    public async Task PatientHistoryListsTheOtherExamsOfThePatientNewestFirst()
+    {
+        using var root = new CoreTestRoot();
+        var atual = await root.ProcedureAsync("Maria Silva");
+        var janeiro = await root.Repository.CreateProcedureAsync(new Procedimento { Nome = "maria silva ", Data = "10/01/2024 09:00:00", Deletado = 0 });
+        var fevereiro = await root.Repository.CreateProcedureAsync(new Procedimento { Nome = "MARIA SILVA", Data = "02/02/2024 08:00:00", Deletado = 0 });
+        await root.ProcedureAsync("Mariana");
+        await new LixeiraService(root.Repository).MoverParaLixeiraAsync(await root.ProcedureAsync("Maria Silva"));
+        await new LaudoService(root.Repository, root.Paths).SalvarLaudoAsync(new LaudoRegistro { IdProcedimento = fevereiro, Status = LaudoStatus.Finalizado, Conclusao = "Gastrite\n  leve." });
+        var historico = new HistoricoPacienteService(root.Repository);
+
+        var lista = await historico.BuscarAsync("Maria Silva", atual);
+
+        Assert.Equal([fevereiro, janeiro], lista.Select(item => item.IdProcedimento));
+        Assert.Equal((new DateTime(2024, 2, 2, 8, 0, 0), "Finalizado", "Gastrite leve."), (lista[0].Data!.Value.DateTime, lista[0].StatusLaudo, lista[0].ConclusaoResumo));
+        Assert.Empty(await historico.BuscarAsync("Ma"));
+    }
+}
+
+/// <summary>The test's own dialog answers: records what a page shows and confirms every question.</summary>
+internal sealed class RecordingDialogs : IUserDialogService
+{
+    public List<string> Shown { get; } = [];
+    public void ShowInformation(string message, string title = "OblaVo") => Shown.Add(message);
+    public void ShowError(string message, string title = "OblaVo") => Shown.Add(message);
+    public bool Confirm(string message, string title = "OblaVo") => true;
 }

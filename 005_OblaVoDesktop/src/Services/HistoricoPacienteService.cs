@@ -46,7 +46,7 @@ public sealed class HistoricoPacienteService
              WHERE COALESCE(p."Deletado", 0) = 0
                AND p."IdProcedimento" <> @atual
                AND UPPER(TRIM(COALESCE(p."Nome", ''))) = UPPER(TRIM(@paciente))
-             ORDER BY COALESCE(p."Data", '') DESC
+             ORDER BY SUBSTR(p."Data", 7, 4) || SUBSTR(p."Data", 4, 2) || SUBSTR(p."Data", 1, 2) || SUBSTR(p."Data", 12) DESC
              LIMIT @limite;
             """;
         command.Parameters.AddWithValue("@atual", idProcedimentoAtual);
