@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -7,6 +9,7 @@ using OblaVo.Core.Dicom;
 using OblaVo.Core.Models;
 using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
+using OblaVo.Desktop.ViewModels;
 
 namespace OblaVo.Tests;
 
@@ -88,7 +91,10 @@ public sealed class ReportTests
 
         Assert.Contains("Mucosa gástrica normal.", texto);
         Assert.Contains("Maria", texto);
-        Assert.StartsWith("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
+        var textoPdf = Encoding.Latin1.GetString(File.ReadAllBytes(pdf));
+        Assert.StartsWith("%PDF", textoPdf);
+        Assert.Contains("(Mucosa gástrica normal.) Tj", textoPdf);
+        Assert.Contains("Maria", textoPdf);
     }
 
     [Fact]
@@ -174,18 +180,26 @@ public sealed class ReportTests
             .. Element(0x0028, 0x0004, "CS", "MONOCHROME2 "u8.ToArray()),
             .. Element(0x0028, 0x0010, "US", BitConverter.GetBytes((ushort)2)),
             .. Element(0x0028, 0x0011, "US", BitConverter.GetBytes((ushort)2)),
+            .. Element(0x0028, 0x0030, "DS", "0.5\\0.25"u8.ToArray()),
             .. Element(0x0028, 0x0100, "US", BitConverter.GetBytes((ushort)8)),
             .. Element(0x0028, 0x0101, "US", BitConverter.GetBytes((ushort)8)),
             .. Element(0x0028, 0x0102, "US", BitConverter.GetBytes((ushort)7)),
             .. Element(0x0028, 0x0103, "US", BitConverter.GetBytes((ushort)0)),
+            .. Element(0x0028, 0x1050, "DS", "40"u8.ToArray()),
+            .. Element(0x0028, 0x1051, "DS", "80"u8.ToArray()),
             .. Element(0x7FE0, 0x0010, "OB", [0, 255, 255, 0])]);
         try
         {
-            var fatia = Assert.Single(Assert.Single(Assert.Single(DicomSeriesBuilder.Load([pasta]).Studies).Series).Slices);
+            var serie = Assert.Single(Assert.Single(DicomSeriesBuilder.Load([pasta]).Studies).Series);
+            var fatia = Assert.Single(serie.Slices);
             var quadro = DicomPixelData.ReadFrame(fatia.File, fatia.FrameIndex, new DicomFrameDecoder(), out var motivo);
-            var pixels = DicomRenderer.RenderBgra32(quadro!, new DicomRenderOptions { Window = new DicomWindowLevel(128, 256) });
+            // The viewer opens each slice with the window its header stores.
+            var janela = DicomWindowLevelPresets.ResolveInitial(quadro!.Info, quadro);
+            var pixels = DicomRenderer.RenderBgra32(quadro!, new DicomRenderOptions { Window = janela });
 
             Assert.Null(motivo);
+            Assert.Equal((40d, 80d), (janela.Center, janela.Width));
+            Assert.Equal("Pixel 0.25 x 0.5 mm", serie.DescribePositioning());
             Assert.Equal((2, 2), (quadro!.Width, quadro.Height));
             Assert.True(pixels[0] < 10 && pixels[4] > 245);
         }
@@ -193,5 +207,119 @@ public sealed class ReportTests
         {
             Directory.Delete(pasta, true);
         }
+    }
+
+    [Fact]
+    public async Task EmailReachesTheSmtpServerWithItsAttachmentAndABlankRecipientIsRefused()
+    {
+        using var root = new CoreTestRoot();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var recebido = ReceiveOneMailAsync(listener);
+        var configuracao = new EmailSettingsUiModel { Servidor = "127.0.0.1", Porta = ((IPEndPoint)listener.LocalEndpoint).Port, UsarSsl = false, RemetenteEmail = "clinica@example.test" };
+        var anexo = Path.Combine(Directory.CreateDirectory(root.Paths.RootDirectory).FullName, "laudo.pdf");
+        File.WriteAllText(anexo, "%PDF-laudo");
+        var email = new EmailUiService(root.Paths);
+
+        var vazio = await email.EnviarAsync(configuracao, "  ", "Laudo", "Segue o laudo.", []);
+        var enviado = await email.EnviarAsync(configuracao, "ana@example.test", "Laudo", "Segue o laudo.", [new EmailAnexoUiModel { Caminho = anexo, Nome = "laudo.pdf" }]);
+        var conversa = await recebido;
+        listener.Stop();
+
+        Assert.Equal((false, "Informe o e-mail do destinatario."), (vazio.Ok, vazio.Mensagem));
+        Assert.True(enviado.Ok, enviado.Mensagem);
+        Assert.Contains("RCPT TO:<ana@example.test>", conversa);
+        Assert.Contains("name=laudo.pdf", conversa);
+        Assert.Contains(Convert.ToBase64String("%PDF-laudo"u8.ToArray()), conversa);
+    }
+
+    private static async Task<string> ReceiveOneMailAsync(TcpListener listener)
+    {
+        using var client = await listener.AcceptTcpClientAsync();
+        using var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+        using var writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+        var conversa = new StringBuilder();
+        await writer.WriteLineAsync("220 teste");
+        for (var linha = await reader.ReadLineAsync(); linha is not null && !linha.StartsWith("QUIT", StringComparison.Ordinal); linha = await reader.ReadLineAsync())
+        {
+            conversa.AppendLine(linha);
+            if (linha.StartsWith("DATA", StringComparison.Ordinal))
+            {
+                await writer.WriteLineAsync("354 termine com .");
+                while ((linha = await reader.ReadLineAsync()) is not null and not ".") conversa.AppendLine(linha);
+            }
+
+            await writer.WriteLineAsync("250 ok");
+        }
+
+        await writer.WriteLineAsync("221 fim");
+        return conversa.ToString();
+    }
+
+    [Fact]
+    public async Task CertificateWithAWrongPasswordIsRefusedAndNotCopied()
+    {
+        using var root = new CoreTestRoot();
+        using var rsa = RSA.Create(2048);
+        using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        var pfx = Path.Combine(Directory.CreateDirectory(root.Paths.RootDirectory).FullName, "ana.pfx");
+        File.WriteAllBytes(pfx, certificado.Export(X509ContentType.Pfx, "certa"));
+        var certificados = new CertificadosUiService(root.Paths);
+
+        var erro = await Assert.ThrowsAsync<InvalidOperationException>(() => certificados.ImportarArquivoAsync(pfx, "errada", "Ana", "1", "CRM"));
+
+        Assert.StartsWith("Nao consegui abrir o certificado. Confira a senha", erro.Message);
+        Assert.False(Directory.Exists(certificados.Pasta) && Directory.EnumerateFileSystemEntries(certificados.Pasta).Any());
+    }
+
+    [Fact]
+    public async Task TemplateLibraryExportedAsJsonIsImportedIntoAFreshDataFolder()
+    {
+        using var origem = new CoreTestRoot();
+        using var destino = new CoreTestRoot();
+        await origem.Repository.InitializeAsync();
+        await destino.Repository.InitializeAsync();
+        var laudos = new LaudoService(origem.Repository, origem.Paths);
+        await laudos.SalvarModeloAsync(new LaudoModelo { Nome = "Colono normal", TipoExame = "Colonoscopia", Achados = "Mucosa colônica normal.", Conclusao = "Exame normal." });
+        await laudos.SalvarModeloAsync(new LaudoModelo { Nome = "hp", Tipo = "F", Secao = "recomendacoes", Conteudo = "Pesquisar H. pylori." });
+        var arquivo = Path.Combine(origem.Paths.RootDirectory, "exportado", "biblioteca.json");
+        var novos = new LaudoService(destino.Repository, destino.Paths);
+
+        var exportados = await laudos.ExportarBibliotecaAsync(arquivo);
+        var (importados, _) = await novos.ImportarBibliotecaDeArquivoAsync(arquivo);
+        var biblioteca = await novos.ListarBibliotecaCompletaAsync();
+
+        Assert.Equal((2, 2), (exportados, importados));
+        Assert.Contains(biblioteca, m => m is { Nome: "Colono normal", TipoExame: "Colonoscopia", Achados: "Mucosa colônica normal.", Conclusao: "Exame normal.", EhFrase: false });
+        Assert.Contains(biblioteca, m => m is { Nome: "hp", Secao: "recomendacoes", Conteudo: "Pesquisar H. pylori.", EhFrase: true });
+    }
+
+    [Fact]
+    public async Task ReportPageRefusesAnEmptyExportThenAppliesATemplateExpandsAnAliasAndExports()
+    {
+        using var root = new CoreTestRoot();
+        var id = await root.ProcedureAsync();
+        var laudos = new LaudoService(root.Repository, root.Paths);
+        await laudos.SalvarModeloAsync(new LaudoModelo { Nome = "Meu modelo", Achados = "Exame de {{paciente}}: mucosa normal.", Conclusao = "Normal." });
+        var dialogos = new RecordingDialogs();
+        var pagina = new ReportViewModel(laudos, Procedures(root, laudos), new PersistentSettingsUiService(root.Paths, root.Repository, Task.CompletedTask), dialogos);
+        Assert.True(await pagina.CarregarProcedimentoAsync(id));
+
+        pagina.ExportarPdfCommand.Execute(null);
+        Assert.Equal(["Escreva o laudo antes de gerar o documento."], dialogos.Shown);
+        pagina.ModeloSelecionado = pagina.Modelos.Single(m => m.Nome == "Meu modelo");
+        pagina.AplicarModeloCommand.Execute(null);
+        Assert.Equal(("Exame de Maria: mucosa normal.", "Normal."), (pagina.Achados, pagina.Conclusao));
+        pagina.Achados += " /forrest";
+        pagina.ExpandirAtalhoCommand.Execute(null);
+        Assert.StartsWith("Exame de Maria: mucosa normal.", pagina.Achados);
+        Assert.Contains("Forrest III", pagina.Achados);
+        Assert.DoesNotContain("/forrest", pagina.Achados);
+
+        pagina.ExportarPdfCommand.Execute(null);
+        for (var espera = 0; espera < 100 && !pagina.StatusMensagem.StartsWith("Documento gerado", StringComparison.Ordinal); espera++) await Task.Delay(100);
+        Assert.StartsWith("Documento gerado", pagina.StatusMensagem);
+        Assert.Single(dialogos.Shown);
     }
 }

@@ -935,7 +935,7 @@ public sealed class ReportViewModel : PageViewModel
             return;
         }
 
-        if (_laudo is null || _laudo.Vazio())
+        if (_laudo is null || string.IsNullOrWhiteSpace(Indicacao + Tecnica + Achados + Conclusao + Recomendacoes + Observacoes))
         {
             _dialogService.ShowInformation("Escreva o laudo antes de gerar o documento.", "OblaVo");
             return;
