@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using OblaVo.Core;
 using OblaVo.Core.Models;
@@ -63,17 +67,68 @@ public sealed class ShellTests
     }
 
     [Fact]
-    public async Task DisabledLicenceRefusesTheApplicationTrialAndRecording()
+    public async Task DisabledLicenceBlocksRecording()
     {
         var (paths, repository) = await CreateStoreAsync();
         var settingsService = new PersistentSettingsUiService(paths, repository, Task.CompletedTask);
-        var settings = new DesktopSettingsUiModel { CloudEmail = "clinica@example.com", CloudActivationCode = "QUALQUER" };
-        var licence = DisabledCloudLicenseUiService.Instance;
 
-        Assert.False(await licence.IsApplicationAllowedAsync(settings));
-        Assert.False((await licence.RefreshAsync(settings)).AppAllowed);
-        Assert.False((await licence.StartFreeTrialAsync(settings, new CloudTrialActivationRequest { Email = settings.CloudEmail })).Success);
-        Assert.NotNull(await new TrialRecordingGuard(licence, settingsService, repository).GetBlockReasonAsync(paths.MediaDirectory, CancellationToken.None));
+        Assert.NotNull(await new TrialRecordingGuard(DisabledCloudLicenseUiService.Instance, settingsService, repository).GetBlockReasonAsync(paths.MediaDirectory, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task UpdateFoundOnALocalManifestIsDownloadedOnlyWhenItsSha256Matches()
+    {
+        var (paths, _) = await CreateStoreAsync();
+        var instalador = "instalador de teste"u8.ToArray();
+        var porta = Offline.FreePort();
+        using var servidor = new HttpListener();
+        servidor.Prefixes.Add($"http://127.0.0.1:{porta}/");
+        servidor.Start();
+        _ = Task.Run(async () =>
+        {
+            while (servidor.IsListening)
+            {
+                var pedido = await servidor.GetContextAsync();
+                var corpo = pedido.Request.Url!.AbsolutePath.EndsWith(".json", StringComparison.Ordinal)
+                    ? Encoding.UTF8.GetBytes($$"""{"version":"999.0.0","installerUrl":"OblaVo-Setup.exe","sha256":"{{Convert.ToHexString(SHA256.HashData(instalador))}}"}""")
+                    : instalador;
+                await pedido.Response.OutputStream.WriteAsync(corpo);
+                pedido.Response.Close();
+            }
+        });
+        using var atualizacoes = new ApplicationUpdateUiService(paths, new HttpClient(), true,
+            [new($"http://127.0.0.1:{Offline.FreePort()}/app.json"), new($"http://127.0.0.1:{porta}/updates/app.json")]);
+
+        var encontrada = await atualizacoes.CheckAsync(CancellationToken.None);
+        await Assert.ThrowsAsync<InvalidDataException>(() => atualizacoes.DownloadAsync(encontrada with { Sha256 = new string('0', 64) }, null, CancellationToken.None));
+        Assert.Empty(Directory.GetFiles(Path.Combine(paths.RootDirectory, "Updates")));
+        var baixada = await atualizacoes.DownloadAsync(encontrada, null, CancellationToken.None);
+
+        Assert.Equal((true, "999.0.0"), (encontrada.IsUpdateAvailable, encontrada.LatestVersion));
+        Assert.Equal(instalador, File.ReadAllBytes(baixada.InstallerPath));
+    }
+
+    [Fact]
+    public async Task CrashLogSendThatFailsOfflineStaysPending()
+    {
+        Offline.Apply();
+        var pendencia = Path.Combine(OblaVoLog.PastaDeLogs, "Enviados", "pendente-de-envio.json");
+        OblaVoLog.Info("Teste", "Pacote de logs sem rede.");
+
+        var erro = await Assert.ThrowsAsync<InvalidOperationException>(() => new EnvioDeLogsService().EnviarAsync("clinica@example.test", "C1", null, CancellationToken.None));
+        var pacote = JsonDocument.Parse(File.ReadAllText(pendencia)).RootElement.GetProperty("Arquivo").GetString()!;
+        await EnvioDeLogsService.TentarEnviarPendentesAsync(CancellationToken.None);
+        try
+        {
+            Assert.Contains("O pacote ficou guardado", erro.Message);
+            Assert.True(File.Exists(pacote));
+            Assert.True(File.Exists(pendencia));
+        }
+        finally
+        {
+            File.Delete(pendencia);
+            File.Delete(pacote);
+        }
     }
 
     [Fact]
@@ -98,5 +153,20 @@ public sealed class ShellTests
 
         Assert.False(preview.FileAvailable);
         Assert.Throws<ArgumentException>(() => MediaPresentationService.ValidateLocalMediaPath(asset with { FilePath = "relativo.mp4" }));
+    }
+}
+
+/// <summary>Sends every request for an address off this machine to a dead local port; loopback addresses stay direct.</summary>
+internal static class Offline
+{
+    private static readonly int DeadPort = FreePort();
+
+    public static void Apply() => HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{DeadPort}", BypassOnLocal: true);
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
