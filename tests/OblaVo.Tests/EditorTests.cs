@@ -95,6 +95,75 @@ public sealed class EditorTests : IDisposable
         Assert.InRange(suggestions[1].EndSeconds, 9.8, 10.1);
     }
 
+    [Fact]
+    public async Task DemoProcedureIsCreatedOnceWithItsVideo()
+    {
+        using var root = new CoreTestRoot();
+        await root.Repository.InitializeAsync();
+        var settings = new PersistentSettingsUiService(root.Paths, root.Repository, Task.CompletedTask);
+        var model = await settings.LoadAsync();
+        model.ProceduresFolder = Path.Combine(_dir, "procedimentos");
+        await settings.SaveAsync(model);
+        var procedures = new SqliteProcedureUiService(root.Repository, root.Paths, settings);
+        var demo = new DemoProcedureUiService(procedures);
+
+        var id = await demo.EnsureDemoAsync(CancellationToken.None);
+        var again = await demo.EnsureDemoAsync(CancellationToken.None);
+        var details = (await procedures.GetByIdAsync(id!.Value, CancellationToken.None))!;
+
+        Assert.Equal(id, again);
+        Assert.True(DemoEditorProject.IsDemoProcedure(details));
+        var video = Assert.Single(details.Videos);
+        Assert.StartsWith(model.ProceduresFolder, video.FilePath);
+        Assert.Equal((await FfmpegVideoEditorExportService.ProbeAsync(DemoEditorProject.ResolveSampleVideoPath()!)).DurationSeconds, (await FfmpegVideoEditorExportService.ProbeAsync(video.FilePath)).DurationSeconds);
+    }
+
+    [Fact]
+    public async Task SubtitleEngineDownloadOfflineFailsWithAMessageAndLeavesNoFile()
+    {
+        Offline.Apply();
+        var whisper = new WhisperNarrationTranscriptionService();
+        var model = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OblaVo", "whisper", "ggml-small.bin");
+        Assert.False(whisper.IsEngineAvailable);
+        var messages = new List<string>();
+
+        Assert.False(await whisper.EnsureEngineAsync(new SyncProgress(messages), null, CancellationToken.None));
+
+        Assert.StartsWith("Falha ao baixar o motor de legenda: ", messages[^1]);
+        Assert.False(File.Exists(model) || File.Exists(model + ".part"));
+    }
+
+    [Fact]
+    public async Task ImprovedNarrationIsWrittenToANewFile()
+    {
+        var narration = await GenerateAsync("fala.wav", "-f", "lavfi", "-i", "sine=f=300:d=2");
+        var folder = Path.Combine(_dir, "narracao");
+        var whisper = new WhisperNarrationTranscriptionService();
+
+        var improved = await whisper.ImproveNarrationAudioAsync(narration, folder, null, CancellationToken.None);
+
+        Assert.Equal(folder, Path.GetDirectoryName(improved));
+        Assert.StartsWith("fala-melhorada-", Path.GetFileName(improved));
+        var (duration, hasAudio) = await FfmpegVideoEditorExportService.ProbeAsync(improved!);
+        Assert.True(hasAudio);
+        Assert.InRange(duration!.Value, 1.8, 2.2);
+        Assert.Null(await whisper.ImproveNarrationAudioAsync(Path.Combine(_dir, "ausente.wav"), folder, null, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ExportOfAMissingSourceFailsWithItsMessage()
+    {
+        var output = Path.Combine(_dir, "saida.mp4");
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new FfmpegVideoEditorExportService().ExportAsync(
+            new VideoEditorExportRequest(Path.Combine(_dir, "ausente.mp4"), output, VideoEditorEncoderMode.CpuH264, []) { FrameWidth = 320, FrameHeight = 240 },
+            new SyncProgress([]), CancellationToken.None));
+
+        Assert.StartsWith("A exportação falhou", error.Message);
+        Assert.Contains("ausente.mp4", error.Message);
+        Assert.False(File.Exists(output));
+    }
+
     private sealed class SyncProgress(List<string> lines) : IProgress<string>
     {
         public void Report(string value)
