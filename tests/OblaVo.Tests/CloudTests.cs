@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using OblaVo.Core.Storage;
 using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
+using OblaVo.Desktop.ViewModels;
 
 namespace OblaVo.Tests;
 
@@ -39,6 +40,41 @@ public sealed class CloudTests : IDisposable
         Assert.True(marcado.Ok);
         Assert.Equal(7, Assert.Single(depois.Itens).IdAgenda);
         Assert.False(negado.Ok);
+    }
+
+    [Fact]
+    public async Task AgendaNoticeOpensTheWhatsAppLinkOfThePatient()
+    {
+        File.WriteAllText(Path.Combine(_store, "agenda.json"),
+            """[{"idAgenda":7,"dataHora":"2026-12-14T09:00:00","paciente":"Ana","telefoneWhatsApp":"+55 (11) 99999-0000","tipoExame":"Endoscopia","status":"agendado"}]""");
+        await StartServerAsync();
+        using var root = new CoreTestRoot();
+        var settings = new MemorySettingsUiService();
+        var model = await settings.LoadAsync();
+        (model.CloudEmail, model.CloudActivationCode) = (Email, Codigo);
+        await settings.SaveAsync(model);
+        var links = new List<string>();
+        var agenda = new AgendaViewModel(new CloudAgendaClient(), settings, new SqliteProcedureUiService(root.Repository, root.Paths, settings), new RecordingDialogs(),
+            (_, _, _) => { }, links.Add, () => "recepcao", () => "inst-1");
+        await agenda.DefinirPeriodoAsync(new DateTime(2026, 12, 14), 1);
+
+        agenda.WhatsAppCommand.Execute(null);
+        for (var wait = 0; wait < 100 && links.Count == 0; wait++) await Task.Delay(100);
+
+        Assert.StartsWith("https://wa.me/5511999990000?text=", Assert.Single(links));
+        Assert.Equal(links[0], agenda.UltimoLinkWhatsApp);
+        Assert.Equal("1 aviso(s) por whatsapp", agenda.Selecionado!.AvisoTexto);
+    }
+
+    [Fact]
+    public async Task CaptionLinesGoThroughTheCloudAssistant()
+    {
+        await StartServerAsync();
+
+        var result = await new CloudAiTextService().ImproveCaptionLinesAsync(Email, Codigo, "Endoscopia", ["linha um", "linha dois"], CancellationToken.None);
+
+        Assert.True(result.Ok, result.Message);
+        Assert.Equal(["linha um", "linha dois"], result.Lines);
     }
 
     [Fact]
@@ -86,16 +122,21 @@ public sealed class CloudTests : IDisposable
     }
 
     [Fact]
-    public async Task CloudAccessIsReset()
+    public async Task CloudAccessIsResetAndSentByEmailButNotForABlankEmail()
     {
         await StartServerAsync();
 
         var reset = await CloudAccessClient.ResetAsync(Email, Codigo);
         var again = await CloudAccessClient.ResetAsync(Email, Codigo);
+        var sent = await CloudAccessClient.SendByEmailAsync(Email, Codigo);
+        var blank = await CloudAccessClient.SendByEmailAsync(" ", Codigo);
 
         Assert.True(reset.Ok, reset.Message);
         Assert.False(string.IsNullOrEmpty(reset.Password));
         Assert.NotEqual(reset.Password, again.Password);
+        Assert.True(sent.Ok, sent.Message);
+        Assert.Equal((false, "Ative o OblaVo na nuvem (e-mail e codigo) para acessar a sua nuvem."), (blank.Ok, blank.Message));
+        Assert.Contains(Email, Assert.Single(File.ReadAllLines(Path.Combine(_store, "emails.jsonl"))));
     }
 
     private async Task StartServerAsync()
