@@ -85,6 +85,13 @@ internal sealed class CaptureEngine : IAsyncDisposable
                     return EngineCommandResult.Ok();
                 case TakePhotoCommand photo:
                     return TakePhoto(photo);
+                // The test camera is a video file: like a source without driver controls, it has no settings to read or change.
+                case GetCameraImageSettingsCommand { DeviceName: var name } when CaptureTestCamera.IsTestCameraName(name):
+                    return TestCameraSettings(name);
+                case ApplyCameraImageSettingsCommand { DeviceName: var name } when CaptureTestCamera.IsTestCameraName(name):
+                    return TestCameraSettings(name);
+                case ShowCameraDriverSettingsCommand { DeviceName: var name } when CaptureTestCamera.IsTestCameraName(name):
+                    return TestCameraSettings(name);
                 case GetCameraImageSettingsCommand get:
                     return Settings(DirectShowCameraPropertyController.Read(get.DeviceIndex, get.DeviceName ?? string.Empty));
                 case ApplyCameraImageSettingsCommand apply:
@@ -455,6 +462,9 @@ internal sealed class CaptureEngine : IAsyncDisposable
 
     private static EngineCommandResult Settings(CameraImageSettingsSnapshot snapshot) =>
         new(true, Message: snapshot.Message, CameraImageSettings: snapshot);
+
+    private static EngineCommandResult TestCameraSettings(string name) =>
+        Settings(new CameraImageSettingsSnapshot { DeviceName = name.Trim(), Message = CaptureTestCamera.NoDriverSettingsMessage });
 
     /// <summary>
     /// The driver dialog is modal and needs a single-threaded apartment, which only Windows has.

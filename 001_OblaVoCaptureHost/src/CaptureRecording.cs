@@ -8,7 +8,8 @@ namespace OblaVo.CaptureHost;
 /// <summary>
 /// One recording session: frames from the capture loop go into MP4 segments written by OpenCV. A
 /// segment is written as "*.partial.mp4"; once closed its timing is rewritten from the frame
-/// timestamps, the metadata is added by ffmpeg when it is found, and the file gets its final name.
+/// timestamps, ffmpeg (when it is found) encodes it at the quality preset's rate with the metadata,
+/// and the file gets its final name.
 /// </summary>
 internal sealed class CaptureRecording
 {
@@ -242,7 +243,7 @@ internal sealed class CaptureRecording
             {
                 reason = $"{reason}; timing: {ex.Message}";
             }
-            bool metadataWritten = WriteMetadata(segment.PartialPath);
+            bool metadataWritten = EncodeWithMetadata(segment);
             File.Move(segment.PartialPath, segment.FinalPath);
             Publish(segment, RecordingSegmentState.Completed, segment.FinalPath, reason, DateTimeOffset.UtcNow,
                 new FileInfo(segment.FinalPath).Length, timingVerified, duration, metadataWritten);
@@ -255,17 +256,19 @@ internal sealed class CaptureRecording
     }
 
     /// <summary>
-    /// Copies the streams into a new file carrying the metadata sidecar's tags; without ffmpeg or
-    /// metadata the segment is left as it is.
+    /// Encodes the segment again at its profile's rate (H.264 at its CRF, else MPEG-4 at its bitrate;
+    /// both capped at the bitrate) at the recording's frame rate, each frame placed by its rewritten
+    /// timing, with the metadata sidecar's tags when there are any; true when the tags were written.
+    /// Without ffmpeg, or when it fails, the segment stays as OpenCV wrote it.
     /// </summary>
-    private bool WriteMetadata(string path)
+    private bool EncodeWithMetadata(Segment segment)
     {
         string? ffmpeg = FindFfmpeg();
         if (ffmpeg is null)
             return false;
+        string path = segment.PartialPath;
+        var profile = segment.Profile;
         string? sidecar = CaptureMediaMetadataSidecar.TryCreateFfmpegMetadataFile(_command.Metadata, _directory);
-        if (sidecar is null)
-            return false;
         string tagged = Path.ChangeExtension(path, ".tagged.mp4");
         try
         {
@@ -275,12 +278,17 @@ internal sealed class CaptureRecording
                 RedirectStandardError = true,
                 CreateNoWindow = true
             };
-            foreach (var argument in new[] { "-hide_banner", "-loglevel", "error", "-y", "-i", path, "-f", "ffmetadata", "-i", sidecar,
-                         "-map", "0", "-map_metadata", "1", "-c", "copy", "-movflags", "+use_metadata_tags", tagged })
+            string[] metadata = sidecar is null ? [] : ["-f", "ffmetadata", "-i", sidecar, "-map_metadata", "1"];
+            string[] video = profile.FourCc == RecordingCompressionPolicy.H264FourCc
+                ? ["-c:v", "libx264", "-preset", "veryfast", "-crf", profile.Crf.ToString(CultureInfo.InvariantCulture)]
+                : ["-c:v", "mpeg4", "-b:v", $"{profile.BitrateKbps}k"];
+            foreach (var argument in (string[])["-hide_banner", "-loglevel", "error", "-y", "-i", path, .. metadata, "-map", "0", .. video,
+                         "-maxrate", $"{profile.MaxRateKbps}k", "-bufsize", $"{profile.BufferSizeKbps}k", "-r", _framesPerSecond.ToString(CultureInfo.InvariantCulture), "-movflags", "+use_metadata_tags", tagged])
                 start.ArgumentList.Add(argument);
             using var process = Process.Start(start)!;
             var errors = process.StandardError.ReadToEndAsync();
-            if (!process.WaitForExit(TimeSpan.FromSeconds(120)))
+            // Encoding takes time in proportion to the segment's length.
+            if (!process.WaitForExit(TimeSpan.FromSeconds(120) + Stopwatch.GetElapsedTime(segment.StartedTimestamp)))
             {
                 process.Kill(entireProcessTree: true);
                 return false;
@@ -291,7 +299,7 @@ internal sealed class CaptureRecording
                 return false;
             }
             File.Move(tagged, path, overwrite: true);
-            return true;
+            return sidecar is not null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or InvalidOperationException)
         {

@@ -6,6 +6,7 @@ internal static class CaptureTestCamera
 {
     public const string DeviceName = "OblaVo Test Camera";
     public const string VideoFileName = "VIDEO-EXEMPLO-35SEGUNDOS.mp4";
+    public const string NoDriverSettingsMessage = "A câmera de teste é um vídeo: não há ajustes de driver para ela.";
 
     /// <summary>
     /// Matches the exact name after trimming, or any name containing the Portuguese test-camera

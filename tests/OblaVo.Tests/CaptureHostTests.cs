@@ -81,6 +81,46 @@ public sealed class CaptureHostTests
     }
 
     [Fact]
+    public async Task RecordingFollowsTheQualityPresetBitrate()
+    {
+        // Noise needs more than either preset's bitrate, so each file shows the rate it was encoded at.
+        string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "oblavo-host-" + Guid.NewGuid().ToString("N"))).FullName;
+        string clip = Path.Combine(folder, "ruido.mp4");
+        using (var ffmpeg = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "testsrc2=size=320x240:rate=15,noise=alls=20:allf=t", "-t", "4", "-q:v", "2", clip]))
+            ffmpeg.WaitForExit();
+        try
+        {
+            await using var host = await HostClient.StartAsync(clip);
+            Assert.True((await host.Send(new StartCaptureCommand { DeviceName = CaptureTestCamera.DeviceName })).Success);
+            foreach (var preset in new[] { RecordingQualityPolicy.Low, RecordingQualityPolicy.High })
+            {
+                Assert.True((await host.Send(new StartRecordingCommand { OutputDirectory = folder, CompressionPreset = preset })).Success);
+                await Task.Delay(3000);
+                await host.Write(new StopRecordingCommand());
+                var segment = await host.Next<RecordingSegmentEvent>(item => item.State == RecordingSegmentState.Completed);
+                double kbps = segment.ByteLength * 8 / 1000.0 / segment.MediaDurationSeconds!.Value;
+                // A short file may overshoot by part of the two-second buffer.
+                Assert.InRange(kbps / RecordingQualityPolicy.SelectVideoBitrateKbps(preset, 320, 240), 0.75, 1.4);
+            }
+        }
+        finally { Directory.Delete(folder, recursive: true); }
+    }
+
+    [Fact]
+    public async Task TestCameraAnswersWithoutDriverSettings()
+    {
+        // The desktop sends index 0 with the test camera's name: no DirectShow camera may answer for it.
+        await using var host = await HostClient.StartAsync();
+        string name = CaptureTestCamera.DeviceName;
+        foreach (var command in new CaptureCommand[] { new GetCameraImageSettingsCommand { DeviceName = name },
+                     new ApplyCameraImageSettingsCommand { DeviceName = name, Adjustments = new() { Brightness = 10 } }, new ShowCameraDriverSettingsCommand { DeviceName = name } })
+        {
+            var settings = (await host.Send(command)).CameraImageSettings!;
+            Assert.Equal((0, CaptureTestCamera.NoDriverSettingsMessage), (settings.Controls.Count, settings.Message));
+        }
+    }
+
+    [Fact]
     public async Task HostEndsCleanlyWhenTheClientGoesAway()
     {
         string pipeName = "oblavo.test." + Guid.NewGuid().ToString("N");
@@ -127,9 +167,12 @@ public sealed class CaptureHostTests
         Assert.Equal((h264.Tier, h264.BitrateKbps, "mp4v", true), (fallback.Tier, fallback.BitrateKbps, fallback.FourCc, fallback.IsFallback));
     }
 
-    private static Process StartHost(params string[] arguments)
+    private static Process StartHost(params string[] arguments) => StartHost(arguments, testCameraFile: null);
+
+    private static Process StartHost(string[] arguments, string? testCameraFile)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardError = true, RedirectStandardOutput = true };
+        if (testCameraFile is not null) start.Environment["OBLAVO_TEST_CAMERA_FILE"] = testCameraFile;
         start.ArgumentList.Add(FindHost());
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
         var process = Process.Start(start)!;
@@ -138,6 +181,47 @@ public sealed class CaptureHostTests
         process.BeginErrorReadLine();
         process.BeginOutputReadLine();
         return process;
+    }
+
+    /// <summary>A client of a host started on a new pipe: Send waits for a command's result, Next for an event.</summary>
+    private sealed class HostClient(Process host, NamedPipeClientStream pipe) : IAsyncDisposable
+    {
+        private readonly StreamReader _reader = new(pipe);
+        private readonly StreamWriter _writer = new(pipe) { NewLine = "\n", AutoFlush = true };
+
+        public static async Task<HostClient> StartAsync(string? testCameraFile = null)
+        {
+            string pipeName = "oblavo.test." + Guid.NewGuid().ToString("N");
+            var host = StartHost(["--pipe", pipeName, "--parent-pid", Environment.ProcessId.ToString()], testCameraFile);
+            var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            await pipe.ConnectAsync(20_000);
+            var client = new HostClient(host, pipe);
+            await client.Next<HostReadyEvent>();
+            return client;
+        }
+
+        public Task Write(CaptureCommand command) => _writer.WriteLineAsync(CaptureProtocol.SerializeCommand(command));
+
+        public async Task<CommandResultEvent> Send(CaptureCommand command)
+        {
+            await Write(command);
+            return await Next<CommandResultEvent>(result => result.CommandId == command.CommandId);
+        }
+
+        public async Task<T> Next<T>(Func<T, bool>? match = null) where T : CaptureEvent
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            while (true)
+                if (CaptureProtocol.DeserializeEvent((await _reader.ReadLineAsync(timeout.Token))!) is T found && (match?.Invoke(found) ?? true))
+                    return found;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await pipe.DisposeAsync();
+            if (!host.WaitForExit(20_000)) host.Kill();
+            host.Dispose();
+        }
     }
 
     /// <summary>The host's own build output (with its deps and runtimes), else the copy beside the tests.</summary>
