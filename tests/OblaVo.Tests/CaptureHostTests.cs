@@ -84,56 +84,34 @@ public sealed class CaptureHostTests
     public async Task HostRollsSegmentsOverStopsCaptureAndFinishesTheOpenSegmentWhenTheClientLeaves()
     {
         string folder = Directory.CreateTempSubdirectory("oblavo-host-").FullName;
-        string pipeName = "oblavo.test." + Guid.NewGuid().ToString("N");
-        using var host = StartHost("--pipe", pipeName);
         try
         {
-            var events = new List<CaptureEvent>();
-            var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-            await pipe.ConnectAsync(20_000);
-            var reader = new StreamReader(pipe);
-            var writer = new StreamWriter(pipe) { NewLine = "\n", AutoFlush = true };
-            async Task<T> Next<T>(Func<T, bool> match) where T : CaptureEvent
-            {
-                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                while (true)
-                {
-                    events.Add(CaptureProtocol.DeserializeEvent((await reader.ReadLineAsync(timeout.Token))!));
-                    if (events[^1] is T found && match(found)) return found;
-                }
-            }
-            async Task<CommandResultEvent> Send(CaptureCommand command)
-            {
-                await writer.WriteLineAsync(CaptureProtocol.SerializeCommand(command));
-                return await Next<CommandResultEvent>(result => result.CommandId == command.CommandId);
-            }
-            Assert.Equal("no_frame_available", (await Send(new TakePhotoCommand { OutputPath = Path.Combine(folder, "foto.jpg") })).ErrorCode);
+            await using var host = await HostClient.StartAsync();
+            Assert.Equal("no_frame_available", (await host.Send(new TakePhotoCommand { OutputPath = Path.Combine(folder, "foto.jpg") })).ErrorCode);
 
-            Assert.True((await Send(new StartCaptureCommand { DeviceName = CaptureTestCamera.DeviceName })).Success);
+            Assert.True((await host.Send(new StartCaptureCommand { DeviceName = CaptureTestCamera.DeviceName })).Success);
             var metadata = new CaptureMediaMetadata { PatientName = "Paciente Teste" };
-            Assert.True((await Send(new StartRecordingCommand { OutputDirectory = folder, SegmentDurationSeconds = 1, Metadata = metadata })).Success);
-            await Next<RecordingSegmentEvent>(segment => segment.SegmentNumber == 2 && segment.State == RecordingSegmentState.Completed);
-            Assert.True((await Send(new StopCaptureCommand())).Success);
-            Assert.Contains(events, item => item is CaptureStateChangedEvent { State: CaptureState.Idle });
-            var segments = events.OfType<RecordingSegmentEvent>().Where(item => item.State == RecordingSegmentState.Completed).ToList();
+            Assert.True((await host.Send(new StartRecordingCommand { OutputDirectory = folder, SegmentDurationSeconds = 1, Metadata = metadata })).Success);
+            await host.Next<RecordingSegmentEvent>(segment => segment.SegmentNumber == 2 && segment.State == RecordingSegmentState.Completed);
+            Assert.True((await host.Send(new StopCaptureCommand())).Success);
+            Assert.Contains(host.Events, item => item is CaptureStateChangedEvent { State: CaptureState.Idle });
+            var segments = host.Events.OfType<RecordingSegmentEvent>().Where(item => item.State == RecordingSegmentState.Completed).ToList();
             Assert.True(segments.Count >= 3 && segments.All(segment => segment.MetadataWritten && Playable(segment.FilePath)));
             var probe = Process.Start(new ProcessStartInfo("ffprobe", ["-v", "error", "-show_entries", "format_tags=oblavo_patient", "-of", "csv=p=0", segments[0].FilePath]) { RedirectStandardOutput = true })!;
             Assert.Equal("Paciente Teste", (await probe.StandardOutput.ReadToEndAsync()).Trim());
 
             // The client goes away mid-recording: the open segment is still finished under its final name.
-            Assert.True((await Send(new StartCaptureCommand { DeviceName = CaptureTestCamera.DeviceName })).Success);
-            Assert.True((await Send(new StartRecordingCommand { OutputDirectory = folder })).Success);
-            var open = events.OfType<RecordingSegmentEvent>().Last();
-            await Next<HeartbeatEvent>(beat => beat.RecordingFramesWritten > 5);
-            pipe.Dispose();
-            Assert.True(host.WaitForExit(30_000));
+            Assert.True((await host.Send(new StartCaptureCommand { DeviceName = CaptureTestCamera.DeviceName })).Success);
+            Assert.True((await host.Send(new StartRecordingCommand { OutputDirectory = folder })).Success);
+            var open = host.Events.OfType<RecordingSegmentEvent>().Last();
+            await host.Next<HeartbeatEvent>(beat => beat.RecordingFramesWritten > 5);
+            await host.DisposeAsync();
             Assert.Equal(0, host.ExitCode);
             Assert.True(Playable(open.FilePath.Replace(".partial.mp4", ".mp4")));
             Assert.Empty(Directory.GetFiles(folder, "*.partial.mp4"));
         }
         finally
         {
-            if (!host.HasExited) host.Kill();
             Directory.Delete(folder, recursive: true);
         }
     }
@@ -281,6 +259,11 @@ public sealed class CaptureHostTests
         private readonly StreamReader _reader = new(pipe);
         private readonly StreamWriter _writer = new(pipe) { NewLine = "\n", AutoFlush = true };
 
+        /// <summary>Every event read so far, in order.</summary>
+        public List<CaptureEvent> Events { get; } = [];
+
+        public int ExitCode => host.ExitCode;
+
         public static async Task<HostClient> StartAsync(string? testCameraFile = null)
         {
             string pipeName = "oblavo.test." + Guid.NewGuid().ToString("N");
@@ -304,15 +287,18 @@ public sealed class CaptureHostTests
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             while (true)
-                if (CaptureProtocol.DeserializeEvent((await _reader.ReadLineAsync(timeout.Token))!) is T found && (match?.Invoke(found) ?? true))
+            {
+                Events.Add(CaptureProtocol.DeserializeEvent((await _reader.ReadLineAsync(timeout.Token))!));
+                if (Events[^1] is T found && (match?.Invoke(found) ?? true))
                     return found;
+            }
         }
 
         public async ValueTask DisposeAsync()
         {
             await pipe.DisposeAsync();
-            if (!host.WaitForExit(20_000)) host.Kill();
-            host.Dispose();
+            // Waits for the host to end; a second call finds it ended.
+            if (!host.WaitForExit(30_000)) host.Kill();
         }
     }
 
