@@ -166,7 +166,7 @@ public static class DicomDictionary
         Add(0x0018, 0x1210, "ConvolutionKernel", DicomVr.SH);
         Add(0x0018, 0x5100, "PatientPosition", DicomVr.CS);
         Add(0x0018, 0x6011, "SequenceOfUltrasoundRegions", DicomVr.SQ);
-        Add(0x0018, 0x9004, "ContentSequence", DicomVr.SQ);
+        Add(0x0018, 0x9004, "ContentQualification", DicomVr.CS);
 
         // --- Relationship group (0020) ---
         Add(0x0020, 0x000D, "StudyInstanceUID", DicomVr.UI);
@@ -228,14 +228,11 @@ public static class DicomDictionary
         Add(0x0040, 0x0254, "PerformedProcedureStepDescription", DicomVr.LO);
         Add(0x0040, 0x1001, "RequestedProcedureID", DicomVr.SH);
         Add(0x0040, 0xA160, "TextValue", DicomVr.UT);
-        // Shares its keyword with another tag in group 0018; lookups are by tag, so both entries
-        // stay.
+        // Lookups are by tag, so a keyword shared with another tag would not collide with it.
         Add(0x0040, 0xA730, "ContentSequence", DicomVr.SQ);
         Add(0x0054, 0x0016, "RadiopharmaceuticalInformationSequence", DicomVr.SQ);
         Add(0x0054, 0x1001, "Units", DicomVr.CS);
-        // This keyword is also used for (0028,0009); the two entries are keyed by different tags
-        // and do not collide.
-        Add(0x0054, 0x1300, "FrameIncrementPointer", DicomVr.AT);
+        Add(0x0054, 0x1300, "FrameReferenceTime", DicomVr.DS);
 
         // --- Groups 0060 and 0070 ---
         Add(0x0060, 0x0010, "KVP", DicomVr.DS);
@@ -245,10 +242,11 @@ public static class DicomDictionary
         // --- Hanging protocol / structure set groups ---
         Add(0x3002, 0x0002, "HangingProtocolName", DicomVr.SH);
         Add(0x3006, 0x0002, "StructureSetLabel", DicomVr.SH);
-        Add(0x3006, 0x0010, "StructureSetDate", DicomVr.DA);
-        Add(0x3006, 0x0020, "StructureSetDescription", DicomVr.ST);
+        Add(0x3006, 0x0008, "StructureSetDate", DicomVr.DA);
+        Add(0x3006, 0x0010, "ReferencedFrameOfReferenceSequence", DicomVr.SQ);
+        Add(0x3006, 0x0020, "StructureSetROISequence", DicomVr.SQ);
         Add(0x3006, 0x0039, "ROIContourSequence", DicomVr.SQ);
-        Add(0x3006, 0x0080, "StructureSetROISequence", DicomVr.SQ);
+        Add(0x3006, 0x0080, "RTROIObservationsSequence", DicomVr.SQ);
 
         // --- Photometric / functional group sequences ---
         Add(0x0028, 0x0004, "PhotometricInterpretation", DicomVr.CS);
