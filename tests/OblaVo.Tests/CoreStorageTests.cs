@@ -262,6 +262,26 @@ public sealed class CoreStorageTests
     }
 
     [Fact]
+    public void ElementsAfterASequenceOfUndefinedLengthItemsAreRead()
+    {
+        static byte[] Element(ushort group, ushort element, string vr, byte[] value) =>
+            [.. BitConverter.GetBytes(group), .. BitConverter.GetBytes(element), .. Encoding.ASCII.GetBytes(vr), .. BitConverter.GetBytes((ushort)value.Length), .. value];
+        static byte[] Delimiter(ushort element, uint length) =>
+            [.. BitConverter.GetBytes((ushort)0xFFFE), .. BitConverter.GetBytes(element), .. BitConverter.GetBytes(length)];
+
+        byte[] bytes = [.. new byte[128], .. "DICM"u8,
+            .. Element(0x0002, 0x0010, "UI", Encoding.ASCII.GetBytes("1.2.840.10008.1.2.1\0")),
+            .. BitConverter.GetBytes((ushort)0x0008), .. BitConverter.GetBytes((ushort)0x1140), .. "SQ"u8, 0, 0, .. BitConverter.GetBytes(uint.MaxValue),
+            .. Delimiter(0xE000, uint.MaxValue), .. Element(0x0008, 0x1155, "UI", Encoding.ASCII.GetBytes("1.2.3\0")), .. Delimiter(0xE00D, 0),
+            .. Delimiter(0xE0DD, 0),
+            .. Element(0x0010, 0x0010, "PN", Encoding.ASCII.GetBytes("DOE^JANE"))];
+        var file = DicomFileReader.Read(new MemoryStream(bytes), "seq.dcm", bytes.Length);
+
+        Assert.Single(file.Dataset.Get(new DicomTag(0x0008, 0x1140))!.Items);
+        Assert.Equal("JANE DOE", file.Dataset.PatientName);
+    }
+
+    [Fact]
     public async Task ProcedureIsRegisteredOnceWithTheCloud()
     {
         using var root = new CoreTestRoot();

@@ -282,6 +282,14 @@ public static partial class DicomFileReader
                 // delimiter it should have hit.
                 if (ParseDataset(reader, item, bigEndian, depth + 1) == 0)
                     reader.Stream.Position = Math.Min(reader.Stream.Length, reader.Stream.Position + 8);
+                else
+                {
+                    long posicaoDelimitador = reader.Stream.Position;
+                    if (reader.TryReadTag(out DicomTag fimItemTag) && fimItemTag == DicomTag.ItemDelimitation)
+                        reader.ReadUInt32();
+                    else
+                        reader.Stream.Position = posicaoDelimitador;
+                }
             }
             else
             {
