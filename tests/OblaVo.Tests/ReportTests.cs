@@ -238,6 +238,17 @@ public sealed class ReportTests
     }
 
     [Fact]
+    public void SignedEightBitPixelsRenderNegativeValuesDark()
+    {
+        var quadro = new DicomFrame(new DicomImageInfo { Rows = 1, Columns = 3, PixelRepresentation = 1 }, [0x80, 0xFF, 0x7F], 3, 1, 8, 1, true);
+
+        var pixels = DicomRenderer.RenderBgra32(quadro, new DicomRenderOptions { Window = new DicomWindowLevel(0, 256) });
+
+        // Stored -128, -1 and 127 across a window centred on 0.
+        Assert.True(pixels[0] < 10 && pixels[4] is > 100 and < 150 && pixels[8] > 245);
+    }
+
+    [Fact]
     public async Task EmailReachesTheSmtpServerWithItsAttachmentAndABlankRecipientIsRefused()
     {
         using var root = new CoreTestRoot();

@@ -121,7 +121,9 @@ namespace OblaVo.Core.Dicom
             }
             else
             {
-                var lut = BuildLut8(options.Window, inverter, frame.Info.RescaleSlope, frame.Info.RescaleIntercept);
+                var lut = frame.Signed
+                    ? BuildLut8(options.Window, inverter, frame.Info.RescaleSlope, frame.Info.RescaleIntercept - (128 * frame.Info.RescaleSlope))
+                    : BuildLut8(options.Window, inverter, frame.Info.RescaleSlope, frame.Info.RescaleIntercept);
                 var paddingmark = options.MarkPadding ? frame.Info.PixelPaddingValue : null;
                 var posD = 0;
                 for (var dy = 0; dy < altura; dy++)
@@ -136,11 +138,10 @@ namespace OblaVo.Core.Dicom
                             destino[posD++] = 0; destino[posD++] = 0; destino[posD++] = 0; destino[posD++] = 255;
                             continue;
                         }
-                        // The same signed-to-unsigned reinterpretation as the 16-bit path, but
-                        // BuildLut8 rescales the index without a signed flag, so index 255 is
-                        // treated as 255, not -1.
-                        var v = frame.Signed ? (byte)(sbyte)frame.Pixels[posS] : frame.Pixels[posS];
-                        var g = lut[v];
+                        // Signed samples index a LUT shifted by 128, so stored 0xFF (-1) reads
+                        // entry 127, which holds the value -1.
+                        var v = frame.Pixels[posS];
+                        var g = lut[frame.Signed ? v ^ 0x80 : v];
                         // The padding value is clamped into byte range before comparison, so a
                         // padding value above 255 matches pixels equal to 255.
                         if (paddingmark is { } pad && v == (byte)Math.Clamp((int)pad, 0, 255)) g = inverter ? (byte)0 : (byte)8;
