@@ -249,6 +249,22 @@ public sealed class ReportTests
     }
 
     [Fact]
+    public void EncapsulatedFramesJoinTheirFragments()
+    {
+        static byte[] Item(params byte[] valor) => [0xFE, 0xFF, 0x00, 0xE0, .. BitConverter.GetBytes(valor.Length), .. valor];
+
+        var unico = DicomPixelData.SplitFrames([.. Item(), .. Item(1, 2), .. Item(3, 4)], 1, out _);
+        // The offset table counts the 8-byte header of every item: the second frame starts at 20.
+        var comTabela = DicomPixelData.SplitFrames([.. Item([.. BitConverter.GetBytes(0u), .. BitConverter.GetBytes(20u)]),
+            .. Item(1, 2), .. Item(3, 4), .. Item(5, 6), .. Item(7, 8)], 2, out _);
+        var semTabela = DicomPixelData.SplitFrames([.. Item(), .. Item(0xFF, 0xD8, 1), .. Item(2), .. Item(0xFF, 0xD8, 3), .. Item(4)], 2, out _);
+
+        Assert.Equal([1, 2, 3, 4], Assert.Single(unico));
+        Assert.Equal([[1, 2, 3, 4], [5, 6, 7, 8]], comTabela);
+        Assert.Equal([[0xFF, 0xD8, 1, 2], [0xFF, 0xD8, 3, 4]], semTabela);
+    }
+
+    [Fact]
     public async Task EmailReachesTheSmtpServerWithItsAttachmentAndABlankRecipientIsRefused()
     {
         using var root = new CoreTestRoot();

@@ -59,7 +59,7 @@ public static class DicomPixelData
                 offsets.Add(BitConverter.ToUInt32(basicOffsetTable, i));
             if (offsets.Count == expectedFrames)
             {
-                long total = Sum(fragments);
+                long total = Sum(fragments) + 8L * fragments.Count;
                 var frames = new List<byte[]>(offsets.Count);
                 for (int i = 0; i < offsets.Count; i++)
                 {
@@ -71,6 +71,23 @@ public static class DicomPixelData
                 if (frames.Count == expectedFrames) return frames;
             }
         }
+        // Sem tabela, cada quadro comeca no fragmento que abre com o marcador inicial do JPEG
+        // (FFD8) ou do JPEG 2000 (FF4F); os fragmentos seguintes continuam o mesmo quadro.
+        if (expectedFrames > 1 && fragments.Count > expectedFrames)
+        {
+            var quadros = new List<byte[]>();
+            foreach (var fragmento in fragments)
+            {
+                if (quadros.Count == 0 || (fragmento.Length >= 2 && fragmento[0] == 0xFF && fragmento[1] is 0xD8 or 0x4F))
+                    quadros.Add(fragmento);
+                else
+                    quadros[^1] = [.. quadros[^1], .. fragmento];
+            }
+            if (quadros.Count == expectedFrames) return quadros;
+        }
+        // Um unico quadro pode vir dividido em varios fragmentos.
+        if (expectedFrames == 1 && fragments.Count > 1)
+            return new[] { Join(fragments, 0, (int)(Sum(fragments) + 8L * fragments.Count)) };
         return fragments;
     }
 
@@ -270,11 +287,11 @@ public static class DicomPixelData
     public static byte[]? ExpandirPaleta(byte[]? dados)
     {
         if (dados is null || dados.Length == 0) return null;
-        var tabela = new byte[256];
+        var tabela = new byte[Math.Max(256, dados.Length / 2)];
         if (dados.Length >= 512)
         {
             // 16 bits por entrada: o sistema guarda os bits mais proximos do topo.
-            for (int i = 0; i < 256; i++) tabela[i] = (byte)(BitConverter.ToUInt16(dados, i * 2) >> 8);
+            for (int i = 0; i < tabela.Length; i++) tabela[i] = (byte)(BitConverter.ToUInt16(dados, i * 2) >> 8);
             return tabela;
         }
         if (dados.Length >= 256)
@@ -350,13 +367,14 @@ public static class DicomPixelData
         return total;
     }
 
-    /// <summary>Junta os bytes da posicao inicio a fim, vindos de varios fragmentos.</summary>
+    /// <summary>Junta os bytes da posicao inicio a fim (contando o cabecalho de 8 bytes de cada item), vindos de varios fragmentos.</summary>
     private static byte[] Join(IReadOnlyList<byte[]> fragmentos, int inicio, int fim)
     {
         var saida = new byte[fim - inicio];
         int destino = 0, inicioDoFragmento = 0;
         foreach (var fragmento in fragmentos)
         {
+            inicioDoFragmento += 8;
             int fimDoFragmento = inicioDoFragmento + fragmento.Length;
             if (fimDoFragmento <= inicio) { inicioDoFragmento = fimDoFragmento; continue; }
             if (inicioDoFragmento >= fim) break;
