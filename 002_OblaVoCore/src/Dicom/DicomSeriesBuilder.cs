@@ -32,7 +32,13 @@ public static class DicomSeriesBuilder
             {
                 if (Directory.Exists(caminho))
                 {
-                    var busca = recursivo ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+                    var busca = new EnumerationOptions
+                    {
+                        RecurseSubdirectories = recursivo,
+                        IgnoreInaccessible = true,
+                        AttributesToSkip = 0,
+                        MatchType = MatchType.Win32
+                    };
                     arquivos.AddRange(Directory.EnumerateFiles(caminho, "*", busca));
                 }
                 else if (File.Exists(caminho))
