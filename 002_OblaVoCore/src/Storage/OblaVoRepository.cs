@@ -303,8 +303,10 @@ ON CONFLICT("IdempotencyKey") DO NOTHING;
 
             // A job already bound to one procedure never moves to another; a request without a
             // ProcedureId is still accepted for a bound job because only a non-null mismatch
-            // throws.
-            if (job.ProcedureId is not null && job.ProcedureId != request.ProcedureId)
+            // throws; its item then takes the job's procedure.
+            if (job.ProcedureId is not null &&
+                request.ProcedureId is not null &&
+                job.ProcedureId != request.ProcedureId)
             {
                 throw new InvalidOperationException(
                     "A chave idempotente já pertence a outro procedimento.");
@@ -353,7 +355,7 @@ ON CONFLICT("JobId", "CanonicalPathKey") DO UPDATE SET
     "UpdatedUtc" = excluded."UpdatedUtc";
 """;
                 insertItem.Parameters.AddWithValue("@jobId", job.Id);
-                SqliteValue.Add(insertItem, "@procedureId", request.ProcedureId);
+                SqliteValue.Add(insertItem, "@procedureId", job.ProcedureId ?? request.ProcedureId);
                 insertItem.Parameters.AddWithValue("@mediaKind", (int)request.MediaKind);
                 SqliteValue.Add(insertItem, "@mediaRecordId", request.MediaRecordId);
                 insertItem.Parameters.AddWithValue("@localPath", localPath);
