@@ -91,6 +91,7 @@ internal static class Program
             var candidato = Path.Combine(pasta, probeNome);
             if (TemConteudo(candidato)) { probe = candidato; break; }
         }
+        if (probe.Length == 0 && action == "verify") throw new CameraException(CodigoFalhaNaVerificacao, $"Nao foi possivel verificar a camera {architecture}: {probeNome} nao esta em nenhuma das pastas ({string.Join(" | ", pastas)}).");
         if (probe.Length == 0) Escrever($"[aviso] {probeNome} nao encontrado - a camera sera registrada e a verificacao de recebimento de video sera pulada nesta chamada.");
 
         Escrever($"[{architecture}] componente: {dll} ({Descrever(dll)})");

@@ -24,6 +24,7 @@ public sealed class VirtualCameraSetupTests
             File.SetUnixFileMode(probe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
 
+        Assert.Equal(12, RunSetup(root, "verify").ExitCode);
         Probe(0);
         var (exitCode, output) = RunSetup(root, "verify");
         Assert.Equal(0, exitCode);
