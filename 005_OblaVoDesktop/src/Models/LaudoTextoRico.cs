@@ -445,10 +445,25 @@ public static class LaudoTextoRico
 
             if (emitidos++ > 0) saida.Append('\n');
             numero = 0;
+            var inicio = saida.Length;
             EscreverParagrafo(paragrafoSimples, saida);
+            EscaparMarcador(saida, inicio);
         }
 
         return saida.ToString();
+    }
+
+    // Parágrafo comum que começa como "- " ou "N. " tem o primeiro caractere escrito como
+    // entidade, para voltar como parágrafo comum.
+    private static void EscaparMarcador(System.Text.StringBuilder saida, int inicio)
+    {
+        var fim = inicio;
+        while (fim < saida.Length && saida[fim] != '\n') fim++;
+        var linha = saida.ToString(inicio, fim - inicio);
+        if (!LinhaDeLista(linha)) return;
+        var posicao = inicio + (linha.Length - linha.TrimStart().Length);
+        var codigo = (int)saida[posicao];
+        saida.Remove(posicao, 1).Insert(posicao, $"&#{codigo.ToString(System.Globalization.CultureInfo.InvariantCulture)};");
     }
 
     private static void EscreverParagrafo(Paragraph paragrafo, System.Text.StringBuilder saida)
