@@ -137,6 +137,20 @@ public sealed class ReportTests
     }
 
     [Fact]
+    public async Task PdfForSignatureHasTheWidgetInsidePageOneAndWinAnsiBullets()
+    {
+        using var root = new CoreTestRoot();
+        var (service, laudo) = await LaudoAsync(root);
+        laudo.Achados = "- Mucosa gástrica normal.";
+        await service.SalvarLaudoAsync(laudo);
+
+        var pdf = Encoding.Latin1.GetString(File.ReadAllBytes(await Procedures(root, service).ExportReportForSignatureAsync(laudo.IdProcedimento)));
+
+        Assert.Matches(@"/Type /Page /Parent [^\n]*/Annots \[\d+ 0 R\] >>\nendobj", pdf);
+        Assert.Contains("(\u0095) Tj", pdf);
+    }
+
+    [Fact]
     public async Task ClinicalStatisticsCountTwoProceduresAndExportCsv()
     {
         using var root = new CoreTestRoot();

@@ -514,7 +514,7 @@ internal static class BasicReportExporter
         // Every image is re-encoded to JPEG at quality 92, whatever the source format, because the
         // PDF embeds it with DCTDecode and the DOCX receives the same bytes.
         var encoder = new JpegBitmapEncoder { QualityLevel = 92 };
-        encoder.Frames.Add(BitmapFrame.Create(frame));
+        encoder.Frames.Add(BitmapFrame.Create(new FormatConvertedBitmap(frame, PixelFormats.Bgr24, null, 0)));
         using var output = new MemoryStream();
         encoder.Save(output);
         return new JpegImage(output.ToArray(), frame.PixelWidth, frame.PixelHeight);
@@ -790,7 +790,7 @@ internal static class BasicReportExporter
                 {
                     // A numbered line without a Numero above zero falls back to "1.", so lists
                     // without numbering show 1 on every item.
-                    var prefixo = linha.Tipo == LaudoLinhaTipo.Marcador ? "•" : (linha.Numero > 0 ? linha.Numero.ToString(CultureInfo.InvariantCulture) + "." : "1.");
+                    var prefixo = linha.Tipo == LaudoLinhaTipo.Marcador ? "\u0095" : (linha.Numero > 0 ? linha.Numero.ToString(CultureInfo.InvariantCulture) + "." : "1.");
                     EscreverTrecho(content, x, y, prefixo, false, false, false, null, tamanhoDaFonte);
                     x += 12;
                 }
@@ -1222,9 +1222,9 @@ internal static class BasicReportExporter
                 SetObject(_catalogObject, $"<< /Type /Catalog /Pages {_pagesObject} 0 R " +
                     $"/AcroForm << /Fields [{widget} 0 R] /SigFlags 3 >> >>");
                 // _pageBodies keeps the page dictionary text so it can be rebuilt here; the
-                // appended " /Annots" lands after the final ">>", outside the dictionary, and only
+                // " /Annots" entry goes before the final ">>", inside the dictionary, and only
                 // page one (_pages[0]) is touched.
-                SetObject(_pages[0], _pageBodies[0] + $" /Annots [{widget} 0 R]");
+                SetObject(_pages[0], _pageBodies[0][..^2] + $"/Annots [{widget} 0 R] >>");
             }
 
             await using var stream = new FileStream(
