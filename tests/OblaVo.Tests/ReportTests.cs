@@ -343,6 +343,36 @@ public sealed class ReportTests
     }
 
     [Fact]
+    public async Task CertificateSearchKeepsTheCouncilTypeAndAnUnreadableListOutlivesARegistration()
+    {
+        using var root = new CoreTestRoot();
+        var certificados = new CertificadosUiService(root.Paths);
+        var metadados = Path.Combine(Directory.CreateDirectory(root.Paths.RootDirectory).FullName, "certificados.json");
+        File.WriteAllText(metadados, """{ "Certificados": [ { "Thumbprint": "AB12", "Registro": "12345", "RegistroTipo": "CRO" } ] }""");
+
+        Assert.Null(await certificados.ProcurarPorRegistroAsync("12345", "CRM"));
+        Assert.Equal("CRO", (await certificados.ProcurarPorRegistroAsync("12345"))!.RegistroTipo);
+
+        File.AppendAllText(metadados, ",");
+        using var rsa = RSA.Create(2048);
+        using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var loja = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        loja.Open(OpenFlags.ReadWrite);
+        loja.Add(certificado);
+        try
+        {
+            await certificados.RegistrarDoWindowsAsync(new CertificadoDisponivelUiModel { Thumbprint = certificado.Thumbprint }, "Ana", "1", "CRM");
+        }
+        finally
+        {
+            loja.Remove(certificado);
+        }
+
+        Assert.Contains("\"AB12\"", File.ReadAllText(metadados + ".ilegivel"));
+    }
+
+    [Fact]
     public async Task TemplateLibraryExportedAsJsonIsImportedIntoAFreshDataFolder()
     {
         using var origem = new CoreTestRoot();

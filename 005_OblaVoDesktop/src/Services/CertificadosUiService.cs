@@ -50,7 +50,7 @@ public sealed class CertificadosUiService
     public async Task<IReadOnlyList<CertificadoProfissionalUiModel>> ListarAsync(
         CancellationToken cancellationToken = default)
     {
-        var pacote = await LerPacoteAsync(cancellationToken).ConfigureAwait(false);
+        var pacote = await LerPacoteAsync(cancellationToken, paraGravar: false).ConfigureAwait(false);
         var itens = new List<CertificadoProfissionalUiModel>();
 
         foreach (var registro in pacote.Certificados)
@@ -488,15 +488,17 @@ public sealed class CertificadosUiService
         IReadOnlyList<CertificadoProfissionalUiModel> itens = await ListarAsync(cancellationToken).ConfigureAwait(false);
 
         // There are two passes. The first requires both registration number and type, with a
-        // missing type meaning "CRM". If none match, the second accepts any entry with the same
-        // number whatever its type. For example, a search for "12345"/"CRM" still returns a
-        // "12345"/"CRO" certificate when no CRM one exists.
+        // missing type meaning "CRM". If none match and no type was given, the second accepts any
+        // entry with the same number whatever its type. When a type is given, a certificate of
+        // another council type is never returned.
         return itens.FirstOrDefault(item
                    => string.Equals(item.Registro, alvo, StringComparison.OrdinalIgnoreCase)
                       && string.Equals(NormalizarTipoRegistro(item.RegistroTipo), tipo,
                                        StringComparison.OrdinalIgnoreCase))
-            ?? itens.FirstOrDefault(item => string.Equals(item.Registro, alvo,
-                                                          StringComparison.OrdinalIgnoreCase));
+            ?? (string.IsNullOrWhiteSpace(registroTipo)
+                ? itens.FirstOrDefault(item => string.Equals(item.Registro, alvo,
+                                                             StringComparison.OrdinalIgnoreCase))
+                : null);
     }
 
     private static string NormalizarTipoRegistro(string tipo)
@@ -787,8 +789,7 @@ public sealed class CertificadosUiService
         {
             string json = File.ReadAllText(caminho, Encoding.UTF8);
             // If the file is unreadable, corrupted or deserializes to null, an empty package is
-            // used. The next save then overwrites certificados.json with only what the current
-            // operation holds.
+            // used. Only Abrir reads through here, and it never saves.
             return JsonSerializer.Deserialize<PacoteCertificados>(json, OpcoesJson)
                    ?? new PacoteCertificados();
         }
@@ -802,7 +803,12 @@ public sealed class CertificadosUiService
         }
     }
 
-    private async Task<PacoteCertificados> LerPacoteAsync(CancellationToken cancellationToken)
+    /// <summary>
+    /// With paraGravar, the package read is saved back afterwards: a locked file then throws
+    /// instead of giving an empty package, and an unparsable one is copied aside first, so the
+    /// save does not erase the other certificates.
+    /// </summary>
+    private async Task<PacoteCertificados> LerPacoteAsync(CancellationToken cancellationToken, bool paraGravar = true)
     {
         string caminho = CaminhoMetadados;
         if (!File.Exists(caminho))
@@ -818,7 +824,17 @@ public sealed class CertificadosUiService
         }
         catch (JsonException)
         {
+            if (paraGravar)
+            {
+                File.Copy(caminho, caminho + ".ilegivel", overwrite: true);
+            }
+
             return new PacoteCertificados();
+        }
+        catch (IOException ex) when (paraGravar)
+        {
+            throw new InvalidOperationException(
+                "Nao consegui ler o arquivo certificados.json. Tente de novo em instantes.", ex);
         }
         catch (IOException)
         {
