@@ -45,7 +45,14 @@ public sealed class FfmpegVideoEditorLiveReactionService : IVideoEditorLiveReact
         var readErrorTask = ReadLinesAsync(process.StandardError, diagnostics, cancellationToken);
         // A process that has exited after 700 ms is taken to have failed to open the camera. The
         // readers are drained first so that the last stderr line can be put in the message.
-        await Task.Delay(TimeSpan.FromMilliseconds(700), cancellationToken).ConfigureAwait(false);
+        try { await Task.Delay(TimeSpan.FromMilliseconds(700), cancellationToken).ConfigureAwait(false); }
+        catch (OperationCanceledException)
+        {
+            try { if (!process.HasExited) process.Kill(entireProcessTree: true); }
+            catch (InvalidOperationException) { }
+            process.Dispose();
+            throw;
+        }
         if (process.HasExited)
         {
             await WaitForReadersAsync(readPreviewTask, readErrorTask).ConfigureAwait(false);
@@ -103,7 +110,16 @@ public sealed class FfmpegVideoEditorLiveReactionService : IVideoEditorLiveReact
         // The 900 ms wait gives ffmpeg time to open the devices. A process that has already exited
         // by then is treated as a failed start. A failure that happens later goes undetected until
         // StopAsync.
-        await Task.Delay(TimeSpan.FromMilliseconds(900), cancellationToken).ConfigureAwait(false);
+        try { await Task.Delay(TimeSpan.FromMilliseconds(900), cancellationToken).ConfigureAwait(false); }
+        catch (OperationCanceledException)
+        {
+            try { if (!process.HasExited) process.Kill(entireProcessTree: true); }
+            catch (InvalidOperationException) { }
+            await WaitForExitWithTimeoutAsync(process, TimeSpan.FromSeconds(2), CancellationToken.None).ConfigureAwait(false);
+            process.Dispose();
+            SafeDelete(outputPath);
+            throw;
+        }
         if (process.HasExited)
         {
             await WaitForReadersAsync(readPreviewTask, readErrorTask).ConfigureAwait(false);
@@ -303,7 +319,15 @@ public sealed class FfmpegVideoEditorLiveReactionService : IVideoEditorLiveReact
         // If ffmpeg has not exited within 8 s, the whole process tree is killed, and the code then
         // waits up to 2 s more, ignoring the caller's token. A killed recording may leave an MP4
         // that cannot be played.
-        if (!await WaitForExitWithTimeoutAsync(process, TimeSpan.FromSeconds(8), cancellationToken).ConfigureAwait(false) && !process.HasExited)
+        bool exited;
+        try { exited = await WaitForExitWithTimeoutAsync(process, TimeSpan.FromSeconds(8), cancellationToken).ConfigureAwait(false); }
+        catch (OperationCanceledException)
+        {
+            try { if (!process.HasExited) process.Kill(entireProcessTree: true); }
+            catch (InvalidOperationException) { }
+            throw;
+        }
+        if (!exited && !process.HasExited)
         {
             process.Kill(entireProcessTree: true);
             await WaitForExitWithTimeoutAsync(process, TimeSpan.FromSeconds(2), CancellationToken.None).ConfigureAwait(false);
