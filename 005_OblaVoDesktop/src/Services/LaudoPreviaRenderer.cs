@@ -43,6 +43,13 @@ internal static class LaudoPreviaRenderer
         var total = paginasDeTexto + (figuras > 0 ? 1 : 0);
         var numero = 1;
 
+        if (linhasPaginadas.Count == 0 && paginasDeTexto > 0)
+        {
+            paginas.Add(new LaudoPreviaPagina(numero, $"Página {numero} de {total} · texto e dados",
+                DesenharPaginaDeTexto(estilo, Array.Empty<LaudoLinha>(), titulo, textoRodape, logo, imagemRodape, numero, total, escala)));
+            numero++;
+        }
+
         // Chunk keeps the same page size used to compute paginasDeTexto, so the labels and the
         // number of pages drawn agree.
         foreach (var bloco in linhasPaginadas.Chunk(estilo.LinhasPorPagina).Take(paginasDeTexto))
