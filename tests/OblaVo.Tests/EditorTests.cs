@@ -204,6 +204,14 @@ public sealed class EditorTests : IDisposable
         Assert.False(File.Exists(output));
     }
 
+    [Fact]
+    public void NarrationKeepsACatalogueTermSpokenRightBesideASimilarOne()
+    {
+        // "Ureteroscopia", one edit away, comes first in the catalogue.
+        const string Heard = "uretroscopia sem intercorrências";
+        Assert.Equal(Heard, MedicalNarrationTextService.CorrectMedicalTerms(Heard, ProcedureNameCatalog.DefaultNames));
+    }
+
     private sealed class SyncProgress(List<string> lines) : IProgress<string>
     {
         public void Report(string value)

@@ -58,10 +58,10 @@ internal static partial class MedicalNarrationTextService
                     continue;
                 }
 
-                // An exact spelling is left untouched. Otherwise the first word takes the
-                // catalogue term plus the last word's trailing punctuation, and the other words
-                // are blanked and dropped at the join.
-                if (!string.Equals(string.Join(' ', words.Skip(index).Take(size)), term, StringComparison.Ordinal))
+                // A window that equals the term after normalization is left untouched. Otherwise
+                // the first word takes the catalogue term plus the last word's trailing
+                // punctuation, and the other words are blanked and dropped at the join.
+                if (!string.Equals(heard, NormalizeTerm(term), StringComparison.Ordinal))
                 {
                     var (termWithoutPunctuation, _) = SplitTrailingPunctuation(term);
                     var punctuation = TrailingPunctuation(words[index + size - 1]);
@@ -274,10 +274,10 @@ internal static partial class MedicalNarrationTextService
             }
 
             var distance = EditDistance(normalized, heard, maximumDistance);
-            // Distance 0 is excluded, so text that differs from a term only in accents, case or
-            // punctuation is not rewritten here. On equal distance the earlier catalogue term
+            // Distance 0 is the best possible match, so an exact normalized match is never
+            // replaced by a nearby term. On equal distance the earlier catalogue term
             // wins.
-            if (distance > 0 && distance <= maximumDistance && distance < bestDistance)
+            if (distance <= maximumDistance && distance < bestDistance)
             {
                 bestTerm = term;
                 bestDistance = distance;
