@@ -63,6 +63,10 @@ public sealed class OblaVoCameraAutoConnectService
     /// round.
     /// </summary>
     private bool _avisouFonteEscolhida;
+    /// <summary>
+    /// The camera source was saved but the preview has not been restarted on it yet.
+    /// </summary>
+    private bool _previaPendente;
 
     public OblaVoCameraAutoConnectService(ISettingsUiService settings)
     {
@@ -152,9 +156,8 @@ public sealed class OblaVoCameraAutoConnectService
         var url = (settings.NetworkCameraUrl ?? string.Empty).Trim();
         var adaptador = (settings.NetworkCameraAdapter ?? string.Empty).Trim();
 
-        // Both the model and the URL must be set. Without either, the round only publishes the
-        // "not configured" state.
-        if (modelo.Length == 0 || url.Length == 0)
+        // The model must be set. Without it, the round only publishes the "not configured" state.
+        if (modelo.Length == 0)
         {
             Publicar(new EstadoCameraAssistente(
                 EtapaCameraOblaVo.SemCameraConfigurada,
@@ -382,9 +385,10 @@ public sealed class OblaVoCameraAutoConnectService
                 : await _rede.LerIpDoAdaptadorAsync(adaptador, cancellationToken).ConfigureAwait(false);
             var enderecoDeCaptura = await PrepararTunelDoVideoAsync(endereco, ipLocalDoAdaptador, cancellationToken).ConfigureAwait(false);
 
-            // When every saved value already matches, nothing is written or restarted, and the
-            // work is marked as done.
-            if (string.Equals(settings.CaptureDeviceId, idCamera, StringComparison.Ordinal) &&
+            // When every saved value already matches and no preview restart is pending, nothing is
+            // written or restarted, and the work is marked as done.
+            if (!_previaPendente &&
+                string.Equals(settings.CaptureDeviceId, idCamera, StringComparison.Ordinal) &&
                 string.Equals(settings.NetworkCameraUrl, endereco, StringComparison.OrdinalIgnoreCase) &&
                 settings.NetworkCameraManterConectado &&
                 string.Equals(settings.NetworkCameraCaptureUrl, enderecoDeCaptura, StringComparison.OrdinalIgnoreCase))
@@ -399,6 +403,7 @@ public sealed class OblaVoCameraAutoConnectService
             settings.NetworkCameraCaptureUrl = enderecoDeCaptura;
             settings.NetworkCameraManterConectado = true;
             await _settings.SaveAsync(settings, cancellationToken).ConfigureAwait(false);
+            _previaPendente = true;
             OblaVoLog.Info("Camera", "Câmera pronta: captura definida para " + modelo + " (" + endereco + ") e \"manter conectado\" ligado automaticamente.");
 
             // Se a prévia já está aberta e não há gravação, reinicializa na hora para a câmera
@@ -425,6 +430,7 @@ public sealed class OblaVoCameraAutoConnectService
             {
                 await captureUi.StartPreviewAsync(idCamera, cancellationToken).ConfigureAwait(false);
                 _capturaJaAplicada = true;
+                _previaPendente = false;
                 OblaVoLog.Info("Camera", "Prévia reiniciada já usando a câmera OblaVo.");
             }
             catch (Exception erroPrevia)
