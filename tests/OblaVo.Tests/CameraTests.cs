@@ -104,6 +104,33 @@ public sealed class CameraTests
         Assert.Equal(3, await http.AjustarExposicaoAsync(+1));
         Assert.Equal(4, await http.AjustarExposicaoAsync(+1));
         Assert.Equal(4, camera.IndiceEv);
+
+        // Another client moves the EV: the next read shows the camera's value.
+        using var outro = new OblaVoCameraHttpControlService();
+        await outro.DetectarAsync($"{camera.Ip}:{camera.PortaHttp}");
+        Assert.Equal(3, await outro.AjustarExposicaoAsync(-1));
+        await http.AtualizarExposicaoAsync();
+        Assert.Equal(3, http.ExposicaoAtual);
+    }
+
+    [Fact]
+    public void HttpExposureIsTheCurrentValueTheCameraReports()
+    {
+        const string opcoes = "[{\"label\":\"EV 0\",\"value\":0},{\"label\":\"EV +0.5\",\"value\":1}]";
+        Assert.Equal(1, OblaVoCameraHttpControlService.InterpretarExposicao($"{{\"ev\":{{\"items\":{opcoes},\"current\":1}}}}")!.Indice);
+        Assert.Null(OblaVoCameraHttpControlService.InterpretarExposicao($"{{\"ev\":{{\"items\":{opcoes}}}}}"));
+    }
+
+    [Fact]
+    public async Task HttpRecordingIsNotFlippedWhenTheCameraDoesNotAnswer()
+    {
+        var camera = NovaCamera();
+        using var http = new OblaVoCameraHttpControlService();
+        await http.DetectarAsync($"{camera.Ip}:{camera.PortaHttp}");
+        camera.Dispose();
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => http.AlternarGravacaoAsync());
+        Assert.Null(http.Gravando);
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -238,9 +239,9 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
             default:
                 throw new InvalidOperationException("Nao sei gravar nesta camera (backend nao identificado).");
         }
-        // The state is flipped locally before any confirmation. EnviarAsync never throws on an
-        // HTTP error or on no response, so this runs even if the camera refused. For Yizhi the
-        // reread below can overwrite it; for Novatek it stays as set here.
+        // The state is flipped locally before any confirmation. EnviarAsync throws on an HTTP
+        // error, on no response and on cancellation, so this runs only if the camera accepted.
+        // For Yizhi the reread below can overwrite it; for Novatek it stays as set here.
         Gravando = gravando;
         Registrar("gravacao na camera: " + (gravando ? "iniciada" : "parada"));
         await ConfirmarGravacaoAsync(cancellationToken).ConfigureAwait(false);
@@ -351,7 +352,6 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
         await EnviarAsync("/app/setparamvalue?param=ev&value=" + escolhida.Indice.ToString(CultureInfo.InvariantCulture), "luz", cancellationToken).ConfigureAwait(false);
 
         // confirma na própria câmera o que mudou, em vez de só acreditar no "enviado": busca o mapa de novo
-        _mapaDeParametros = string.Empty;
         var depois = await LerExposicaoAsync(cancellationToken).ConfigureAwait(false);
         // A null reread does not undo the send. The state then falls back to the option that was
         // just requested.
@@ -369,7 +369,8 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
 
     private async Task<EstadoDeExposicao?> LerExposicaoAsync(CancellationToken cancellationToken)
     {
-        // o mapa de parâmetros vem da própria câmera; se ainda não temos, tenta agora
+        // o mapa de parâmetros vem da própria câmera e é relido a cada chamada, para refletir o EV atual
+        _mapaDeParametros = string.Empty;
         if (_mapaDeParametros.Length == 0)
         {
             _mapaDeParametros = await LerTextoAsync("/app/getparamitems?param=all", cancellationToken).ConfigureAwait(false);
@@ -401,9 +402,10 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
         if (opcoes.Count < 2) return null;
 
         var atual = LerValorAtual(blob);
-        // When the blob has no readable current value, the first option's code is reported as
-        // current.
-        var indice = atual ?? opcoes[0].Indice;
+        // When the blob has no readable current value, nothing is reported, so no position is
+        // guessed.
+        if (atual is null) return null;
+        var indice = atual.Value;
         var etiqueta = opcoes.FirstOrDefault(o => o.Indice == indice)?.Etiqueta ?? string.Empty;
         return new EstadoDeExposicao(indice, etiqueta, opcoes);
     }
@@ -536,7 +538,7 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
 
     private static int? LerValorAtual(string blob)
     {
-        var atual = LerInteiroDeChaves(blob, ["\"value\"", "\"current\"", "\"index\"", "\"val\"", "\"selected\"", "\"sel\"", "\"now\""]);
+        var atual = LerInteiroDeChaves(SemListas(blob), ["\"value\"", "\"current\"", "\"index\"", "\"val\"", "\"selected\"", "\"sel\"", "\"now\""]);
         if (atual is not null) return atual;
 
         // 2) Senão, um número logo após o nó "ev".
@@ -555,6 +557,19 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
             if (fim > abre && int.TryParse(blob[abre..fim], NumberStyles.Integer, CultureInfo.InvariantCulture, out var n)) return n;
         }
         return null;
+    }
+
+    private static string SemListas(string texto)
+    {
+        var sb = new StringBuilder();
+        var profundidade = 0;
+        foreach (var c in texto)
+        {
+            if (c == '[') profundidade++;
+            else if (c == ']') { if (profundidade > 0) profundidade--; }
+            else if (profundidade == 0) sb.Append(c);
+        }
+        return sb.ToString();
     }
 
     private static int? LerInteiroDeChaves(string texto, IReadOnlyList<string> chaves)
@@ -632,15 +647,16 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
         try
         {
             var response = await _http.GetAsync(url, cancellationToken).ConfigureAwait(false);
-            // Any status code is only logged. Callers cannot tell whether the camera accepted the
-            // command.
+            // The status code is logged, and a refusal is raised to the caller.
             Registrar($"{nome} enviado ({caminho}) -> HTTP {(int)response.StatusCode}");
+            if (!response.IsSuccessStatusCode)
+                throw new InvalidOperationException($"A camera recusou o comando {nome} (HTTP {(int)response.StatusCode}).");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not InvalidOperationException)
         {
-            // Network errors and timeouts are swallowed here too, so the caller carries on as if
-            // the command was sent.
+            // Network errors, timeouts and cancellation are logged and raised to the caller.
             Registrar($"{nome} enviado ({caminho}) mas sem resposta: {ex.Message}");
+            throw;
         }
     }
 
