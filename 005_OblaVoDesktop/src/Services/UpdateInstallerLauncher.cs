@@ -109,7 +109,12 @@ internal static class UpdateInstallerLauncher
     /// end it early and shift every following parameter. Null becomes an empty quoted argument, "",
     /// so the parameter name still receives a value.
     /// </summary>
-    private static string EntreAspas(string valor) => "\"" + (valor ?? string.Empty).Replace("\"", "'", StringComparison.Ordinal) + "\"";
+    private static string EntreAspas(string valor)
+    {
+        var texto = (valor ?? string.Empty).Replace("\"", "'", StringComparison.Ordinal);
+        var barrasFinais = texto.Length - texto.TrimEnd('\\').Length;
+        return "\"" + texto + new string('\\', barrasFinais) + "\"";
+    }
 
     private static string ResolvePowerShellPath()
     {
@@ -246,7 +251,7 @@ internal static class UpdateInstallerLauncher
         "                $caminhoProcesso = $null\n" +
         "                try { $caminhoProcesso = $processo.Path } catch { }\n" +
         "                if (-not $caminhoProcesso) { continue }\n" +
-        "                if (-not $caminhoProcesso.StartsWith($pastaApp, [StringComparison]::OrdinalIgnoreCase)) { continue }\n" +
+        "                if (-not $caminhoProcesso.StartsWith($pastaApp + '\\', [StringComparison]::OrdinalIgnoreCase)) { continue }\n" +
         "                Escrever-Log ('Encerrando ' + $processo.ProcessName + '(' + $processo.Id + ') da pasta do aplicativo')\n" +
         "                try { Stop-Process -Id $processo.Id -Force -ErrorAction SilentlyContinue } catch { }\n" +
         "            }\n" +
