@@ -205,6 +205,17 @@ public sealed class EditorTests : IDisposable
     }
 
     [Fact]
+    public void Mp4WithTheUnknownDurationMarkerHasNoDuration()
+    {
+        // A movie header of version 1 with timescale 1000 and a 64-bit duration of all ones.
+        byte[] header = [0, 0, 0, 44, (byte)'m', (byte)'v', (byte)'h', (byte)'d', 1, .. new byte[19], 0, 0, 3, 232, .. Enumerable.Repeat((byte)0xFF, 8), 0, 0, 0, 0];
+        var path = Path.Combine(_dir, "desconhecida.mp4");
+        File.WriteAllBytes(path, [0, 0, 0, 52, (byte)'m', (byte)'o', (byte)'o', (byte)'v', .. header]);
+
+        Assert.Null(VideoEditorMp4DurationReader.TryReadDuration(path));
+    }
+
+    [Fact]
     public void NarrationKeepsACatalogueTermSpokenRightBesideASimilarOne()
     {
         // "Ureteroscopia", one edit away, comes first in the catalogue.

@@ -134,7 +134,8 @@ internal static class VideoEditorMp4DurationReader
         }
 
         // Duration is in timescale units, e.g. 90000 at a timescale of 600 is 150 seconds.
-        return TimeSpan.FromSeconds(duration / (double)timeScale);
+        var seconds = duration / (double)timeScale;
+        return seconds >= TimeSpan.MaxValue.TotalSeconds ? null : TimeSpan.FromSeconds(seconds);
     }
 
     private static List<Atom> ReadChildren(Stream file, long start, long end)
