@@ -113,8 +113,8 @@ public static class VideoEditorPenStrokeTracker
         // min exceeds max.
         width = Math.Clamp(width, 8, GridWidth - left - SearchRadius);
         height = Math.Clamp(height, 8, GridHeight - top - SearchRadius);
-        var predictedX = (int)Math.Round(hintX);
-        var predictedY = (int)Math.Round(hintY);
+        var predictedX = Math.Clamp((int)Math.Round(hintX), SearchRadius - left, GridWidth - left - width - SearchRadius);
+        var predictedY = Math.Clamp((int)Math.Round(hintY), SearchRadius - top, GridHeight - top - height - SearchRadius);
         var bestDeltaX = predictedX;
         var bestDeltaY = predictedY;
         // Scoring the predicted shift first lets ties keep the prediction rather than the first
@@ -342,6 +342,8 @@ public static class VideoEditorPenStrokeTracker
         {
             return new List<byte[]>();
         }
+
+        process.BeginErrorReadLine();
 
         const int frameSize = GridWidth * GridHeight;
         var frames = new List<byte[]>();
