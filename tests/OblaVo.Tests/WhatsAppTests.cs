@@ -67,6 +67,21 @@ public sealed class WhatsAppTests
     }
 
     [Fact]
+    public void RecipientSavedWhileTheListFileWasLockedKeepsTheStoredOnes()
+    {
+        var (service, root) = Create();
+        service.SaveRecipient("Maria", "(11) 91234-5678", "");
+        IWhatsAppUiService started;
+        using (File.Open(Path.Combine(root, "whatsapp", "destinatarios.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            started = Create(root: root).Service;
+        Assert.Empty(started.Recipients);
+
+        started.SaveRecipient("João", "(11) 98765-4321", "");
+
+        Assert.Equal(["João", "Maria"], Create(root: root).Service.Recipients.Select(item => item.Name));
+    }
+
+    [Fact]
     public async Task SendsTheReportAndACompressedVideoIntoTheOutbox()
     {
         var (service, root) = Create();

@@ -114,6 +114,7 @@ internal sealed class WhatsAppRecipientStore
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
     private readonly string _path;
     private readonly object _gate = new();
+    private bool _loadFailed;
     public ObservableCollection<WhatsAppRecipientUiModel> Recipients { get; } = new();
 
     public WhatsAppRecipientStore(string directory)
@@ -127,6 +128,7 @@ internal sealed class WhatsAppRecipientStore
         lock (_gate)
         {
             Recipients.Clear();
+            _loadFailed = false;
             if (!File.Exists(_path)) return;
             try
             {
@@ -149,6 +151,9 @@ internal sealed class WhatsAppRecipientStore
             }
             catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
             {
+                // A file that cannot be read now is read again before the next save. One that is
+                // not valid JSON holds nothing readable and is replaced by that save.
+                _loadFailed = ex is not JsonException;
                 OblaVoLog.Warn("WhatsApp", "Não foi possível ler a lista de destinatários: " + ex.Message);
             }
         }
@@ -237,6 +242,24 @@ internal sealed class WhatsAppRecipientStore
 
     void Persist()
     {
+        if (_loadFailed)
+        {
+            // The stored list is read again and the recipients changed since are put back over
+            // it, so the write below does not drop the stored ones.
+            var changed = Recipients.ToList();
+            Load();
+            foreach (var item in Enumerable.Reverse(changed))
+            {
+                var stored = Recipients.FirstOrDefault(other => string.Equals(other.Phone, item.Phone, StringComparison.Ordinal));
+                if (stored is null) Recipients.Insert(0, item);
+                else Recipients[Recipients.IndexOf(stored)] = item;
+            }
+            if (_loadFailed)
+            {
+                OblaVoLog.Warn("WhatsApp", "A lista de destinatários não foi salva porque a leitura do arquivo falhou.");
+                return;
+            }
+        }
         try
         {
             var stored = Recipients.Select(item => new StoredRecipient { Id = item.Id, Name = item.Name, Phone = item.Phone, Notes = item.Notes, LastUsedAtUtc = item.LastUsedAt }).ToList();
