@@ -224,12 +224,11 @@ internal sealed class WhatsAppMediaPreparer
             return "scale=trunc(iw/2)*2:trunc(ih/2)*2";
         }
 
-        var ratio = (double)maxWidth / metadata.Width;
-        // Height keeps the aspect ratio and is rounded to an even number for yuv420p. Examples:
-        // 3840×2160 at 1920 gives 1080, and 1920×1080 at 854 gives 240.19 × 2, so 480.
-        var height = (int)Math.Round(metadata.Height * ratio / 2.0) * 2;
-
-        return $"scale={maxWidth}:{height}";
+        // Both sides take the same ratio and are rounded to even numbers for yuv420p. FFmpeg
+        // applies them to the frame it has already turned upright, so a phone video stored
+        // landscape with a rotation flag keeps its portrait shape. Examples: 3840×2160 at 1920
+        // gives 1920×1080, and 1920×1080 at 854 gives 854×480, half of 480.375 rounding to 240.
+        return $"scale=round(iw*{maxWidth}/{metadata.Width}/2)*2:round(ih*{maxWidth}/{metadata.Width}/2)*2";
     }
 
     private static async Task EncodeAsync(
