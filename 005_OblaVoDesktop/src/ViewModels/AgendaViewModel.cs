@@ -63,15 +63,15 @@ public sealed class AgendaViewModel : PageViewModel
         HojeCommand = new AsyncRelayCommand(() => DefinirPeriodoAsync(DateTime.Today, 1), () => !IsCarregando, ReportarErro);
         AmanhaCommand = new AsyncRelayCommand(() => DefinirPeriodoAsync(DateTime.Today.AddDays(1), 1), () => !IsCarregando, ReportarErro);
         SemanaCommand = new AsyncRelayCommand(() => DefinirPeriodoAsync(DateTime.Today, 7), () => !IsCarregando, ReportarErro);
-        // Item commands run fire-and-forget through ExecutarComItem, so an exception from their
-        // tasks never reaches ReportarErro the way it does for the load commands.
-        IniciarExameCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => IniciarExameAsync(item)), _ => PodeAlterar());
+        // Item commands run fire-and-forget through ExecutarComItem; Observar passes an exception
+        // from their tasks to ReportarErro the way the load commands do.
+        IniciarExameCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => Observar(IniciarExameAsync(item))), _ => PodeAlterar());
         ConfirmarCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => MarcarStatus(item, "confirmado")), _ => PodeAlterar());
         AtendidoCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => MarcarStatus(item, "atendido")), _ => PodeAlterar());
         FaltouCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => MarcarStatus(item, "faltou")), _ => PodeAlterar());
         CancelarAgendamentoCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => MarcarStatus(item, "cancelado")), _ => PodeAlterar());
-        WhatsAppCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => AvisarAsync(item, "whatsapp")), _ => PodeAlterar());
-        EmailCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => AvisarAsync(item, "email")), _ => PodeAlterar());
+        WhatsAppCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => Observar(AvisarAsync(item, "whatsapp"))), _ => PodeAlterar());
+        EmailCommand = new RelayCommand(parametro => ExecutarComItem(parametro, item => Observar(AvisarAsync(item, "email"))), _ => PodeAlterar());
     }
 
     public AsyncRelayCommand CarregarCommand { get; }
@@ -174,8 +174,21 @@ public sealed class AgendaViewModel : PageViewModel
     /// <summary>
     /// "Show all" widens only this load to 30 days while keeping the current start date.
     /// </summary>
-    public Task CarregarAsync(bool mostrarTudo)
-        => DefinirPeriodoAsync(_inicio, mostrarTudo ? 30 : _dias, manterInicio: true);
+    public async Task CarregarAsync(bool mostrarTudo)
+    {
+        var dias = _dias;
+        try
+        {
+            await DefinirPeriodoAsync(_inicio, mostrarTudo ? 30 : _dias, manterInicio: true).ConfigureAwait(true);
+        }
+        finally
+        {
+            if (mostrarTudo)
+            {
+                _dias = dias;
+            }
+        }
+    }
 
     /// <summary>
     /// A zero or negative span becomes one day. The period and its label are updated even while a
@@ -306,9 +319,21 @@ public sealed class AgendaViewModel : PageViewModel
 
     private void MarcarStatus(AgendaItemViewModel item, string status)
     {
-        // The task is discarded, so this method returns at once and the status message shows the
+        // The task is not awaited, so this method returns at once and the status message shows the
         // server's reply when it arrives.
-        _ = MarcarStatusAsync(item, status);
+        Observar(MarcarStatusAsync(item, status));
+    }
+
+    private async void Observar(Task tarefa)
+    {
+        try
+        {
+            await tarefa.ConfigureAwait(true);
+        }
+        catch (Exception excecao)
+        {
+            ReportarErro(excecao);
+        }
     }
 
     private async Task MarcarStatusAsync(AgendaItemViewModel item, string status)
