@@ -502,7 +502,8 @@ namespace OblaVo.Desktop.Services
                 else if (Backend == BackendCameraOblaVo.IcatchPtpIp)
                     await _icatch.AtualizarGravacaoAsync(cancellationToken, silencioso).ConfigureAwait(false);
             }
-            catch (Exception) { }
+            // A failed silent poll reaches the caller, which then counts the control as lost.
+            catch (Exception) when (!silencioso) { }
         }
 
         /// <summary>

@@ -457,6 +457,7 @@ public sealed class CameraControlViewModel : ObservableObject
             catch
             {
                 // Leitura silenciosa: se perder a conexao, o proximo Conectar volta a ter estado conhecido.
+                Conectado = false;
             }
             finally
             {
