@@ -1049,12 +1049,20 @@ public sealed class CaptureViewModel : PageViewModel, IDisposable
             return;
         }
 
+        var procedureChanged = _currentProcedureId != procedureId;
         _currentProcedureId = procedureId;
         CurrentPatientName = string.IsNullOrWhiteSpace(patientName) ? "Não informado" : patientName;
         CurrentProcedureName = string.IsNullOrWhiteSpace(procedureName) ? "Procedimento sem nome" : procedureName;
         OnPropertyChanged(nameof(CurrentProcedureNumberText));
         OnPropertyChanged(nameof(HasCurrentProcedure));
         PopulateCurrentProcedureDetails(null);
+        if (procedureChanged)
+        {
+            _loadedProcedureDetails = null;
+            PopulateProcedureGallery(null);
+            _midiasConhecidas.Clear();
+            _galeriaJaCarregada = false;
+        }
 
         // Every selection bumps the version, even without a procedure service. Any load already
         // running then becomes stale.
