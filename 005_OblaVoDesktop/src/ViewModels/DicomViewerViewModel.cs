@@ -47,6 +47,8 @@ public sealed class DicomViewerViewModel : ObservableObject
 
     private int _quadroAtual;
 
+    private int _serieAberta;
+
     private bool _carregando;
 
     private string _filtroMetadados = string.Empty;
@@ -368,6 +370,7 @@ public sealed class DicomViewerViewModel : ObservableObject
 
     private async Task AbrirSerieAsync(DicomSeries serie)
     {
+        _serieAberta++;
         Slices.Clear();
         int indice = 0;
         foreach (DicomSlice fatia in serie.Slices)
@@ -447,9 +450,16 @@ public sealed class DicomViewerViewModel : ObservableObject
             string sintaxe = fatia.File.TransferSyntaxUID;
             (DicomFrame? quadro, string? aviso) = await Task.Run(
                 () => (DicomPixelData.ReadFrame(fatia.File, fatia.FrameIndex, _decoder, out string? motivo), motivo));
+            if (!ReferenceEquals(_fatiaSelecionada?.Fatia, fatia))
+            {
+                return;
+            }
+
             if (quadro is null)
             {
                 _quadro = null;
+                JanelaAutomaticaCommand.NotifyCanExecuteChanged();
+                InverterCommand.NotifyCanExecuteChanged();
                 _imagem = null;
                 OnPropertyChanged(nameof(Imagem));
                 // When decoding fails, the reason from the reader is shown first. Only when it
@@ -462,6 +472,8 @@ public sealed class DicomViewerViewModel : ObservableObject
             // The slice's own initial window replaces whatever window the user had, so moving to
             // another slice discards a manual window adjustment.
             _quadro = quadro;
+            JanelaAutomaticaCommand.NotifyCanExecuteChanged();
+            InverterCommand.NotifyCanExecuteChanged();
             (double centro, double largura) = AjustarJanelaInicial(_quadro);
             CentroJanela = centro;
             LarguraJanela = largura;
@@ -497,9 +509,10 @@ public sealed class DicomViewerViewModel : ObservableObject
         // The cache key covers slice index, window center and width, inversion and photometric
         // interpretation, so a change to any of these renders again. Center and width are rounded
         // to three decimals, so tiny drag steps that round to the same text reuse the cached
-        // bitmap. The key does not include the series, so slice 0 of one series can match slice 0
-        // of another with the same window.
-        string chave = QuadroAtual.ToString(CultureInfo.InvariantCulture)
+        // bitmap. The key also includes a counter that changes whenever a series is opened, so
+        // slices of different series never share an entry.
+        string chave = _serieAberta.ToString(CultureInfo.InvariantCulture)
+            + "|" + QuadroAtual.ToString(CultureInfo.InvariantCulture)
             + "|" + CentroJanela.ToString("0.###", CultureInfo.InvariantCulture)
             + "|" + LarguraJanela.ToString("0.###", CultureInfo.InvariantCulture)
             + "|" + Inverter
@@ -531,6 +544,11 @@ public sealed class DicomViewerViewModel : ObservableObject
             emMemoria.Freeze();
             return emMemoria;
         });
+
+        if (!ReferenceEquals(quadro, _quadro))
+        {
+            return;
+        }
 
         // When the cache reaches CacheLimit entries it is emptied completely rather than evicting
         // one entry. The thirteenth distinct render therefore starts a fresh cache holding only
