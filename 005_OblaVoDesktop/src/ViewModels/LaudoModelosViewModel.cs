@@ -379,9 +379,11 @@ public sealed class LaudoModelosViewModel : PageViewModel
                 $"Salvo: {modelo.Nome} ({(modelo.EhFrase ? "frase" : "modelo")}). " +
                 "Este item agora e da clinica e nao e alterado pelas atualizacoes.";
             // The reload replaces every item in Itens, so the selection is looked up again by id.
-            // It stays null if a filter now hides the item.
+            // If a filter now hides the item, the form is cleared with it.
             await CarregarAsync(cancellationToken).ConfigureAwait(true);
             Selecionado = Itens.FirstOrDefault(item => item.Id == id);
+            if (_selecionado is null)
+                EscreverNoFormulario(new LaudoModelo { Ativo = true });
         }
         catch (Exception exception) when (
             exception is InvalidOperationException or IOException or SqliteException)
@@ -451,6 +453,8 @@ public sealed class LaudoModelosViewModel : PageViewModel
             var selecionado = id;
             await CarregarAsync(cancellationToken).ConfigureAwait(true);
             Selecionado = Itens.FirstOrDefault(item => item.Id == selecionado);
+            if (_selecionado is null)
+                EscreverNoFormulario(new LaudoModelo { Ativo = true });
         }
         finally
         {
