@@ -36,6 +36,33 @@ public sealed class CoreDesktopServicesTests
     }
 
     [Fact]
+    public async Task TrashPurgeFollowsTheRetentionChosenOnTheScreen()
+    {
+        using var root = new CoreTestRoot();
+        var recent = await root.ProcedureAsync("Recente");
+        var old = await root.ProcedureAsync("Antigo");
+        var lixeira = new LixeiraService(root.Repository);
+        await lixeira.MoverParaLixeiraAsync(recent, "teste");
+        await lixeira.MoverParaLixeiraAsync(old, "teste");
+        await using (var connection = await root.Repository.Database.OpenConnectionAsync(default))
+        await using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "UPDATE \"Procedimento\" SET \"ExpiracaoLixeiraUtc\" = @antes WHERE \"IdProcedimento\" = @recente; UPDATE \"Procedimento\" SET \"DeletadoUtc\" = @antes WHERE \"IdProcedimento\" = @antigo;";
+            command.Parameters.AddWithValue("@antes", "2000-01-01T00:00:00.0000000+00:00");
+            command.Parameters.AddWithValue("@recente", recent);
+            command.Parameters.AddWithValue("@antigo", old);
+            await command.ExecuteNonQueryAsync();
+        }
+
+        var page = new LixeiraViewModel(lixeira, new RecordingDialogs()) { DiasRetencao = 60 };
+        page.LimparExpiradosCommand.Execute(null);
+        for (var wait = 0; wait < 100 && !page.Status.Contains("prazo", StringComparison.Ordinal); wait++) await Task.Delay(50);
+
+        Assert.NotNull(await root.Repository.GetProcedureAsync(recent, includeDeleted: true));
+        Assert.Null(await root.Repository.GetProcedureAsync(old, includeDeleted: true));
+    }
+
+    [Fact]
     public async Task ExamWithCapturedPhotosIsPurgedFromTheTrash()
     {
         using var root = new CoreTestRoot();

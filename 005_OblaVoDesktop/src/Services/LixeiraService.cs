@@ -222,7 +222,8 @@ public sealed class LixeiraService
     }
 
     /// <summary>Tira de vez o que o prazo de retenção já mandou embora.</summary>
-    public async Task<int> LimparExpiradosAsync(string? quem = null, CancellationToken cancellationToken = default)
+    public async Task<int> LimparExpiradosAsync(string? quem = null, CancellationToken cancellationToken = default,
+        int? diasRetencao = null)
     {
         var agora = DateTimeOffset.UtcNow;
         // Only the first 300 rows of the bin, newest deletions first, are checked, so older
@@ -230,7 +231,10 @@ public sealed class LixeiraService
         var itens = await ListarAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
         // Rows with no expiry date, or with a date that fails to parse, are never cleared here and
         // stay until removed by hand.
-        var ids = itens.Where(i => i.ExpiracaoUtc is not null && i.ExpiracaoUtc <= agora)
+        // A retention given by the caller counts from the deletion date instead of the stored expiry.
+        var ids = itens.Select(i => (i.IdProcedimento, Expira: diasRetencao is { } dias
+                ? i.DeletadoUtc?.AddDays(Math.Clamp(dias, 1, 3650)) : i.ExpiracaoUtc))
+            .Where(i => i.Expira is not null && i.Expira <= agora)
             .Select(i => i.IdProcedimento).ToList();
         var removidos = 0;
         foreach (var id in ids)

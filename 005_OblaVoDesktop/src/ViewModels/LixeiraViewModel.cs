@@ -182,7 +182,7 @@ public sealed class LixeiraViewModel : ObservableObject
         AtualizarComandos();
         try
         {
-            var removidos = await _lixeira.LimparExpiradosAsync().ConfigureAwait(true);
+            var removidos = await _lixeira.LimparExpiradosAsync(diasRetencao: _diasRetencao).ConfigureAwait(true);
             await CarregarAsync().ConfigureAwait(true);
             Status = removidos == 0
                 ? "Nenhum exame passou do prazo de recuperacao."
