@@ -330,6 +330,9 @@ public sealed class NewProcedureViewModel : PageViewModel
             return;
         }
 
+        // Set before the device refresh, so a second command cannot start while this one awaits.
+        IsSaving = true;
+
         if (openCapture)
         {
             // The device list is re-read before validation, so a camera plugged in or removed
@@ -339,11 +342,9 @@ public sealed class NewProcedureViewModel : PageViewModel
 
         if (!Validate(openCapture))
         {
+            IsSaving = false;
             return;
         }
-
-        // Set only after validation passes, so a rejected form never toggles the commands.
-        IsSaving = true;
 
         try
         {
