@@ -3025,8 +3025,8 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
     }
 
     /// <summary>
-    /// Fills rows 1–6 from the sample. It needs rows numbered 1 to 6 to exist, because First throws
-    /// otherwise. Only the first three cells of each row are written.
+    /// Fills rows 1–6 from the sample. A missing row among 1 to 6 is added with three empty cells
+    /// first. Only the first three cells of each row are written.
     /// </summary>
     private void ApplyDefaultDocumentRows()
     {
@@ -3042,7 +3042,17 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
 
         for (var rowIndex = 0; rowIndex < exemplo.Length; rowIndex++)
         {
-            var linha = Settings.ReportRows.First(item => item.RowNumber == rowIndex + 1);
+            var linha = Settings.ReportRows.FirstOrDefault(item => item.RowNumber == rowIndex + 1);
+            if (linha is null)
+            {
+                linha = new ReportRowSettings { RowNumber = rowIndex + 1 };
+                while (linha.Cells.Count < 3)
+                {
+                    linha.Cells.Add(new ReportCellSettings());
+                }
+
+                Settings.ReportRows.Add(linha);
+            }
             for (var columnIndex = 0; columnIndex < linha.Cells.Count && columnIndex < 3; columnIndex++)
             {
                 linha.Cells[columnIndex].Text = exemplo[rowIndex][columnIndex];
@@ -3564,8 +3574,8 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
         try
         {
             var lista = await _equipamentosService.ListarAsync(true, cancellationToken).ConfigureAwait(true);
-            // 0 means nothing was selected. After the reload, the first item is picked instead, or
-            // none if the list is empty.
+            // 0 means nothing was selected, and then nothing is selected after the reload either,
+            // so the form keeps describing a new equipment.
             var selecionado = _equipamentoSelecionado?.Id ?? 0;
 
             Equipamentos.Clear();
@@ -3584,7 +3594,7 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
             // The field is written directly, bypassing the EquipamentoSelecionado setter. The
             // setter would copy the item into the form fields and start a second, unawaited load
             // of the cleaning list, which would race the awaited load below.
-            _equipamentoSelecionado = Equipamentos.FirstOrDefault(item => item.Id == selecionado) ?? Equipamentos.FirstOrDefault();
+            _equipamentoSelecionado = Equipamentos.FirstOrDefault(item => item.Id == selecionado);
             OnPropertyChanged(nameof(EquipamentoSelecionado));
             DesativarEquipamentoCommand.NotifyCanExecuteChanged();
             RegistrarLimpezaRapidaCommand.NotifyCanExecuteChanged();
