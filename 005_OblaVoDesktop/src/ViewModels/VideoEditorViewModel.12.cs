@@ -138,6 +138,8 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             FontSize = layer.FontSize,
             FontColor = layer.FontColor,
             BoxEnabled = layer.BoxEnabled,
+            BoxColor = layer.BoxColor,
+            BoxPadding = layer.BoxPadding,
             Scale = layer.Scale,
             RotationDegrees = layer.RotationDegrees,
             TimelinePixelsPerSecond = TimelinePixelsPerSecond
