@@ -406,7 +406,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             // The stroke is rendered onto a transparent bitmap the size of the whole export frame,
             // using the normalized coordinates. This is why the overlay is placed at 0,0 with the
             // full frame width and height.
-            var renderTarget = new RenderTargetBitmap(frameWidth, frameHeight, TimelineFrameCellWidth, TimelineFrameCellWidth, PixelFormats.Pbgra32);
+            var renderTarget = new RenderTargetBitmap(frameWidth, frameHeight, 96, 96, PixelFormats.Pbgra32);
             renderTarget.Render(visual);
             string path = Path.Combine(directory, "caneta-" + Guid.NewGuid().ToString("N") + ".png");
             using FileStream output = File.Create(path);
