@@ -309,7 +309,7 @@ public partial class EnvioMassaWindow : Window
             await File.WriteAllTextAsync(dialogo.FileName, EnvioEmMassaService.ListaDeContatos(_preparado)).ConfigureAwait(true);
             TextoWhatsApp.Text = $"Lista salva em {dialogo.FileName}";
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             MessageBox.Show(this, $"Não foi possível salvar a lista: {ex.Message}", "Envio em massa",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
