@@ -114,7 +114,7 @@ public partial class HistoryImageWindow : Window
             MessageBox.Show(this, "Este modo do aplicativo não grava mídia no exame: " + ex.Message,
                 "Anotação OblaVo", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             MessageBox.Show(this, "Não foi possível gravar a imagem no exame: " + ex.Message,
                 "Anotação OblaVo", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -390,7 +390,7 @@ public partial class HistoryImageWindow : Window
             codificador.Save(arquivo);
             TextoStatus.Text = "Cópia anotada salva em " + dialogo.FileName;
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             MessageBox.Show(this, "Não foi possível salvar a cópia: " + ex.Message,
                 "Anotação OblaVo", MessageBoxButton.OK, MessageBoxImage.Warning);
