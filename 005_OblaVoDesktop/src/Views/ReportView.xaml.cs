@@ -262,7 +262,7 @@ public partial class ReportView : UserControl
         // The search starts one character before the caret so a caret just after a '\n' stays on
         // its own line. For "ab\ncd" with the caret at 4, the search finds '\n' at 2, so the line
         // starts at 3.
-        var inicio = texto.LastIndexOf('\n', Math.Max(0, posicao - 1)) + 1;
+        var inicio = posicao == 0 ? 0 : texto.LastIndexOf('\n', posicao - 1) + 1;
         // The search starts at the caret itself. For "ab\ncd" with the caret at 1, it finds '\n'
         // at 2, so the line is "ab".
         var fim = texto.IndexOf('\n', posicao);
