@@ -180,8 +180,7 @@ public sealed class EquipamentosUiService
         comando.Parameters.AddWithValue("@inicio", agora);
         comando.Parameters.AddWithValue("@observacao", (observacao ?? string.Empty).Trim());
         comando.Parameters.AddWithValue("@agora", agora);
-        var retorno = await comando.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
-        var id = Convert.ToInt64(retorno, CultureInfo.InvariantCulture);
+        var id = Convert.ToInt64(await comando.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
         // Only a positive procedure id marks the procedure. A value of 0 or less is still stored
         // as given in IdProcedimento, but no procedure row is touched.
         if (idProcedimento is > 0)
