@@ -85,9 +85,7 @@ internal sealed class EnvioDeLogsService
 
     public async Task<string> EnviarAsync(string email, string codigo, IProgress<string>? progress, CancellationToken cancellationToken)
     {
-        // Only the progress text says 30 days; the package contents are decided by
-        // CriarPacoteDeLogs.
-        progress?.Report("Preparando o pacote com os últimos " + 30 + " dias de log...");
+        progress?.Report("Preparando o pacote com os últimos " + OblaVoLog.DiasMantidos + " dias de log...");
 
         // Building the package runs off the calling thread so the UI stays responsive; the token
         // only stops the task if it has not started yet.
