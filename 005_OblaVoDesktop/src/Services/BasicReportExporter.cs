@@ -999,7 +999,7 @@ internal static class BasicReportExporter
 
                 // The footer image is centered at y=30 and at most 22 points tall, so it overlaps
                 // the footer text line at 34.
-                content.Append(FormattableString.Invariant($"q\n{larguraRodape:0.###} 0 0 {alturaRodape:0.###} {(595 - larguraRodape) / 2:0.###} {30:0.###} cm\n/Rodape Do\nQ\n"));
+                content.Append(FormattableString.Invariant($"q\n{larguraRodape:0.###} 0 0 {alturaRodape:0.###} {(largura - larguraRodape) / 2:0.###} {30:0.###} cm\n/Rodape Do\nQ\n"));
             }
         }
 
