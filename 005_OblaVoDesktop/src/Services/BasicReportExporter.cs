@@ -882,12 +882,12 @@ internal static class BasicReportExporter
 
             // Caixa clareada a partir da cor da faixa, com borda e um filete de cor na lateral
             // esquerda para integrar cartão e cabeçalho.
-            var (na, nb, nc) = LaudoTextoRico.Componentes(_estilo.CorFaixa);
+            var (fr, fg, fb) = LaudoTextoRico.Componentes(_estilo.CorFaixa);
             // Only 5% of the band color goes into the fill, so the card is nearly white for any
             // style.
-            var fundoR = 0.95 + 0.05 * na;
-            var fundoG = 0.95 + 0.05 * nb;
-            var fundoB = 0.95 + 0.05 * nc;
+            var fundoR = 0.95 + 0.05 * fr;
+            var fundoG = 0.95 + 0.05 * fg;
+            var fundoB = 0.95 + 0.05 * fb;
             var (ar, ag, ab) = LaudoTextoRico.Componentes(_estilo.CorAcento);
             content.Append(FormattableString.Invariant($"{fundoR:0.###} {fundoG:0.###} {fundoB:0.###} rg {MargemDaPagina:0.###} {yFundo:0.###} {larguraUtil:0.###} {alturaDoCartao:0.###} re f\n"));
             content.Append(FormattableString.Invariant($"{ar:0.###} {ag:0.###} {ab:0.###} RG 0.7 w {MargemDaPagina:0.###} {yFundo:0.###} {larguraUtil:0.###} {alturaDoCartao:0.###} re S\n"));
