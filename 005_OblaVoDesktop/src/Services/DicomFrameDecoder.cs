@@ -14,11 +14,11 @@ internal sealed class DicomFrameDecoder : IEncapsulatedFrameDecoder
     public bool CanDecode(string transferSyntaxUid)
     {
         var uid = (transferSyntaxUid ?? string.Empty).Trim().TrimEnd('\0');
-        return uid is "1.2.840.10008.1.2.4.50" or "1.2.840.10008.1.2.4.51"
-            or "1.2.840.10008.1.2.4.90" or "1.2.840.10008.1.2.4.91"
-            or "1.2.840.10008.1.2.4.92" or "1.2.840.10008.1.2.4.93"
-            or "1.2.840.10008.1.2.4.57" or "1.2.840.10008.1.2.4.70"
-            or "1.2.840.10008.1.2.4.80" or "1.2.840.10008.1.2.4.81";
+        return uid is DicomTransferSyntax.JpegBaseline8Bit or DicomTransferSyntax.JpegExtended12Bit
+            or DicomTransferSyntax.Jpeg2000Lossless or DicomTransferSyntax.Jpeg2000
+            or DicomTransferSyntax.Jpeg2000Part2Lossless or DicomTransferSyntax.Jpeg2000Part2
+            or DicomTransferSyntax.JpegLossless or DicomTransferSyntax.JpegLossless14
+            or DicomTransferSyntax.JpegLsLossless or DicomTransferSyntax.JpegLsLossy;
     }
 
     public DicomFrameData Decode(byte[] compressedFrame, DicomImageInfo info, string transferSyntaxUid)
@@ -186,11 +186,11 @@ internal sealed class DicomFrameDecoder : IEncapsulatedFrameDecoder
         var uid = (transferSyntaxUid ?? string.Empty).Trim();
         return uid switch
         {
-            "1.2.840.10008.1.2.4.57" or "1.2.840.10008.1.2.4.70" =>
+            DicomTransferSyntax.JpegLossless or DicomTransferSyntax.JpegLossless14 =>
                 "JPEG Lossless (12/14 bits) nao e decodificado por este computador. Peca ao servico de imagem a serie em JPEG 2000 ou sem compressao.",
-            "1.2.840.10008.1.2.4.80" or "1.2.840.10008.1.2.4.81" =>
+            DicomTransferSyntax.JpegLsLossless or DicomTransferSyntax.JpegLsLossy =>
                 "JPEG-LS nao e decodificado por este computador. Peca ao servico de imagem a serie em JPEG 2000 ou sem compressao.",
-            "1.2.840.10008.1.2.4.51" =>
+            DicomTransferSyntax.JpegExtended12Bit =>
                 "JPEG 12 bits nao e decodificado por este computador. Peca ao servico de imagem a serie em JPEG 2000 ou sem compressao.",
             _ => $"Nao foi possivel abrir este quadro ({DicomTransferSyntax.Describe(uid)}).",
         };
