@@ -517,9 +517,9 @@ public partial class DicomViewerWindow : Window
                 _zoomArrastando = true;
                 break;
             case "Annotation":
-                var textoAnotacao = ParaImagem(_ultimoMouse);
+                var pontoAnotacao = ParaImagem(_ultimoMouse);
                 var anotacao = string.IsNullOrWhiteSpace(TextoAnotacao.Text) ? "anotacao" : TextoAnotacao.Text.Trim();
-                _viewModel.AdicionarMedida(DicomMeasurementKind.Annotation, textoAnotacao);
+                _viewModel.AdicionarMedida(DicomMeasurementKind.Annotation, pontoAnotacao);
                 // AdicionarMedida receives only the point. The text is set afterwards on the entry
                 // just appended, which assumes it lands last in Measurements.
                 _viewModel.Measurements[_viewModel.Measurements.Count - 1].Text = anotacao;
