@@ -286,11 +286,11 @@ public partial class DicomViewerWindow : Window
         const double margem = 37;
         // This floor of 50 keeps the scale positive when the printable area is smaller than the
         // margins.
-        var areaUtil = Math.Max(50, imprimir.PrintableAreaWidth - margem * 2);
-        var areaAltura = Math.Max(50, imprimir.PrintableAreaHeight - margem * 2);
+        var larguraUtil = Math.Max(50, imprimir.PrintableAreaWidth - margem * 2);
+        var alturaUtil = Math.Max(50, imprimir.PrintableAreaHeight - margem * 2);
         // The image is scaled uniformly to fit inside the margins. A 816x1056 printable area minus
         // 37 on each side leaves 742x982, so a 512x512 image is scaled by 742/512 = 1.449.
-        var escala = Math.Min(areaUtil / _viewModel.Imagem.PixelWidth, areaAltura / _viewModel.Imagem.PixelHeight);
+        var escala = Math.Min(larguraUtil / _viewModel.Imagem.PixelWidth, alturaUtil / _viewModel.Imagem.PixelHeight);
         var largura = _viewModel.Imagem.PixelWidth * escala;
         var altura = _viewModel.Imagem.PixelHeight * escala;
         var pagina = new Grid { Width = imprimir.PrintableAreaWidth, Height = imprimir.PrintableAreaHeight };

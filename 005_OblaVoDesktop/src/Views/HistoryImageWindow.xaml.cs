@@ -416,13 +416,13 @@ public partial class HistoryImageWindow : Window
             return;
         }
 
-        var areaImprimivel = dialogo.PrintableAreaWidth;
+        var larguraImprimivel = dialogo.PrintableAreaWidth;
         var altura = dialogo.PrintableAreaHeight;
         const double margem = 40;
         const double rodape = 40;
         // Usable area is never below 50 units, so tiny printable areas still yield a positive
         // scale factor.
-        var larguraUtil = Math.Max(50, areaImprimivel - (margem * 2));
+        var larguraUtil = Math.Max(50, larguraImprimivel - (margem * 2));
         var alturaUtil = Math.Max(50, altura - (margem * 2) - rodape);
         // One factor for both axes keeps proportions. Example: 700×1000 usable and a 1400×1000
         // image give 0.5, so it prints at 700×500.
@@ -435,9 +435,9 @@ public partial class HistoryImageWindow : Window
         {
             // The printed background always covers the whole printable area, whatever the image
             // size.
-            desenho.DrawRectangle(Brushes.White, null, new Rect(0, 0, areaImprimivel, altura));
+            desenho.DrawRectangle(Brushes.White, null, new Rect(0, 0, larguraImprimivel, altura));
             desenho.DrawImage(imagem, new Rect(
-                (areaImprimivel - imagemLargura) / 2,
+                (larguraImprimivel - imagemLargura) / 2,
                 margem + ((alturaUtil - imagemAltura) / 2),
                 imagemLargura, imagemAltura));
             // The caption counts every undo entry, so an arrow (line plus head) counts as two.
@@ -446,7 +446,7 @@ public partial class HistoryImageWindow : Window
                 new Typeface("Segoe UI"), 11, Brushes.Black, 1);
             // The caption sits in the footer band below the image area and is centred, but never
             // starts left of the margin.
-            desenho.DrawText(legenda, new Point(Math.Max(margem, (areaImprimivel - legenda.Width) / 2),
+            desenho.DrawText(legenda, new Point(Math.Max(margem, (larguraImprimivel - legenda.Width) / 2),
                 altura - margem + 6));
         }
 
