@@ -96,15 +96,15 @@ public partial class SuggestionWindow : Window
             var status = new Progress<string>(texto => TextoStatusGravacao.Text = texto);
             // A setting of zero or less falls back to 20 seconds of dictation.
             var segundos = configuracoes.DictationSeconds > 0 ? configuracoes.DictationSeconds : 20;
-            var texto2 = await _ditado.DitarAsync(configuracoes.DictationMicrophoneId, segundos, status, _gravacao.Token);
+            var textoDitado = await _ditado.DitarAsync(configuracoes.DictationMicrophoneId, segundos, status, _gravacao.Token);
 
-            if (!string.IsNullOrWhiteSpace(texto2))
+            if (!string.IsNullOrWhiteSpace(textoDitado))
             {
                 // Dictated text is appended on a new line instead of replacing what was already
                 // typed.
                 TextoMensagem.Text = string.IsNullOrWhiteSpace(TextoMensagem.Text)
-                    ? texto2.Trim()
-                    : TextoMensagem.Text.TrimEnd() + Environment.NewLine + texto2.Trim();
+                    ? textoDitado.Trim()
+                    : TextoMensagem.Text.TrimEnd() + Environment.NewLine + textoDitado.Trim();
                 TextoStatusGravacao.Text = "Texto transcrito. Revise e envie.";
             }
             else
