@@ -318,15 +318,15 @@ public partial class EnvioMassaWindow : Window
 
     private void OnWhatsApp(object sender, RoutedEventArgs eventArgs)
     {
-        var com = _preparado.ComWhatsApp;
+        var comWhatsApp = _preparado.ComWhatsApp;
         // Entries with a blank link are skipped, so the cursor always stops on a usable link or at
         // the end.
-        while (_proximoWhatsApp < com.Count && string.IsNullOrWhiteSpace(com[_proximoWhatsApp].WhatsAppLink))
+        while (_proximoWhatsApp < comWhatsApp.Count && string.IsNullOrWhiteSpace(comWhatsApp[_proximoWhatsApp].WhatsAppLink))
         {
             _proximoWhatsApp++;
         }
 
-        if (_proximoWhatsApp >= com.Count)
+        if (_proximoWhatsApp >= comWhatsApp.Count)
         {
             MessageBox.Show(this, "Não há mais pacientes com telefone nesta preparação.", "Envio em massa",
                 MessageBoxButton.OK, MessageBoxImage.Information);
@@ -335,10 +335,10 @@ public partial class EnvioMassaWindow : Window
 
         // The cursor advances before the link opens, so each click moves to the next patient even
         // if the launch fails.
-        var item = com[_proximoWhatsApp++];
+        var item = comWhatsApp[_proximoWhatsApp++];
         Process.Start(new ProcessStartInfo(item.WhatsAppLink!) { UseShellExecute = true });
         // Max keeps the remaining count from going negative; with 3 patients, after the third
         // click it shows 3 - 3 = 0.
-        TextoWhatsApp.Text = $"WhatsApp aberto para {item.Paciente} (exame {item.IdProcedimento}). Restam {Math.Max(0, com.Count - _proximoWhatsApp)} paciente(s).";
+        TextoWhatsApp.Text = $"WhatsApp aberto para {item.Paciente} (exame {item.IdProcedimento}). Restam {Math.Max(0, comWhatsApp.Count - _proximoWhatsApp)} paciente(s).";
     }
 }
