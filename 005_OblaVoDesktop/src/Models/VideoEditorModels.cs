@@ -354,8 +354,8 @@ public sealed class VideoEditorClipUiModel : ObservableObject
         {
             // Indices below MinimumVideoTrackIndex are raised to it, so a clip never lands on
             // track 0 or on a negative track.
-            int normalizadoV = Math.Max(MinimumVideoTrackIndex, value);
-            if (SetProperty(ref _videoTrackIndex, normalizadoV))
+            int normalizado = Math.Max(MinimumVideoTrackIndex, value);
+            if (SetProperty(ref _videoTrackIndex, normalizado))
             {
                 OnPropertyChanged(nameof(TimelineTrackTop));
             }
