@@ -104,8 +104,8 @@ public partial class DicomViewerWindow : Window
         AvisoVazio.Visibility = _viewModel.Imagem == null ? Visibility.Visible : Visibility.Collapsed;
         if (_viewModel.Imagem != null)
         {
-            var w = (double)_viewModel.Imagem.PixelWidth;
-            var h = (double)_viewModel.Imagem.PixelHeight;
+            var w = _viewModel.Imagem.PixelWidth;
+            var h = _viewModel.Imagem.PixelHeight;
             // Both canvases are sized to the bitmap's pixel size. Measurement points are stored in
             // image pixel coordinates and are drawn with the same transform as the image.
             CamadaMedidas.Width = w;
