@@ -96,8 +96,7 @@ public partial class RelatorioWindow : Window
 
         // _relatorio is replaced only after the load completes, so export always uses the last
         // finished report.
-        var relatorio = await _servico.CarregarAsync(inicio, fim);
-        _relatorio = relatorio;
+        _relatorio = await _servico.CarregarAsync(inicio, fim);
 
         // Counts use pt-BR grouping, so 12345 shows as "12.345".
         var pt = CultureInfo.GetCultureInfo("pt-BR");
