@@ -217,10 +217,9 @@ public partial class EnvioMassaWindow : Window
         TextoResumo.Text = $"Gerando o PDF de {ids.Count} exame(s)...";
         try
         {
-            var preparado = await _envio.PrepararAsync(ids).ConfigureAwait(true);
             // The previous preparation is replaced only on success, and the WhatsApp cursor
             // restarts at the first patient.
-            _preparado = preparado;
+            _preparado = await _envio.PrepararAsync(ids).ConfigureAwait(true);
             _proximoWhatsApp = 0;
             TextoResumo.Text = _preparado.Resumo;
             TextoWhatsApp.Text = _preparado.ComWhatsApp.Count == 0
