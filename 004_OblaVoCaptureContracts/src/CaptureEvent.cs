@@ -14,7 +14,7 @@ namespace OblaVo.Capture.Contracts;
 [JsonDerivedType(typeof(HostStoppingEvent), "hostStopping")]
 public abstract record CaptureEvent
 {
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = CaptureProtocol.Version;
 
     public DateTimeOffset TimestampUtc { get; init; } = DateTimeOffset.UtcNow;
 }
