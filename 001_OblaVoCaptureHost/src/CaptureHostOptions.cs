@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
+using OblaVo.Capture.Contracts;
 
 namespace OblaVo.CaptureHost;
 
@@ -17,7 +18,7 @@ internal sealed record CaptureHostOptions(string PipeName, int? ParentProcessId)
     {
         ArgumentNullException.ThrowIfNull(args);
         // Used when --pipe is absent; the default still goes through the name check after parsing.
-        string pipeName = "oblavo.capture.v1";
+        string pipeName = CaptureProtocol.DefaultPipeName;
         int? parentProcessId = null;
         showHelp = false;
 
