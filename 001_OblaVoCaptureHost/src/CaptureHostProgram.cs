@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.ExceptionServices;
 
 namespace OblaVo.CaptureHost;
 
@@ -104,9 +103,8 @@ internal static class CaptureHostProgram
 
     private static void LogUnhandled(string source, Exception? exception)
     {
-        // Captured only to reach SourceException; a null exception prints an empty detail.
-        var captured = exception is null ? null : ExceptionDispatchInfo.Capture(exception);
-        Console.Error.WriteLine($"{DateTimeOffset.UtcNow:O} Unhandled failure in {source}: {captured?.SourceException}");
+        // A null exception prints an empty detail.
+        Console.Error.WriteLine($"{DateTimeOffset.UtcNow:O} Unhandled failure in {source}: {exception}");
     }
 
     private static async Task ObserveAsync(Task task)
