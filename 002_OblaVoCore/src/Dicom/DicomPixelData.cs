@@ -135,7 +135,7 @@ public static class DicomPixelData
             }
             int slot = Math.Min(frameIndex, frames.Count - 1);
             var encodedFrame = frames[slot];
-            if (string.Equals(file.TransferSyntaxUID, "1.2.840.10008.1.2.5", StringComparison.Ordinal))
+            if (string.Equals(file.TransferSyntaxUID, DicomTransferSyntax.RleLossless, StringComparison.Ordinal))
             {
                 // Compressão RLE Lossless.
                 var rgb = DicomRleCodec.Decode(encodedFrame, info);
