@@ -49,10 +49,10 @@ public sealed class DicomFile
     {
         get
         {
-            string ouvinte = Dataset.StudyInstanceUID;
+            string uidDoEstudo = Dataset.StudyInstanceUID;
             // A missing study UID falls back to the series key, so such files still form a study
             // of their own.
-            return string.IsNullOrWhiteSpace(ouvinte) ? SeriesKey : ouvinte.Trim();
+            return string.IsNullOrWhiteSpace(uidDoEstudo) ? SeriesKey : uidDoEstudo.Trim();
         }
     }
 

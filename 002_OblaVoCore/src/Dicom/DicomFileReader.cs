@@ -250,11 +250,11 @@ public static partial class DicomFileReader
         var sequencia = new DicomElement(tag, DicomVr.SQ, []) { HasUndefinedLength = indefinido };
         // With undefined length the sequence ends only at a delimiter or end of stream.
         long fimSequencia = indefinido ? long.MaxValue : reader.Stream.Position + comprimento;
-        int originais = 0;
+        int itensLidos = 0;
         while (reader.Stream.Position < Math.Min(fimSequencia, reader.Stream.Length))
         {
             // The counter also bounds loops over malformed input that never reaches a delimiter.
-            if (originais++ > MaxSequenceItems) throw new InvalidDataException("Sequencia DICOM com itens demais para ler com seguranca.");
+            if (itensLidos++ > MaxSequenceItems) throw new InvalidDataException("Sequencia DICOM com itens demais para ler com seguranca.");
             long inicioItem = reader.Stream.Position;
             if (!reader.TryReadTag(out DicomTag delimitador)) break;
             if (delimitador == DicomTag.SequenceDelimitation)
