@@ -240,7 +240,7 @@ public static class DicomSeriesBuilder
     {
         // Text that is missing or not an integer becomes 0, and those slices sort before numbered
         // ones.
-        return int.TryParse(Convert.ToString(valor, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed)
+        return int.TryParse(valor, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed)
             ? parsed
             : 0;
     }
