@@ -159,18 +159,18 @@ internal static class Program
         var candidatos = new List<string>();
         // Reads the raw process command line, so --root is honoured here even though Main never
         // passes it down.
-        var extraida = LerValorDoArgumento(Environment.GetCommandLineArgs(), "--root");
-        if (!string.IsNullOrWhiteSpace(extraida))
+        var raiz = LerValorDoArgumento(Environment.GetCommandLineArgs(), "--root");
+        if (!string.IsNullOrWhiteSpace(raiz))
         {
-            candidatos.Add(Path.Combine(extraida, "VirtualCamera"));
-            candidatos.Add(extraida);
+            candidatos.Add(Path.Combine(raiz, "VirtualCamera"));
+            candidatos.Add(raiz);
         }
         candidatos.Add(Path.Combine(AppContext.BaseDirectory, "VirtualCamera"));
         candidatos.Add(AppContext.BaseDirectory);
         var protegida = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OblaVo", "VirtualCamera");
         candidatos.Add(protegida);
-        var binario = new DirectoryInfo(AppContext.BaseDirectory).Parent;
-        if (binario is not null) candidatos.Add(Path.Combine(binario.FullName, "VirtualCamera"));
+        var pastaPai = new DirectoryInfo(AppContext.BaseDirectory).Parent;
+        if (pastaPai is not null) candidatos.Add(Path.Combine(pastaPai.FullName, "VirtualCamera"));
         return candidatos.Where(static pasta => !string.IsNullOrWhiteSpace(pasta)).Distinct(StringComparer.OrdinalIgnoreCase);
     }
 
