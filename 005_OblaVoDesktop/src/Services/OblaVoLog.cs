@@ -168,7 +168,7 @@ internal static class OblaVoLog
                 // skipped.
                 if (!DateTime.TryParseExact(nome.Length >= 8 ? nome[^8..] : string.Empty, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dataDoArquivo) || dataDoArquivo >= limite)
                 {
-                    AdicionarAoCpacote(zip, log, "logs/" + Path.GetFileName(log), fora);
+                    AdicionarAoPacote(zip, log, "logs/" + Path.GetFileName(log), fora);
                 }
             }
 
@@ -217,7 +217,7 @@ internal static class OblaVoLog
     }
 
     // Copia o arquivo para o zip lendo com compartilhamento total (o log do dia pode estar aberto). Em uso ou grande demais: vai para "fora".
-    private static void AdicionarAoCpacote(ZipArchive zip, string caminho, string nomeNoPacote, List<string> fora)
+    private static void AdicionarAoPacote(ZipArchive zip, string caminho, string nomeNoPacote, List<string> fora)
     {
         try
         {
@@ -308,7 +308,7 @@ internal static class OblaVoLog
                         continue;
                     }
 
-                    AdicionarAoCpacote(zip, log, "whatsapp/" + Path.GetFileName(log), fora);
+                    AdicionarAoPacote(zip, log, "whatsapp/" + Path.GetFileName(log), fora);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
