@@ -118,13 +118,13 @@ internal static class UpdateInstallerLauncher
 
     private static string ResolvePowerShellPath()
     {
-        // Despite the variable name, SystemDirectory is the System32 folder, where Windows
+        // SystemDirectory is the System32 folder, where Windows
         // PowerShell 5.1 lives. The full path avoids resolving a different powershell.exe through
         // PATH. The bare name is the last fallback.
-        var windowsDirectory = Environment.SystemDirectory;
-        if (!string.IsNullOrWhiteSpace(windowsDirectory))
+        var systemDirectory = Environment.SystemDirectory;
+        if (!string.IsNullOrWhiteSpace(systemDirectory))
         {
-            var powerShellPath = Path.Combine(windowsDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
+            var powerShellPath = Path.Combine(systemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
             if (File.Exists(powerShellPath))
             {
                 return powerShellPath;
