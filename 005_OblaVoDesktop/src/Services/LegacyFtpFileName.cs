@@ -118,9 +118,9 @@ internal static class LegacyFtpFileName
 
 
 
-            var ios = Photo.Match(stem);
+            var photo = Photo.Match(stem);
 
-            var android = Video.Match(stem);
+            var video = Video.Match(stem);
 
             DateTime captured;
 
@@ -128,11 +128,11 @@ internal static class LegacyFtpFileName
             // matches the photo pattern and the date is a real one.
             if (kind == Core.Models.UploadMediaKind.Photo
 
-                && ios.Success
+                && photo.Success
 
                 && DateTime.TryParseExact(
 
-                    ios.Groups["time"].Value,
+                    photo.Groups["time"].Value,
 
                     "yyyyMMdd-HHmmss-fff",
 
@@ -150,13 +150,13 @@ internal static class LegacyFtpFileName
 
             else if (kind == Core.Models.UploadMediaKind.Video
 
-                && android.Success
+                && video.Success
 
-                && MatchesId(android.Groups["procedure"].Value, procedureId)
+                && MatchesId(video.Groups["procedure"].Value, procedureId)
 
                 && DateTime.TryParseExact(
 
-                    android.Groups["time"].Value,
+                    video.Groups["time"].Value,
 
                     "yyyyMMdd_HHmmss_fff",
 
@@ -164,13 +164,13 @@ internal static class LegacyFtpFileName
 
                     DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal,
 
-                    out var elapsed))
+                    out var capturedUtc))
 
             {
 
                 // The video time is read as UTC and turned into local time, using the given zone
                 // or the machine's zone when none is given.
-                captured = TimeZoneInfo.ConvertTimeFromUtc(elapsed, localTimeZone ?? TimeZoneInfo.Local);
+                captured = TimeZoneInfo.ConvertTimeFromUtc(capturedUtc, localTimeZone ?? TimeZoneInfo.Local);
 
             }
 
