@@ -267,12 +267,12 @@ public sealed class OblaVoCameraAutoConnectService
 
         // An id not in the known model list ends the round silently, leaving the published state
         // at "testing the video".
-        var safeModelo = OblaVoCameraNetworkService.Modelos.FirstOrDefault(m => string.Equals(m.Id, modelo, StringComparison.OrdinalIgnoreCase));
-        if (safeModelo is null)
+        var modeloConhecido = OblaVoCameraNetworkService.Modelos.FirstOrDefault(m => string.Equals(m.Id, modelo, StringComparison.OrdinalIgnoreCase));
+        if (modeloConhecido is null)
             return;
         // `UltimoEnderecoPronto` is set only when validation finds the camera. A failed round
         // leaves the previous address in place.
-        var validacao = await _rede.ValidarAsync(safeModelo, null, AdaptadorOuNulo(adaptador), cancellationToken).ConfigureAwait(false);
+        var validacao = await _rede.ValidarAsync(modeloConhecido, null, AdaptadorOuNulo(adaptador), cancellationToken).ConfigureAwait(false);
 
         if (validacao.Encontrada)
         {
@@ -324,9 +324,9 @@ public sealed class OblaVoCameraAutoConnectService
     /// </summary>
     private static string RedeDaCamera(string modelo)
     {
-        var safe = OblaVoCameraNetworkService.Modelos.FirstOrDefault(m => string.Equals(m.Id, modelo, StringComparison.OrdinalIgnoreCase));
-        if (safe is not null && !string.IsNullOrWhiteSpace(safe.SsidConhecido))
-            return safe.SsidConhecido;
+        var modeloConhecido = OblaVoCameraNetworkService.Modelos.FirstOrDefault(m => string.Equals(m.Id, modelo, StringComparison.OrdinalIgnoreCase));
+        if (modeloConhecido is not null && !string.IsNullOrWhiteSpace(modeloConhecido.SsidConhecido))
+            return modeloConhecido.SsidConhecido;
 
         return modelo == "POV" ? "POVxxxx ou HPXxxxx" : "HPXxxxx ou EP8xxxx";
     }

@@ -260,17 +260,17 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
             // An empty read has already been logged by LerTextoAsync and leaves Gravando
             // unchanged.
             if (bruto.Length == 0) return;
-            var bruta = ExtrairValorSimples(bruto);
-            if (bruta.Length == 0)
+            var valor = ExtrairValorSimples(bruto);
+            if (valor.Length == 0)
             {
                 Registrar("gravacao: a camera nao informou o valor de rec (\"" + Resumir(bruto, 80) + "\")");
                 return;
             }
             // The accepted words are lowercase because ExtrairValorSimples lowercases what it
             // returns. Any other non-empty value counts as stopped.
-            var gravandoDeFato = bruta == "1" || bruta == "true" || bruta == "recording" || bruta == "on";
+            var gravandoDeFato = valor == "1" || valor == "true" || valor == "recording" || valor == "on";
             Gravando = gravandoDeFato;
-            Registrar("gravacao confirmada pela camera: " + (gravandoDeFato ? "gravando" : "parada") + " (rec=" + bruta + ")");
+            Registrar("gravacao confirmada pela camera: " + (gravandoDeFato ? "gravando" : "parada") + " (rec=" + valor + ")");
         }
         catch (Exception ex)
         {

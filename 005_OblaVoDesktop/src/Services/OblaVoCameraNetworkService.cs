@@ -239,13 +239,13 @@ public sealed class OblaVoCameraNetworkService
         try
         {
             var tipo = tipoAutenticacao ?? string.Empty;
-            var normativa = tipo.Contains("Aberta", StringComparison.OrdinalIgnoreCase)
+            var seguranca = tipo.Contains("Aberta", StringComparison.OrdinalIgnoreCase)
                 || tipo.Contains("Open", StringComparison.OrdinalIgnoreCase)
                 ? "<authEncryption><authentication>open</authentication><encryption>none</encryption><useOneX>false</useOneX></authEncryption>"
                 : "<authEncryption><authentication>WPA2PSK</authentication><encryption>AES</encryption><useOneX>false</useOneX></authEncryption><sharedKey><keyType>passPhrase</keyType><protected>false</protected><keyMaterial>" + Xml(senha) + "</keyMaterial></sharedKey>";
             // The profile name equals the SSID, so RestaurarAsync can delete it by SSID alone.
             // connectionMode manual means Windows never joins the camera on its own later.
-            var xml = "<?xml version=\"1.0\"?><WLANProfile xmlns=\"http://www.microsoft.com/networking/WLAN/profile/v1\"><name>" + Xml(ssid) + "</name><SSIDConfig><SSID><name>" + Xml(ssid) + "</name></SSID></SSIDConfig><connectionType>ESS</connectionType><connectionMode>manual</connectionMode><MSM><security>" + normativa + "</security></MSM></WLANProfile>";
+            var xml = "<?xml version=\"1.0\"?><WLANProfile xmlns=\"http://www.microsoft.com/networking/WLAN/profile/v1\"><name>" + Xml(ssid) + "</name><SSIDConfig><SSID><name>" + Xml(ssid) + "</name></SSID></SSIDConfig><connectionType>ESS</connectionType><connectionMode>manual</connectionMode><MSM><security>" + seguranca + "</security></MSM></WLANProfile>";
             await File.WriteAllTextAsync(perfil, xml, new UTF8Encoding(false), cancellationToken).ConfigureAwait(false);
             await ExecutarAsync("netsh", "wlan add profile filename=\"" + perfil + "\" user=current", cancellationToken).ConfigureAwait(false);
         }
