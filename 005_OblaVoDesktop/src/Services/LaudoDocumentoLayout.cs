@@ -76,7 +76,7 @@ internal static class LaudoDocumentoLayout
 	{
 		// At most 3 columns are tried. One or two photos can go side by side in a single row.
 		var colunasMaximas = quantidade <= 2 ? quantidade : Math.Min(3, quantidade);
-		var melhor = (colunas: 1, linhas: quantidade, celulaLargura: 0.0, celulaAltura: 0.0, texto: 0.0);
+		var melhor = (colunas: 1, linhas: quantidade, celulaLargura: 0.0, celulaAltura: 0.0, imagemLargura: 0.0);
 
 		for (var colunas = 1; colunas <= colunasMaximas; colunas++)
 		{
@@ -93,14 +93,14 @@ internal static class LaudoDocumentoLayout
 			var celulaAltura = (altura - (espaco * (linhas - 1))) / linhas;
 			// The cell is never taller than the image height plus the caption plus 10 pt of slack.
 			celulaAltura = Math.Min(celulaAltura, (celulaLargura * aspecto) + alturaLegenda + 10);
-			// texto is the width the image can actually take in the cell. Example: 4 photos,
+			// imagemLargura is the width the image can actually take in the cell. Example: 4 photos,
 			// 495x600 area, gap 12, caption 16, aspect .72 gives 2x2 cells of 241.5 wide. The
-			// height is capped to 199.88, so texto = min(241.5, 183.88/.72) = 241.5.
-			var texto = Math.Min(celulaLargura, Math.Max(celulaAltura - alturaLegenda, 1) / aspecto);
+			// height is capped to 199.88, so imagemLargura = min(241.5, 183.88/.72) = 241.5.
+			var imagemLargura = Math.Min(celulaLargura, Math.Max(celulaAltura - alturaLegenda, 1) / aspecto);
 
-			if (texto > melhor.texto)
+			if (imagemLargura > melhor.imagemLargura)
 			{
-				melhor = (colunas, linhas, celulaLargura, celulaAltura, texto);
+				melhor = (colunas, linhas, celulaLargura, celulaAltura, imagemLargura);
 			}
 		}
 
