@@ -171,12 +171,12 @@ internal static class LaudoPreviaRenderer
                 var lin = i / colunas;
                 var x = 40 + col * (larguraCelula + 12);
                 var topo = inicio - lin * (maximoAltura + 12);
-                var aspect = maximoAltura - 16;
+                var alturaDoQuadro = maximoAltura - 16;
 
                 // Converts the cell's top from PDF space to screen space. The extra 16 pt leaves
                 // room above the frame, and the frame height (maximoAltura - 16) leaves the rest
                 // of the cell for the caption.
-                var quadro = new Rect(x * Fator, (842 - topo + 16) * Fator, larguraCelula * Fator, aspect * Fator);
+                var quadro = new Rect(x * Fator, (842 - topo + 16) * Fator, larguraCelula * Fator, alturaDoQuadro * Fator);
                 dc.DrawRectangle(new SolidColorBrush(Cor("#e9eff6")), null, quadro);
                 DesenharCamera(dc, quadro, corAcento);
 
