@@ -146,17 +146,17 @@ public static class VideoEditorPenStrokeTracker
         double subpixelY = bestDeltaY;
         var subpixelScore = bestScore;
         // Refines around the best integer shift in quarter-cell steps, up to ±0.75 cells each way.
-        for (var eighthY = -3; eighthY <= 3; eighthY++)
+        for (var quarterY = -3; quarterY <= 3; quarterY++)
         {
-            for (var eighthX = -3; eighthX <= 3; eighthX++)
+            for (var quarterX = -3; quarterX <= 3; quarterX++)
             {
-                if (eighthY == 0 && eighthX == 0)
+                if (quarterY == 0 && quarterX == 0)
                 {
                     continue;
                 }
 
-                var deltaX = bestDeltaX + eighthX * 0.25;
-                var deltaY = bestDeltaY + eighthY * 0.25;
+                var deltaX = bestDeltaX + quarterX * 0.25;
+                var deltaY = bestDeltaY + quarterY * 0.25;
                 var score = SumOfAbsoluteDifferencesInterpolated(reference, current, left, top, width, height, deltaX, deltaY);
                 if (score < subpixelScore)
                 {
