@@ -44,12 +44,10 @@ public sealed class LaudoService
     /// </summary>
     public async Task<string> GarantirBibliotecaAsync(CancellationToken cancellationToken = default)
     {
-        const string caminho = ArquivoSemente;
-
         // The schema must exist before the version query below; otherwise the LaudoModelo table
         // may not be there yet.
         await _repository.InitializeAsync(cancellationToken).ConfigureAwait(false);
-        var caminhoCompleto = Path.Combine(AppContext.BaseDirectory, caminho.Replace('/', Path.DirectorySeparatorChar));
+        var caminhoCompleto = Path.Combine(AppContext.BaseDirectory, ArquivoSemente.Replace('/', Path.DirectorySeparatorChar));
         if (!File.Exists(caminhoCompleto))
         {
             return "sem semente";
@@ -100,7 +98,6 @@ public sealed class LaudoService
         // One timestamp is shared by every row in this run, so all items from one application have
         // the same CriadoUtc and AtualizadoUtc.
         var agora = DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture);
-        string Normalizar(string? tipo) => NormalizarTipo(tipo);
 
         await using var transacao = await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         var aplicados = 0;
@@ -110,7 +107,7 @@ public sealed class LaudoService
             // stored as "F", whatever their own Tipo says. Models with any Tipo other than "F"
             // become "M".
             var todos = semente.Modelos
-                .Select(modelo => (modelo, Tipo: Normalizar(modelo.Tipo)))
+                .Select(modelo => (modelo, Tipo: NormalizarTipo(modelo.Tipo)))
                 .Concat(semente.Frases.Select(frase => (modelo: frase, Tipo: "F")));
 
             foreach (var item in todos)
