@@ -698,7 +698,6 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
         // route.
         if (!string.IsNullOrWhiteSpace(ipLocal)) IPAddress.TryParse(ipLocal.Trim(), out endereco);
 
-        var alvo = endereco;
         var http = new HttpClient(new SocketsHttpHandler
         {
             ConnectTimeout = tempo,
@@ -707,7 +706,7 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
                 var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
                 // Port 0 lets the system choose the local port. Only the outgoing interface is
                 // pinned.
-                if (alvo is not null) socket.Bind(new IPEndPoint(alvo, 0));
+                if (endereco is not null) socket.Bind(new IPEndPoint(endereco, 0));
                 await socket.ConnectAsync(contexto.DnsEndPoint, cancellationToken).ConfigureAwait(false);
                 // ownsSocket makes disposing the stream close the socket too.
                 return new NetworkStream(socket, ownsSocket: true);
