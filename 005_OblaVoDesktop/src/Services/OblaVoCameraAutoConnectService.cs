@@ -221,7 +221,7 @@ public sealed class OblaVoCameraAutoConnectService
                 await _rede
                     .ConectarComAutenticacaoAsync(
                         daCamera.Ssid,
-                        "12345678",
+                        OblaVoCameraNetworkService.SenhaPadrao,
                         AdaptadorOuNulo(adaptador),
                         daCamera.Tipo,
                         cancellationToken)
