@@ -122,13 +122,13 @@ internal static class LaudoPreviaRenderer
 
             foreach (var linha in linhas)
             {
-                var x = 50d;
+                var x = LaudoDocumentoLayout.MargemTexto;
                 if (linha.Tipo != LaudoLinhaTipo.Normal)
                 {
                     var marcador = linha.Tipo == LaudoLinhaTipo.Marcador ? "•"
                         : linha.Numero > 0 ? linha.Numero.ToString(System.Globalization.CultureInfo.InvariantCulture) + "." : "1.";
                     DesenharTexto(dc, marcador, x, y, estilo.TamanhoFonte, false, false, cor);
-                    x += 12;
+                    x += LaudoDocumentoLayout.RecuoLista;
                 }
 
                 foreach (var run in linha.Runs)
@@ -140,7 +140,7 @@ internal static class LaudoPreviaRenderer
                 }
 
                 // Lines go down the page in PDF coordinates, so y shrinks by 15 pt per line.
-                y -= 15;
+                y -= LaudoDocumentoLayout.AlturaLinha;
             }
 
             DesenharRodape(dc, estilo, textoRodape, imagemRodape, numeroDaPagina);
@@ -160,7 +160,7 @@ internal static class LaudoPreviaRenderer
 
             var inicio = LaudoDocumentoLayout.YPrimeiraLinha(estilo);
             var (colunas, _, larguraCelula, maximoAltura) = LaudoDocumentoLayout.GradePara(
-                figuras, largura: 515, altura: inicio - 78, espaco: 12, alturaLegenda: 16, aspecto: LaudoDocumentoLayout.AspectoPadrao);
+                figuras, largura: 515, altura: inicio - LaudoDocumentoLayout.LimiteInferiorGrade, espaco: LaudoDocumentoLayout.EspacoGrade, alturaLegenda: LaudoDocumentoLayout.AlturaLegendaGrade, aspecto: LaudoDocumentoLayout.AspectoPadrao);
             var corAcento = Cor(estilo.CorAcento);
             var corTexto = Cor(estilo.CorTexto);
             for (var i = 0; i < figuras; i++)
@@ -169,14 +169,14 @@ internal static class LaudoPreviaRenderer
                 // 12 pt in PDF coordinates.
                 var col = i % colunas;
                 var lin = i / colunas;
-                var x = 40 + col * (larguraCelula + 12);
-                var topo = inicio - lin * (maximoAltura + 12);
-                var alturaDoQuadro = maximoAltura - 16;
+                var x = LaudoDocumentoLayout.MargemGrade + col * (larguraCelula + LaudoDocumentoLayout.EspacoGrade);
+                var topo = inicio - lin * (maximoAltura + LaudoDocumentoLayout.EspacoGrade);
+                var alturaDoQuadro = maximoAltura - LaudoDocumentoLayout.AlturaLegendaGrade;
 
                 // Converts the cell's top from PDF space to screen space. The extra 16 pt leaves
                 // room above the frame, and the frame height (maximoAltura - 16) leaves the rest
                 // of the cell for the caption.
-                var quadro = new Rect(x * Fator, (842 - topo + 16) * Fator, larguraCelula * Fator, alturaDoQuadro * Fator);
+                var quadro = new Rect(x * Fator, (LaudoDocumentoLayout.AlturaPagina - topo + 16) * Fator, larguraCelula * Fator, alturaDoQuadro * Fator);
                 dc.DrawRectangle(new SolidColorBrush(Cor("#e9eff6")), null, quadro);
                 DesenharCamera(dc, quadro, corAcento);
 
@@ -184,7 +184,7 @@ internal static class LaudoPreviaRenderer
                 // The sample captions repeat cyclically when there are more than four figures.
                 var legenda = $"{prefixo} {(i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture)} - {LegendasDeExemplo[i % LegendasDeExemplo.Length]}";
                 DesenharTexto(dc, BasicReportExporter.SimplePdfDocument.Encurtar(legenda, larguraCelula),
-                    x, topo - maximoAltura + 4, 8.5, false, false, corTexto);
+                    x, topo - maximoAltura + 4, LaudoDocumentoLayout.TamanhoLegenda, false, false, corTexto);
             }
 
             DesenharRodape(dc, estilo, textoRodape, imagemRodape, numeroDaPagina);
@@ -196,8 +196,8 @@ internal static class LaudoPreviaRenderer
     private static void DesenharFolhaBase(DrawingContext dc, LaudoEstilo estilo, string titulo,
         BitmapSource? logo)
     {
-        const double larguraPagina = 595 * Fator;
-        const double alturaPagina = 842 * Fator;
+        const double larguraPagina = LaudoDocumentoLayout.LarguraPagina * Fator;
+        const double alturaPagina = LaudoDocumentoLayout.AlturaPagina * Fator;
 
         dc.DrawRectangle(Brushes.White, new Pen(new SolidColorBrush(Cor("#dce5f1")), 1), new Rect(0.5, 0.5, larguraPagina - 1, alturaPagina - 1));
 
@@ -216,7 +216,7 @@ internal static class LaudoPreviaRenderer
             dc.DrawRectangle(acento, null, new Rect(0, faixa, larguraPagina, 2 * Fator));
         }
 
-        var textoInicio = 50d;
+        var textoInicio = LaudoDocumentoLayout.MargemTexto;
         // Logos with zero size are skipped to avoid dividing by zero when computing the aspect
         // ratio.
         if (logo is not null && logo.PixelWidth > 0 && logo.PixelHeight > 0)
@@ -225,14 +225,14 @@ internal static class LaudoPreviaRenderer
             // inside the band. The title then starts 14 pt to its right.
             var alturaLogo = Math.Min(estilo.AlturaFaixa - 14d, 30d);
             var larguraLogo = Math.Min(140d, logo.PixelWidth * (alturaLogo / logo.PixelHeight));
-            dc.DrawImage(logo, new Rect(50 * Fator, (estilo.AlturaFaixa - alturaLogo) / 2 * Fator,
+            dc.DrawImage(logo, new Rect(LaudoDocumentoLayout.MargemTexto * Fator, (estilo.AlturaFaixa - alturaLogo) / 2 * Fator,
                 larguraLogo * Fator, alturaLogo * Fator));
-            textoInicio = 50 + larguraLogo + 14;
+            textoInicio = LaudoDocumentoLayout.MargemTexto + larguraLogo + 14;
         }
 
         // The title baseline sits 18 pt below the top of the page, measured from the bottom as 842
         // - AlturaFaixa + 18.
-        DesenharTexto(dc, titulo, textoInicio, 842 - estilo.AlturaFaixa + 18, 13, true, false, Cor(estilo.CorTituloFaixa));
+        DesenharTexto(dc, titulo, textoInicio, LaudoDocumentoLayout.AlturaPagina - estilo.AlturaFaixa + 18, LaudoDocumentoLayout.TamanhoTitulo, true, false, Cor(estilo.CorTituloFaixa));
     }
 
     private static void DesenharRodape(DrawingContext dc, LaudoEstilo estilo, string textoRodape,
@@ -245,16 +245,16 @@ internal static class LaudoPreviaRenderer
         // unlike the y values given to DesenharTexto.
         const double yLinha = 794;
         var linha = new Pen(new SolidColorBrush(corAcento), 0.5 * Fator);
-        dc.DrawLine(linha, new Point(50 * Fator, yLinha * Fator), new Point(545 * Fator, yLinha * Fator));
+        dc.DrawLine(linha, new Point(LaudoDocumentoLayout.MargemTexto * Fator, yLinha * Fator), new Point(545 * Fator, yLinha * Fator));
 
         if (!string.IsNullOrWhiteSpace(textoRodape))
         {
-            DesenharTexto(dc, BasicReportExporter.SimplePdfDocument.Encurtar(textoRodape, 380), 50, 34, 8, false, false, corTexto);
+            DesenharTexto(dc, BasicReportExporter.SimplePdfDocument.Encurtar(textoRodape, 380), LaudoDocumentoLayout.MargemTexto, LaudoDocumentoLayout.BaseDoRodape, LaudoDocumentoLayout.TamanhoRodape, false, false, corTexto);
         }
 
         var paginacao = $"Pagina {numeroDaPagina.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
-        var larguraPaginacao = BasicReportExporter.SimplePdfDocument.MedirTexto(paginacao, false, false, 8);
-        DesenharTexto(dc, paginacao, 545 - larguraPaginacao, 34, 8, false, false, corTexto);
+        var larguraPaginacao = BasicReportExporter.SimplePdfDocument.MedirTexto(paginacao, false, false, LaudoDocumentoLayout.TamanhoRodape);
+        DesenharTexto(dc, paginacao, 545 - larguraPaginacao, LaudoDocumentoLayout.BaseDoRodape, LaudoDocumentoLayout.TamanhoRodape, false, false, corTexto);
 
         if (imagemRodape is not null && imagemRodape.PixelWidth > 0 && imagemRodape.PixelHeight > 0)
         {
@@ -263,7 +263,7 @@ internal static class LaudoPreviaRenderer
             // centered horizontally.
             var altura = Math.Min(22, imagemRodape.PixelHeight * 0.25);
             var largura = imagemRodape.PixelWidth * (altura / imagemRodape.PixelHeight);
-            dc.DrawImage(imagemRodape, new Rect((595 - largura) / 2 * Fator, (812 - altura) * Fator,
+            dc.DrawImage(imagemRodape, new Rect((LaudoDocumentoLayout.LarguraPagina - largura) / 2 * Fator, (812 - altura) * Fator,
                 largura * Fator, altura * Fator));
         }
     }
@@ -305,7 +305,7 @@ internal static class LaudoPreviaRenderer
         // and WPF measures downward from the top. Subtracting the baseline makes yBase the text
         // baseline, not its top edge. yBase 800 lands at (842 - 800) * 1.333 = 56 units minus the
         // baseline offset.
-        var topo = (842 - yBase) * Fator - formata.Baseline;
+        var topo = (LaudoDocumentoLayout.AlturaPagina - yBase) * Fator - formata.Baseline;
         dc.DrawText(formata, new Point(x * Fator, topo));
 
         // The width goes back in points, so callers can add it to x to place the next run on the
@@ -335,8 +335,8 @@ internal static class LaudoPreviaRenderer
     {
         // A zero or negative scale falls back to 1 so the bitmap size stays positive.
         var zoom = escala <= 0 ? 1.0 : escala;
-        var largura = (int)Math.Ceiling(595 * Fator * zoom);
-        var altura = (int)Math.Ceiling(842 * Fator * zoom);
+        var largura = (int)Math.Ceiling(LaudoDocumentoLayout.LarguraPagina * Fator * zoom);
+        var altura = (int)Math.Ceiling(LaudoDocumentoLayout.AlturaPagina * Fator * zoom);
         // Raising the DPI along with the pixel size keeps the drawing's unit coordinates filling
         // the larger bitmap. At scale 2 the page is 1588 x 2246 pixels at 192 DPI.
         var bitmap = new RenderTargetBitmap(largura, altura, 96 * zoom, 96 * zoom, PixelFormats.Pbgra32);
