@@ -162,8 +162,8 @@ public sealed class OblaVoCameraNetworkService
             var matchEstado = Regex.Match(texto, @"^(Estado|State)\s*:\s*(.*)$", RegexOptions.IgnoreCase);
             if (matchEstado.Success) { estado = matchEstado.Groups[2].Value.Trim(); continue; }
 
-            // The dots cover the accented letters in "Endereço IP"; 133 does the same for "Gateway
-            // padrão".
+            // The dots cover the accented letters in "Endereço IP"; the gateway pattern below does the
+            // same for "Gateway padrão".
             var matchIp = Regex.Match(texto, @"^(Endere.. IP|IP address)\s*:\s*(.*)$", RegexOptions.IgnoreCase);
             if (matchIp.Success) { ip = matchIp.Groups[2].Value.Trim(); continue; }
 
