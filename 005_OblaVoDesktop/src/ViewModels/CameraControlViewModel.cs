@@ -692,7 +692,7 @@ public sealed class CameraControlViewModel : ObservableObject
             {
                 // Refreshes the zoom row (20502) so the log carries the new value that
                 // AtualizarBateriaEZoom parses.
-                await LerFuncaoAsync(20502).ConfigureAwait(true);
+                await LerFuncaoAsync(OblaVoCameraControlService.PropriedadeZoomDigital).ConfigureAwait(true);
             }
 
             AtualizarBateriaEZoom();
@@ -717,7 +717,7 @@ public sealed class CameraControlViewModel : ObservableObject
             Exposicao = exposicao?.ToString(CultureInfo.InvariantCulture) ?? "-";
             NotaExposicao = "Negativo escurece e positivo clareia (exposicao na propria camera).";
             // Refreshes the exposure row (20496) after the change.
-            if (_camera.SuportaFuncoesPtp) await LerFuncaoAsync(20496).ConfigureAwait(true);
+            if (_camera.SuportaFuncoesPtp) await LerFuncaoAsync(OblaVoCameraControlService.PropriedadeExposicao).ConfigureAwait(true);
             Status = passo >= 0
                 ? $"Imagem mais clara: a camera informou exposicao {Exposicao}."
                 : $"Imagem mais escura: a camera informou exposicao {Exposicao}.";
@@ -756,7 +756,7 @@ public sealed class CameraControlViewModel : ObservableObject
             await _camera.AtualizarEstadoAsync().ConfigureAwait(true);
             if (_camera.SuportaFuncoesPtp)
             {
-                await LerFuncaoAsync(58884u).ConfigureAwait(true);
+                await LerFuncaoAsync(OblaVoCameraControlService.PropriedadeGravacao).ConfigureAwait(true);
             }
 
             Gravando = _camera.Gravando == true;
@@ -896,8 +896,8 @@ public sealed class CameraControlViewModel : ObservableObject
     /// </summary>
     private static readonly uint[] FuncoesConhecidas =
     {
-        20502u, // zoom digital
-        20496u, // exposicao
+        OblaVoCameraControlService.PropriedadeZoomDigital,
+        OblaVoCameraControlService.PropriedadeExposicao,
         20493u,
         20495u,
         54789u,
@@ -910,7 +910,7 @@ public sealed class CameraControlViewModel : ObservableObject
         20507u,
         54805u,
         20498u,
-        20481u,
+        OblaVoCameraControlService.PropriedadeBateria,
         20510u,
         20511u,
     };
