@@ -296,7 +296,7 @@ public sealed class CamerasOblaVoViewModel : PageViewModel
                 // the customer typed is never overwritten.
                 if (string.IsNullOrWhiteSpace(_senha))
                 {
-                    Senha = "12345678";
+                    Senha = OblaVoCameraNetworkService.SenhaPadrao;
                 }
                 Status = "Rede selecionada: " + value.Ssid + ". Conectando na câmera...";
                 DispararFluxoAutomatico();
@@ -305,7 +305,7 @@ public sealed class CamerasOblaVoViewModel : PageViewModel
     }
 
     // De fábrica as câmeras OblaVo usam 12345678 (a mesma do POV e do dentalPRO).
-    private string _senha = "12345678";
+    private string _senha = OblaVoCameraNetworkService.SenhaPadrao;
     public string Senha
     {
         get => _senha;
@@ -782,7 +782,7 @@ public sealed class CamerasOblaVoViewModel : PageViewModel
         {
             if (string.IsNullOrWhiteSpace(Senha))
             {
-                Senha = "12345678";
+                Senha = OblaVoCameraNetworkService.SenhaPadrao;
             }
 
             var estado = await _network.EstadoWifiAsync(AdaptadorSelecionado?.Nome).ConfigureAwait(true);
@@ -835,11 +835,11 @@ public sealed class CamerasOblaVoViewModel : PageViewModel
         var id = ModeloSelecionado?.Id;
         if (string.Equals(id, "POV", StringComparison.OrdinalIgnoreCase))
         {
-            return "20000";
+            return CaptureDeviceSelectionPolicy.OblaVoPovDeviceId;
         }
         if (string.Equals(id, "DENTALPRO", StringComparison.OrdinalIgnoreCase))
         {
-            return "20001";
+            return CaptureDeviceSelectionPolicy.OblaVoDentalProDeviceId;
         }
         return string.Empty;
     }
@@ -852,7 +852,7 @@ public sealed class CamerasOblaVoViewModel : PageViewModel
             // Nunca devolve a fonte de uma câmera OblaVo nem a fonte 10000.
             return fontes
                 .Where(fonte => !CaptureDeviceSelectionPolicy.IsOblaVoCameraId(fonte.Id) &&
-                                !string.Equals(fonte.Id, "10000", StringComparison.Ordinal))
+                                !string.Equals(fonte.Id, CaptureDeviceSelectionPolicy.TestCameraDeviceId, StringComparison.Ordinal))
                 .OrderBy(CaptureDeviceSelectionPolicy.DevicePriority)
                 .ThenBy(fonte => int.TryParse(fonte.Id, out var numero) ? numero : int.MaxValue)
                 .FirstOrDefault()?.Id;

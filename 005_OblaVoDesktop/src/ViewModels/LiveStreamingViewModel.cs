@@ -552,9 +552,9 @@ public sealed class LiveStreamingViewModel : PageViewModel, IDisposable
             // Câmeras da rede aparecem no Windows como uma “placa de vídeo”. Guardamos o modelo
             // detectado pelo endereço (RTSP/HTTP) para que o botão “Nova avaliação” reconheça o
             // aparelho e reconecte sozinho — senão ele procurava a placa USB e nunca batia certo.
-            if (fonte.Id is "20000" or "20001")
+            if (fonte.Id is CaptureDeviceSelectionPolicy.OblaVoPovDeviceId or CaptureDeviceSelectionPolicy.OblaVoDentalProDeviceId)
             {
-                var modelo = fonte.Id == "20000" ? "POV" : "DENTALPRO";
+                var modelo = fonte.Id == CaptureDeviceSelectionPolicy.OblaVoPovDeviceId ? "POV" : "DENTALPRO";
                 var cadastro = OblaVoCameraNetworkService.Modelos.FirstOrDefault(
                     m => string.Equals(m.Id, modelo, StringComparison.OrdinalIgnoreCase));
                 settings.NetworkCameraModel = modelo;

@@ -2914,7 +2914,7 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
             var idEscolhido = SelectedCaptureDevice?.Id ?? string.Empty;
             // The ids "20000" and "20001" are the OblaVo USB boards. For them, the saved network
             // camera is left untouched.
-            var placaUsbOblaVo = idEscolhido == "20000" || idEscolhido == "20001";
+            var placaUsbOblaVo = idEscolhido == CaptureDeviceSelectionPolicy.OblaVoPovDeviceId || idEscolhido == CaptureDeviceSelectionPolicy.OblaVoDentalProDeviceId;
             if (placaUsbOblaVo)
             {
                 return;
