@@ -226,7 +226,7 @@ public sealed class HistoryViewModel : PageViewModel, IDisposable
 
         // The 30-day figure is only message text here.
         if (!_dialogService.Confirm(
-                $"Mandar o exame de \"{(string.IsNullOrWhiteSpace(paciente.PatientName) ? "paciente" : paciente.PatientName)}\" para a lixeira?\n\nEle sai da lista e fica recuperavel por {30} dias (Lixeira). Os arquivos de video e imagem NAO sao apagados por aqui.",
+                $"Mandar o exame de \"{(string.IsNullOrWhiteSpace(paciente.PatientName) ? "paciente" : paciente.PatientName)}\" para a lixeira?\n\nEle sai da lista e fica recuperavel por {LixeiraService.DiasPadrao} dias (Lixeira). Os arquivos de video e imagem NAO sao apagados por aqui.",
                 "OblaVo"))
         {
             return;
@@ -235,7 +235,7 @@ public sealed class HistoryViewModel : PageViewModel, IDisposable
         await _lixeiraService.MoverParaLixeiraAsync(paciente.Id).ConfigureAwait(true);
         await AtualizarContadoresAsync().ConfigureAwait(true);
         await RefreshAsync().ConfigureAwait(true);
-        StatusMessage = $"Exame movido para a lixeira (recuperavel por {30} dias).";
+        StatusMessage = $"Exame movido para a lixeira (recuperavel por {LixeiraService.DiasPadrao} dias).";
     }
     public ReportViewModel? ReportPage => _reportPage;
 

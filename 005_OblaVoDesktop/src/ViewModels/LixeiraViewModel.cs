@@ -16,7 +16,7 @@ public sealed class LixeiraViewModel : ObservableObject
     private ProcedimentoLixeiraUiModel? _selecionado;
     private bool _ocupado;
     private string _status = "Carregando a lixeira...";
-    private int _diasRetencao = 30;
+    private int _diasRetencao = LixeiraService.DiasPadrao;
 
     public LixeiraViewModel(LixeiraService lixeira, IUserDialogService dialogService)
     {
