@@ -51,10 +51,10 @@ public sealed class WhatsAppPageViewModel : PageViewModel, IDisposable
     /// 67,108,864, each formatted for display by the media policy.
     /// </summary>
     public string LimitsText =>
-        $"Limites aceitos pelo WhatsApp: documentos até {WhatsAppMediaPolicy.FormatBytes(100L * 1024 * 1024)}, " +
-        $"imagens e áudios até {WhatsAppMediaPolicy.FormatBytes(16L * 1024 * 1024)} e " +
-        $"vídeos até {WhatsAppMediaPolicy.FormatBytes(64L * 1024 * 1024)} " +
-        $"(ou {WhatsAppMediaPolicy.FormatBytes(16L * 1024 * 1024)} no perfil de compatibilidade). " +
+        $"Limites aceitos pelo WhatsApp: documentos até {WhatsAppMediaPolicy.FormatBytes(WhatsAppMediaPolicy.DocumentLimitBytes)}, " +
+        $"imagens e áudios até {WhatsAppMediaPolicy.FormatBytes(WhatsAppMediaPolicy.ImageLimitBytes)} e " +
+        $"vídeos até {WhatsAppMediaPolicy.FormatBytes(WhatsAppMediaPolicy.VideoLimitBytes)} " +
+        $"(ou {WhatsAppMediaPolicy.FormatBytes(WhatsAppMediaPolicy.VideoCompatibilityLimitBytes)} no perfil de compatibilidade). " +
         "Vídeos acima do limite são comprimidos pelo FFmpeg sem cortar o conteúdo e sem alterar o original.";
 
     public string PrivacyText =>

@@ -185,10 +185,10 @@ public sealed class WhatsAppStatusViewModel : ObservableObject, IDisposable
     {
         // 16 MB is 16 × 1024 × 1024 = 16,777,216 bytes; any limit at or below that counts as
         // compatibility mode.
-        get => _service.VideoLimitBytes <= 16L * 1024L * 1024L;
+        get => _service.VideoLimitBytes <= WhatsAppMediaPolicy.VideoCompatibilityLimitBytes;
         set
         {
-            var compatibility = _service.VideoLimitBytes <= 16L * 1024L * 1024L;
+            var compatibility = _service.VideoLimitBytes <= WhatsAppMediaPolicy.VideoCompatibilityLimitBytes;
             // Raising the change even when nothing changed makes a two-way binding re-read the
             // real value.
             if (value == compatibility)
@@ -198,13 +198,13 @@ public sealed class WhatsAppStatusViewModel : ObservableObject, IDisposable
             }
 
             // Only two values are ever written: 16 MB for compatibility or 64 MB otherwise.
-            _service.VideoLimitBytes = value ? 16L * 1024L * 1024L : 64L * 1024L * 1024L;
+            _service.VideoLimitBytes = value ? WhatsAppMediaPolicy.VideoCompatibilityLimitBytes : WhatsAppMediaPolicy.VideoLimitBytes;
             OnPropertyChanged(nameof(UseCompatibilityVideoLimit));
             OnPropertyChanged(nameof(VideoLimitText));
         }
     }
 
-    public string VideoLimitText => _service.VideoLimitBytes > 16L * 1024L * 1024L
+    public string VideoLimitText => _service.VideoLimitBytes > WhatsAppMediaPolicy.VideoCompatibilityLimitBytes
         ? "Vídeos até 64 MB (limite atual do WhatsApp, melhor qualidade)."
         : "Vídeos até 16 MB (máxima compatibilidade com aparelhos antigos).";
 
