@@ -300,7 +300,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
     public ObservableCollection<VideoEditorTimelineTrackUiModel> TimelineTracks { get; } = [];
     private string _selectedMusicCategory = "Todos os estilos";
     public IReadOnlyList<string> TextColorOptions { get; } = ["Branco", "Amarelo", "Vermelho", "Verde", "Azul", "Ciano", "Preto"];
-    public double TimelineContentWidth { get; private set; } = 980d;
+    public double TimelineContentWidth { get; private set; } = TimelineMinimumWidth;
     private string _selectedPenColor = "#FFFF3B30";
     private double _penThickness = 5d;
     private double _penDurationSeconds = 4d;

@@ -91,7 +91,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             // The current track keeps the pointer for half its height beyond each edge. For a
             // 40-unit track at Top 100, anything from 80 to 160 stays on it, so the clip does not
             // flicker between neighbours at a boundary.
-            var hysteresis = fallback.Height * 0.5;
+            var hysteresis = fallback.Height * ResistenciaTrocaDeTrilha;
             if (timelineY >= fallback.Top - hysteresis && timelineY <= fallback.Top + fallback.Height + hysteresis)
             {
                 return Math.Max(1, fallback.Index);

@@ -314,7 +314,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         {
             stroke.TimelinePixelsPerSecond = TimelinePixelsPerSecond;
             // All strokes sit on pen track 1, inset 3 px from the track top.
-            stroke.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Pen, 1) + 3;
+            stroke.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Pen, 1) + TimelineClipTopMargin;
             stroke.SetPreviewFrameSize(PreviewFrameWidth, PreviewFrameHeight);
         }
     }

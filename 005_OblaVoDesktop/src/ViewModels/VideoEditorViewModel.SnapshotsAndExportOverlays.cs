@@ -154,8 +154,8 @@ public sealed partial class VideoEditorViewModel : PageViewModel
 
             // This writes the backing field, not the property, so no change notification fires
             // here. TimelineZoomPercent is raised by hand after the flag is cleared. The value is
-            // kept between 1 and TimelineMaximumZoomPercent.
-            _timelineZoomPercent = Math.Clamp(snapshot.TimelineZoomPercent, 1, TimelineMaximumZoomPercent);
+            // kept between TimelineMinimumZoomPercent and TimelineMaximumZoomPercent.
+            _timelineZoomPercent = Math.Clamp(snapshot.TimelineZoomPercent, TimelineMinimumZoomPercent, TimelineMaximumZoomPercent);
             OutputPath = snapshot.OutputPath;
             // If the snapshot's aspect is not among the options, the first option is used.
             SelectedFrameAspect = FrameAspectOptions.FirstOrDefault(option => option.Aspect == snapshot.FrameAspect)
@@ -358,7 +358,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
 
     /// <summary>
     /// The transition shown is the one whose clip end is nearest the playhead, within
-    /// previewWindowSeconds on either side.
+    /// TransitionPreviewSeconds on either side.
     /// </summary>
     private void RefreshTransitionPreview()
     {
@@ -371,7 +371,6 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         }
 
         var playbackSeconds = TimelinePositionSeconds;
-        const double previewWindowSeconds = 1.0;
         VideoEditorClipUiModel? matchedClip = null;
         var minimumDistance = double.MaxValue;
 
@@ -387,7 +386,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             var distance = Math.Abs(playbackSeconds - transitionCenterSeconds);
             // Distance equal to the window is still accepted. A tie with an earlier match keeps
             // the earlier clip, because the comparison is >=.
-            if (distance > previewWindowSeconds || distance >= minimumDistance)
+            if (distance > TransitionPreviewSeconds || distance >= minimumDistance)
             {
                 continue;
             }
@@ -407,7 +406,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         // Strength falls linearly from 1 at the transition point to 0 at the window edge. For
         // example, 0.25 s away gives strength 0.75, which gives opacity 0.5625 for fade-to-black
         // and 0.21 for the others.
-        var normalizedStrength = 1 - Math.Clamp(minimumDistance / previewWindowSeconds, 0, 1);
+        var normalizedStrength = 1 - Math.Clamp(minimumDistance / TransitionPreviewSeconds, 0, 1);
         TransitionPreviewText = matchedClip.TransitionAfter.Name;
         TransitionPreviewOpacity = matchedClip.TransitionAfter.Kind == VideoEditorTransitionKind.FadeToBlack
             ? 0.75 * normalizedStrength

@@ -208,7 +208,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
     /// frames.
     /// </summary>
     private static int ResolveTimelineFrameCount(VideoEditorClipUiModel clip) =>
-        Math.Clamp((int)Math.Floor(clip.TimelineWidth / TimelineFrameCellWidth), 1, 8);
+        Math.Clamp((int)Math.Floor(clip.TimelineWidth / TimelineFrameCellWidth), 1, MaximumTimelineFramesPerClip);
 
     private static IReadOnlyList<double> ResolveTimelineFramePositions(VideoEditorClipUiModel clip, int count)
     {
@@ -396,9 +396,9 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             clip.TimelinePixelsPerSecond = TimelinePixelsPerSecond;
             clip.TimelineLeft = clip.TimelineStartSeconds * TimelinePixelsPerSecond;
             // The 3 px offset insets each item inside its track row.
-            clip.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Video, clip.VideoTrackIndex) + 3;
-            clip.TimelineAudioTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.OriginalAudio, 1) + 3;
-            clip.TimelineTransitionTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Transition, 1) + 3;
+            clip.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Video, clip.VideoTrackIndex) + TimelineClipTopMargin;
+            clip.TimelineAudioTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.OriginalAudio, 1) + TimelineClipTopMargin;
+            clip.TimelineTransitionTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Transition, 1) + TimelineClipTopMargin;
             maxRight = Math.Max(maxRight, clip.TimelineLeft + clip.TimelineWidth);
             // A transition can reach past its clip's right edge, so it counts toward the content
             // width separately.
@@ -408,35 +408,35 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         foreach (var reaction in ReactionClips)
         {
             reaction.TimelinePixelsPerSecond = TimelinePixelsPerSecond;
-            reaction.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Reaction, reaction.TrackIndex) + 3;
+            reaction.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Reaction, reaction.TrackIndex) + TimelineClipTopMargin;
             maxRight = Math.Max(maxRight, reaction.TimelineLeft + reaction.TimelineWidth);
         }
 
         foreach (var audio in AudioClips)
         {
             audio.TimelinePixelsPerSecond = TimelinePixelsPerSecond;
-            audio.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Audio, audio.AudioTrackIndex) + 3;
+            audio.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Audio, audio.AudioTrackIndex) + TimelineClipTopMargin;
             maxRight = Math.Max(maxRight, audio.TimelineLeft + audio.TimelineWidth);
         }
 
         foreach (var overlay in TextLayers)
         {
             overlay.TimelinePixelsPerSecond = TimelinePixelsPerSecond;
-            overlay.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Text, overlay.TrackIndex) + 3;
+            overlay.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Text, overlay.TrackIndex) + TimelineClipTopMargin;
             maxRight = Math.Max(maxRight, overlay.TimelineLeft + overlay.TimelineWidth);
         }
 
         foreach (var watermark in WatermarkLayers)
         {
             watermark.TimelinePixelsPerSecond = TimelinePixelsPerSecond;
-            watermark.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Watermark, watermark.TrackIndex) + 3;
+            watermark.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Watermark, watermark.TrackIndex) + TimelineClipTopMargin;
             maxRight = Math.Max(maxRight, watermark.TimelineLeft + watermark.TimelineWidth);
         }
 
         foreach (var annotation in AnnotationLayers)
         {
             annotation.TimelinePixelsPerSecond = TimelinePixelsPerSecond;
-            annotation.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Element, annotation.TrackIndex) + 3;
+            annotation.TimelineTrackTop = GetTrackTop(VideoEditorTimelineTrackKind.Element, annotation.TrackIndex) + TimelineClipTopMargin;
             maxRight = Math.Max(maxRight, annotation.TimelineLeft + annotation.TimelineWidth);
         }
 

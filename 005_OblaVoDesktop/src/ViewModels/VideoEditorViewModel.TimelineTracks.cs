@@ -26,7 +26,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
 
         // There is always at least one video lane, even with no clips. The other groups get zero
         // lanes when they are empty.
-        var videoTrackCount = Math.Max(1, VideoClips.Count == 0 ? 1 : VideoClips.Max(clip => clip.VideoTrackIndex));
+        var videoTrackCount = Math.Max(MinimumVideoTrackCount, VideoClips.Count == 0 ? MinimumVideoTrackCount : VideoClips.Max(clip => clip.VideoTrackIndex));
         var reactionTrackCount = ReactionClips.Count == 0 ? 0 : ReactionClips.Max(clip => clip.TrackIndex);
         // Only timeline-visible audio counts toward audio lanes, which matches the filter in
         // GetAudioTrackName and the project duration.

@@ -313,10 +313,10 @@ public sealed partial class VideoEditorViewModel
         set
         {
             // NaN and infinities reset the zoom to 100; finite values are rounded to whole
-            // percents and kept between 1 and TimelineMaximumZoomPercent, e.g. 250.6 becomes 251
-            // if the maximum allows it.
+            // percents and kept between TimelineMinimumZoomPercent and TimelineMaximumZoomPercent,
+            // e.g. 250.6 becomes 251 if the maximum allows it.
             double normalizedValue = double.IsFinite(value)
-                ? Math.Clamp(Math.Round(value), 1, TimelineMaximumZoomPercent)
+                ? Math.Clamp(Math.Round(value), TimelineMinimumZoomPercent, TimelineMaximumZoomPercent)
                 : 100;
 
             if (!SetProperty(ref _timelineZoomPercent, normalizedValue, nameof(TimelineZoomPercent)))
