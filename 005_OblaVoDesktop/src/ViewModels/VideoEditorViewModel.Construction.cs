@@ -75,7 +75,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
     /// <summary>
     /// Initial height for the stack of timeline tracks, which grows as tracks are added.
     /// </summary>
-    private double _timelineTracksHeight = 34d;
+    private double _timelineTracksHeight = TimelineVideoTrackHeight;
     private string _musicLibraryStatus = string.Empty;
 
     public VideoEditorViewModel(

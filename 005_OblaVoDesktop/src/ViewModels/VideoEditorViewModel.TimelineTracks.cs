@@ -44,56 +44,56 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         // vertical order of every lane.
         for (var index = videoTrackCount; index >= 1; index--)
         {
-            AddTimelineTrack(VideoEditorTimelineTrackKind.Video, index, $"Vídeo {index.ToString(CultureInfo.InvariantCulture)}", top, 34, previousLocks);
-            top += 34;
+            AddTimelineTrack(VideoEditorTimelineTrackKind.Video, index, $"Vídeo {index.ToString(CultureInfo.InvariantCulture)}", top, TimelineVideoTrackHeight, previousLocks);
+            top += TimelineVideoTrackHeight;
         }
 
         for (var index = reactionTrackCount; index >= 1; index--)
         {
-            AddTimelineTrack(VideoEditorTimelineTrackKind.Reaction, index, FormatTrackName("Câmera do médico", index), top, 34, previousLocks);
-            top += 34;
+            AddTimelineTrack(VideoEditorTimelineTrackKind.Reaction, index, FormatTrackName("Câmera do médico", index), top, TimelineOverlayTrackHeight, previousLocks);
+            top += TimelineOverlayTrackHeight;
         }
 
         if (IsOriginalAudioTrackVisible)
         {
-            AddTimelineTrack(VideoEditorTimelineTrackKind.OriginalAudio, 1, "Som do vídeo", top, 34, previousLocks);
-            top += 34;
+            AddTimelineTrack(VideoEditorTimelineTrackKind.OriginalAudio, 1, "Som do vídeo", top, TimelineAudioTrackHeight, previousLocks);
+            top += TimelineAudioTrackHeight;
         }
 
         for (var index = audioTrackCount; index >= 1; index--)
         {
-            AddTimelineTrack(VideoEditorTimelineTrackKind.Audio, index, FormatTrackName(GetAudioTrackName(index), index), top, 34, previousLocks);
-            top += 34;
+            AddTimelineTrack(VideoEditorTimelineTrackKind.Audio, index, FormatTrackName(GetAudioTrackName(index), index), top, TimelineAudioTrackHeight, previousLocks);
+            top += TimelineAudioTrackHeight;
         }
 
         for (var index = textTrackCount; index >= 1; index--)
         {
-            AddTimelineTrack(VideoEditorTimelineTrackKind.Text, index, FormatTrackName("Texto", index), top, 34, previousLocks);
-            top += 34;
+            AddTimelineTrack(VideoEditorTimelineTrackKind.Text, index, FormatTrackName("Texto", index), top, TimelineOverlayTrackHeight, previousLocks);
+            top += TimelineOverlayTrackHeight;
         }
 
         for (var index = watermarkTrackCount; index >= 1; index--)
         {
-            AddTimelineTrack(VideoEditorTimelineTrackKind.Watermark, index, FormatTrackName("Logo", index), top, 34, previousLocks);
-            top += 34;
+            AddTimelineTrack(VideoEditorTimelineTrackKind.Watermark, index, FormatTrackName("Logo", index), top, TimelineOverlayTrackHeight, previousLocks);
+            top += TimelineOverlayTrackHeight;
         }
 
         for (var index = annotationTrackCount; index >= 1; index--)
         {
-            AddTimelineTrack(VideoEditorTimelineTrackKind.Element, index, FormatTrackName("Marcações", index), top, 34, previousLocks);
-            top += 34;
+            AddTimelineTrack(VideoEditorTimelineTrackKind.Element, index, FormatTrackName("Marcações", index), top, TimelineOverlayTrackHeight, previousLocks);
+            top += TimelineOverlayTrackHeight;
         }
 
         if (PenStrokes.Count > 0)
         {
-            AddTimelineTrack(VideoEditorTimelineTrackKind.Pen, 1, "Caneta", top, 34, previousLocks);
-            top += 34;
+            AddTimelineTrack(VideoEditorTimelineTrackKind.Pen, 1, "Caneta", top, TimelineOverlayTrackHeight, previousLocks);
+            top += TimelineOverlayTrackHeight;
         }
 
         if (VideoClips.Any(clip => clip.HasTransition))
         {
-            AddTimelineTrack(VideoEditorTimelineTrackKind.Transition, 1, "Transição", top, 34, previousLocks);
-            top += 34;
+            AddTimelineTrack(VideoEditorTimelineTrackKind.Transition, 1, "Transição", top, TimelineTransitionTrackHeight, previousLocks);
+            top += TimelineTransitionTrackHeight;
         }
 
         // The total height is the sum of all lane heights. Seven lanes give 238.
