@@ -329,7 +329,7 @@ public sealed partial class VideoEditorViewModel
         // 8. The height is a third of the width, at least 12. Position is clamped at 0 so it never
         // goes off the top-left.
         var margem = (int)Math.Max(8, Math.Round(frameWidth * 0.02));
-        var largura = (int)Math.Round(frameWidth * MinimoDeTrecho);
+        var largura = (int)Math.Round(frameWidth * 0.2);
         var altura = Math.Max(12, largura / 3);
 
         var logo = new VideoEditorWatermarkUiModel(WatermarkLayers.Count + 1, logoPath)
@@ -631,7 +631,7 @@ public sealed partial class VideoEditorViewModel
             return;
         }
 
-        var fatorFonte = Math.Clamp(fatorX, SelectedClipEndToleranceSeconds, 20d);
+        var fatorFonte = Math.Clamp(fatorX, 0.05d, 20d);
         foreach (var layer in TextLayers)
         {
             // Positions are scaled per axis and held within 0–7680 by 0–4320. Font sizes follow

@@ -308,9 +308,9 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             // TextStyleOptions to be non-empty.
             var captionStyle = TextStyleOptions.FirstOrDefault(item => string.Equals(item.Id, "caption", StringComparison.OrdinalIgnoreCase))
                 ?? TextStyleOptions[0];
-            // Captions sit TimelineLabelWidth above the bottom of the frame, and never higher than
-            // 40. For example, a 1080 frame with a 120 offset gives Y = 960.
-            var captionY = Math.Max(40d, PreviewFrameHeight - TimelineLabelWidth);
+            // Captions sit 150 above the bottom of the frame, and never higher than 40. For
+            // example, a 1080 frame gives Y = 930.
+            var captionY = Math.Max(40d, PreviewFrameHeight - 150d);
 
             foreach (var cue in cues)
             {

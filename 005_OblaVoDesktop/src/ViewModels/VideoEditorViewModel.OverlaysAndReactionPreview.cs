@@ -600,7 +600,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
 
     /// <summary>
     /// Derives a size for the chosen aspect from the larger of the current width and height. That
-    /// base is clamped between the timeline cell width and 65% of the frame's shorter side, scaled
+    /// base is clamped between 96 and 65% of the frame's shorter side, scaled
     /// down to fit the frame less 24, then clamped to 48..7680 by 48..4320.
     /// </summary>
     private (int Width, int Height) ResolveReactionPreviewAspectSize(int currentWidth, int currentHeight, VideoEditorFrameAspect aspect)
@@ -610,11 +610,11 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         var maxWidth = Math.Max(80d, frameWidth - 24d);
         var maxHeight = Math.Max(80d, frameHeight - 24d);
         var minWidth = aspect == VideoEditorFrameAspect.Square1By1
-            ? TimelineLabelWidth
+            ? 150d
             : 170d;
         // The upper bound is raised to minWidth when 65% of the shorter side is smaller, so the
         // range never inverts on small frames. For 960x540 the cap is 351.
-        var widthBase = Math.Clamp(Math.Max(currentWidth, currentHeight), TimelineFrameCellWidth, Math.Max(minWidth, Math.Min(frameWidth, frameHeight) * 0.65));
+        var widthBase = Math.Clamp(Math.Max(currentWidth, currentHeight), 96d, Math.Max(minWidth, Math.Min(frameWidth, frameHeight) * 0.65));
         double height;
         double width;
         switch (aspect)

@@ -22,7 +22,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             DurationSeconds = Math.Max(1, durationSeconds),
             TrackIndex = Math.Max(1, NextFreeOverlayTrackIndex(VideoEditorTimelineTrackKind.Text)),
             X = 60,
-            Y = checked((int)Math.Round(Math.Max(40, PreviewFrameHeight - TimelineLabelWidth))),
+            Y = checked((int)Math.Round(Math.Max(40, PreviewFrameHeight - 150d))),
             FontSize = style.FontSize,
             FontColor = style.FontColor,
             BoxEnabled = style.BoxEnabled,

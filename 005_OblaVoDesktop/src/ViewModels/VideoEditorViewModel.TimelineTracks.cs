@@ -319,7 +319,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
         var watermarkDuration = WatermarkLayers.Count == 0 ? 0 : WatermarkLayers.Max(watermark => watermark.EndSeconds);
         var annotationDuration = AnnotationLayers.Count == 0 ? 0 : AnnotationLayers.Max(annotation => annotation.EndSeconds);
 
-        return Math.Max(TimelineRulerHeight, Math.Max(Math.Max(videoDuration, reactionDuration), Math.Max(audioDuration, Math.Max(textDuration, Math.Max(watermarkDuration, annotationDuration)))));
+        return Math.Max(30d, Math.Max(Math.Max(videoDuration, reactionDuration), Math.Max(audioDuration, Math.Max(textDuration, Math.Max(watermarkDuration, annotationDuration)))));
     }
 
     private static MediaAssetUiModel CreateVideoAsset(long id, string path, DateTimeOffset? createdAt, string? name)

@@ -472,7 +472,7 @@ public sealed partial class VideoEditorViewModel
             ? Math.Max(0, availableWidth - FloatingToolPanelWidth - 8)
             : 1800;
         double maximumTop = availableHeight > 0
-            ? Math.Max(0, availableHeight - TimelineFrameCellWidth)
+            ? Math.Max(0, availableHeight - 96)
             : 1200;
 
         // Both axes are clamped after adding the drag delta, so a large drag stops at the edge
@@ -583,7 +583,7 @@ public sealed partial class VideoEditorViewModel
         get => _reactionImageBrightness;
         set => SetReactionImageAdjustment(
             ref _reactionImageBrightness,
-            Math.Clamp(value, -0.2, MinimoDeTrecho),
+            Math.Clamp(value, -0.2, 0.2),
             nameof(ReactionImageBrightness),
             nameof(ReactionImageBrightnessText));
     }
