@@ -2012,16 +2012,16 @@ public sealed class CaptureViewModel : PageViewModel, IDisposable
             // example, 1920 × 1080 = 2,073,600 / 20,000 ≈ 103.7, whose square root truncates to
             // 10. Every 10th row and column gives about 192 × 108 = 20,736 samples. Small images
             // use step 1.
-            var sampleCount = Math.Max(1, (int)Math.Sqrt((double)width * height / 20_000));
+            var sampleStep = Math.Max(1, (int)Math.Sqrt((double)width * height / 20_000));
             var histogram = new int[256];
             long sampledPixels = 0;
             double lumaSum = 0;
             double saturationSum = 0;
 
-            for (var y = 0; y < height; y += sampleCount)
+            for (var y = 0; y < height; y += sampleStep)
             {
                 var rowOffset = y * stride;
-                for (var x = 0; x < width; x += sampleCount)
+                for (var x = 0; x < width; x += sampleStep)
                 {
                     var offset = rowOffset + (x * 4);
                     var blue = pixels[offset];
