@@ -691,8 +691,8 @@ public sealed class DicomViewerViewModel : ObservableObject
         };
         if (info.HasSpacing)
         {
-            (double coluna, double linha) = info.Spacing;
-            resumo.Add("Pixel " + linha.ToString("0.###", CultureInfo.InvariantCulture) + " x " + coluna.ToString("0.###", CultureInfo.InvariantCulture) + " mm");
+            (double linha, double coluna) = info.Spacing;
+            resumo.Add("Pixel " + coluna.ToString("0.###", CultureInfo.InvariantCulture) + " x " + linha.ToString("0.###", CultureInfo.InvariantCulture) + " mm");
         }
 
         if (info.SliceThickness > 0)
@@ -848,15 +848,15 @@ public sealed class DicomViewerViewModel : ObservableObject
     /// <summary>Texto das medidas em colunas separadas por ponto e virgula.</summary>
     public string MedidasComoTexto()
     {
-        List<string> coluna = new() { "Fatia;Tipo;Resultado" };
+        List<string> linhas = new() { "Fatia;Tipo;Resultado" };
         foreach (DicomMeasurement medida in Measurements)
         {
             // The exported slice numbers start at 1. Semicolons inside the result become commas so
             // they do not break the columns.
-            coluna.Add((medida.SliceIndex + 1).ToString(CultureInfo.CurrentCulture) + ";" + medida.Title + ";" + medida.Text.Replace(";", ",", StringComparison.Ordinal));
+            linhas.Add((medida.SliceIndex + 1).ToString(CultureInfo.CurrentCulture) + ";" + medida.Title + ";" + medida.Text.Replace(";", ",", StringComparison.Ordinal));
         }
 
-        return string.Join(Environment.NewLine, coluna);
+        return string.Join(Environment.NewLine, linhas);
     }
 
     private void ExportarMedidasCsv()
