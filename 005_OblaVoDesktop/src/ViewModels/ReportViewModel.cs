@@ -721,8 +721,8 @@ public sealed class ReportViewModel : PageViewModel
 
             // Learned voice corrections are applied before command parsing, so a spoken command
             // can match even after a common mis-transcription.
-            var texto2 = await _laudoService.AplicarCorrecoesVozAsync(texto).ConfigureAwait(true);
-            var comando = LaudoAssistente.LerComandoVoz(texto2, TextoPuroDaSecao(alvo), alvo, BibliotecaParaSugestoes());
+            var textoCorrigido = await _laudoService.AplicarCorrecoesVozAsync(texto).ConfigureAwait(true);
+            var comando = LaudoAssistente.LerComandoVoz(textoCorrigido, TextoPuroDaSecao(alvo), alvo, BibliotecaParaSugestoes());
             // A recognized voice command never writes the transcript into the field, even when
             // nothing matched. Only the command message is shown.
             if (comando.EhComando)
@@ -741,12 +741,12 @@ public sealed class ReportViewModel : PageViewModel
 
             switch (alvo)
             {
-                case "indicacao": Indicacao = Juntar(Indicacao, texto2); break;
-                case "tecnica": Tecnica = Juntar(Tecnica, texto2); break;
-                case "conclusao": Conclusao = Juntar(Conclusao, texto2); break;
-                case "recomendacoes": Recomendacoes = Juntar(Recomendacoes, texto2); break;
-                case "observacoes": Observacoes = Juntar(Observacoes, texto2); break;
-                default: Achados = Juntar(Achados, texto2); break;
+                case "indicacao": Indicacao = Juntar(Indicacao, textoCorrigido); break;
+                case "tecnica": Tecnica = Juntar(Tecnica, textoCorrigido); break;
+                case "conclusao": Conclusao = Juntar(Conclusao, textoCorrigido); break;
+                case "recomendacoes": Recomendacoes = Juntar(Recomendacoes, textoCorrigido); break;
+                case "observacoes": Observacoes = Juntar(Observacoes, textoCorrigido); break;
+                default: Achados = Juntar(Achados, textoCorrigido); break;
             }
 
             DitarStatus = "Ditado aplicado em \"" + alvo + "\". Revise o texto.";
@@ -1079,20 +1079,20 @@ public sealed class ReportViewModel : PageViewModel
 
     private async Task ExpandirAtalhoAsync()
     {
-        var campo = TextoDaSecao(_secaoAtiva);
-        var atalho = LaudoAssistente.LerAtalho(campo);
+        var texto = TextoDaSecao(_secaoAtiva);
+        var atalho = LaudoAssistente.LerAtalho(texto);
         if (string.IsNullOrWhiteSpace(atalho))
         {
             StatusMensagem = "Digite / e o atalho no fim do campo (ex.: /la, /hp, /forrest) e pressione Tab.";
             return;
         }
 
-        var itens = LaudoAssistente.PorAtalho(campo, _secaoAtiva, BibliotecaParaSugestoes());
+        var itens = LaudoAssistente.PorAtalho(texto, _secaoAtiva, BibliotecaParaSugestoes());
         if (itens.Count == 0)
         {
             StatusMensagem = "Nao achei nada na biblioteca para o atalho /" + atalho + ".";
             // mesmo sem frase, remove a barra para nao virar texto morto no laudo
-            DefinirTextoDaSecao(_secaoAtiva, LaudoAssistente.RemoverAtalho(campo));
+            DefinirTextoDaSecao(_secaoAtiva, LaudoAssistente.RemoverAtalho(texto));
             AtualizarSugestoes();
             return;
         }
@@ -1755,16 +1755,16 @@ public sealed class ReportViewModel : PageViewModel
     private async Task<WhatsAppMessageContext> ContextoDaMensagemWhatsAppAsync()
     {
         var procedimento = _procedimento;
-        var atendimento = !string.IsNullOrWhiteSpace(procedimento?.ProcedureName)
+        var exame = !string.IsNullOrWhiteSpace(procedimento?.ProcedureName)
             ? procedimento!.ProcedureName!.Trim()
             : (procedimento?.ProcedureType?.Trim() ?? string.Empty);
 
         // The report's registry wins. The procedure CRM is used only when the report has none.
-        var medico = _laudo?.ProfissionalCRM?.Trim() ?? string.Empty;
-        if (string.IsNullOrWhiteSpace(medico))
+        var registro = _laudo?.ProfissionalCRM?.Trim() ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(registro))
         {
             // O CRM do procedimento e o de fallback quando o laudo nao tem registro proprio.
-            medico = procedimento?.Crm?.Trim() ?? string.Empty;
+            registro = procedimento?.Crm?.Trim() ?? string.Empty;
         }
 
         var profissional = string.Empty;
@@ -1774,7 +1774,7 @@ public sealed class ReportViewModel : PageViewModel
             profissional = settings.ProfessionalName?.Trim() ?? string.Empty;
             // Quando o CRM veio de tras (laudo ou tabela da clinica), o
             // conselho certo tem que viajar junto na assinatura da mensagem.
-            medico = AjustarRegistro(medico, settings.ProfessionalRegistryType);
+            registro = AjustarRegistro(registro, settings.ProfessionalRegistryType);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
@@ -1784,8 +1784,8 @@ public sealed class ReportViewModel : PageViewModel
         return new WhatsAppMessageContext(
             Paciente: procedimento?.PatientName?.Trim() ?? string.Empty,
             Profissional: profissional,
-            Registro: medico,
-            Exame: atendimento,
+            Registro: registro,
+            Exame: exame,
             Local: procedimento?.Location?.Trim() ?? string.Empty,
             Data: procedimento?.ProcedureDate?.ToLocalTime().ToString("dd/MM/yyyy", CultureInfo.GetCultureInfo("pt-BR")) ?? string.Empty,
             Atendimento: procedimento?.AttendanceCode?.Trim() ?? string.Empty);
