@@ -219,20 +219,20 @@ public sealed class HistoryViewModel : PageViewModel, IDisposable
 
     private async Task MoverParaLixeiraAsync()
     {
-        if (_lixeiraService is null || Details is not { } paciente)
+        if (_lixeiraService is null || Details is not { } procedimento)
         {
             return;
         }
 
         // The 30-day figure is only message text here.
         if (!_dialogService.Confirm(
-                $"Mandar o exame de \"{(string.IsNullOrWhiteSpace(paciente.PatientName) ? "paciente" : paciente.PatientName)}\" para a lixeira?\n\nEle sai da lista e fica recuperavel por {LixeiraService.DiasPadrao} dias (Lixeira). Os arquivos de video e imagem NAO sao apagados por aqui.",
+                $"Mandar o exame de \"{(string.IsNullOrWhiteSpace(procedimento.PatientName) ? "paciente" : procedimento.PatientName)}\" para a lixeira?\n\nEle sai da lista e fica recuperavel por {LixeiraService.DiasPadrao} dias (Lixeira). Os arquivos de video e imagem NAO sao apagados por aqui.",
                 "OblaVo"))
         {
             return;
         }
 
-        await _lixeiraService.MoverParaLixeiraAsync(paciente.Id).ConfigureAwait(true);
+        await _lixeiraService.MoverParaLixeiraAsync(procedimento.Id).ConfigureAwait(true);
         await AtualizarContadoresAsync().ConfigureAwait(true);
         await RefreshAsync().ConfigureAwait(true);
         StatusMessage = $"Exame movido para a lixeira (recuperavel por {LixeiraService.DiasPadrao} dias).";
@@ -1503,7 +1503,7 @@ public sealed class HistoryViewModel : PageViewModel, IDisposable
                 profissional = settings.ProfessionalName?.Trim() ?? string.Empty;
                 // Settings are optional. Without them, or if reading them fails, the professional
                 // name stays empty and the CRM is used unprefixed.
-                registro = WhatsAppMessageContextDoRegistro(registro, settings);
+                registro = AjustarRegistro(registro, settings);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
             {
@@ -1530,7 +1530,7 @@ public sealed class HistoryViewModel : PageViewModel, IDisposable
     /// it, ignoring case. For example, type "CRM" with "12345" gives "CRM 12345", while "crm 12345"
     /// is left unchanged. A blank number or blank type returns the number as is.
     /// </summary>
-    private static string WhatsAppMessageContextDoRegistro(string registro, DesktopSettingsUiModel settings)
+    private static string AjustarRegistro(string registro, DesktopSettingsUiModel settings)
     {
         var tipoRegistro = settings.ProfessionalRegistryType?.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(registro) || string.IsNullOrWhiteSpace(tipoRegistro))
