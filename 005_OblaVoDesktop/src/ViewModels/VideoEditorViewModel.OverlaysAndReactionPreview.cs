@@ -40,11 +40,11 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             return Math.Max(1, fallbackTrackIndex);
         }
 
-        var trackIndexes = TimelineTracks
+        var tracks = TimelineTracks
             .Where(track => track.Kind == kind)
             .OrderBy(track => track.Top)
             .ToList();
-        if (trackIndexes.Count == 0)
+        if (tracks.Count == 0)
         {
             // With no tracks of this kind on the timeline, only the caller's fallback index is
             // left; clamping to 1 keeps the result a valid 1-based track index.
@@ -57,8 +57,8 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             or VideoEditorTimelineTrackKind.Text
             or VideoEditorTimelineTrackKind.Watermark
             or VideoEditorTimelineTrackKind.Element;
-        var first = trackIndexes[0];
-        var last = trackIndexes[^1];
+        var first = tracks[0];
+        var last = tracks[^1];
         // A pointer above the first track or below the last one of this kind is outside the group.
         // Tracks are sorted by Top, so first and last bound the whole group.
         var outsideGroup = timelineY < first.Top || timelineY > last.Top + last.Height;
@@ -74,18 +74,18 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             // During one drag, the extra track index is computed once and then reused while the
             // new track exists. Without this, every pointer move past the group would advance the
             // index again.
-            if (_dragCreatedTrackIndex > 0 && trackIndexes.Any(track => track.Index == _dragCreatedTrackIndex))
+            if (_dragCreatedTrackIndex > 0 && tracks.Any(track => track.Index == _dragCreatedTrackIndex))
             {
                 return _dragCreatedTrackIndex;
             }
 
             // For multi-track kinds, dragging past the group targets a track one beyond the
             // highest existing index. For example, tracks 1, 2 and 4 give 5.
-            _dragCreatedTrackIndex = Math.Max(1, trackIndexes.Max(track => track.Index) + 1);
+            _dragCreatedTrackIndex = Math.Max(1, tracks.Max(track => track.Index) + 1);
             return _dragCreatedTrackIndex;
         }
 
-        var fallback = trackIndexes.FirstOrDefault(track => track.Index == Math.Max(1, fallbackTrackIndex));
+        var fallback = tracks.FirstOrDefault(track => track.Index == Math.Max(1, fallbackTrackIndex));
         if (fallback is not null)
         {
             // The current track keeps the pointer for half its height beyond each edge. For a
@@ -98,7 +98,7 @@ public sealed partial class VideoEditorViewModel : PageViewModel
             }
         }
 
-        foreach (var track in trackIndexes)
+        foreach (var track in tracks)
         {
             if (timelineY >= track.Top && timelineY <= track.Top + track.Height)
             {
