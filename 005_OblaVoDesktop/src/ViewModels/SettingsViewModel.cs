@@ -2503,8 +2503,8 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
 
     /// <summary>
     /// Converts a free-space figure into hours of video. Kbps × 1000 / 8 gives bytes per second,
-    /// and × 3600 gives bytes per hour, so despite its name targetBytesPerSecond holds bytes per
-    /// hour, inflated by the 1.08 safety factor. Example: if the policy returns 8000 kbps, that is
+    /// and × 3600 gives bytes per hour, so targetBytesPerHour holds bytes per hour, inflated by
+    /// the 1.08 safety factor. Example: if the policy returns 8000 kbps, that is
     /// 1,000,000 B/s, then 3,600,000,000 B/h, then 3,888,000,000 B/h after the factor.
     /// 18,000,000,000 bytes / 3,888,000,000 ≈ 4.63 h.
     /// </summary>
@@ -2512,13 +2512,13 @@ public sealed class SettingsViewModel : PageViewModel, IDisposable
     {
         // The 1.08 factor deliberately understates capacity, so the shown hours are about 7 %
         // lower than the raw bitrate would give.
-        var targetBytesPerSecond = RecordingQualityPolicy.SelectVideoBitrateKbps(qualityPreset, width, height) * 1000d / 8d * 3600d * CloudCapacityEstimateSafetyFactor;
+        var targetBytesPerHour = RecordingQualityPolicy.SelectVideoBitrateKbps(qualityPreset, width, height) * 1000d / 8d * 3600d * CloudCapacityEstimateSafetyFactor;
         // A zero or negative limit falls back to the 18,000,000,000-byte trial allowance, so the
         // estimate never divides a zero size.
         var limit = storageLimitBytes > 0 ? storageLimitBytes : DefaultTrialStorageLimitBytes;
         // A non-positive bitrate yields 0 hours instead of a division by zero or a negative
         // estimate.
-        return targetBytesPerSecond <= 0 ? 0 : limit / targetBytesPerSecond;
+        return targetBytesPerHour <= 0 ? 0 : limit / targetBytesPerHour;
     }
 
     /// <summary>
