@@ -370,8 +370,7 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
             {
                 // The panel load is cancelled with this refresh. Any failure falls into the catch
                 // below and only replaces the status text. Counts already shown stay.
-                var painel = await _contadores.CarregarAsync(cancellation.Token);
-                Contadores = painel;
+                Contadores = await _contadores.CarregarAsync(cancellation.Token);
             }
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)

@@ -450,9 +450,8 @@ public sealed class LaudoModelosViewModel : PageViewModel
             Status = novo
                 ? "Marcado como favorito (aparece no topo da lista)."
                 : "Favorito removido.";
-            var selecionado = id;
             await CarregarAsync(cancellationToken).ConfigureAwait(true);
-            Selecionado = Itens.FirstOrDefault(item => item.Id == selecionado);
+            Selecionado = Itens.FirstOrDefault(item => item.Id == id);
             if (_selecionado is null)
                 EscreverNoFormulario(new LaudoModelo { Ativo = true });
         }
