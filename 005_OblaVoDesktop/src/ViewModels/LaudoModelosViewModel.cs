@@ -12,7 +12,7 @@ namespace OblaVo.Desktop.ViewModels;
 /// Biblioteca estruturada de laudos e frases da clínica: listagem com busca e
 /// filtros, edição no próprio aplicativo e backup da biblioteca em arquivo.
 /// O administrador edita os itens semeados; cada alteração salva grava uma cópia
-/// própria na base (CMD-015), e a atualização nunca sobrescreve esses registros.
+/// própria na base, e a atualização nunca sobrescreve esses registros.
 /// </summary>
 public sealed class LaudoModelosViewModel : PageViewModel
 {
@@ -39,7 +39,7 @@ public sealed class LaudoModelosViewModel : PageViewModel
     private bool _favorito;
     private bool _ehFrase;
 
-    // Sentinela do filtro "por especialidade" (CMD-079): com ela, a lista mostra
+    // Sentinela do filtro "por especialidade": com ela, a lista mostra
     // a biblioteca inteira, sem filtrar por categoria.
     private const string TodasAsCategorias = "Todas as especialidades";
     private string _categoriaSelecionada = TodasAsCategorias;
@@ -77,7 +77,7 @@ public sealed class LaudoModelosViewModel : PageViewModel
 
     /// <summary>
     /// Categorias presentes na biblioteca (catálogo), com a sentinela "Todas" na
-    /// primeira posição. Alimenta o filtro por especialidade da tela (CMD-079).
+    /// primeira posição. Alimenta o filtro por especialidade da tela.
     /// </summary>
     public ObservableCollection<string> Categorias { get; } = new();
 
