@@ -509,7 +509,7 @@ public sealed class ReportViewModel : PageViewModel
             Imagens.Add(new LaudoImagemViewModel(imagem, ordem++));
         }
 
-        // The library is reloaded before the suggestions refresh on line 450, because suggestions
+        // The library is reloaded before the suggestions refresh below, because suggestions
         // are drawn from the filtered Modelos and Frases.
         await AtualizarBibliotecaAsync(cancellationToken).ConfigureAwait(true);
         await AtualizarRastreiosAsync(cancellationToken).ConfigureAwait(true);
