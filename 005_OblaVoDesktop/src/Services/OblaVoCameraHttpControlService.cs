@@ -370,13 +370,9 @@ public sealed class OblaVoCameraHttpControlService : IDisposable
     private async Task<EstadoDeExposicao?> LerExposicaoAsync(CancellationToken cancellationToken)
     {
         // o mapa de parâmetros vem da própria câmera e é relido a cada chamada, para refletir o EV atual
-        _mapaDeParametros = string.Empty;
+        _mapaDeParametros = await LerTextoAsync("/app/getparamitems?param=all", cancellationToken).ConfigureAwait(false);
         if (_mapaDeParametros.Length == 0)
-        {
-            _mapaDeParametros = await LerTextoAsync("/app/getparamitems?param=all", cancellationToken).ConfigureAwait(false);
-            if (_mapaDeParametros.Length == 0)
-                _mapaDeParametros = await LerTextoAsync("/app/getparamvalue?param=all", cancellationToken).ConfigureAwait(false);
-        }
+            _mapaDeParametros = await LerTextoAsync("/app/getparamvalue?param=all", cancellationToken).ConfigureAwait(false);
         if (_mapaDeParametros.Length == 0) return null;
 
         var estado = InterpretarExposicao(_mapaDeParametros);
