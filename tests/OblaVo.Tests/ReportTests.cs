@@ -119,13 +119,48 @@ public sealed class ReportTests
         using var rsa = RSA.Create(2048);
         using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var chaveDaAutoridade = RSA.Create(2048);
+        var pedidoDaAutoridade = new CertificateRequest("CN=AC Teste OblaVo", chaveDaAutoridade, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        pedidoDaAutoridade.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var autoridade = pedidoDaAutoridade.CreateSelfSigned(DateTimeOffset.Now.AddDays(-2), DateTimeOffset.Now.AddYears(2));
+        var lista = new CertificateRevocationListBuilder().Build(autoridade, 1, DateTimeOffset.Now.AddDays(7), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var porta = Offline.FreePort();
+        using var servidor = new HttpListener();
+        servidor.Prefixes.Add($"http://127.0.0.1:{porta}/");
+        servidor.Start();
+        _ = Task.Run(async () =>
+        {
+            while (servidor.IsListening)
+            {
+                var pedido = await servidor.GetContextAsync();
+                await pedido.Response.OutputStream.WriteAsync(lista);
+                pedido.Response.Close();
+            }
+        });
+        var pedidoDoEmitido = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        pedidoDoEmitido.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([$"http://127.0.0.1:{porta}/ac.crl"]));
+        using var emitido = pedidoDoEmitido.Create(autoridade, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1), [1, 2, 3]).CopyWithPrivateKey(rsa);
 
-        var assinado = await new PadesService().AssinarAsync(pdf, certificado);
+        var falso = PadesService.Validar((await new PadesService().AssinarAsync(pdf, certificado)).CaminhoAssinado);
+        using var raizes = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        raizes.Open(OpenFlags.ReadWrite);
+        raizes.Add(autoridade);
+        ResultadoAssinatura assinado;
+        try
+        {
+            assinado = await new PadesService().AssinarAsync(pdf, emitido);
+            Assert.True(PadesService.Validar(assinado.CaminhoAssinado).Ok);
+        }
+        finally
+        {
+            raizes.Remove(autoridade);
+        }
         var bytes = File.ReadAllBytes(assinado.CaminhoAssinado);
         var faixa = Regex.Match(Encoding.Latin1.GetString(bytes), @"/ByteRange \[0 (\d+) (\d+) (\d+)\]");
         var (fim1, inicio2, tamanho2) = (int.Parse(faixa.Groups[1].Value), int.Parse(faixa.Groups[2].Value), int.Parse(faixa.Groups[3].Value));
 
-        Assert.True(PadesService.Validar(assinado.CaminhoAssinado).Ok);
+        Assert.False(falso.Ok);
+        Assert.StartsWith("O certificado que assinou o PDF nao e de uma autoridade confiavel", falso.Mensagem);
         Assert.Equal((byte)'<', bytes[fim1]);
         Assert.Equal((byte)'>', bytes[inicio2 - 1]);
         Assert.Matches("^[0-9A-F]+$", Encoding.ASCII.GetString(bytes, fim1 + 1, inicio2 - fim1 - 2));

@@ -155,6 +155,16 @@ public sealed class PadesService
             return new ResultadoAssinatura { Ok = false, Mensagem = "A assinatura nao confere (o arquivo pode ter sido alterado depois de assinado): " + ex.Message };
         }
 
+        try
+        {
+            // The signer's certificate must chain to a root this computer trusts.
+            cms.CheckSignature(verifySignatureOnly: false);
+        }
+        catch (CryptographicException ex)
+        {
+            return new ResultadoAssinatura { Ok = false, Mensagem = "O certificado que assinou o PDF nao e de uma autoridade confiavel: " + ex.Message };
+        }
+
         var signatario = cms.SignerInfos.Count > 0 ? cms.SignerInfos[0].Certificate : null;
         return new ResultadoAssinatura
         {
