@@ -430,6 +430,41 @@ public sealed class ReportTests
     }
 
     [Fact]
+    public async Task ReportCommandsStayOffUntilSigningEnds()
+    {
+        using var root = new CoreTestRoot();
+        var id = await root.ProcedureAsync();
+        var laudos = new LaudoService(root.Repository, root.Paths);
+        var certificados = new CertificadosUiService(root.Paths);
+        using var rsa = RSA.Create(2048);
+        using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var loja = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        loja.Open(OpenFlags.ReadWrite);
+        loja.Add(certificado);
+        var dialogos = new RecordingDialogs();
+        var exportar = new List<bool>();
+        try
+        {
+            await certificados.RegistrarDoWindowsAsync(new CertificadoDisponivelUiModel { Thumbprint = certificado.Thumbprint }, "Ana", "123", "CRM");
+            var pagina = new ReportViewModel(laudos, Procedures(root, laudos), new PersistentSettingsUiService(root.Paths, root.Repository, Task.CompletedTask), dialogos, certificadosService: certificados);
+            Assert.True(await pagina.CarregarProcedimentoAsync(id));
+            (pagina.Registro, pagina.Achados) = ("123", "Mucosa normal.");
+            pagina.ExportarPdfCommand.CanExecuteChanged += (_, _) => exportar.Add(pagina.ExportarPdfCommand.CanExecute(null));
+
+            pagina.AssinarPdfCommand.Execute(null);
+            for (var espera = 0; espera < 100 && dialogos.Shown.Count == 0; espera++) await Task.Delay(100);
+        }
+        finally
+        {
+            loja.Remove(certificado);
+        }
+
+        Assert.StartsWith("Laudo assinado digitalmente.", Assert.Single(dialogos.Shown));
+        Assert.Equal(exportar.Count - 1, exportar.IndexOf(true));
+    }
+
+    [Fact]
     public async Task ReportPageRefusesAnEmptyExportThenAppliesATemplateExpandsAnAliasAndExports()
     {
         using var root = new CoreTestRoot();

@@ -852,7 +852,8 @@ public sealed class ReportViewModel : PageViewModel
         }
 
         // Set before the first await, so save, export and sign commands disable while this save
-        // runs.
+        // runs. A save nested in a flow that already set the flag leaves it set for that flow.
+        var fluxoEmAndamento = _salvando;
         _salvando = true;
         AtualizarEstado();
         try
@@ -923,7 +924,7 @@ public sealed class ReportViewModel : PageViewModel
         }
         finally
         {
-            _salvando = false;
+            _salvando = fluxoEmAndamento;
             AtualizarEstado();
         }
     }
