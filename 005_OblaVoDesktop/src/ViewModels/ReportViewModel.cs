@@ -1557,9 +1557,9 @@ public sealed class ReportViewModel : PageViewModel
         var arquivos = new List<string>();
         try
         {
-            // A previously signed PDF (name ending in "-assinado.pdf") that still exists is sent
-            // as is. Re-exporting would produce an unsigned copy.
-            if (!string.IsNullOrWhiteSpace(_laudo?.PdfArquivo) && _laudo.PdfArquivo!.EndsWith("-assinado.pdf", StringComparison.OrdinalIgnoreCase) && File.Exists(_laudo.PdfArquivo))
+            // A signed PDF (name ending in "-assinado.pdf") that still exists is sent as is while
+            // the signature stands. Re-exporting would produce an unsigned copy.
+            if (_laudo is { Assinado: true } && !string.IsNullOrWhiteSpace(_laudo.PdfArquivo) && _laudo.PdfArquivo.EndsWith("-assinado.pdf", StringComparison.OrdinalIgnoreCase) && File.Exists(_laudo.PdfArquivo))
             {
                 arquivos.Add(_laudo.PdfArquivo!);
             }
