@@ -96,8 +96,10 @@ public sealed class ShellTests
                 pedido.Response.Close();
             }
         });
-        using var atualizacoes = new ApplicationUpdateUiService(paths, new HttpClient(), true,
-            [new($"http://127.0.0.1:{Offline.FreePort()}/app.json"), new($"http://127.0.0.1:{porta}/updates/app.json")]);
+        using var mudo = new TcpListener(IPAddress.Loopback, 0);
+        mudo.Start();
+        using var atualizacoes = new ApplicationUpdateUiService(paths, new HttpClient { Timeout = TimeSpan.FromSeconds(2) }, true,
+            [new($"http://127.0.0.1:{((IPEndPoint)mudo.LocalEndpoint).Port}/app.json"), new($"http://127.0.0.1:{Offline.FreePort()}/app.json"), new($"http://127.0.0.1:{porta}/updates/app.json")]);
 
         var encontrada = await atualizacoes.CheckAsync(CancellationToken.None);
         await Assert.ThrowsAsync<InvalidDataException>(() => atualizacoes.DownloadAsync(encontrada with { Sha256 = new string('0', 64) }, null, CancellationToken.None));

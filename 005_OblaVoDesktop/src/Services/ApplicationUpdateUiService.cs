@@ -125,8 +125,11 @@ internal sealed class ApplicationUpdateUiService : IApplicationUpdateUiService, 
                     Message = $"Atualização {manifest.Version} disponível. Clique em Baixar atualização."
                 };
             }
-            catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException)
+            catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException
+                || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
             {
+                // A canceled request that the caller did not cancel is the client timeout; the next
+                // mirror is tried.
                 failures.Add($"{manifestUri.Host}: {ex.Message}");
             }
         }
