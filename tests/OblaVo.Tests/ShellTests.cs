@@ -8,6 +8,7 @@ using OblaVo.Core.Models;
 using OblaVo.Core.Storage;
 using OblaVo.Desktop.Models;
 using OblaVo.Desktop.Services;
+using OblaVo.Desktop.ViewModels;
 
 namespace OblaVo.Tests;
 
@@ -131,6 +132,23 @@ public sealed class ShellTests
             File.Delete(pendencia);
             File.Delete(pacote);
         }
+    }
+
+    [Fact]
+    public async Task CameraDiagnosticsSendShowsTheScreenBusyWhileItRuns()
+    {
+        var (paths, repository) = await CreateStoreAsync();
+        var settings = new PersistentSettingsUiService(paths, repository, Task.CompletedTask);
+        await using var capture = new CaptureHostUiService(settings, new SqliteProcedureUiService(repository, paths, settings), new TrialRecordingGuard(DisabledCloudLicenseUiService.Instance, settings, repository));
+        var dialogos = new RecordingDialogs();
+        var pagina = new CamerasOblaVoViewModel(settings, capture, dialogos);
+        var ocupado = new List<bool>();
+        pagina.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(pagina.Ocupado)) ocupado.Add(pagina.Ocupado); };
+
+        pagina.EnviarDiagnosticoCommand.Execute(null);
+        for (var espera = 0; espera < 300 && dialogos.Shown.Count == 0; espera++) await Task.Delay(100);
+
+        Assert.Equal([true, false], ocupado);
     }
 
     [Fact]

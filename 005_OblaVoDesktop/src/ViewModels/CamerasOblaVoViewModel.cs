@@ -950,9 +950,6 @@ public sealed class CamerasOblaVoViewModel : PageViewModel
     // que devolve um protocolo de atendimento.
     private async Task EnviarDiagnosticoAsync()
     {
-        // The field is set directly first, so DispararFluxoAutomatico sees the screen as busy even
-        // before the Ocupado setter runs.
-        _ocupado = true;
         Ocupado = true;
         Status = "Levantando as informações da câmera e da rede...";
         try
@@ -981,7 +978,6 @@ public sealed class CamerasOblaVoViewModel : PageViewModel
         }
         finally
         {
-            _ocupado = false;
             Ocupado = false;
         }
     }
