@@ -200,7 +200,7 @@ internal static partial class DirectShowCaptureCapabilities
         }
         catch (Exception exception) when
             (exception is COMException or InvalidCastException or ArgumentException or
-                InvalidOperationException or NotSupportedException)
+                InvalidOperationException or NotSupportedException or UnauthorizedAccessException or NotImplementedException)
         {
             // The reason string carries the exception type and its HRESULT in hex for tracing.
             reason = $"capabilities-failed-{exception.GetType().Name}-0x{exception.HResult:X8}";

@@ -171,7 +171,8 @@ internal static partial class DirectShowCurrentFormatProbe
             return TryParseFormat(media.FormatType, media.Subtype, bytes, out format, out reason);
         }
         catch (Exception exception) when (
-            exception is COMException or InvalidCastException or ArgumentException or InvalidOperationException or NotSupportedException)
+            exception is COMException or InvalidCastException or ArgumentException or InvalidOperationException or NotSupportedException
+                or UnauthorizedAccessException or NotImplementedException)
         {
             // The reason code carries the exception type and its HRESULT, for example
             // probe-failed-COMException-0x80070005.

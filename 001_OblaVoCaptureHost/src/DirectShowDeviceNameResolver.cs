@@ -81,7 +81,9 @@ internal static class DirectShowDeviceNameResolver
                 or InvalidCastException
                 or InvalidOperationException
                 or ArgumentException
-                or NotSupportedException)
+                or NotSupportedException
+                or UnauthorizedAccessException
+                or NotImplementedException)
         {
             return false;
         }
