@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -225,9 +226,25 @@ public partial class ReportView : UserControl
     private static string LerSelecao(TextBoxBase campo) => campo switch
     {
         TextBox caixa => caixa.SelectedText,
-        RichTextBox editor => editor.Selection.Text,
+        RichTextBox editor => TextoFormatado(editor.Selection),
         _ => string.Empty,
     };
+
+    // The editor's selection is read in the stored inline format, with the formatting it has.
+    private static string TextoFormatado(TextRange trecho)
+    {
+        var copia = new FlowDocument();
+        CopiarConteudo(trecho, new TextRange(copia.ContentStart, copia.ContentEnd));
+        return LaudoTextoRico.DeFlowDocument(copia);
+    }
+
+    private static void CopiarConteudo(TextRange origem, TextRange destino)
+    {
+        using var conteudo = new MemoryStream();
+        origem.Save(conteudo, DataFormats.Xaml);
+        conteudo.Position = 0;
+        destino.Load(conteudo, DataFormats.Xaml);
+    }
 
     private static void EscreverSelecao(TextBoxBase campo, string texto)
     {
@@ -242,7 +259,9 @@ public partial class ReportView : UserControl
                 caixa.SelectionLength = texto.Length;
                 break;
             case RichTextBox editor:
-                editor.Selection.Text = texto;
+                // The markup goes back into the editor as formatting, not as literal tags.
+                var documento = LaudoTextoRico.ParaFlowDocument(texto);
+                CopiarConteudo(new TextRange(documento.ContentStart, documento.ContentEnd), editor.Selection);
                 // The replaced text is reselected so that several formats can be applied in a row.
                 editor.Selection.Select(editor.Selection.Start, editor.Selection.End);
                 break;
