@@ -314,6 +314,10 @@ public partial class DicomViewerWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         pagina.Children.Add(imagem);
+        // A grid built in code has no layout until it is measured and arranged on the page size.
+        var tamanhoPagina = new Size(imprimir.PrintableAreaWidth, imprimir.PrintableAreaHeight);
+        pagina.Measure(tamanhoPagina);
+        pagina.Arrange(new Rect(tamanhoPagina));
         imprimir.PrintVisual(pagina, "OblaVo - imagem DICOM");
         _viewModel.Status = "Imagem enviada para a impressora.";
     }
