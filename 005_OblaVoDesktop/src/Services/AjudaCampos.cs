@@ -45,6 +45,7 @@ internal static class AjudaCampos
     private static readonly (string Trecho, string Texto)[] Regras =
     {
         ("Gravar", "Começa a gravar o exame. A gravação roda em um processo separado, então continua mesmo se você minimizar o OblaVo; usa os dados do procedimento que já está aberto, sem perguntar nada."),
+        ("Comparar", "Coloca duas mídias lado a lado, com nome e legenda, para comparar antes/depois."),
         ("Parar", "Encerra a gravação, finaliza o arquivo em segurança (sem perder o que já foi gravado) e devolve o vídeo para a galeria do exame."),
         ("gravacao", "Começa ou encerra a gravação do exame. O arquivo é finalizado em segurança antes de aparecer na galeria."),
         ("Foto", "Captura um quadro da imagem atual e guarda como foto do exame, junto com as demais mídias."),
@@ -66,7 +67,6 @@ internal static class AjudaCampos
         ("Narracao", "Grava a sua voz pelo microfone e encaixa no vídeo, com volume ajustável."),
         ("Legenda", "Cria a legenda a partir da narração, com correção dos termos médicos pelo dicionário clínico."),
         ("Exportar", "Gera o arquivo final (MP4) na resolução escolhida, mostrando antes uma estimativa de tamanho."),
-        ("Comparar", "Coloca duas mídias lado a lado, com nome e legenda, para comparar antes/depois."),
         ("Extrair quadro", "Transforma um instante do vídeo em imagem e guarda junto das mídias do exame."),
         ("Legenda da", "Escreve a legenda que aparece embaixo da figura no laudo."),
         ("Assinar", "Assina o documento com o seu certificado digital ICP-Brasil (a assinatura vale no PDF)."),
