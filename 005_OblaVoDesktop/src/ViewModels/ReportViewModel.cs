@@ -1447,11 +1447,13 @@ public sealed class ReportViewModel : PageViewModel
         }
 
         var idProcedimento = _exameAnteriorSelecionado.IdProcedimento;
+        // Read before the load, which clears the history list and with it the selection.
+        var resumo = _exameAnteriorSelecionado.Resumo;
         // Opening a previous exam replaces the whole screen state with that procedure. The message
         // points the user back to the history screen to return.
         if (await CarregarProcedimentoAsync(idProcedimento).ConfigureAwait(true))
         {
-            StatusMensagem = "Exame anterior carregado: " + _exameAnteriorSelecionado.Resumo + ". Use o historico para voltar ao exame atual.";
+            StatusMensagem = "Exame anterior carregado: " + resumo + ". Use o historico para voltar ao exame atual.";
         }
     }
 
