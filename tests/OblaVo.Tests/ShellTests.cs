@@ -91,7 +91,7 @@ public sealed class ShellTests
             {
                 var pedido = await servidor.GetContextAsync();
                 var corpo = pedido.Request.Url!.AbsolutePath.EndsWith(".json", StringComparison.Ordinal)
-                    ? Encoding.UTF8.GetBytes($$"""{"version":"999.0.0","installerUrl":"OblaVo-Setup.exe","sha256":"{{Convert.ToHexString(SHA256.HashData(instalador))}}"}""")
+                    ? Encoding.UTF8.GetBytes($$"""{"version":"999.0.0-beta","installerUrl":"OblaVo-Setup-999.0.0-beta.exe","sha256":"{{Convert.ToHexString(SHA256.HashData(instalador))}}"}""")
                     : instalador;
                 await pedido.Response.OutputStream.WriteAsync(corpo);
                 pedido.Response.Close();
@@ -105,9 +105,11 @@ public sealed class ShellTests
         var encontrada = await atualizacoes.CheckAsync(CancellationToken.None);
         await Assert.ThrowsAsync<InvalidDataException>(() => atualizacoes.DownloadAsync(encontrada with { Sha256 = new string('0', 64) }, null, CancellationToken.None));
         Assert.Empty(Directory.GetFiles(Path.Combine(paths.RootDirectory, "Updates")));
+        foreach (var anterior in new[] { "1.0.0", "1.1.0", "1.2.0" })
+            File.WriteAllText(Path.Combine(paths.RootDirectory, "Updates", $"OblaVo-Setup-{anterior}.exe"), anterior);
         var baixada = await atualizacoes.DownloadAsync(encontrada, null, CancellationToken.None);
 
-        Assert.Equal((true, "999.0.0"), (encontrada.IsUpdateAvailable, encontrada.LatestVersion));
+        Assert.Equal((true, "999.0.0-beta"), (encontrada.IsUpdateAvailable, encontrada.LatestVersion));
         Assert.Equal(instalador, File.ReadAllBytes(baixada.InstallerPath));
     }
 

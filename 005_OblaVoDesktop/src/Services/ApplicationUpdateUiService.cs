@@ -256,9 +256,8 @@ internal sealed class ApplicationUpdateUiService : IApplicationUpdateUiService, 
     {
         var nome = Path.GetFileNameWithoutExtension(caminho);
         var marca = nome.IndexOf("Setup-", StringComparison.OrdinalIgnoreCase);
-        return Version.TryParse((marca < 0 ? string.Empty : nome[(marca + "Setup-".Length)..]).Trim(), out var versao)
-            ? versao
-            : new Version();
+        // Read like the manifest's version, so a pre-release name such as 1.7.0-beta sorts as 1.7.0.
+        return ParseVersion(marca < 0 ? string.Empty : nome[(marca + "Setup-".Length)..]);
     }
 
     /// <summary>
