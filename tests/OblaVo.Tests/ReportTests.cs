@@ -465,6 +465,33 @@ public sealed class ReportTests
     }
 
     [Fact]
+    public async Task ImageChangedAndChangedBackIsStoredAsItEnds()
+    {
+        using var root = new CoreTestRoot();
+        var id = await root.ProcedureAsync();
+        var laudos = new LaudoService(root.Repository, root.Paths);
+        var procedimentos = await root.DesktopProceduresAsync();
+        await CoreTestRoot.PhotoAsync(procedimentos, id, "foto.jpg");
+        var configuracoes = new PersistentSettingsUiService(root.Paths, root.Repository, Task.CompletedTask);
+        var pagina = new ReportViewModel(laudos, procedimentos, configuracoes, new RecordingDialogs());
+        Assert.True(await pagina.CarregarProcedimentoAsync(id));
+        var imagem = Assert.Single(pagina.Imagens);
+        var incluida = imagem.Incluir;
+        pagina.Achados = "Mucosa normal.";
+
+        foreach (var incluir in new[] { !incluida, incluida })
+        {
+            imagem.Incluir = incluir;
+            pagina.SalvarRascunhoCommand.Execute(null);
+            for (var espera = 0; espera < 100 && !pagina.SalvarRascunhoCommand.CanExecute(null); espera++) await Task.Delay(100);
+        }
+        var reaberta = new ReportViewModel(laudos, procedimentos, configuracoes, new RecordingDialogs());
+        Assert.True(await reaberta.CarregarProcedimentoAsync(id));
+
+        Assert.Equal(incluida, Assert.Single(reaberta.Imagens).Incluir);
+    }
+
+    [Fact]
     public async Task ReportPageRefusesAnEmptyExportThenAppliesATemplateExpandsAnAliasAndExports()
     {
         using var root = new CoreTestRoot();

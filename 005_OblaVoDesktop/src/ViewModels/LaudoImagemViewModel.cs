@@ -26,7 +26,7 @@ public sealed class LaudoImagemViewModel : ObservableObject
         _ordem = midia.PrintOrder ?? indice;
     }
 
-    public MediaAssetUiModel Midia { get; }
+    public MediaAssetUiModel Midia { get; set; }
 
     public string Nome => Midia.Name;
 

@@ -910,6 +910,8 @@ public sealed class ReportViewModel : PageViewModel
                 }
 
                 await _laudoService.SalvarApresentacaoImagemAsync(_procedimento.Id, imagem.Midia.Id, imagem.Incluir, imagem.Ordem, imagem.Legenda, cancellationToken).ConfigureAwait(true);
+                // The record now holds what was stored, so a later change back is seen as a change.
+                imagem.Midia = imagem.Midia with { Caption = imagem.Legenda, IncludeInReport = imagem.Incluir, PrintOrder = imagem.Ordem };
             }
             await AtualizarRastreiosAsync(cancellationToken).ConfigureAwait(true);
             StatusMensagem = LaudoStatus.EstaFinalizado(status)
