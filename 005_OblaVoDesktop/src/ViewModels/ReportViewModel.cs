@@ -1569,7 +1569,7 @@ public sealed class ReportViewModel : PageViewModel
             }
             else
             {
-                if (_laudo is not null && !_laudo.Vazio())
+                if (_laudo is not null && (!_laudo.Vazio() || !string.IsNullOrWhiteSpace(Indicacao + Tecnica + Achados + Conclusao + Recomendacoes + Observacoes)))
                 {
                     await SalvarAsync(_laudo.Status).ConfigureAwait(true);
                 }
@@ -1710,7 +1710,7 @@ public sealed class ReportViewModel : PageViewModel
         try
         {
             // Unlike e-mail, WhatsApp always exports a fresh PDF and does not reuse a signed file.
-            if (_laudo is not null && !_laudo.Vazio())
+            if (_laudo is not null && (!_laudo.Vazio() || !string.IsNullOrWhiteSpace(Indicacao + Tecnica + Achados + Conclusao + Recomendacoes + Observacoes)))
             {
                 await SalvarAsync(_laudo.Status).ConfigureAwait(true);
             }
