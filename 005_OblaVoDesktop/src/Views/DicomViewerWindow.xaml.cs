@@ -694,6 +694,11 @@ public partial class DicomViewerWindow : Window
         var fonte = 12 / Math.Max(0.2, _zoom);
         foreach (var medida in _viewModel.Measurements)
         {
+            // A measurement is drawn only on the slice it was taken on.
+            if (medida.SliceIndex != _viewModel.QuadroAtual)
+            {
+                continue;
+            }
             // The selection is matched by reference, so only the exact selected object is
             // highlighted in the alternate color.
             var pincel = ReferenceEquals(medida, _viewModel.SelectedMeasurement) ? CorMarcaSelecionada : CorMarca;
