@@ -367,7 +367,8 @@ public partial class DicomViewerWindow : Window
         {
             return;
         }
-        await _viewModel.ProximoQuadroAsync().ConfigureAwait(true);
+        // Past the last slice the cine starts again at the first.
+        await _viewModel.IrParaQuadroAsync((_viewModel.QuadroAtual + 1) % _viewModel.Slices.Count).ConfigureAwait(true);
     }
 
     private async void SliderFatias_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> eventArgs)
