@@ -213,6 +213,10 @@ public sealed class ReportViewModel : PageViewModel
     public bool TemProcedimento => _procedimento is not null;
     public bool PodeEnviarWhatsApp => _whatsAppService is not null && _filePickerService is not null;
     public bool PodeAssinar => _certificadosService is not null;
+
+    // No report section on screen holds text, whatever the stored report says.
+    private bool TextoDaTelaVazio => string.IsNullOrWhiteSpace(Indicacao + Tecnica + Achados + Conclusao + Recomendacoes + Observacoes);
+
     public bool EstaAssinado => _laudo?.Assinado == true;
     /// <summary>
     /// A stored signature summary wins. An empty or null summary shows the guidance text telling
@@ -938,7 +942,7 @@ public sealed class ReportViewModel : PageViewModel
             return;
         }
 
-        if (_laudo is null || string.IsNullOrWhiteSpace(Indicacao + Tecnica + Achados + Conclusao + Recomendacoes + Observacoes))
+        if (_laudo is null || TextoDaTelaVazio)
         {
             _dialogService.ShowInformation("Escreva o laudo antes de gerar o documento.", "OblaVo");
             return;
@@ -1569,7 +1573,7 @@ public sealed class ReportViewModel : PageViewModel
             }
             else
             {
-                if (_laudo is not null && (!_laudo.Vazio() || !string.IsNullOrWhiteSpace(Indicacao + Tecnica + Achados + Conclusao + Recomendacoes + Observacoes)))
+                if (_laudo is not null && (!_laudo.Vazio() || !TextoDaTelaVazio))
                 {
                     await SalvarAsync(_laudo.Status).ConfigureAwait(true);
                 }
@@ -1710,7 +1714,7 @@ public sealed class ReportViewModel : PageViewModel
         try
         {
             // Unlike e-mail, WhatsApp always exports a fresh PDF and does not reuse a signed file.
-            if (_laudo is not null && (!_laudo.Vazio() || !string.IsNullOrWhiteSpace(Indicacao + Tecnica + Achados + Conclusao + Recomendacoes + Observacoes)))
+            if (_laudo is not null && (!_laudo.Vazio() || !TextoDaTelaVazio))
             {
                 await SalvarAsync(_laudo.Status).ConfigureAwait(true);
             }
