@@ -29,6 +29,11 @@ public sealed class ReportTests
     private static IProcedureUiService Procedures(CoreTestRoot root, LaudoService laudos)
         => new SqliteProcedureUiService(root.Repository, root.Paths, new MemorySettingsUiService(), null, laudos);
 
+    /// <summary>A self-signed certificate for "Dra Ana", valid from yesterday for a year.</summary>
+    private static X509Certificate2 CertificadoDraAna(RSA chave)
+        => new CertificateRequest("CN=Dra Ana", chave, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+
     private static string DocumentoWord(string docx)
     {
         using var zip = ZipFile.OpenRead(docx);
@@ -117,26 +122,13 @@ public sealed class ReportTests
         var (service, laudo) = await LaudoAsync(root);
         var pdf = await Procedures(root, service).ExportReportForSignatureAsync(laudo.IdProcedimento);
         using var rsa = RSA.Create(2048);
-        using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var certificado = CertificadoDraAna(rsa);
         using var chaveDaAutoridade = RSA.Create(2048);
         var pedidoDaAutoridade = new CertificateRequest("CN=AC Teste OblaVo", chaveDaAutoridade, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         pedidoDaAutoridade.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         using var autoridade = pedidoDaAutoridade.CreateSelfSigned(DateTimeOffset.Now.AddDays(-2), DateTimeOffset.Now.AddYears(2));
         var lista = new CertificateRevocationListBuilder().Build(autoridade, 1, DateTimeOffset.Now.AddDays(7), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var porta = Offline.FreePort();
-        using var servidor = new HttpListener();
-        servidor.Prefixes.Add($"http://127.0.0.1:{porta}/");
-        servidor.Start();
-        _ = Task.Run(async () =>
-        {
-            while (servidor.IsListening)
-            {
-                var pedido = await servidor.GetContextAsync();
-                await pedido.Response.OutputStream.WriteAsync(lista);
-                pedido.Response.Close();
-            }
-        });
+        using var servidor = Offline.Serve(_ => lista, out var porta);
         var pedidoDoEmitido = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         pedidoDoEmitido.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([$"http://127.0.0.1:{porta}/ac.crl"]));
         using var emitido = pedidoDoEmitido.Create(autoridade, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1), [1, 2, 3]).CopyWithPrivateKey(rsa);
@@ -365,8 +357,7 @@ public sealed class ReportTests
     {
         using var root = new CoreTestRoot();
         using var rsa = RSA.Create(2048);
-        using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var certificado = CertificadoDraAna(rsa);
         var pfx = Path.Combine(Directory.CreateDirectory(root.Paths.RootDirectory).FullName, "ana.pfx");
         File.WriteAllBytes(pfx, certificado.Export(X509ContentType.Pfx, "certa"));
         var certificados = new CertificadosUiService(root.Paths);
@@ -390,8 +381,7 @@ public sealed class ReportTests
 
         File.AppendAllText(metadados, ",");
         using var rsa = RSA.Create(2048);
-        using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var certificado = CertificadoDraAna(rsa);
         using var loja = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         loja.Open(OpenFlags.ReadWrite);
         loja.Add(certificado);
@@ -437,8 +427,7 @@ public sealed class ReportTests
         var laudos = new LaudoService(root.Repository, root.Paths);
         var certificados = new CertificadosUiService(root.Paths);
         using var rsa = RSA.Create(2048);
-        using var certificado = new CertificateRequest("CN=Dra Ana", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using var certificado = CertificadoDraAna(rsa);
         using var loja = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         loja.Open(OpenFlags.ReadWrite);
         loja.Add(certificado);

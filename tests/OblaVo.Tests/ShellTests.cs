@@ -81,22 +81,9 @@ public sealed class ShellTests
     {
         var (paths, _) = await CreateStoreAsync();
         var instalador = "instalador de teste"u8.ToArray();
-        var porta = Offline.FreePort();
-        using var servidor = new HttpListener();
-        servidor.Prefixes.Add($"http://127.0.0.1:{porta}/");
-        servidor.Start();
-        _ = Task.Run(async () =>
-        {
-            while (servidor.IsListening)
-            {
-                var pedido = await servidor.GetContextAsync();
-                var corpo = pedido.Request.Url!.AbsolutePath.EndsWith(".json", StringComparison.Ordinal)
-                    ? Encoding.UTF8.GetBytes($$"""{"version":"999.0.0-beta","installerUrl":"OblaVo-Setup-999.0.0-beta.exe","sha256":"{{Convert.ToHexString(SHA256.HashData(instalador))}}"}""")
-                    : instalador;
-                await pedido.Response.OutputStream.WriteAsync(corpo);
-                pedido.Response.Close();
-            }
-        });
+        using var servidor = Offline.Serve(pedido => pedido.Url!.AbsolutePath.EndsWith(".json", StringComparison.Ordinal)
+            ? Encoding.UTF8.GetBytes($$"""{"version":"999.0.0-beta","installerUrl":"OblaVo-Setup-999.0.0-beta.exe","sha256":"{{Convert.ToHexString(SHA256.HashData(instalador))}}"}""")
+            : instalador, out var porta);
         using var mudo = new TcpListener(IPAddress.Loopback, 0);
         mudo.Start();
         using var atualizacoes = new ApplicationUpdateUiService(paths, new HttpClient { Timeout = TimeSpan.FromSeconds(2) }, true,
@@ -199,5 +186,24 @@ internal static class Offline
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    /// <summary>A local HTTP server on a free port that answers every request with the given body.</summary>
+    public static HttpListener Serve(Func<HttpListenerRequest, byte[]> answer, out int port)
+    {
+        port = FreePort();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(answer(context.Request));
+                context.Response.Close();
+            }
+        });
+        return listener;
     }
 }
